@@ -1,0 +1,10 @@
+namespace Trail.Sync;
+
+public enum DeviceStatus
+{
+	Alone,
+	Waiting,
+	Owner,
+	Editor,
+	Reader,
+}

@@ -1,0 +1,8 @@
+namespace Trail.Sync;
+
+public enum MemberListRefusal
+{
+	SameVersion,
+	NotSignedByOwner,
+	NoOwner,
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TrailApp.Views.Pages;
+
+public partial class ProcessesPage : UserControl
+{
+}
