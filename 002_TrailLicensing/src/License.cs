@@ -25,6 +25,10 @@ public sealed record License
     /// <summary>The edition the licensee chose.</summary>
     public string Edition { get; init; } = "";
 
+    /// <summary>Whether the edition is an evaluation rather than a bought one.</summary>
+    [JsonIgnore]
+    public bool IsEvaluation => Edition.Equals("evaluation", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>Who the license is for.</summary>
     public Licensee Licensee { get; init; } = new();
 

@@ -19,7 +19,6 @@ namespace Trail.Sync;
 /// Keys are strings always. The source has both string and number primary
 /// keys, and a change record is device-agnostic about which it described.
 /// </summary>
-public enum ChangeOp { Upsert, Delete }
 
 /// The value one field moved to, plus the value its edit started from.
 ///
@@ -93,9 +92,10 @@ public record Change
     public required ChangeOp Op { get; init; }
 
     /// <summary>
-    /// Not required, because the constructor always supplies an empty ordinal dictionary.
+    /// Not required, because the constructor always supplies an empty ordinal dictionary; one read
+    /// back from a file is made ordinal again, so its signed bytes are the ones that were signed.
     /// </summary>
-    public SortedDictionary<string, FieldValue> Fields { get; init; }
+    public SortedDictionary<string, FieldValue> Fields { get; init => field = value.Comparer == StringComparer.Ordinal ? value : new(value, StringComparer.Ordinal); }
 
     /// Sealed envelope of the change, or null when there is none.
     public Sealed? Sealed { get; init; }

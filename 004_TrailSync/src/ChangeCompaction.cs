@@ -20,7 +20,7 @@ public static class ChangeCompaction
         var next = ReadPositions.Signed(key, read);
         // Read without the readable flag: only this device's own published frontier is compared
         // here.
-        var there = folder.PositionsOf(key.DeviceId, readable: false);
+        var there = folder.PositionsOf(key.DeviceId, copy: false);
         // Rewrite only when the stored frontier differs or fails to verify under our own key. A
         // stale or foreign-signed file gets replaced.
         if (there is { Signature: { } sig }
@@ -47,7 +47,7 @@ public static class ChangeCompaction
         foreach (var other in household.Members.SelectMany(m => m.Devices)
                      .Select(d => d.Id).Where(d => d != self))
         {
-            var positions = folder.PositionsOf(other, readable: false);
+            var positions = folder.PositionsOf(other, copy: false);
             // A missing frontier, one carrying a copy hash, or one not signed by that device
             // blocks everything (returns 0). One unreadable device must not let changes it lacks
             // be deleted.
@@ -63,7 +63,7 @@ public static class ChangeCompaction
             if (HouseholdCopy.Believed(folder, household, manifest) is null)
                 continue;
 
-            var copy = folder.PositionsOf(manifest.Device, readable: true);
+            var copy = folder.PositionsOf(manifest.Device, copy: true);
             if (copy is not { } frontier
                 || frontier.Sha256 != manifest.Sha256
                 || !frontier.SignedBy(household))

@@ -270,7 +270,7 @@ public sealed class ChangeFolder
     ///   at the first that is not there yet. Yields null for one that is there but cannot be read: skipping
     ///   it and everything after would be worse than stopping.
     /// </summary>
-    public IEnumerable<(long seq, Change? change)> Read(string device, long after)
+    public IEnumerable<(long seq, Change? change)> Read(string device, long after = 0)
     {
         string folder = Path.Combine(Changes, device);
         if (!Directory.Exists(folder)) yield break;

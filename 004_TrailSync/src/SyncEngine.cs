@@ -420,12 +420,12 @@ public sealed partial class SyncEngine : IRecordWriter
 }
 
 /// <param name="Applied">Changes applied to Trail's own tables.</param>
-/// <param name="Rejected">Records set aside as refused: wrong place, wrong author, wrong signature, or a key that is not an id.</param>
+/// <param name="Refused">Records set aside as refused: wrong place, wrong author, wrong signature, or a key that is not an id.</param>
 /// <param name="Conflicts">Concurrent rewrites recorded, so the conflict viewer has something to show.</param>
 /// <param name="Waiting">Records seen but not yet applied. A device's records apply in sequence order, so once one waits, every later record from that device waits too; the next pass tries them again.</param>
-public sealed record SyncReport(int Applied, int Rejected, int Conflicts, int Waiting)
+public sealed record SyncReport(int Applied, int Refused, int Conflicts, int Waiting)
 {
     /// <summary>What the trust reported as rejected after considering the folder's member list this pass.</summary>
     public string? MemberListRejected { get; init; }
-    public string? MemberListRefusal { get; init; }
+    public MemberListRefusal? MemberListRefusal { get; init; }
 }

@@ -10,7 +10,7 @@ using TrailApp.Views;
 
 namespace TrailApp;
 
-public class App : Avalonia.Application
+public partial class App : Avalonia.Application
 {
     private MainViewModel? _shell;
     private AboutWindow? _about;
@@ -53,6 +53,14 @@ public class App : Avalonia.Application
         {
             activable.Activated += OnActivated;
         }
+
+        // Files and folders are picked, saved and opened through the window the lifetime shows.
+        AppServices.Picker ??= new StoragePicker(() => ApplicationLifetime switch
+        {
+            IClassicDesktopStyleApplicationLifetime shown => shown.MainWindow,
+            ISingleViewApplicationLifetime view => TopLevel.GetTopLevel(view.MainView),
+            _ => null,
+        });
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using TrailApp.ViewModels;
 using TrailApp.Views;
+using TrailApp.Views.Pages;
 
 namespace TrailApp;
 
@@ -25,7 +26,7 @@ public class ViewLocator : IDataTemplate
         {
             // Home is shown as a read-only preview with its view model set here, unlike the other
             // locator.
-            return new HomeView
+            return new HomePage
             {
                 DataContext = param,
                 ViewMode    = InwardModule.ViewMode.ReadonlyPreview,

@@ -95,9 +95,9 @@ public static class FoodSpace
     {
         var suppliers = new HashSet<string>(StringComparer.Ordinal);
         // Collects every company title any slice note names, before anything is deleted.
-        var nutrition = await db.Notes.AsNoTracking()
-            .Where(n => Entities.Contains(n.Type))
-            .Select(n => n.FrontmatterJson)
+        var nutrition = await db.Records.AsNoTracking()
+            .Where(r => Entities.Contains(r.Family))
+            .Select(r => r.Json)
             .ToListAsync(cancel);
         foreach (var json in nutrition)
         {
@@ -107,10 +107,8 @@ public static class FoodSpace
             }
         }
 
-        // Notes of the slice families are never loaded here, so they are never candidates for
-        // deletion.
+        // The slice families are records, not notes, so every note is a candidate for deletion.
         var all = await db.Notes.AsNoTracking()
-            .Where(n => !Entities.Contains(n.Type))
             .Select(n => new { n.Path, n.Title, n.FrontmatterJson })
             .ToListAsync(cancel);
         var keep = new HashSet<string>(StringComparer.Ordinal);
@@ -135,8 +133,12 @@ public static class FoodSpace
                 placeholders[i] = "{" + i + "}";
             }
             await db.Database.ExecuteSqlRawAsync(
-                "delete from \"note\" where \"path\" in (" + string.Join(", ", placeholders) + ")", chunk, cancel);
+                "delete from \"Notes\" where \"Path\" in (" + string.Join(", ", placeholders) + ")", chunk, cancel);
         }
+        // Records outside the slice families go too, and every other table with them.
+        await db.Records.Where(r => !Entities.Contains(r.Family)).ExecuteDeleteAsync(cancel);
+        foreach (var table in db.Model.GetEntityTypes().Select(t => t.GetTableName()).Where(t => t is not ("Records" or "Notes")))
+            await db.Database.ExecuteSqlRawAsync("delete from \"" + table + "\"", cancel);
         // Reports how many notes were deleted and how many remain.
         return new FoodSpaceCopy(doomed.Count, await db.Notes.CountAsync(cancel));
     }

@@ -13,7 +13,7 @@ namespace Trail.Data;
 /// thirty seconds when the cache is busy rather than failing -- because two writers can overlap,
 /// and losing a race to a write that takes milliseconds would be hostile.
 /// </summary>
-public class TrailDb : DbContext
+public partial class TrailDb : DbContext
 {
     /// <summary>One migration lock per process, not per connection: two contexts over the same file in
     /// one process would otherwise each try to migrate, and the loser would fault on the winner's
@@ -64,7 +64,7 @@ public class TrailDb : DbContext
         if (applied.Any(m => !known.Contains(m))) return SchemaStand.Newer;
         // A store whose applied names are all known but fewer than the known set has pending
         // migrations and counts as older; equal or more counts as current.
-        return applied.Count >= known.Count ? SchemaStand.Current : SchemaStand.Older;
+        return applied.Count >= known.Count ? SchemaStand.Same : SchemaStand.Older;
     }
 
     /// <summary>A context over a file, with the store migrated to its current schema. Migration runs

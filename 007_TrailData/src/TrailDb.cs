@@ -4,33 +4,9 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>
-/// The local database's tables.
+/// The local database's tables (declared, made and opened in TrailDb.2.cs).
 /// </summary>
-public class TrailDb : DbContext {
-  public DbSet<NoteRow> Notes => Set<NoteRow>();
-  public DbSet<RecordRow> Records => Set<RecordRow>();
-  public DbSet<ImportRow> Imports => Set<ImportRow>();
-  public DbSet<AccountRow> Accounts => Set<AccountRow>();
-  public DbSet<JournalRow> Journals => Set<JournalRow>();
-  public DbSet<PostingRow> Postings => Set<PostingRow>();
-  public DbSet<FieldClockRow> FieldClock => Set<FieldClockRow>();
-  public DbSet<SeenRow> Seen => Set<SeenRow>();
-  public DbSet<ConflictRow> Conflicts => Set<ConflictRow>();
-  public DbSet<RefusedRow> Refused => Set<RefusedRow>();
-  public DbSet<TombstoneRow> Tombstones => Set<TombstoneRow>();
-  public DbSet<LineRow> Lines => Set<LineRow>();
-  public DbSet<PeriodRow> Periods => Set<PeriodRow>();
-  public DbSet<PeriodEntryRow> PeriodEntries => Set<PeriodEntryRow>();
-  public DbSet<TaskRow> Tasks => Set<TaskRow>();
-  public DbSet<ContactRow> Contacts => Set<ContactRow>();
-  public DbSet<SettingRow> Settings => Set<SettingRow>();
-
-  private TrailDb(DbContextOptions<TrailDb> options) : base(options) { }
-
-  /// <summary>A read/write database file at the given path.</summary>
-  public static TrailDb Create(string path) => new(
-    new DbContextOptionsBuilder<TrailDb>().UseSqlite($"Data Source={path}").Options);
-
+public partial class TrailDb : DbContext {
   /// <summary>Brings the schema up to date and makes sure its indexes exist.</summary>
   public async Task InitializeAsync() {
     // Migrations run first so the tables exist before the indexes below are created on them.

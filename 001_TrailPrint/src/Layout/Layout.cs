@@ -295,6 +295,9 @@ public abstract record Column
     public sealed record Percent(float Share) : Column;
     public sealed record Star(float Weight = 1f) : Column;
     public sealed record Auto : Column;
+
+    /// <summary>This column holding <paramref name="block"/>, as a <see cref="Row"/> cell.</summary>
+    public (Column Width, Block Block) Of(Block block) => (this, block);
 }
 
 /// <summary>

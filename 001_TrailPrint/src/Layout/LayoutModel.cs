@@ -34,5 +34,7 @@ public sealed record Span(
     Pill? Pill = null,
     string? Link = null,
     // Atomic token: never split across lines/pages.
-    bool NoWrap = false
+    bool NoWrap = false,
+    // Set in the semibold face, whatever the style's weight.
+    bool Bold = false
 );

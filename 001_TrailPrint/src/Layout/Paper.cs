@@ -24,6 +24,9 @@ public static class Paper
     public const float MarginY = Mm * 14;
     public const float MarginX = Mm * 12;
 
+    /// <summary>One millimetre, in points, as the finance sheets name it.</summary>
+    public const float Millimetre = Mm;
+
     /// <summary>The space above the body on the first page.</summary>
     public const float BodyTop = 10 * Mm;
 

@@ -1,5 +1,4 @@
 using System.Text;
-using Trail.Print.Render;
 using SkiaSharp;
 
 namespace Trail.Print.Layout;
@@ -60,7 +59,7 @@ public sealed class TextLines
 
     private static IEnumerable<Piece> Pieces(Span span)
     {
-        TextStyle style = span.Style;
+        TextStyle style = span.Bold ? span.Style with { Weight = Weight.SemiBold } : span.Style;
         string text = style.Upper
             ? span.Text.ToUpper(System.Globalization.CultureInfo.CurrentCulture)
             : span.Text;

@@ -9,13 +9,13 @@ namespace Trail.Print.Sheets;
 public static class BookingSheetPdf
 {
     // Header row: small-caps quiet labels, slightly tracked.
-    private static readonly TextStyle Head = new(7.5f, Weight.SemiBold, false, Inks.Quiet, 0.5f, Smallcaps: true);
+    private static readonly TextStyle Head = new(7.5f, Weight.SemiBold, false, Inks.Quiet, 0.5f, Upper: true);
 
     private static readonly TextStyle Cell = new(9);
-    private static readonly TextStyle Sub = new(8, Colour: Inks.Quiet);
+    private static readonly TextStyle Sub = new(8, Ink: Inks.Quiet);
 
     // Open cells are italic in their own ink.
-    private static readonly TextStyle OpenCell = new(9, Italic: true, Colour: Inks.Open);
+    private static readonly TextStyle OpenCell = new(9, Italic: true, Ink: Inks.Open);
 
     public static byte[] Pdf(BookingSheet sheet, PdfInfo info) =>
         Layout.Paper.Pdf(Body(sheet), info);
@@ -25,12 +25,12 @@ public static class BookingSheetPdf
     /// </summary>
     public static Block Body(BookingSheet sheet) =>
         new Stack([
-            Parts.Header(sheet.Title, subtitle: [sheet.Subtitle, sheet.DateRange]),
+            Parts.Header(sheet.Title, null, [sheet.Subtitle, sheet.DateRange]),
             Travellers(sheet.Travellers),
             .. sheet.Tables.Where(t => t.Rows.Count > 0).Select(Table),
             Totals(sheet.Totals),
             sheet.Open is { Items.Count: > 0 } o
-                ? Parts.Section(o.Heading, Parts.Bullets(o.Items, new TextStyle(10) with { Leading = 1.45f }))
+                ? Parts.Section(o.Heading, Parts.Bullets(o.Items, new TextStyle(10) with { LineHeight = 1.45f }))
                 : null,
             Parts.Footer(sheet.Caveat, sheet.Footer)]);
 
@@ -85,12 +85,11 @@ public static class BookingSheetPdf
             .ToList();
         var body = table.Rows.Select(row => (Block)BodyRow(row.Select((cell, i) =>
         {
-            // Numeric cells are right-aligned and flagged as numbers, so figures line up down the
-            // column.
+            // Numeric cells are right-aligned, so figures line up down the column.
             var num = i < table.Columns.Count && table.Columns[i].Num;
             Block main = cell.Main is null ? null
                 : new Text([new Span(Parts.Page(cell.Main), cell.Open ? OpenCell : Cell,
-                    Pill: null, Url: null, Number: num)],
+                    Pill: null, Link: null)],
                     num ? Align.Right : Align.Left);
             Block sub = cell.Sub is null ? null
                 : new Text([Parts.S(cell.Sub, Sub)], num ? Align.Right : Align.Left)
@@ -114,20 +113,20 @@ public static class BookingSheetPdf
     {
         // Nothing is drawn when totals are missing or hold no amounts.
         if (totals is null || totals.Amounts.Count == 0) return null;
-        var style = new TextStyle(10) with { Leading = 1.45f };
+        var style = new TextStyle(10) with { LineHeight = 1.45f };
 
         // One row per amount; the label sits on the first.
         var amounts = totals.Amounts.Select((amount, i) => (Block)new Row(
             [(new Column.Star(1), new Text([Parts.S(i == 0 ? totals.Label : "", i == 0 ? style with { Weight = Weight.SemiBold } : style)])),
              (new Column.Auto(), new Text([new Span(Parts.Page(amount),
                  i == 0 ? style with { Weight = Weight.SemiBold } : style, Pill: null,
-                 Url: null, Number: true)], Align.Right))])
+                 Link: null)], Align.Right))])
         { Gap = 11.338583f, PadTop = (i == 0 ? 1.5f : 0.8f) * 2.8346457f, PadBottom = 2.2677166f,
             RuleAbove = i == 0 ? new Stroke(0.8f, Inks.Text) : null }).ToList();
 
         // The note joins the amounts stack, so it is kept together with them.
         if (totals.Note is not null)
-            amounts.Add(Parts.Line(totals.Note, new TextStyle(8.5f, Colour: Inks.Quiet)));
+            amounts.Add(Parts.Line(totals.Note, new TextStyle(8.5f, Ink: Inks.Quiet)));
 
         // Right-aligned, capped in width, and kept together.
         return Parts.RightAligned(new Stack(amounts) { Keep = true }, 255.11812f, 5.6692915f);

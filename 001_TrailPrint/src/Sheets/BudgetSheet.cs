@@ -1,5 +1,3 @@
-using Ledger.Reports;
-
 namespace Trail.Print.Sheets;
 
 /// <summary>

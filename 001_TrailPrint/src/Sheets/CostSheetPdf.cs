@@ -14,12 +14,12 @@ public static class CostSheetPdf
 {
     private const float CellPad = 2f * Geometry.Pt;
 
-    private static readonly TextStyle Head = new(8f, Weight.SemiBold, Color: Inks.Quiet, Tracking: 0.6f,
+    private static readonly TextStyle Head = new(8f, Weight.SemiBold, Ink: Inks.Quiet, Tracking: 0.6f,
         Upper: true);
 
     private static readonly TextStyle Cell = new(9.5f);
 
-    private static readonly TextStyle Rates = new(9f, Weight.Regular, Color: Inks.Soft);
+    private static readonly TextStyle Rates = new(9f, Weight.Regular, Ink: Inks.Soft);
 
     /// <summary>
     /// The five operations columns: booking widest, then category, status and date as stars, and the
@@ -48,7 +48,7 @@ public static class CostSheetPdf
 
         var rule = new Stroke(0.5f, Inks.Rule);
         var cells = summary.Select(cell => (Block)new Box(new Stack(
-            Parts.Line(cell.Label, new(7.5f, Color: Inks.Quiet, Tracking: 0.6f, Upper: true, LineHeight: 1.45f), 0f, 0f),
+            Parts.Line(cell.Label, new(7.5f, Ink: Inks.Quiet, Tracking: 0.6f, Upper: true, LineHeight: 1.45f), 0f, 0f),
             new Text([new(Parts.Page(cell.Value), new TextStyle(12f), Bold: true)], Align.Left)))
         {
             PadTop = 1.5f * Geometry.Pt,
@@ -157,14 +157,14 @@ public static class CostSheetPdf
             var style = total.Emphasis switch
             {
                 CostSheetEmphasis.Strong => new TextStyle(10f, Weight.SemiBold),
-                CostSheetEmphasis.Caveat => new TextStyle(10f, Color: Inks.Soft),
+                CostSheetEmphasis.Caveat => new TextStyle(10f, Ink: Inks.Soft),
                 _ => new TextStyle(10f),
             };
             var label = new List<Span> { Parts.S(total.Label, style) };
             // The note is optional and follows the label after one space, in smaller quiet ink.
             if (total.Note is { } note)
             {
-                label.Add(new Span(" " + Parts.Page(note), new TextStyle(8.5f, Color: Inks.Quiet)));
+                label.Add(new Span(" " + Parts.Page(note), new TextStyle(8.5f, Ink: Inks.Quiet)));
             }
 
             // Only a strong row gets the rule above, the extra top padding and the small top
@@ -184,7 +184,7 @@ public static class CostSheetPdf
             };
         }).ToArray())
         { Keep = true },
-            wrapWidth: 90f * Geometry.Pt, marginBottom: 3f * Geometry.Pt);
+            width: 90f * Geometry.Pt, below: 3f * Geometry.Pt);
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public static class CostSheetPdf
             return null;
         }
 
-        var style = new TextStyle(10f, Color: Inks.Soft);
+        var style = new TextStyle(10f, Ink: Inks.Soft);
         var lines = new Stack(optional.Lines.Select(l => (Block)new Row(
         [
             (new Column.Star(1f), new Text([Parts.S(l.Label, style)], Align.Left)),
@@ -233,10 +233,10 @@ public static class CostSheetPdf
         var section = Parts.Section(sheet.Labels.Settlement,
         [
             sheet.Balances.Count > 0 ? Parts.Bullets(sheet.Balances, style,
-                    gap: 1f * Geometry.Pt, marginBottom: 3f * Geometry.Pt)
+                    above: 1f * Geometry.Pt, below: 3f * Geometry.Pt)
                 : null,
             sheet.Transfers.Count > 0 ? Parts.Bullets(sheet.Transfers, style,
-                    gap: 1f * Geometry.Pt, marginBottom: 3f * Geometry.Pt)
+                    above: 1f * Geometry.Pt, below: 3f * Geometry.Pt)
                 : null,
         ]);
         // The section is kept together so balances and transfers are not split across pages.

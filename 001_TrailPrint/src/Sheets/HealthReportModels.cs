@@ -6,10 +6,10 @@ namespace Trail.Print.Sheets;
 /// <summary>
 /// One line's worth of points plotted over the shared period, with the index of the care-partner ink it is drawn in.
 /// </summary>
-/// <param name="Points">The points in time order, each an x fraction in [0,1] of the period and a value.</param>
-/// <param name="Ink">The index of the line ink, clamped to the available inks by the renderer.</param>
 /// <param name="Name">The legend name the line carries — a care partner's name — so the renderer labels it directly.</param>
-public sealed record HealthReportLine(IReadOnlyList<(double Fraction, double Value)> Points, int Ink, string Name);
+/// <param name="Ink">The index of the line ink, clamped to the available inks by the renderer.</param>
+/// <param name="Points">The points in time order, each an x fraction in [0,1] of the period and a value.</param>
+public sealed record HealthReportLine(string Name, int Ink, IReadOnlyList<(double Fraction, double Value)> Points);
 
 /// <summary>
 /// One line-chart slice — a numeric field across the period. The y axis spans every line's values and the marks

@@ -31,7 +31,7 @@ public static class HealthReportPdf
     {
         // Header first, sections in sheet order, then the footer; its top stroke and margin set it
         // apart from the last card.
-        Block[] children = [Parts.Header(sheet.Title, meta: [.. sheet.Meta]),
+        Block[] children = [Parts.Header(sheet.Title, null, [.. sheet.Meta]),
             .. sheet.Sections.Select(Section),
             new Box(new Text([Parts.S(sheet.Footer, new TextStyle(8.5f, Weight.Regular, false,
                     Inks.Quiet))], Align.Left)) {

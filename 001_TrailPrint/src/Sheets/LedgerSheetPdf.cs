@@ -18,10 +18,10 @@ public static class LedgerSheetPdf
     static readonly TextStyle ReportDetail = new(8f, Ink: Inks.Quiet);
     static readonly TextStyle StatementCell = new(8.8f);
     static readonly TextStyle StatementHead = new(8f, Weight.SemiBold, Ink: Inks.Body);
-    static readonly TextStyle BudgetCell = new(6.6f, Leading: 1.25f);
+    static readonly TextStyle BudgetCell = new(6.6f, LineHeight: 1.25f);
     static readonly TextStyle BudgetMark = BudgetCell with { Italic = true, Ink = Inks.Quiet };
     static readonly SKColor ClosedFill = SKColor.Parse("#f1f2f4");
-    static readonly TextStyle RetirementCell = new(8.5f, Leading: 1.25f);
+    static readonly TextStyle RetirementCell = new(8.5f, LineHeight: 1.25f);
 
     /// <summary>Years of projection on one page.</summary>
     public const int RetirementYearsPerPage = 10;
@@ -35,8 +35,8 @@ public static class LedgerSheetPdf
         return new Row(stats.Select(stat => ((Column)new Column.Fixed(40 * Paper.Millimetre),
             (Block)new Box(new Stack(
                 new Text([new Span(Parts.Page(stat.Value), new TextStyle(13f, Weight.SemiBold,
-                    Ink: stat.Negative ? Red : null, Leading: 1.45f), null, null, true)], Align.Left),
-                new Text([Parts.S(stat.Label, new TextStyle(8f, Weight.Regular, Ink: Inks.Quiet, Leading: 1.45f))], Align.Left)))
+                    Ink: stat.Negative ? Red : null, LineHeight: 1.45f), null, null, true)], Align.Left),
+                new Text([Parts.S(stat.Label, new TextStyle(8f, Weight.Regular, Ink: Inks.Quiet, LineHeight: 1.45f))], Align.Left)))
             { Top = new Stroke(1.0f, Inks.Text), PadTop = 1.2f * Paper.Millimetre }))
             .ToList()) { Gap = 6 * Paper.Millimetre, MarginBottom = 5 * Paper.Millimetre };
     }
@@ -63,7 +63,7 @@ public static class LedgerSheetPdf
         Stats(sheet.Stats),
         new Stack(sheet.Sections.Select(ReportSection)),
         sheet.Notes.Count == 0 ? (Block)null : new Stack(sheet.Notes.Select(n =>
-            Parts.Line(n, new TextStyle(8.5f, Ink: Inks.Soft, Leading: 1.45f), marginBottom: 2 * Paper.Millimetre))),
+            Parts.Line(n, new TextStyle(8.5f, Ink: Inks.Soft, LineHeight: 1.45f), below: 2 * Paper.Millimetre))),
         Footer(sheet.Footer));
 
     static Block ReportSection(ReportSheetSection section)
@@ -72,7 +72,7 @@ public static class LedgerSheetPdf
         // The total line is always appended, so rows is never empty and a section without rows
         // still shows its total.
         rows.Add(ReportLine(section.TotalLabel, null, section.Total, section.Negative, false, 0,
-            new TextStyle(9.5f, Weight.SemiBold, Leading: 1.45f), total: true));
+            new TextStyle(9.5f, Weight.SemiBold, LineHeight: 1.45f), total: true));
         // The first two lines form one block, and the rest follow as separate blocks.
         return Parts.Section(section.Title, [new Stack(rows.Take(2)), .. rows.Skip(2)]);
     }
@@ -169,9 +169,9 @@ public static class LedgerSheetPdf
         var notes = new TextStyle(7.5f, Ink: Inks.Soft);
         return new Stack(heading,
             Parts.Heading(sheet.Labels.Flows), FlowTable(sheet),
-            new Stack(sheet.FlowNotes.Select(n => Parts.Line(n, notes, marginBottom: .8f * Paper.Millimetre))),
+            new Stack(sheet.FlowNotes.Select(n => Parts.Line(n, notes, below: .8f * Paper.Millimetre))),
             sheet.Balances.Count == 0 ? null : new NewPage(new Stack(Parts.Heading(sheet.Labels.Balances),
-                BalanceTable(sheet), new Stack(sheet.BalanceNotes.Select(n => Parts.Line(n, notes, marginBottom: .8f * Paper.Millimetre))))),
+                BalanceTable(sheet), new Stack(sheet.BalanceNotes.Select(n => Parts.Line(n, notes, below: .8f * Paper.Millimetre))))),
             Footer(sheet.Footer));
     }
 
@@ -208,13 +208,13 @@ public static class LedgerSheetPdf
     static Row BudgetRow(IReadOnlyList<Block> cells, BudgetRowKind kind, bool head = false)
     {
         var widths = BudgetWidths();
-        var group = kind is BudgetRowKind.Account or BudgetRowKind.Good or BudgetRowKind.Bad;
+        var group = kind is BudgetRowKind.Account or BudgetRowKind.Result or BudgetRowKind.Net;
         // Cells map to BudgetWidths by index, so a row holds at most 17 cells in that order.
         return new Row([.. cells.Select((c, i) => (widths[i], c))])
         {
             CellPadRight = 1.4f * Paper.Millimetre, PadTop = .55f * Paper.Millimetre, PadBottom = .55f * Paper.Millimetre,
             RuleAbove = group ? new Stroke(0.8f, Inks.Text) : null,
-            RuleBelow = head || kind is BudgetRowKind.Good or BudgetRowKind.Bad
+            RuleBelow = head || kind is BudgetRowKind.Result or BudgetRowKind.Net
                 ? new Stroke(0.8f, Inks.Text) : new Stroke(0.3f, Inks.Hairline)
         };
     }
@@ -301,7 +301,7 @@ public static class LedgerSheetPdf
             new Stack(pages.SelectMany((columns, n) => RetirementSections(sheet.Rows)
                 .Select((rows, m) => n == 0 && m == 0 ? (Block)RetirementTable(sheet, rows, columns, slots)
                     : new NewPage(RetirementTable(sheet, rows, columns, slots))))),
-            new Stack(sheet.Notes.Select(n => Parts.Line(n, notes, marginBottom: 1 * Paper.Millimetre))),
+            new Stack(sheet.Notes.Select(n => Parts.Line(n, notes, below: 1 * Paper.Millimetre))),
             Footer(sheet.Footer));
     }
 
@@ -361,7 +361,7 @@ public static class LedgerSheetPdf
             return new Row([.. padded.Select((c, i) => (widths[i], c))])
             {
                 CellPadRight = 1.6f * Paper.Millimetre, PadTop = .7f * Paper.Millimetre, PadBottom = .7f * Paper.Millimetre,
-                RuleAbove = kind is RetirementSheetRowKind.Group or RetirementSheetRowKind.Flow
+                RuleAbove = kind is RetirementSheetRowKind.Total or RetirementSheetRowKind.Result
                     ? new Stroke(0.6f, Inks.Text) : null,
                 RuleBelow = head ? new Stroke(0.8f, Inks.Text) : new Stroke(0.3f, Inks.Hairline)
             };
@@ -372,7 +372,7 @@ public static class LedgerSheetPdf
         var table = new Table(line(rows, RetirementSheetRowKind.Row, head: true), sheetRows
             .Select(row =>
             {
-                var group = row.Kind is RetirementSheetRowKind.Group or RetirementSheetRowKind.Flow;
+                var group = row.Kind is RetirementSheetRowKind.Total or RetirementSheetRowKind.Result;
                 // Part rows are softened and indented 4 mm under their group.
                 var part = row.Kind == RetirementSheetRowKind.Part;
                 var style = RetirementCell with

@@ -11,7 +11,7 @@ internal static class Parts
 
     // Catalog prose can carry the app's [[Target|Label]] and [[Target]] wikilink syntax;
     // print has no card links and shows the label (Wikilinks.DisplayWikilinks).
-    public static string Page(string? text) => (text ?? "").DisplayWikilinks();
+    public static string Page(string? text) => Wikilinks.DisplayWikilinks(text ?? "");
 
     public static Span S(string text, TextStyle style) => new(Page(text), style);
 
@@ -55,9 +55,9 @@ internal static class Parts
         {
             if (spans.Count > 0)
             {
-                // The separator is an en space, a middle dot and an en space, and it is marked as
-                // a break point, so a long meta line wraps between parts rather than inside one.
-                spans.Add(new Span("\u2002·\u2002", Meta with { Ink = Inks.Faint }, Break: true));
+                // The separator is an en space, a middle dot and an en space, a piece of its own,
+                // so a long meta line can wrap between parts.
+                spans.Add(new Span("\u2002·\u2002", Meta with { Ink = Inks.Faint }));
             }
 
             spans.Add(S(part, Meta));
@@ -78,7 +78,7 @@ internal static class Parts
     };
 
     /// <summary>Heading + blocks. The first block stays with the heading.</summary>
-    public static Block? Section(string label, IEnumerable<Block> blocks)
+    public static Block? Section(string label, params IEnumerable<Block> blocks)
     {
         // OfType drops null blocks, so a section with only empty entries yields null rather than a
         // lone heading.
@@ -143,7 +143,7 @@ internal static class Parts
                     MarginBottom = last ? 0 : 2.5f * Mm,
                 },
                 ProseList list => List(list.Items, last ? 0 : 2.5f * Mm, 0),
-                _ => new Space(),
+                _ => new Space(0),
             };
             yield return block;
         }
@@ -156,7 +156,7 @@ internal static class Parts
     {
         // Numbering restarts at 1 for every list, including nested ones, because it comes from the
         // item's index.
-        var ordered = items.ListIsOrdered();
+        var ordered = Trail.Engine.Text.Prose.ListIsOrdered(items);
         return new Stack(items.Select((item, n) => (Block)new Row([
             new Column.Fixed(6 * Mm).Of(new Text(
                 [new Span(ordered ? $"{n + 1}." : Marks[Math.Min(depth, Marks.Length - 1)], Plain)],
@@ -224,19 +224,20 @@ internal static class Parts
                 ],
                 Align.Left);
 
-    public static Block RightAligned(Block block, float width, float above = 0)
+    public static Block RightAligned(Block block, float width, float above = 0, float below = 0)
         => new Row([
-            new Column.Star(1).Of(new Space()),
+            new Column.Star(1).Of(new Space(0)),
             new Column.Fixed(width).Of(block),
         ])
         {
             MarginTop = above,
+            MarginBottom = below,
         };
 
     public static Row Amount(IReadOnlyList<Span> label, string amount, TextStyle style) => new(
     [
         new Column.Star(1).Of(new Text(label, Align.Left)),
-        new Column.Auto().Of(new Text([new Span(Page(amount), style, Break: true)], Align.Right)),
+        new Column.Auto().Of(new Text([new Span(Page(amount), style)], Align.Right)),
     ])
     {
         // There is a 4mm gap between the label and the amount.

@@ -59,7 +59,7 @@ public static class RecoveryPdf
             Parts.Header(sheet.Title, null, [sheet.Subtitle]),
             Parts.Line(copy, CopyLine, 6 * Gap, 0),
             new Box(new Stack(Rows(sheet.Code).Select(row =>
-                    (Block)new Text([new Span(row, CodeLine, Mono: true)]) { BreakWords = false })))
+                    (Block)new Text([new Span(row, CodeLine)]) { BreakWords = false })))
             {
                 // 4 mm inside each rule keeps the code rows clear of the strokes above and below
                 // them.

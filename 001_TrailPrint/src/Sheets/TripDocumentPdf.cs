@@ -34,8 +34,8 @@ public static class TripDocumentPdf
             ? Parts.Line(eh, Hint, PaperSizes.MmToPt(2f)) : null;
         return new Stack(
             Parts.Header(sheet.Title, sheet.Subtitle is { } lead
-                ? Parts.Line(lead, new TextStyle(12, Weight.Regular, color: Inks.Soft,
-                      tracking: 0.2f, leading: 1.45f), PaperSizes.MmToPt(2f)) : null,
+                ? Parts.Line(lead, new TextStyle(12, Weight.Regular, Ink: Inks.Soft,
+                      Tracking: 0.2f, LineHeight: 1.45f), PaperSizes.MmToPt(2f)) : null,
                 sheet.Meta),
             sheet.Hero is { Src.Length: > 0 } hero
                 ? new Stack(new Picture(hero.Src, PaperSizes.MmToPt(2f)))
@@ -61,8 +61,8 @@ public static class TripDocumentPdf
                 ? Parts.Section(sheet.Labels.Gallery,
                     [new Gallery(sheet.Gallery.Where(p => p.Src?.Length > 0)
                           .Select(p => (p.Src!, p.Caption)).ToList(),
-                        new TextStyle(8.5f, color: Inks.Soft, leading: 1.45f), Columns: 3,
-                        Gap: PaperSizes.MmToPt(3f))])
+                        new TextStyle(8.5f, Ink: Inks.Soft, LineHeight: 1.45f), perRow: 3,
+                        gap: PaperSizes.MmToPt(3f))])
                 : null,
             Parts.Footer(sheet.Caveat, sheet.Footer));
     }
@@ -91,7 +91,7 @@ public static class TripDocumentPdf
             .. day.Arrivals.Concat(day.Departures).Select(
                 l => Parts.Line(l.Text, Muted, PaperSizes.MmToPt(1.5f))),
             day.Note is null ? null : Parts.Line(day.Note, new TextStyle(10,
-                color: Inks.Body, leading: 1.45f), PaperSizes.MmToPt(2f)),
+                Ink: Inks.Body, LineHeight: 1.45f), PaperSizes.MmToPt(2f)),
             .. day.Entries.Select(Entry),
         ];
         // The list is copied to an array because Stack takes its children as a params array.
@@ -155,18 +155,18 @@ public static class TripDocumentPdf
     }
 
     private static readonly TextStyle Muted
-        = new(9.5f, color: Inks.Soft, leading: 1.45f);
+        = new(9.5f, Ink: Inks.Soft, LineHeight: 1.45f);
     private static readonly TextStyle Small
-        = new(9, color: Inks.Soft, leading: 1.45f);
+        = new(9, Ink: Inks.Soft, LineHeight: 1.45f);
     private static readonly TextStyle Hint
-        = new(9, color: Inks.Quiet, leading: 1.45f);
+        = new(9, Ink: Inks.Quiet, LineHeight: 1.45f);
 
     private static readonly Pill OptionalBox
-        = new(Inks.Rule, Outline: true, Radius: PaperSizes.MmToPt(1f),
-            PadY: PaperSizes.MmToPt(1.2f), Stroke: PaperSizes.MmToPt(0.2f));
+        = new(Inks.Rule, Dashed: false, Radius: PaperSizes.MmToPt(1f),
+            PadY: PaperSizes.MmToPt(1.2f));
 
     private static readonly TextStyle OptionalWords
-        = new(8.5f, color: Inks.Quiet, leading: 1.45f);
+        = new(8.5f, Ink: Inks.Quiet, LineHeight: 1.45f);
 
     /// <summary>The fares - captions on their own line, never squeezed into a grid.</summary>
     private static Block? Fares(IReadOnlyList<TripDocumentFare> fares,
@@ -180,13 +180,13 @@ public static class TripDocumentPdf
             // so the fares in day entries never show it. A null amount leaves only the mark.
             var tag = string.Join(" ", new[] { fare.Amount,
                 fare.Chosen && chosenWord != "" ? $"({chosenWord})" : null }.Where(p => p is not null));
-            List<Span> label = [Parts.S(fare.Label, new TextStyle(9.5f, Weight.SemiBold, color: Inks.Body))];
+            List<Span> label = [Parts.S(fare.Label, new TextStyle(9.5f, Weight.SemiBold, Ink: Inks.Body))];
             // A label with neither amount nor mark gets no trailing span.
             if (tag != "") label.Add(new Span(" " + Parts.Page(tag), Muted));
             return (Block)new Stack(
                 new Text(label),
                 fare.Description is { } said
-                    ? Parts.Line(said, new TextStyle(9, color: Inks.Quiet, leading: 1.45f)) : null)
+                    ? Parts.Line(said, new TextStyle(9, Ink: Inks.Quiet, LineHeight: 1.45f)) : null)
                 { MarginTop = PaperSizes.MmToPt(0.6f), MarginBottom = PaperSizes.MmToPt(0.6f) };
         })))
         {
@@ -231,7 +231,7 @@ public static class TripDocumentPdf
         {
             // A room without persons still gets a heading line, left empty, so its pill and fares
             // keep their place.
-            List<Span> head = [Parts.S(room.Persons ?? "", new TextStyle(9.5f, Weight.SemiBold, color: Inks.Body))];
+            List<Span> head = [Parts.S(room.Persons ?? "", new TextStyle(9.5f, Weight.SemiBold, Ink: Inks.Body))];
             if (room.Optional is { } word)
             {
                 head.Add(new Span(" ", Parts.Plain));
@@ -310,7 +310,7 @@ public static class TripDocumentPdf
         if (sheet.CostOptional is { } options)
         {
             children.Add(new Box(new Text([Parts.S(options.Label,
-                new TextStyle(8.5f, color: Inks.Quiet, tracking: .7f, italic: true, leading: 1.45f))]))
+                new TextStyle(8.5f, Ink: Inks.Quiet, Tracking: .7f, Italic: true, LineHeight: 1.45f))]))
             { PadTop = PaperSizes.MmToPt(2.5f), PadBottom = PaperSizes.MmToPt(1.2f) });
             var indent = CostText with { Ink = Inks.Soft };
             children.AddRange(options.Lines.Select(
@@ -345,7 +345,7 @@ public static class TripDocumentPdf
                 // The detail follows the label in a smaller, quieter style on the same line.
                 if (l.Detail is { } detail)
                     label.Add(new Span(" " + Parts.Page(detail),
-                        new TextStyle(8.5f, color: Inks.Quiet, leading: 1.45f)));
+                        new TextStyle(8.5f, Ink: Inks.Quiet, LineHeight: 1.45f)));
                 children.Add(CostRow(label, l.Amount, CostText));
             }
             if (share.Total is { } sum)

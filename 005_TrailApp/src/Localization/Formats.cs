@@ -108,7 +108,7 @@ public static partial class Formats
 
     /// <summary>The amount with group separators and two fraction digits
     /// in the active culture, followed by the currency.</summary>
-    public static string Money(decimal? amount, string currency) =>
+    public static string Money(decimal? amount, string currency = "") =>
         amount is not { } value ? "" :
         (value.ToString("N2", Loc.Culture) + ' ' + currency).TrimEnd();
 

@@ -492,7 +492,7 @@ public interface IFolderPicker
     /// <summary>A folder, chosen in the system's own folder dialog.</summary>
     Task<string?> PickFolderAsync(string title);
     /// <summary>Some files, chosen by the user: by default the one file <see cref="PickFileAsync"/> picks, or none.</summary>
-    async Task<IReadOnlyList<string>> PickFilesAsync(string title, string pattern) => await PickFileAsync(title, pattern) is { } one ? new[] { one } : System.Array.Empty<string>();
+    async Task<IReadOnlyList<string>> PickFilesAsync(string title, string pattern = "*") => await PickFileAsync(title, pattern) is { } one ? new[] { one } : System.Array.Empty<string>();
     /// <summary>
     /// The one method a picker must always implement; the default for several files is built on it.
     /// </summary>

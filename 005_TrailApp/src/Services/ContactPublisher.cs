@@ -186,7 +186,7 @@ public sealed partial class ContactPublisher
                     await ContactImporting.ApplyAsync(db, w,
                         new[] { new ImportDecision(e, ImportChoice.Merge, held.Ours,
                             held.Merge.Conflicts.Select(c => c.Field).ToHashSet(StringComparer.Ordinal)) },
-                        dryRun: false, jobFolder: null, cancel);
+                        markPrivate: false, listName: null, cancel);
                     // The contacts are read again, so that the card is published as the merge left it.
                     IReadOnlyList<Contact> now = await Stores.ContactsAsync(db, cancel);
                     // The card is found again by Uid after the merge; where it is no longer there,

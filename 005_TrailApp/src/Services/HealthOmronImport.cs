@@ -129,7 +129,7 @@ public static class HealthOmronImport
             {
                 // A new record takes the id derived from the export's key, so the next import
                 // finds it through byId.
-                await HealthData.SaveReadingAsync(space, read with { Id = id });
+                await HealthData.SaveReadingAsync(space, read with { Id = id }, null);
                 added++;
             }
             else

@@ -59,7 +59,7 @@ public static class Licences
     /// <summary>True when any device in the spaces has moved past being
     /// offered - read from the spaces on every call.</summary>
     public static bool InHousehold =>
-        AppServices.Spaces.Any(static space => space.Device.Status != SyncPartnerStatus.Offered);
+        AppServices.Spaces.Any(static space => space.Device.Status != DeviceStatus.Alone);
 
     /// <summary>
     /// True when a module's feature is held - <see cref="MayWrite(String)"/>

@@ -75,7 +75,7 @@ public sealed class ProcessEditor(Workspace space)
             // Max over no groups is null, so the first group gets whatever order OrderBetween
             // gives for an empty row.
             double order = ProcessRules.OrderBetween(
-                    data.Groups.Select(g => (double?)g.Order).Max());
+                    data.Groups.Select(g => (double?)g.Order).Max(), null);
             uid = await w.AddAsync("processGroup",
                     new Dictionary<string, JsonElement>
                     {
@@ -203,7 +203,7 @@ public sealed class ProcessEditor(Workspace space)
             IReadOnlyList<string> steps = start.Steps;
             double order = ProcessRules.OrderBetween(data.Processes
                     .Where(p => p.Group == group)
-                    .Select(p => (double?)p.Order).Max());
+                    .Select(p => (double?)p.Order).Max(), null);
             uid = await w.AddAsync("process", new Dictionary<string, JsonElement>
             {
                 ["group"] = J(group.ToString()),
@@ -245,7 +245,7 @@ public sealed class ProcessEditor(Workspace space)
                 changed["group"] = J(group.ToString());
                 changed["order"] = J(ProcessRules.OrderBetween(data.Processes
                         .Where(p => p.Group == group)
-                        .Select(p => (double?)p.Order).Max()));
+                        .Select(p => (double?)p.Order).Max(), null));
             }
             // Nothing is written when no field changed.
             if (changed.Count > 0) await w.EditAsync("process", process, changed, cancel);
@@ -445,7 +445,7 @@ public sealed class ProcessEditor(Workspace space)
             values["side"] = J(ProcessRules.Word(side));
             values["order"] = J(ProcessRules.OrderBetween(data.Links
                     .Where(l => l.Step == step && l.Side == side)
-                    .Select(l => (double?)l.Order).Max()));
+                    .Select(l => (double?)l.Order).Max(), null));
             uid = await w.AddAsync("processLink", values, cancel);
         }, cancel);
         return uid;
@@ -521,7 +521,7 @@ public sealed class ProcessEditor(Workspace space)
                         data.Quick.Max));
             var values = QuickValues(draft);
             values["order"] = J(ProcessRules.OrderBetween(data.QuickLinks
-                    .Select(q => (double?)q.Order).Max()));
+                    .Select(q => (double?)q.Order).Max(), null));
             uid = await w.AddAsync("quickLink", values, cancel);
         }, cancel);
         return uid;

@@ -123,8 +123,8 @@ public sealed class Workspace
         // the gate is handed as is.
         IRecordWriter writer = Device.Status switch
         {
-            DeviceStatus.Local => new LocalWriter(db),
-            DeviceStatus.AttachedRunningUser or DeviceStatus.IncompleteCopy => Device.Engine(db, Clock),
+            DeviceStatus.Alone => new LocalWriter(db),
+            DeviceStatus.Owner or DeviceStatus.Editor => Device.Engine(db, Clock),
             _ => null!
         };
         return Licences.Gate(writer);
@@ -138,7 +138,7 @@ public sealed class Workspace
     {
         // An encrypting device without a key for the current space offers nothing rather than an
         // unsealed copy.
-        if (Device.Status is not (DeviceStatus.AttachedRunningUser or DeviceStatus.IncompleteCopy) ||
+        if (Device.Status is not (DeviceStatus.Owner or DeviceStatus.Editor) ||
             Device.Folder is not { } folder || (Device.Encrypts && CopySeal() is null)) return Task.FromResult<CopyManifest?>(null);
         // The copy is built off the calling thread since it reads the whole database file.
         return Task.Run(() => HouseholdCopy.Offer(folder, Device.Key, DatabaseFile, DateTimeOffset.Now, CopySeal()));
@@ -159,7 +159,7 @@ public sealed class Workspace
     public OfferedCopy? CopyOnOffer()
     {
         // A folder copy or local device neither offers nor takes household copies.
-        if (Device.Trust is not { } trust || Device.Folder is not { } folder || Device.Status is DeviceStatus.Local or DeviceStatus.FolderCopy) return null;
+        if (Device.Trust is not { } trust || Device.Folder is not { } folder || Device.Status is DeviceStatus.Alone or DeviceStatus.Waiting) return null;
         return HouseholdCopy.Newest(folder, trust.Trusted, Device.Key.DeviceId);
     }
 
@@ -169,7 +169,7 @@ public sealed class Workspace
     /// </summary>
     public async Task<bool> NeedsCopyAsync()
     {
-        if (Device.Folder is not { } folder || Device.Status is DeviceStatus.Local or DeviceStatus.FolderCopy) return false;
+        if (Device.Folder is not { } folder || Device.Status is DeviceStatus.Alone or DeviceStatus.Waiting) return false;
         // The store is opened only after the cheap checks pass, and closed once the answer is in.
         await using TrailDb db = OpenDb();
         return await HouseholdCopy.NeedsCopyAsync(folder, db, Device.Key.DeviceId);
@@ -179,7 +179,7 @@ public sealed class Workspace
     /// Whether the records may be changed here: on a device in a state that has a writer, and only
     /// while the licence allows writing at all.
     /// </summary>
-    public bool CanEdit => Device.Status is DeviceStatus.Local or DeviceStatus.AttachedRunningUser or DeviceStatus.IncompleteCopy && Licences.WritesAtAll;
+    public bool CanEdit => Device.Status is DeviceStatus.Alone or DeviceStatus.Owner or DeviceStatus.Editor && Licences.WritesAtAll;
 
     /// <summary>Whether the manifest is this device's own copy.</summary>
     private bool IsOwn(CopyManifest m) => m.Device == Device.Key.DeviceId;

@@ -169,7 +169,7 @@ public static class FoodOrders
             Reference = order.Number ?? "",
             CompanyTitle = order.CompanyTitle,
             Category = category,
-            Status = received.Count > 0 ? PurchaseStatus.Received : PurchaseStatus.Ordered,
+            Status = received.Count > 0 ? PurchaseStatus.Delivered : PurchaseStatus.Ordered,
             Date = order.OrderDate,
             DeliveryDate = received.Select(b => b.DeliveryDate).OfType<string>().DefaultIfEmpty(order.DeliveryDate).Max(StringComparer.Ordinal),
             Amount = FoodBoard.Total(order),
@@ -184,5 +184,3 @@ public static class FoodOrders
     }
 }
 
-/// <summary>One dish of an order: its name, its portions, and the price of one if it was typed.</summary>
-public sealed record OrderDish(string MealTitle, decimal Quantity, decimal? UnitPrice, decimal? Discount, decimal? Amount);

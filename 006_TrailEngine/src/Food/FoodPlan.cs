@@ -1,4 +1,3 @@
-using Trail.Engine.Boards;
 
 namespace Trail.Engine.Food;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Trail.Engine.Model;
 
 namespace Trail.Engine.Food;
 

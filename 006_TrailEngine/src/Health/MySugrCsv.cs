@@ -74,7 +74,7 @@ public static class MySugrCsv
             // Only the first tag that maps to a meal time is kept; unknown tags are skipped and no
             // match gives an empty string.
             string meal = Cell(row, tags).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(t => MealTimes.GetValueOrDefault(t)).FirstOrDefault(t => t != null) ?? "";
-            Reading reading = new(Guid.Empty, person, local, Glucose: mgDl ? AppleHealth.GlucoseFromMgDl(value) : Math.Round(value, 1, MidpointRounding.AwayFromZero), TimeOfReading: meal, Note: Cell(row, note), Source: Source, SourceName: SourceName);
+            Reading reading = new(Guid.Empty, person, local, Glucose: mgDl ? AppleHealth.GlucoseFromMgDl(value) : Math.Round(value, 1, MidpointRounding.AwayFromZero), GlucoseWhen: meal, Note: Cell(row, note), Source: Source, SourceName: SourceName);
             parsed.Add(new MySugrReading(local, local, offset, reading));
         }
         // Sorting by the local ISO text orders readings chronologically, since the fixed-width

@@ -155,12 +155,12 @@ public static class OmronCsv
             readings.Add(new OmronReading(
                 $"bp:{Iso(r.At)}", Iso(r.At), Iso(atAverage),
                 new Reading(Guid.Empty, person, Iso(r.At),
-                    systolic: r.Systolic, diastolic: r.Diastolic, pulse: r.Pulse,
+                    Systolic: r.Systolic, Diastolic: r.Diastolic, Pulse: r.Pulse,
                     // All or nothing: one flagged reading in the group flags the Average.
-                    irregular: r.Irregular || group.Any(m => m.Irregular),
+                    Irregular: r.Irregular || group.Any(m => m.Irregular),
                     // Same all-or-nothing rule for Possible AFib.
-                    afib: r.Afib || group.Any(m => m.Afib),
-                    source: Source, device: r.Device.Length > 0 ? r.Device : BodyName)));
+                    Afib: r.Afib || group.Any(m => m.Afib),
+                    Source: Source, SourceName: r.Device.Length > 0 ? r.Device : BodyName)));
         }
 
         // This counts the dropped intermediates, not the Averages; three readings folded into one
@@ -182,13 +182,13 @@ public static class OmronCsv
                 if (when is null) continue;
                 var r = new Reading(
                     Guid.Empty, person, Iso(when.Value),
-                    weight: Number(body.Cell(row, "Weight (kg)"), 2),
-                    bodyFat: Number(body.Cell(row, "Body fat (%)"), 1),
-                    skeletalMuscle: Number(body.Cell(row, "Skeletal Muscle %"), 1),
-                    visceralFat: Number(body.Cell(row, "Visceral Fat Level"), 1),
-                    restingMetabolism: Number(body.Cell(row, "Resting Metabolism"), 0),
-                    bmi: Number(body.Cell(row, "BMI"), 1),
-                    source: Source, device: BodyName);
+                    Weight: Number(body.Cell(row, "Weight (kg)"), 2),
+                    BodyFat: Number(body.Cell(row, "Body fat (%)"), 1),
+                    SkeletalMuscle: Number(body.Cell(row, "Skeletal Muscle %"), 1),
+                    VisceralFat: Number(body.Cell(row, "Visceral Fat Level"), 1),
+                    RestingMetabolism: Number(body.Cell(row, "Resting Metabolism"), 0),
+                    Bmi: Number(body.Cell(row, "BMI"), 1),
+                    Source: Source, SourceName: BodyName);
                 // Rows with no body values are dropped; a later row at the same minute replaces an
                 // earlier one.
                 if (r.IsBody) merged[r.At] = r;
@@ -203,14 +203,14 @@ public static class OmronCsv
                 if (when is null) continue;
                 var r = new Reading(
                     Guid.Empty, person, Iso(when.Value),
-                    weight: Number(detail.Cell(row, "Weight (kg)"), 2),
-                    bodyFat: Number(detail.Cell(row, "Body fat (%)"), 1),
-                    skeletalMuscle: Number(detail.Cell(row, "Skeletal Muscle %"), 1),
-                    visceralFat: Number(detail.Cell(row, "Visceral Fat Level"), 1),
-                    restingMetabolism: Number(detail.Cell(row, "Resting Metabolism"), 0),
-                    bmi: Number(detail.Cell(row, "BMI"), 1),
-                    bodyAge: Number(detail.Cell(row, "Body age"), 0),
-                    source: Source, device: BodyName);
+                    Weight: Number(detail.Cell(row, "Weight (kg)"), 2),
+                    BodyFat: Number(detail.Cell(row, "Body fat (%)"), 1),
+                    SkeletalMuscle: Number(detail.Cell(row, "Skeletal Muscle %"), 1),
+                    VisceralFat: Number(detail.Cell(row, "Visceral Fat Level"), 1),
+                    RestingMetabolism: Number(detail.Cell(row, "Resting Metabolism"), 0),
+                    Bmi: Number(detail.Cell(row, "BMI"), 1),
+                    BodyAge: Number(detail.Cell(row, "Body age"), 0),
+                    Source: Source, SourceName: BodyName);
                 if (!r.IsBody) continue;
 
                 // When the detailed section repeats an instant already held, it only fills what

@@ -175,7 +175,7 @@ public static partial class Budget {
                 groupOrder.Add(line.Account);
             }
             bucket.Planned = Balances.RoundCents(bucket.Planned + ExpandBudgetLine(line)[index]);
-            string note = Chart.TrimJs(line.Note);
+            string note = Chart.TrimJs(line.Note ?? "");
             if (note != "") bucket.Labels.Add(note);
             // The tuple is a value copy, so it has to be written back; the label list is shared by
             // reference, but the planned sum would be lost without this store.

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Trail.Engine.Utils;
 
 namespace Trail.Engine.Ledger;
 

@@ -1,4 +1,3 @@
-using Trail.Engine.Hledger;
 
 namespace Trail.Engine.Ledger;
 

@@ -1,5 +1,3 @@
-using Trail.Engine.BankStatements;
-using Trail.Engine.Config;
 
 namespace Trail.Engine.Ledger;
 

@@ -48,7 +48,7 @@ public sealed record RollingYearOptions
     /// Re-expresses a recorded amount in the planned orientation; null when the amount
     /// cannot be converted.
     /// </summary>
-    public required Func<decimal, string, decimal?> Convert { get; init; }
+    public Func<decimal, string, decimal?>? Convert { get; init; }
 
     /// <summary>
     /// Optional year whose carryover closed the opening month.

@@ -350,7 +350,7 @@ public static class RollingYears
             {
                 if (month <= closed)
                 {
-                    string until = Budget.MonthRange(year, month).Until;
+                    string until = Budget.MonthRange(year, month).To;
                     decimal? closing = valueAt(until);
                     if (closing is null)
                     {

@@ -29,37 +29,4 @@ public record StatementProfile
     public IReadOnlyList<string> Strip { get; init; } = [];
 }
 
-public record StatementTransfer(string Account, string Name, TransferDirection Direction);
-
-public record BankStatementRow
-{
-    public required int Line { get; init; }
-
-    public required string Date { get; init; }
-
-    public string? ValueDate { get; init; }
-
-    public required string Text { get; init; }
-
-    public required string RawText { get; init; }
-
-    public required decimal Amount { get; init; }
-
-    public string? Currency { get; init; }
-
-    public decimal? Balance { get; init; }
-
-    public string? Reference { get; init; }
-
-    public int? BatchCount { get; init; }
-
-    public StatementTransfer? Transfer { get; init; }
-
-    public string? Status { get; init; }
-
-    public bool Accepted { get; init; } = true;
-}
-
-public record StatementProblem(int Line, string Raw, StatementProblemReason Reason);
-
-public record ParsedStatement(IReadOnlyList<BankStatementRow> Rows, IReadOnlyList<StatementProblem> Problems, string? Currency);
+// StatementTransfer, BankStatementRow, StatementProblem and ParsedStatement: the fuller copies in StatementTypes.cs are built.

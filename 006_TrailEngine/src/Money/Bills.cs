@@ -218,7 +218,7 @@ public static partial class Bills
                     || string.Equals(bill.Category, purchase.Category,
                         StringComparison.Ordinal))
                 && Purchases.WithinWindow(bill.IssueDate ?? bill.DueDate,
-                    purchase.OrderDate ?? purchase.DeliveryDate ?? purchase.Date)
+                    purchase.Date ?? purchase.DeliveryDate)
                 && bill.Amount is not null)
             .Where(bill => string.Equals(bill.Currency ?? purchase.Currency,
                     purchase.Currency, StringComparison.OrdinalIgnoreCase))

@@ -1,3 +1,5 @@
+using Trail.Engine.Ledger;
+
 namespace Trail.Engine.Money;
 
 /// <summary>Currency codes and per-currency sums – one shared home, so

@@ -42,7 +42,7 @@ public static class ShoppingPublish
             var notes = string.Join("\n", note.Length > 0 ? [note, "", MarkerLine(key)] : [MarkerLine(key)]);
             // A quantity above one is put in front of the title, as in "3× Milk".
             var title = line.Item.Quantity > 1 ? $"{line.Item.Quantity}× {line.Title.Trim()}" : line.Title.Trim();
-            return new PublishedReminder(key, title, Notes: notes) { Scheme = Scheme, Address = AppLink.ModuleUrl("Shopping") };
+            return new PublishedReminder(key, title, Due: null, Priority: 0, Notes: notes) { Scheme = Scheme, Address = AppLink.ModuleUrl("Shopping") };
         }));
 
         return reminders;

@@ -26,7 +26,7 @@ public static class Totals
         {
             // A weighed line is priced per unit of measure: a price of 12 per 1 with an amount of
             // 0.75 gives 9, before rounding.
-            var total = unit * weighed.Amount / weighed.By * (1 - percent / 100);
+            var total = unit * weighed.Amount / weighed.Per * (1 - percent / 100);
             // Weighed totals are rounded to the nearest 0.05, halves away from zero, so 9.024
             // becomes 9.00 and 9.025 becomes 9.05.
             return Math.Round(total * 20, MidpointRounding.AwayFromZero) / 20;

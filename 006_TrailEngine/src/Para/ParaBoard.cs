@@ -143,10 +143,9 @@ public sealed record ParaBoard(
             // file and family.
             var note = JsonSerializer.Deserialize<TRecord>(entry.Record, Seed.SeedFolder.Json)
                        ?? throw new Seed.SeedException(entry.Path + ": " + family + " record is empty.");
-            // The deserialised record is copied with an empty with, and the path set on the copy,
-            // so the entry's location travels with the record.
-            var copy = (TRecord)((ParaRecord<TNote>)note with { });
-            copy.Path = entry.Path;
+            // The deserialised record is copied with the path set on the copy, so the entry's
+            // location travels with the record.
+            var copy = (TRecord)((ParaRecord<TNote>)note with { Path = entry.Path });
             return copy;
         })];
     }

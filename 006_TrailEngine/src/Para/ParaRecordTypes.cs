@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Trail.Engine.Records;
+using Trail.Engine.Para;
 using Trail.Engine.Text;
 
 namespace Trail.Engine.Para;

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Trail.Engine.Authoring;
 
 namespace Trail.Engine.People;
 

@@ -10,6 +10,14 @@ public enum AppLinkKind
     Contact,
     /// A module page named by its route.
     Module,
+    /// A link a process step carries to a place in the app.
+    Link,
+    /// A quick link of the processes page.
+    Quick,
+    /// A module page, as a screen of the app.
+    Screen = Module,
+    App = Module,
+    Person = Contact,
 }
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Trail.Engine.Days;
 using Trail.Engine.Para;
 using Trail.Engine.Money;
 
@@ -36,7 +35,7 @@ public static class PeriodItems
         {
             // Purchases are skipped on status before the date test, so a cancelled purchase never
             // shows even when dated in the window.
-            if (p.Status is PurchaseStatus.Cancelled or PurchaseStatus.Refunded)
+            if (p.Status is PurchaseStatus.Cancelled or PurchaseStatus.Returned)
             {
                 continue;
             }

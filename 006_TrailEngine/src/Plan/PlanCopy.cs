@@ -1,4 +1,3 @@
-using Trail.Engine.Days;
 
 namespace Trail.Engine.Plan;
 

@@ -64,7 +64,7 @@ public static class TaskPublish
     public static string MarkerLine(string key) => "NODAtrail: " + Url(key);
 
     /// <summary>The task key this reminder points at, found in its address or its notes.</summary>
-    public static string? KeyOf(string? url, string? notes) => TripPublish.KeyIn(url, notes, Scheme, "");
+    public static string? KeyOf(string? url, string? notes = null) => TripPublish.KeyIn(url, notes, Scheme, "");
     /// <summary>
     /// Same as the overload above, but for reminders addressed under another scheme.
     /// </summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Trail.Engine.Mutations;
 
 namespace Trail.Engine.Processes;
 

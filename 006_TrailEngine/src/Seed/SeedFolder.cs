@@ -205,4 +205,8 @@ public record SectionFile : SeedHeader
 /// in every family — the scheme names the source and <c>id</c> names the record, so
 /// any shape resolves — and resolved before the receiving side ever sees the record:
 /// a dangling reference is the wound seed's error, not a runtime's.</summary>
-public record NoteRef([property: JsonPropertyName("ref")] string Ref);
+public record NoteRef([property: JsonPropertyName("ref")] string Ref)
+{
+    /// <summary>No note: the empty reference, which resolves to nothing.</summary>
+    public static readonly NoteRef None = new("");
+}

@@ -9,7 +9,7 @@ using System.Text;
 public static class CaseFold
 {
     /// <summary>Lower case, trimmed and composed under Unicode normalization form C.</summary>
-    public static string Fold(string value)
+    public static string Fold(this string value)
     {
         if (string.IsNullOrEmpty(value))
         {

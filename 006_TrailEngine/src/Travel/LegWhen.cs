@@ -23,4 +23,8 @@ public sealed record LegService(
 /// A day-stamped travel leg's departure-to-arrival read: each endpoint's label, and the
 /// arrival's day offset where the leg states one
 /// </summary>
-public sealed record LegWhen(EndpointLabel? Start, EndpointLabel? End, int? Nights = null);
+public sealed record LegWhen(EndpointLabel? Start, EndpointLabel? End, int? Nights = null)
+{
+    /// <summary>Whether the leg states its span: only then does it carry the arrival's offset.</summary>
+    public bool StatesSpan => Nights is not null;
+}

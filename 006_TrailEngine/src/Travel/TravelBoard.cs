@@ -131,7 +131,7 @@ public sealed record TravelBoard
         // A path the manifest does not list gets VisitClaim.None rather than failing.
         VisitClaim claim(string path) =>
             raw.TryGetValue(path, out var note)
-                ? Visits.Claim(note.Frontmatter, field: "visited", when: "lastVisit")
+                ? Visits.Claim(note.Frontmatter, "visited", "lastVisit")
                 : VisitClaim.None;
 
         // The board comes back title-ordered but unresolved: every relation reference stays as the

@@ -82,12 +82,12 @@ public static class TravelStats
         var landmarks = board.Places.Where(p => p.Kind == "landmark").ToList();
         var spots = board.Places.Where(p => p.Kind == "photospot").ToList();
         return new PlaceDashboardStats(
-            CountriesVisited: board.Countries.Count(c => Visits.ForCountry(c, board).Visited),
-            CountriesTotal: board.Countries.Count,
-            LandmarksVisited: landmarks.Count(l => l.Visited),
-            LandmarksTotal: landmarks.Count,
-            PhotoSpotsComplete: spots.Count(s => s.PhotoSpot is { Motifs.Count: > 0 } d && d.Motifs.All(m => m.Captured)),
-            PhotoSpotsTotal: spots.Count,
-            Vehicles: board.Vehicles.Count);
+            CountriesVisitedCount: board.Countries.Count(c => Visits.ForCountry(c, board).Visited),
+            CountriesTotalCount: board.Countries.Count,
+            LandmarksVisitedCount: landmarks.Count(l => l.Visited),
+            LandmarksTotalCount: landmarks.Count,
+            PhotoSpotsCapturedCount: spots.Count(s => s.PhotoSpot is { Motifs.Count: > 0 } d && d.Motifs.All(m => m.Captured)),
+            PhotoSpotsTotalCount: spots.Count,
+            VehiclesTotalCount: board.Vehicles.Count);
     }
 }

@@ -16,4 +16,8 @@ public record TripLegSegment
     public int? ToDay { get; init; }
     public string? From { get; init; }
     public string? To { get; init; }
+    /// <summary>The departure as the segment writes it, where it names one apart from From.</summary>
+    public string? Departure { get; init; }
+    /// <summary>The arrival as the segment writes it, where it names one apart from To.</summary>
+    public string? Arrival { get; init; }
 }

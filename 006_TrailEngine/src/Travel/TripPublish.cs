@@ -86,7 +86,7 @@ public static class TripPublish
     /// <summary>
     /// The event's key, or null when it is not one of ours.
     /// </summary>
-    public static string? KeyOf(string? url, string? notes)
+    public static string? KeyOf(string? url, string? notes = null)
     {
         return KeyIn(url, notes, Scheme, string.Empty)
             ?? KeyIn(url, notes, EntryScheme, EntryPrefix);

@@ -1,5 +1,3 @@
-using Trail.Domain.Geography;
-using Trail.Domain.Travel;
 
 namespace Trail.Engine.Travel.Costs;
 

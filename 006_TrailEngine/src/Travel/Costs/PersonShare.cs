@@ -1,4 +1,3 @@
-using Trail.Core;
 
 namespace Trail.Engine.Travel.Costs;
 

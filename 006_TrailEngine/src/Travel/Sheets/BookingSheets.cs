@@ -83,7 +83,7 @@ public static class BookingSheets
 
         // Only the author who types his name gets it at the bottom; an anonymous export
         // closes with the date alone.
-        SheetCredit credit = SheetCredit.Of(
+        string credit = SheetCredit.Of(
             settings.ExportAuthor,
             author => words.T("bookingSheet.footer", ("author", author), ("date", date)),
             () => words.T("bookingSheet.footerAnonymous", ("date", date)));
@@ -120,12 +120,12 @@ public static class BookingSheets
         // would mislead while the version itself is still undecided.
         if (choiceOpen)
         {
-            return new BookingSheetCell(words.T("bookingSheet.open"), Note: null, Open: true);
+            return new BookingSheetCell(words.T("bookingSheet.open"), Sub: null, Open: true);
         }
 
         if (price == null)
         {
-            return new BookingSheetCell(Text: null, Note: null, Open: false);
+            return new BookingSheetCell(Main: null, Sub: null, Open: false);
         }
 
         // A total needs no note. Any other unit shows the total in the cell and the unit cost with
@@ -146,12 +146,12 @@ public static class BookingSheets
     {
         if (choiceOpen)
         {
-            return new BookingSheetCell(words.T("bookingSheet.open"), Note: null, Open: true);
+            return new BookingSheetCell(words.T("bookingSheet.open"), Sub: null, Open: true);
         }
 
         if (choice == null)
         {
-            return new BookingSheetCell(Text: null, Note: null, Open: false);
+            return new BookingSheetCell(Main: null, Sub: null, Open: false);
         }
 
         return new BookingSheetCell(choice.Name, choice.Description, Open: false);
@@ -165,13 +165,13 @@ public static class BookingSheets
         // Unbooked items leave the cell empty rather than printing a "not booked" word.
         if (!state.Booked)
         {
-            return new BookingSheetCell(Text: null, Note: null, Open: false);
+            return new BookingSheetCell(Main: null, Sub: null, Open: false);
         }
 
         // With a reference, the reference is the text and "booked" moves into the note. Without
         // one, "booked" alone is the text, so a booked item is never left blank.
         return string.IsNullOrEmpty(state.Reference)
-            ? new BookingSheetCell(words.T("bookingSheet.booked"), Note: null, Open: false)
+            ? new BookingSheetCell(words.T("bookingSheet.booked"), Sub: null, Open: false)
             : new BookingSheetCell(state.Reference, words.T("bookingSheet.booked"), Open: false);
     }
 
@@ -296,8 +296,8 @@ public static class BookingSheets
                     service(leg.Carrier, leg.Number),
                     new BookingSheetCell(RouteText(leg.Origin, leg.Destination, words), note,
                         Open: false),
-                    new BookingSheetCell(leg.Departs, Note: null, Open: false),
-                    new BookingSheetCell(ArrivesText(leg.Arrives, leg.Nights), Note: null,
+                    new BookingSheetCell(leg.Departs, Sub: null, Open: false),
+                    new BookingSheetCell(ArrivesText(leg.Arrives, leg.Nights), Sub: null,
                         Open: false),
                 }.Concat(ticket).ToList(),
             };
@@ -307,12 +307,12 @@ public static class BookingSheets
         {
             var row = new List<BookingSheetCell>
             {
-                new BookingSheetCell(WhenText(segment.Start, words), Note: null, Open: false),
+                new BookingSheetCell(WhenText(segment.Start, words), Sub: null, Open: false),
                 service(segment.Carrier, segment.Number),
                 new BookingSheetCell(RouteText(segment.Origin, segment.Destination, words),
                     index == 0 ? note : null, Open: false),
-                new BookingSheetCell(segment.Departs, Note: null, Open: false),
-                new BookingSheetCell(ArrivesText(segment.Arrives, segment.Nights), Note: null,
+                new BookingSheetCell(segment.Departs, Sub: null, Open: false),
+                new BookingSheetCell(ArrivesText(segment.Arrives, segment.Nights), Sub: null,
                     Open: false),
             };
 
@@ -321,9 +321,9 @@ public static class BookingSheets
                 ? ticket
                 : new[]
                 {
-                    new BookingSheetCell(Text: null, Note: null, Open: false),
-                    new BookingSheetCell(Text: null, Note: null, Open: false),
-                    new BookingSheetCell(Text: null, Note: null, Open: false),
+                    new BookingSheetCell(Main: null, Sub: null, Open: false),
+                    new BookingSheetCell(Main: null, Sub: null, Open: false),
+                    new BookingSheetCell(Main: null, Sub: null, Open: false),
                 });
 
             return (IReadOnlyList<BookingSheetCell>)row;
@@ -339,19 +339,19 @@ public static class BookingSheets
 
         var columns = new BookingSheetColumn[]
         {
-            new(words.T("bookingSheet.date"), Weight: 13),
-            new(words.T("bookingSheet.flight"), Weight: 14),
-            new(words.T("bookingSheet.route"), Weight: 19),
-            new(words.T("bookingSheet.departs"), Weight: 7),
-            new(words.T("bookingSheet.arrives"), Weight: 8),
-            new(words.T("bookingSheet.class"), Weight: 13),
-            new(words.T("bookingSheet.reference"), Weight: 12),
-            new(words.T("bookingSheet.price"), Weight: 14, Wide: true),
+            new(words.T("bookingSheet.date"), Width: 13),
+            new(words.T("bookingSheet.flight"), Width: 14),
+            new(words.T("bookingSheet.route"), Width: 19),
+            new(words.T("bookingSheet.departs"), Width: 7),
+            new(words.T("bookingSheet.arrives"), Width: 8),
+            new(words.T("bookingSheet.class"), Width: 13),
+            new(words.T("bookingSheet.reference"), Width: 12),
+            new(words.T("bookingSheet.price"), Width: 14, Num: true),
         };
 
         IReadOnlyList<IReadOnlyList<BookingSheetCell>> rows = lines.Flights
             .SelectMany(leg => LegRows(leg, (carrier, number) =>
-                new BookingSheetCell(ServiceText(carrier, number), Note: null, Open: false), words))
+                new BookingSheetCell(ServiceText(carrier, number), Sub: null, Open: false), words))
             .ToList();
 
         return new BookingSheetTable(title, columns, rows);
@@ -367,14 +367,14 @@ public static class BookingSheets
 
         var columns = new BookingSheetColumn[]
         {
-            new(words.T("bookingSheet.date"), Weight: 13),
-            new(words.T("bookingSheet.operator"), Weight: 16),
-            new(words.T("bookingSheet.route"), Weight: 17),
-            new(words.T("bookingSheet.departs"), Weight: 7),
-            new(words.T("bookingSheet.arrives"), Weight: 7),
-            new(words.T("bookingSheet.cabin"), Weight: 17),
-            new(words.T("bookingSheet.reference"), Weight: 9),
-            new(words.T("bookingSheet.price"), Weight: 14, Wide: true),
+            new(words.T("bookingSheet.date"), Width: 13),
+            new(words.T("bookingSheet.operator"), Width: 16),
+            new(words.T("bookingSheet.route"), Width: 17),
+            new(words.T("bookingSheet.departs"), Width: 7),
+            new(words.T("bookingSheet.arrives"), Width: 7),
+            new(words.T("bookingSheet.cabin"), Width: 17),
+            new(words.T("bookingSheet.reference"), Width: 9),
+            new(words.T("bookingSheet.price"), Width: 14, Num: true),
         };
 
         IReadOnlyList<IReadOnlyList<BookingSheetCell>> rows = lines.Transport
@@ -401,13 +401,13 @@ public static class BookingSheets
 
         var columns = new BookingSheetColumn[]
         {
-            new(words.T("bookingSheet.checkIn"), Weight: 12),
-            new(words.T("bookingSheet.checkOut"), Weight: 12),
-            new(words.T("bookingSheet.nights"), Weight: 8),
-            new(words.T("bookingSheet.accommodation"), Weight: 23),
-            new(words.T("bookingSheet.room"), Weight: 19),
-            new(words.T("bookingSheet.reference"), Weight: 12),
-            new(words.T("bookingSheet.price"), Weight: 14, Wide: true),
+            new(words.T("bookingSheet.checkIn"), Width: 12),
+            new(words.T("bookingSheet.checkOut"), Width: 12),
+            new(words.T("bookingSheet.nights"), Width: 8),
+            new(words.T("bookingSheet.accommodation"), Width: 23),
+            new(words.T("bookingSheet.room"), Width: 19),
+            new(words.T("bookingSheet.reference"), Width: 12),
+            new(words.T("bookingSheet.price"), Width: 14, Num: true),
         };
 
         List<IReadOnlyList<BookingSheetCell>> rows = [];
@@ -425,17 +425,17 @@ public static class BookingSheets
 
                 rows.Add(
                 [
-                    new BookingSheetCell(first ? WhenText(stay.CheckIn, words) : null, Note: null,
+                    new BookingSheetCell(first ? WhenText(stay.CheckIn, words) : null, Sub: null,
                         Open: false),
-                    new BookingSheetCell(first ? WhenText(stay.CheckOut, words) : null, Note: null,
+                    new BookingSheetCell(first ? WhenText(stay.CheckOut, words) : null, Sub: null,
                         Open: false),
                     new BookingSheetCell(first ? stay.Nights?.ToString(
-                        System.Globalization.CultureInfo.InvariantCulture) : null, Note: null,
+                        System.Globalization.CultureInfo.InvariantCulture) : null, Sub: null,
                         Open: false),
                     first
                         ? new BookingSheetCell(stay.Accommodation ?? words.T("itinerary.unnamedNight"),
                             Subs(stay.City, stay.Address, stay.Website), Open: false)
-                        : new BookingSheetCell(Text: null, Note: null, Open: false),
+                        : new BookingSheetCell(Main: null, Sub: null, Open: false),
                     new BookingSheetCell(room.ChoiceOpen ? words.T("bookingSheet.open") : room.Choice?.Name,
                         Subs(room.Choice?.Description, PersonsText(room.Persons, words)),
                         Open: room.ChoiceOpen),
@@ -457,30 +457,30 @@ public static class BookingSheets
 
         var columns = new BookingSheetColumn[]
         {
-            new(words.T("bookingSheet.date"), Weight: 13),
-            new(words.T("bookingSheet.time"), Weight: 11),
-            new(words.T("bookingSheet.excursion"), Weight: 24),
-            new(words.T("bookingSheet.place"), Weight: 12),
-            new(words.T("bookingSheet.variant"), Weight: 14),
-            new(words.T("bookingSheet.reference"), Weight: 12),
-            new(words.T("bookingSheet.price"), Weight: 14, Wide: true),
+            new(words.T("bookingSheet.date"), Width: 13),
+            new(words.T("bookingSheet.time"), Width: 11),
+            new(words.T("bookingSheet.excursion"), Width: 24),
+            new(words.T("bookingSheet.place"), Width: 12),
+            new(words.T("bookingSheet.variant"), Width: 14),
+            new(words.T("bookingSheet.reference"), Width: 12),
+            new(words.T("bookingSheet.price"), Width: 14, Num: true),
         };
 
         IReadOnlyList<IReadOnlyList<BookingSheetCell>> rows = lines.Excursions
             .Select(line => (IReadOnlyList<BookingSheetCell>)new[]
             {
-                new BookingSheetCell(WhenText(line.Start, words), Note: null, Open: false),
+                new BookingSheetCell(WhenText(line.Start, words), Sub: null, Open: false),
                 new BookingSheetCell(
                     !string.IsNullOrEmpty(line.From) && !string.IsNullOrEmpty(line.To)
                         ? line.From + " - " + line.To + (line.NextDay ? " +1" : "")
                         : line.From,
-                    Note: null, Open: false),
+                    Sub: null, Open: false),
                 new BookingSheetCell(line.Excursion,
                     Subs(line.Code, line.Operator, line.Duration,
                         PersonsText(line.Persons, words),
                         line.Optional ? words.T("bookingSheet.optionalChosen") : null),
                     Open: false),
-                new BookingSheetCell(line.Place, Note: null, Open: false),
+                new BookingSheetCell(line.Place, Sub: null, Open: false),
                 ChoiceCell(line.Choice, line.ChoiceOpen, words),
                 ReferenceCell(line.State, words),
                 PriceCell(line.Price, line.ChoiceOpen, words),
@@ -603,7 +603,7 @@ public static class BookingSheets
                 case BookingOpenNoTime:
                     // Flights have their own wording for a missing time; every other section
                     // shares the general one.
-                    sentences.Add(words.T(item.Section == BookingSection.Flights
+                    sentences.Add(words.T(item.Section == BookingSection.Flight
                         ? "bookingSheet.openNoFlightTime"
                         : "bookingSheet.openNoTime", ("subject", subject)));
                     break;

@@ -166,7 +166,7 @@ public static class SheetText
     /// one that stands when there is only one — nothing at all when
     /// neither parses.
     /// </summary>
-    public static string? DateRange(Trip trip, SheetWords words, bool collapseSameDay)
+    public static string? DateRange(Trip trip, SheetWords words, bool collapseSameDay = false)
     {
         var start = FormatDay(trip.Departure, words);
         var end = FormatDay(trip.Return, words);

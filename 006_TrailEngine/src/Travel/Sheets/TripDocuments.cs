@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Trail.Engine.Text;
 using Trail.Engine.Travel.Costs;
-using Trail.Engine.Travel.Export;
 
 namespace Trail.Engine.Travel.Sheets;
 
@@ -27,7 +26,7 @@ public static class TripDocuments
         return new TripDocument(
             Title: trip.Title,
             Subtitle: trip.Subtitle,
-            Card: [
+            Meta: [
                 board.CountryAt(trip.Country)?.Title ?? trip.CountryTitle,
                 SheetText.DateRange(trip, words, true),
                 LengthLine(trip, words),
@@ -35,25 +34,25 @@ public static class TripDocuments
                     ? words.T("tripDocument.travellers", ("names", JoinNames(trip.PersonTitles)))
                     : null,
             ],
-            Poster: string.IsNullOrEmpty(trip.Image) ? null : Picture(null),
+            Hero: string.IsNullOrEmpty(trip.Image) ? null : Picture(null),
             Highlights: trip.Highlights,
-            Body: Prose.Blocks(summary),
+            Overview: Prose.Blocks(summary),
             Days: days,
-            Legs: LegIcons(days),
+            Icons: LegIcons(days),
             Transport: Transport(board, trip, words, settings),
             Stays: Stays(trip, words, settings),
             TransportHint: TransportHint(trip, words),
-            CostRows: costRows,
-            TotalRow: totalRow,
-            OptionalGroup: optionalGroup,
-            PerPerson: PerPerson(trip, words, settings),
+            Costs: costRows,
+            CostTotal: totalRow,
+            CostOptional: optionalGroup,
+            CostPerPerson: PerPerson(trip, words, settings),
             Extensions: Extensions(board, trip, words, settings),
             ExtensionsHint: trip.Extensions.Count > 0
                 ? words.T("tripDocument.extensionsHint")
                 : null,
             Gallery: trip.Gallery.Select(entry => Picture(entry.Caption)).ToList(),
             Labels: new TripDocumentLabels(
-                VariantChosen: words.T("tripDocument.variantChosen"),
+                FareChosen: words.T("tripDocument.variantChosen"),
                 Highlights: words.T("tripDocument.highlights"),
                 Overview: words.T("tripDocument.overview"),
                 Itinerary: words.T("tripDocument.itinerary"),
@@ -63,7 +62,7 @@ public static class TripDocuments
                 Extensions: words.T("tripDocument.extensions"),
                 Gallery: words.T("tripDocument.gallery")),
             Caveat: words.T("tripDocument.caveat"),
-            Credit: SheetCredit.Of(settings.ExportAuthor,
+            Footer: SheetCredit.Of(settings.ExportAuthor,
                 author => words.T("tripDocument.footer", ("author", author), ("date", date)),
                 () => words.T("tripDocument.footerAnonymous", ("date", date))));
     }
@@ -154,7 +153,7 @@ public static class TripDocuments
                 // A leg can show up twice: under its departure day and again under its arrival
                 // day. Flights take their own departure wording; other modes share one.
                 return new TripDocumentDay(
-                    Number: number,
+                    Label: number,
                     Arrivals: LegDays.ArrivingOn(spans, date, departure)
                         .Select(i => trip.Transport[i])
                         .Select(leg => new TripDocumentLegLine(
@@ -177,10 +176,10 @@ public static class TripDocuments
                     Entries: group.Stops
                         .Select(i => trip.Stops[i])
                         .Select(stop => new TripDocumentEntry(
-                            When: SheetJourneys.StopClock(stop, departure, words),
-                            PlaceOrTitle: stop.PlaceTitle,
+                            Time: SheetJourneys.StopClock(stop, departure, words),
+                            Place: stop.PlaceTitle,
                             Excursion: stop.ExcursionTitle,
-                            ExcursionDescription: board.ExcursionAt(stop.Excursion)?.Description,
+                            About: board.ExcursionAt(stop.Excursion)?.Description,
                             Note: stop.Note,
                             Optional: OptionalLabel(stop, trip, words, settings),
                             Persons: LinePersons(stop.Persons, trip, words),
@@ -254,13 +253,13 @@ public static class TripDocuments
                     leg.Reference,
                 }.Where(part => !string.IsNullOrEmpty(part)));
             return new TripDocumentJourney(
-                When: SheetJourneys.LegClock(leg, trip.Departure, words),
-                What: SheetJourneys.LegRoute(leg, joiner) ?? words.T("itinerary.unnamedLeg"),
-                Details: details == "" ? null : details,
-                Cabin: vehicle?.Description,
-                When2: when,
+                Time: SheetJourneys.LegClock(leg, trip.Departure, words),
+                Label: SheetJourneys.LegRoute(leg, joiner) ?? words.T("itinerary.unnamedLeg"),
+                Detail: details == "" ? null : details,
+                About: vehicle?.Description,
+                When: when,
                 Fares: Fares(leg, trip, words, settings, vehicle),
-                OptionalGroup: OptionalLabel(leg, trip, words, settings),
+                Optional: OptionalLabel(leg, trip, words, settings),
                 Persons: LinePersons(leg.Persons, trip, words),
                 Rooms: []);
         }).ToList();
@@ -318,14 +317,14 @@ public static class TripDocuments
                         OptionalLabel(night, trip, words, settings),
                         Fares(night, trip, words, settings))).ToList();
             return new TripDocumentJourney(
-                When: null,
-                What: night.AccommodationTitle ?? words.T("itinerary.unnamedNight"),
-                Details: null,
-                Cabin: null,
-                When2: JourneyWhen(new RelativeEndpoint(night.CheckInDay, night.CheckIn),
+                Time: null,
+                Label: night.AccommodationTitle ?? words.T("itinerary.unnamedNight"),
+                Detail: null,
+                About: null,
+                When: JourneyWhen(new RelativeEndpoint(night.CheckInDay, night.CheckIn),
                     new RelativeEndpoint(night.CheckOutDay, night.CheckOut), trip.Departure, words),
                 Fares: single ? Fares(night, trip, words, settings) : [],
-                OptionalGroup: single ? OptionalLabel(night, trip, words, settings) : null,
+                Optional: single ? OptionalLabel(night, trip, words, settings) : null,
                 Persons: single ? LinePersons(night.Persons, trip, words) : null,
                 Rooms: rooms);
         })
@@ -400,16 +399,16 @@ public static class TripDocuments
         if (shares.Count < 2) return null;
 
         return new TripDocumentPerPerson(
-            Heading: words.T("tripDocument.perPerson"),
+            Label: words.T("tripDocument.perPerson"),
             Hint: trip.Budget.Count > 0 ? words.T("tripDocument.perPersonHint") : null,
-            Shares: shares.Select(share =>
+            People: shares.Select(share =>
             {
                 // The "share of" note appears only for per-person or per-night lines split among
                 // more than one person. For example, a night costing 300 shared by 3 shows an
                 // amount of 100 with a note naming 3 and 300.
                 var lines = share.Items.Select(item => new TripDocumentPersonLine(
                     Label: item.Label.Text(labels),
-                    Note: item.SharedBy > 1
+                    Detail: item.SharedBy > 1
                             && item.Unit is CostUnit.PerPerson or CostUnit.Night
                         ? words.T("tripDocument.shareOf",
                             ("count", item.SharedBy),
@@ -454,9 +453,9 @@ public static class TripDocuments
         // could be computed.
         var group = options.Count == 0 ? null
             : new TripDocumentOptional(
-                Total: words.T("tripDocument.optionalTotal"),
-                Rows: options,
-                ProveTotal: optional is { } same
+                Label: words.T("tripDocument.optionalTotal"),
+                Lines: options,
+                Ceiling: optional is { } same
                     ? new TripDocumentCostRow(
                         words.T("costs.optionalAll"), words.Money(same, currency))
                     : null);

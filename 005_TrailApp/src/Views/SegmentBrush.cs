@@ -1,0 +1,27 @@
+using System;
+using System.Globalization;
+using Avalonia;
+using Avalonia.Data.Converters;
+
+namespace TrailApp.Views;
+
+/// <summary>
+/// The brush of a chart segment or line: its colour key resolved against the active theme's
+/// `Segment{Key}Brush`, the way <see cref="CalendarBrush"/> resolves calendar keys. Null for an empty
+/// or unknown key, so a caller falls back to its own colour.
+/// </summary>
+public sealed class SegmentBrush : IValueConverter
+{
+    public static readonly SegmentBrush Instance = new();
+
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value?.ToString() is not { Length: > 0 } key || Application.Current is not { } app)
+            return null;
+        string name = $"Segment{char.ToUpperInvariant(key[0])}{key[1..]}Brush";
+        return app.TryGetResource(name, app.ActualThemeVariant, out var resource) ? resource : null;
+    }
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => throw new NotSupportedException();
+}
