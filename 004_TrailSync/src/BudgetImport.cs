@@ -84,7 +84,7 @@ public static class BudgetImport
             if (match is null)
             {
                 string title = year.Year.ToString(CultureInfo.InvariantCulture);
-                uid = await writer.AddAsync("budget", new()
+                uid = await writer.AddAsync("budget", new Dictionary<string, JsonElement>
                 {
                     ["title"] = Json(title),
                     ["period"] = Json(title),

@@ -270,7 +270,7 @@ public sealed class ChangeFolder
     ///   at the first that is not there yet. Yields null for one that is there but cannot be read: skipping
     ///   it and everything after would be worse than stopping.
     /// </summary>
-    public IEnumerable<(long seq, Change? change)> Read(string device, long after = 0)
+    public IEnumerable<(long Seq, Change? Change)> Read(string device, long after = 0)
     {
         string folder = Path.Combine(Changes, device);
         if (!Directory.Exists(folder)) yield break;
@@ -305,7 +305,7 @@ public sealed class ChangeFolder
     ///   Where the changes with <paramref name="ids"/> sit in this folder among <paramref name="device"/>'s
     ///   numbers up to <paramref name="upTo"/>, newest first, stopping once all of them are found.
     /// </summary>
-    public IEnumerable<(long seq, Change change)> Find(string device, long upTo, IReadOnlySet<Guid> ids)
+    public IEnumerable<(long Seq, Change Change)> Find(string device, long upTo, IReadOnlySet<Guid> ids)
     {
         string folder = Path.Combine(Changes, device);
         // An empty set of ids would otherwise read every file and find nothing.

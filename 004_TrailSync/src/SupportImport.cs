@@ -155,7 +155,7 @@ public static class SupportImport
         // Text is compared exactly, with ordinal string equality. A change in case alone therefore
         // still counts as an edit.
         if (have[found].Text == comment.Text) return Outcome.Kept;
-        await writer.EditAsync(entity, have[found].Uid, new() { ["text"] = System.Text.Json.JsonSerializer.SerializeToElement(comment.Text) }, cancel);
+        await writer.EditAsync(entity, have[found].Uid, new Dictionary<string, System.Text.Json.JsonElement> { ["text"] = System.Text.Json.JsonSerializer.SerializeToElement(comment.Text) }, cancel);
         have[found] = have[found] with { Text = comment.Text };
         return Outcome.Changed;
     }

@@ -127,7 +127,7 @@ public static class Importer
         db.Imports.Add(new ImportRow
         {
             ImportedAt = now.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
-            Sources = string.Join('\n', new[] { folder.Manifest }.Concat(folder.Sections.Values)
+            Sources = string.Join('\n', new SeedHeader[] { folder.Manifest }.Concat(folder.Sections.Values)
                 .Select(file => $"{file.Source}@{file.SourceVersion} {file.GeneratedAt}")),
             Notes = folder.Manifest.Notes.Count,
             Records = records,

@@ -8,7 +8,7 @@ public sealed record StoredDefect(Guid Uid, Defect Defect);
 // The stored defects, their comments by defect, and the lists they are read against.
 public sealed record StoredDefects(
 	IReadOnlyList<StoredDefect> Defects,
-	IReadOnlyDictionary<Guid, IReadOnlyList<(Guid Author, DefectComment Comment)>> Comments,
+	IReadOnlyDictionary<Guid, IReadOnlyList<(Guid Uid, DefectComment Comment)>> Comments,
 	BusinessListSet Lists)
 {
 	/// <summary>
@@ -19,7 +19,7 @@ public sealed record StoredDefects(
 	/// <summary>
 	/// A defect with no comments, or an unknown uid, gives an empty list, never null.
 	/// </summary>
-	public IReadOnlyList<(Guid Author, DefectComment Comment)> Of(Guid defect) =>
+	public IReadOnlyList<(Guid Uid, DefectComment Comment)> Of(Guid defect) =>
 		Comments.TryGetValue(defect, out var list) ? list : [];
 
 	/// <summary>

@@ -54,7 +54,7 @@ public partial class AccountSheetViewModel : EditSheet
     /// The day the opening balance holds from.
     [ObservableProperty] private DateTime? openingDay;
     /// The day this account was closed.
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsClosed))] private DateTime? closedDay;
+    [ObservableProperty] private DateTime? closedDay;
 
     /// Whether an opening balance is entered here: only for a balance-sheet account.
     public bool HoldsOpening => Kind?.Kind is AccountKind.Asset or AccountKind.Liability;

@@ -33,7 +33,7 @@ public partial class BookingSheetViewModel : TravelSheet, IDocumentHolder
     [ObservableProperty] private string currency = "";
     [ObservableProperty] private string reference = "";
     [ObservableProperty] private TravelChoice? payer;
-    [ObservableProperty, NotAnEdit] private string replaces = "";
+    [ObservableProperty][property: NotAnEdit] private string replaces = "";
 
     public ObservableCollection<TravelChoice> Categories { get; } = [];
     public ObservableCollection<TravelChoice> Statuses { get; } = [];
@@ -50,9 +50,9 @@ public partial class BookingSheetViewModel : TravelSheet, IDocumentHolder
     [NotAnEdit]
     public ObservableCollection<PaymentRow> Payments { get; } = [];
     private List<PaymentRow> _payments = [];
-    [ObservableProperty, NotAnEdit] private bool isChoosingPayment;
-    [ObservableProperty, NotAnEdit] private string paymentFilter = "";
-    [ObservableProperty, NotAnEdit] private bool hasNoPayments;
+    [ObservableProperty][property: NotAnEdit] private bool isChoosingPayment;
+    [ObservableProperty][property: NotAnEdit] private string paymentFilter = "";
+    [ObservableProperty][property: NotAnEdit] private bool hasNoPayments;
 
     [ObservableProperty] private string linkedPayment = "";
     [ObservableProperty] private bool isLinked;

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 
 using Trail.Engine;
 using Trail.Engine.Ledger;
-using Trail.Engine.Sync;
 
 using Localization;
 

@@ -1,6 +1,5 @@
 using Markdig;
 using Trail.Data;
-using Trail.Engine.Support;
 using TrailApp.Localization;
 using TrailApp.Services;
 

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Trail.Data;
-using Trail.Engine.Contacts;
 using TrailApp.Localization;
-using ContactsEngine = Trail.Engine.Contacts.Contacts;
 
 namespace TrailApp.ViewModels;
 

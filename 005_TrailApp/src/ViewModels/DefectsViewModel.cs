@@ -58,7 +58,7 @@ public partial class DefectsViewModel : ViewModelBase
     [ObservableProperty] public partial string NewComment { get; set; } = "";
 
     /// <summary>The defect whose sheet is open; null shows the list.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasSelection), nameof(ShowsList))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowsList))]
     public partial Guid? SelectedUid { get; set; }
 
     [ObservableProperty] public partial string SelectedTitle { get; set; } = "";

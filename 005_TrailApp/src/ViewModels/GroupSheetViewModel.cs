@@ -43,7 +43,7 @@ public sealed partial class GroupSheetViewModel : ObservableObject
 	public bool HasSources => Sources.Count > 0;
 
 	/// <summary>Picked in the view from the groups that already have one (stepping around in place, as elsewhere).</summary>
-	[ObservableProperty, NotAnEdit] private int sourceIndex;
+	[ObservableProperty][property: NotAnEdit] private int sourceIndex;
 
 	/// <summary>The shape as it stands, to save with the group. Null when the group keeps no template.</summary>
 	public GroupTemplate? Template =>

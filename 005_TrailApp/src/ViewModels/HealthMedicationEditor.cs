@@ -41,7 +41,7 @@ public partial class HealthMedicationEditor : EditSheet
     /// <summary>Whether it is a new medicine or an existing one.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Heading))]
-    [NotAnEdit]
+    [property: NotAnEdit]
     private bool _isNew;
 
     /// <summary>The medicine's name.</summary>
@@ -143,12 +143,12 @@ public partial class HealthMedicationEditor : EditSheet
 
     /// <summary>What is wrong, shown above Save.</summary>
     [ObservableProperty]
-    [NotAnEdit]
+    [property: NotAnEdit]
     private string _message = "";
 
     /// <summary>Whether the question whether to delete the medicine is shown.</summary>
     [ObservableProperty]
-    [NotAnEdit]
+    [property: NotAnEdit]
     private bool _isConfirmingDelete;
 
     /// <summary>The sheet's heading.</summary>

@@ -14,7 +14,6 @@ using System.Runtime.InteropServices;
 using Microsoft.EntityFrameworkCore;
 using Trail.Data;
 using Trail.Engine;
-using Trail.Engine.Tasks;
 using Trail.Licensing;
 using Trail.Sync;
 using Trail.Ui;

@@ -178,10 +178,10 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 
 	public bool HasChosenTarget => ChosenTarget is not null;
 
-	[ObservableProperty] [NotAnEdit]
+	[ObservableProperty] [property: NotAnEdit]
 	private string _appSearch = "";
 
-	[ObservableProperty] [NotifyPropertyChangedFor(nameof(HasMoreChoices))] [NotAnEdit]
+	[ObservableProperty] [NotifyPropertyChangedFor(nameof(HasMoreChoices))] [property: NotAnEdit]
 	private string _moreChoices = "";
 
 	public bool HasMoreChoices => MoreChoices.Length > 0;
@@ -260,7 +260,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 	public PlaceOption? Place => PlaceIndex >= 0 && PlaceIndex < Places.Count ? Places[PlaceIndex] : null;
 
 	/// <summary>The folder being browsed, forward-slash from the place's folder.</summary>
-	[ObservableProperty] [NotifyPropertyChangedFor(nameof(Crumbs), nameof(CanGoUp))] [NotAnEdit]
+	[ObservableProperty] [NotifyPropertyChangedFor(nameof(Crumbs), nameof(CanGoUp))] [property: NotAnEdit]
 	private string _browsePath = "";
 
 	public bool CanGoUp => BrowsePath.Length > 0;
@@ -278,12 +278,12 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 
 	/// <summary>Why the listing is empty: no folder set, the folder missing, no answer, or nothing
 	/// in it.</summary>
-	[ObservableProperty] [NotifyPropertyChangedFor(nameof(HasBrowseNote))] [NotAnEdit]
+	[ObservableProperty] [NotifyPropertyChangedFor(nameof(HasBrowseNote))] [property: NotAnEdit]
 	private string _browseNote = "";
 
 	public bool HasBrowseNote => BrowseNote.Length > 0;
 
-	[ObservableProperty] [NotAnEdit]
+	[ObservableProperty] [property: NotAnEdit]
 	private bool _isListing;
 
 	/// <summary>The chosen folder or document, forward-slash from the place's folder.</summary>
@@ -306,7 +306,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 
 	/// <summary>Removing a link that still holds things is confirmed once more; the wording says
 	/// what goes (point 34).</summary>
-	[ObservableProperty] [NotAnEdit]
+	[ObservableProperty] [property: NotAnEdit]
 	private bool _isConfirmingRemove;
 
 	/// <summary>Where the link would go, said where the person can read it; empty until a place is

@@ -1996,7 +1996,6 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
     /// Which space's tab the removal question stands on — only one question at a time.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor("IsConfirmingRemoval")]
     [NotifyPropertyChangedFor(nameof(RemovalText))]
     SpaceKind? _removingSpace;
 

@@ -25,7 +25,7 @@ public partial class NotfallEditor : EditSheet
     [ObservableProperty] private string location = "";
     [ObservableProperty] private string message = "";
 
-    [ObservableProperty, NotAnEdit] private bool isConfirmingDelete;
+    [ObservableProperty][property: NotAnEdit] private bool isConfirmingDelete;
 
     public ObservableCollection<NotfallAreaChoice> Choices { get; } = new();
     [ObservableProperty] private NotfallAreaChoice? area;

@@ -26,7 +26,7 @@ public sealed partial class OfferRowViewModel : ObservableObject
 
     [NotAnEdit] public string? Seen { get; set; }
 
-    [ObservableProperty, NotAnEdit] private string seenText = "";
+    [ObservableProperty][property: NotAnEdit] private string seenText = "";
 
     /// <summary>Looks up a shop's card discount while this row is being edited.</summary>
     [NotAnEdit]
@@ -38,7 +38,7 @@ public sealed partial class OfferRowViewModel : ObservableObject
         init { shopOff = value; ShowAfterShop(); }
     }
 
-    [ObservableProperty, NotAnEdit] private string afterShopText = "";
+    [ObservableProperty][property: NotAnEdit] private string afterShopText = "";
 
     private void ShowAfterShop()
     {

@@ -1,4 +1,3 @@
-using Trail.Data.Entities;
 
 namespace TrailApp.ViewModels;
 

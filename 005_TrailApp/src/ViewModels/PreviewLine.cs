@@ -2,9 +2,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Trail.Engine.Bookkeeping;
-using Trail.Engine.Data;
-using Trail.Engine.Notes;
 using Trail.Engine.Plan;
 
 namespace TrailApp.ViewModels;

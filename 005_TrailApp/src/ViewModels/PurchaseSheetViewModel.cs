@@ -67,7 +67,7 @@ public partial class PurchaseSheetViewModel : MoneySheetViewModel {
   /// <summary>How the purchase totals, if its amounts have something to say. </summary>
   [ObservableProperty] string computed;
   
-  [ObservableProperty, NotAnEdit]
+  [ObservableProperty][property: NotAnEdit]
   IReadOnlyList<ProductPickItem> picks;
 
   /// <summary>Asked to expand the named shopping lists by their ticked items.</summary>

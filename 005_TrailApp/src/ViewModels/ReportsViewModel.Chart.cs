@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Trail.Engine.Analysis;
 
 namespace TrailApp.ViewModels;
 

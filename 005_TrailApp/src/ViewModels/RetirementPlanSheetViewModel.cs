@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 
 using Trail.Data;
 using Trail.Engine.Ledger;
-using Trail.Engine.Posting;
 using TrailApp.Localization;
 using TrailApp.Services;
 

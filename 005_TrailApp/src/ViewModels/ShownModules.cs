@@ -2,8 +2,6 @@ using System.Text.Json;
 using Trail.Data;
 using Trail.Sync;
 using TrailApp.Localization;
-using TrailApp.Model;
-using TrailApp.Models;
 using TrailApp.Services;
 
 namespace TrailApp.ViewModels;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Trail.Data;
-using TrailApp.Model;
 using TrailApp.Services;
 
 namespace TrailApp.ViewModels;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Trail.Engine.Bookkeeping;
 
 namespace TrailApp.ViewModels;
 

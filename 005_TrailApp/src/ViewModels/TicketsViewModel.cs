@@ -157,7 +157,7 @@ public partial class TicketsViewModel : ViewModelBase
     /// SelectedUid drives the whole detail pane: any change, including to null, runs ShowSelected,
     /// which empties the fields, comments and defect links before filling them again.
     /// </summary>
-    [ObservableProperty] [NotifyPropertyChangedFor("HasSelection", nameof(ShowsList))] private Guid? selectedUid;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(ShowsList))] private Guid? selectedUid;
     [ObservableProperty] private string selectedTitle = "";
     [ObservableProperty] private string selectedNumber = "";
     public ObservableCollection<ContactField> Fields { get; } = new();

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Trail.Data;
 using Trail.Engine.Travel;
-using TrailApp.Features;
 using TrailApp.Localization;
 using TrailApp.Services;
 

@@ -26,7 +26,7 @@ public class NotfallSheetPdfTests
         Assert.Contains("Notfallblatt", text);
         Assert.Contains("Berger", text);
         Assert.Contains("1234567", text);
-        Assert.Contains("Call", text);
+        Assert.Contains("CALL", text);
         Assert.Contains("Seite 1 von 1", text);
     }
 }

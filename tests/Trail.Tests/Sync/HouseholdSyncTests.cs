@@ -28,7 +28,7 @@ public sealed class HouseholdSyncTests : IDisposable
         => new() { ["text"] = JsonSerializer.SerializeToElement(text) };
 
     /// <summary>The owner's laptop and a phone that asks to join and is approved as an editor.</summary>
-    private (DeviceSession Owner, DeviceSession Other) Household()
+    private (DeviceSession Owner, DeviceSession Other) JoinedPair()
     {
         var owner = DeviceSession.Open(Home("a"), "laptop");
         var other = DeviceSession.Open(Home("b"), "phone");
@@ -43,7 +43,7 @@ public sealed class HouseholdSyncTests : IDisposable
     [Fact]
     public async Task JoinedDevicesExchangeRecordsAndARemovedDeviceIsRefused()
     {
-        var (owner, other) = Household();
+        var (owner, other) = JoinedPair();
         using var _ = owner;
         using var __ = other;
         Assert.Equal(DeviceStatus.Owner, owner.Status);
@@ -103,7 +103,7 @@ public sealed class HouseholdSyncTests : IDisposable
     [Fact]
     public void AMemberListNotSignedByAnOwnerIsNotBelieved()
     {
-        var (owner, other) = Household();
+        var (owner, other) = JoinedPair();
         using var _ = owner;
         using var __ = other;
 
@@ -122,7 +122,7 @@ public sealed class HouseholdSyncTests : IDisposable
     [Fact]
     public async Task SealedRecordsTravelSealedAndOpenOnTheOtherDevice()
     {
-        var (owner, other) = Household();
+        var (owner, other) = JoinedPair();
         using var _ = owner;
         using var __ = other;
         owner.SetEncryption(true);
