@@ -64,6 +64,13 @@ public static partial class ShownModules
         Changed?.Invoke();
     }
 
+    /// The hidden modules as the settings name them; a name that is no module is passed over.
+    private static HashSet<Module> Read() =>
+        AppSettings.Load().HiddenModules
+            .Select(name => Enum.TryParse<Module>(name, out var module) ? module : (Module?)null)
+            .OfType<Module>()
+            .ToHashSet();
+
     /// After a sync brought a newer set down.
     public static void Reload()
     {
