@@ -18,4 +18,7 @@ public enum HouseholdError
 	DevicesWithoutKey,
 	EncryptionUnsupported,
 	FolderAway,
+	ReadOnly,
+	NotEncrypted,
+	NotAMember,
 }

@@ -532,6 +532,22 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         }
     }
 
+    /// The modules the sidebar shows, as the settings and the spaces this device holds
+    /// leave them, with their headings; the open module stays marked.
+    void RebuildModules()
+    {
+        var shown = AllModules.Where(m => ShownModules.IsShown(m.Module)).ToList();
+        MarkGroups(shown);
+        Modules.Clear();
+        foreach (var item in shown)
+        {
+            item.IsSelected = item.Module == Current;
+            Modules.Add(item);
+        }
+    }
+
+    IReadOnlyList<Module> IAppTargets.Modules => Modules.Select(m => m.Module).ToList();
+
     /// Subsection headings for the modules' places: offered only when there is more
     /// than one place to head.
     static void MarkGroups(List<NavItem> shown)

@@ -65,6 +65,14 @@ public partial class NavItem : ObservableObject
         _                 => new(module, "SettingsIcon", "HomeAccentColor"),
     };
 
+    /// <summary>The entry for a module, its icon and accent taken from the application's resources by key.</summary>
+    public NavItem(Module module, string icon, string accent)
+    {
+        Module = module;
+        Icon = Resource<Geometry>(icon);
+        Accent = Resource<IBrush>(accent);
+    }
+
     /// <summary>
     /// This is get-only, so it is fixed once the item is built and a later theme change does not
     /// update it.

@@ -310,6 +310,25 @@ public partial class TripLineSheetViewModel(Func<Task> saved) : TravelSheet(save
         HasSegments = true;
     }
 
+    /// <summary>A stored segment as a row, its days and times read as the leg's own are.</summary>
+    private SegmentRow SegmentOf(TripLegSegment segment)
+    {
+        var from = Split(segment.From);
+        var to = Split(segment.To);
+        return new SegmentRow
+        {
+            Carrier = segment.Carrier ?? "",
+            Number = segment.Number ?? "",
+            Origin = segment.Origin ?? "",
+            Destination = segment.Destination ?? "",
+            DayText = NumberText(segment.Day),
+            ToDayText = NumberText(segment.ToDay),
+            FromDay = from.Day, FromTime = from.Time,
+            ToDay = to.Day, ToTime = to.Time,
+            UsesDays = !UsesDates,
+        };
+    }
+
     /// <summary>Removes a segment; the last one left collapses into the leg's own number and times.</summary>
     [RelayCommand]
     private void RemoveSegment(SegmentRow? segment)

@@ -64,8 +64,8 @@ namespace TrailApp.Views
             if (lines.Count == 0 || Bounds.Width <= 60) return;
 
             var all = lines.SelectMany(l => l.Points).ToList();
-            var first = all.Min(p => p.Day.DayNumber);
-            var last = all.Max(p => p.Day.DayNumber);
+            var first = all.Min(p => p.Date.DayNumber);
+            var last = all.Max(p => p.Date.DayNumber);
             var low = all.Min(p => p.Value);
             var high = all.Max(p => p.Value);
             // Widen a flat range so Y never divides by zero. For example, values all 5.00 give a
@@ -105,7 +105,7 @@ namespace TrailApp.Views
                 var pen = new Pen(stroke, 2);
                 // Points are sorted by day before joining, so an unordered list draws left to
                 // right instead of zigzagging back.
-                var points = line.Points.OrderBy(p => p.Day).Select(p => new Point(X(p.Day), Y(p.Value))).ToList();
+                var points = line.Points.OrderBy(p => p.Date).Select(p => new Point(X(p.Date), Y(p.Value))).ToList();
                 for (var i = 1; i < points.Count; i++)
                     context.DrawLine(pen, points[i - 1], points[i]);
                 foreach (var point in points)

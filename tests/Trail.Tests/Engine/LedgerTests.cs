@@ -132,4 +132,30 @@ public class LedgerTests
         Assert.Equal([3, 4], partial.Skipped.Select(s => s.Row));
         Assert.Null(BudgetWorkbook.Read([("Notes", [["a"]])]));
     }
+
+    [Fact]
+    public void ChartFileReadsGermanRowsAndPlansOnlyWhatDiffers()
+    {
+        var content = ChartFile.Read(
+            "Nummer;Bezeichnung;Art;Gruppe;Währung;Eröffnung;Eröffnungsdatum\r\n" +
+            "1020;Bank;Aktiv;Money;chf;1'500.00;01.01.2024\r\n" +
+            "3000;Lohn;;Work;;100;\r\n" +
+            "6000;Food;Ertrag;;;;\r\n" +
+            "7000;Neu;;;;;\r\n" +
+            "abc;Bad;Aktiv;;;;\r\n" +
+            "1020;Again;Aktiv;;;;\r\n" +
+            "1030;Euro;Aktiv;;EURO;;\r\n");
+        Assert.Equal([(5, "noKind"), (6, "badNumber"), (7, "duplicate"), (8, "badCurrency")], content.Problems.Select(p => (p.Line, p.Code)));
+        var changes = ChartFile.Plan(content.Lines, Chart);
+        Assert.Equal([ChartChangeKind.Changed, ChartChangeKind.Changed, ChartChangeKind.KindConflict], changes.Select(c => c.Kind));
+        Assert.Equal(["currency", "opening", "openingDate"], changes[0].Fields.Keys.Order());
+        Assert.Equal("2024-01-01", changes[0].Fields["openingDate"]);
+        Assert.Equal(["title"], changes[1].Fields.Keys);
+        Assert.Equal("openingIgnored", changes[1].Note);
+
+        var written = ChartFile.Read(ChartFile.Write(Chart, ChartLanguage.En));
+        Assert.Empty(written.Problems);
+        Assert.All(ChartFile.Plan(written.Lines, Chart), c => Assert.Equal(ChartChangeKind.Same, c.Kind));
+        Assert.All(ChartFile.Plan(ChartFile.Read(ChartTemplates.Household(ChartLanguage.De)).Lines, []), c => Assert.Equal(ChartChangeKind.New, c.Kind));
+    }
 }

@@ -90,4 +90,31 @@ public class MoneyTests
         var best = Products.Cheapest(product, offers, "CHF", company => company == "B" ? 10m : null);
         Assert.Equal(("B", 2.88m), (best!.Value.Offer.Company, best.Value.PerUnit));
     }
+
+    [Fact]
+    public void PendingPaymentsMatchOpenBillsByAmountCompanyAndDay()
+    {
+        var read = PendingPayments.Read(
+            "Date,Type,Name,Amount,Currency\n" +
+            "2024-02-20,Payment,Hosting Corp invoice,-19.90,CHF\n" +
+            "2024-02-21,Payment,Power Ltd,-80.00,CHF\n" +
+            "2024-02-22,Payment,Unknown shop,-5.00,CHF\n" +
+            "someday,Payment,Broken,-1.00,CHF\n" +
+            "2024-02-23,Payment,Water Works,-30.00,\n");
+        Assert.True(read.LooksRight);
+        Assert.Equal(5, Assert.Single(read.Problems).Line);
+        Bill[] bills =
+        [
+            new() { Title = "Hosting", CompanyTitle = "Hosting Corp", Amount = 19.90m, IssueDate = "2024-02-01", DueDate = "2024-03-01" },
+            new() { Title = "Power Jan", CompanyTitle = "Power Ltd", Amount = 80m, DueDate = "2024-02-10" },
+            new() { Title = "Power Feb", CompanyTitle = "Power Ltd", Amount = 80m, DueDate = "2024-03-10" },
+            new() { Title = "Water", CompanyTitle = "Water Works", Amount = 30m, IssueDate = "2024-03-10", Currency = "CHF" },
+        ];
+        var matches = PendingPayments.Match(read.Payments, bills, Today, "CHF");
+        Assert.Equal([PendingMatchKind.Paid, PendingMatchKind.Ambiguous, PendingMatchKind.NoBill, PendingMatchKind.OutsideExpected],
+            matches.Select(m => m.Kind));
+        Assert.Same(bills[0], matches[0].Bill);
+        Assert.Equal(PendingMatchKind.AlreadyRecorded,
+            PendingPayments.Match(read.Payments.Take(1), [bills[0] with { PaidDate = "2024-02-20" }], Today, "CHF")[0].Kind);
+    }
 }

@@ -40,36 +40,63 @@ public sealed class HouseholdSyncTests : IDisposable
         return (owner, other);
     }
 
+    /// <summary>One command: the device opened from its folder, as each run of the program opens it.</summary>
+    private T Run<T>(string device, Func<DeviceSession, T> command)
+    {
+        using var session = DeviceSession.Open(Home(device), device == "a" ? "laptop" : "phone");
+        return command(session);
+    }
+
+    /// <summary>A record written the way the program writes one: through the device's engine.</summary>
+    private async Task<T> Write<T>(string device, Func<IRecordWriter, Task<T>> write)
+    {
+        using var session = DeviceSession.Open(Home(device), device == "a" ? "laptop" : "phone");
+        using var db = Db(device);
+        return await write(session.Engine(db)!);
+    }
+
+    /// <summary>--sync.</summary>
+    private async Task<SyncReport> Sync(string device)
+    {
+        using var session = DeviceSession.Open(Home(device), device == "a" ? "laptop" : "phone");
+        using var db = Db(device);
+        return await session.Engine(db)!.SyncAsync();
+    }
+
+    private async Task<string> TaskText(string device, Guid uid)
+    {
+        using var db = Db(device);
+        return (await db.Tasks.SingleAsync(t => t.Uid == uid)).Text;
+    }
+
     [Fact]
     public async Task JoinedDevicesExchangeRecordsAndARemovedDeviceIsRefused()
     {
-        var (owner, other) = JoinedPair();
-        using var _ = owner;
-        using var __ = other;
-        Assert.Equal(DeviceStatus.Owner, owner.Status);
-        Assert.Equal(DeviceStatus.Editor, other.Status);
-        Assert.Equal(2, other.Trust!.Trusted.Version);
-        Assert.Empty(owner.PendingRequests());
+        var ownerPrint = Run("a", a => { a.CreateHousehold(Shared, "alice", "Alice"); return a.Fingerprint; });
+        var phone = Run("b", b =>
+        {
+            b.RequestJoin(Shared, ownerPrint, DateTimeOffset.Now);
+            return (b.Key.DeviceId, b.Fingerprint);
+        });
+        var asked = Run("a", a => Assert.Single(a.PendingRequests()));
+        Assert.Equal(phone, (asked.DeviceId, asked.Fingerprint));
+        Run("a", a => { a.Approve(asked, phone.Fingerprint, "bob", "Bob", MemberRole.Editor); return 0; });
+        Assert.Equal((DeviceStatus.Editor, 2), Run("b", b => { b.Refresh(); return (b.Status, b.Trust!.Trusted.Version); }));
+        Assert.Empty(Run("a", a => a.PendingRequests()));
 
-        using var dbA = Db("a");
-        using var dbB = Db("b");
-        IRecordWriter writerA = owner.Engine(dbA)!;
-        var uid = await writerA.AddAsync("task", Text("buy milk"));
-        Assert.Equal(0, (await owner.Engine(dbA)!.SyncAsync()).Applied);
+        var uid = await Write("a", w => w.AddAsync("task", Text("buy milk")));
+        Assert.Equal(0, (await Sync("a")).Applied);
+        Assert.Equal(1, (await Sync("b")).Applied);
+        Assert.Equal("buy milk", await TaskText("b", uid));
 
-        var arrived = await other.Engine(dbB)!.SyncAsync();
-        Assert.Equal(1, arrived.Applied);
-        Assert.Equal("buy milk", (await dbB.Tasks.SingleAsync(t => t.Uid == uid)).Text);
+        // The phone, not having looked since, writes after the owner has taken it off the list.
+        Run("a", a => { a.RemoveDevice(phone.DeviceId); return 0; });
+        await Write("b", async w => { await w.EditAsync("task", uid, Text("buy beer")); return 0; });
 
-        // The phone writes with the engine it has, after the owner has taken it off the list.
-        IRecordWriter writerB = other.Engine(dbB)!;
-        owner.RemoveDevice(other.Key.DeviceId);
-        await writerB.EditAsync("task", uid, Text("buy beer"));
-
-        var refused = await owner.Engine(dbA)!.SyncAsync();
+        var refused = await Sync("a");
         Assert.Equal((0, 1), (refused.Applied, refused.Refused));
-        Assert.Equal("buy milk", (await dbA.Tasks.SingleAsync(t => t.Uid == uid)).Text);
-        Assert.Null(owner.Trust!.Trusted.DeviceOf(other.Key.DeviceId));
+        Assert.Equal("buy milk", await TaskText("a", uid));
+        Assert.Equal(DeviceStatus.Waiting, Run("b", b => { b.Refresh(); return b.Status; }));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 namespace TrailApp.Views.Pages;
 
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using TrailApp.Services;
 using TrailApp.ViewModels;
 

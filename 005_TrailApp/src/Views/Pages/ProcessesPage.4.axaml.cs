@@ -2,12 +2,12 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using TrailApp.Localization;
-using TrailApp.Security;
 using TrailApp.ViewModels;
 
 namespace TrailApp.Views.Pages;
