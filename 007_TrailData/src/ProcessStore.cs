@@ -197,6 +197,86 @@ public static class ProcessStore
     }
 
     /// <summary>
+    /// Read the whole processes inventory: every record of
+    /// the store's families, in stored order, with the
+    /// quick-link settings and the owner naming.
+    /// </summary>
+    public static async Task<ProcessData> ReadAsync(
+        this TrailDb db,
+        CancellationToken cancel = default)
+    {
+        List<RecordRow> rows = await db.Records
+            .AsNoTracking()
+            .Where(r => Families.Contains(r.Family))
+            .OrderBy(r => r.Id)
+            .ToListAsync(cancel);
+        List<ProcessGroup> groups = [];
+        List<ProcessItem> processes = [];
+        List<ProcessStep> steps = [];
+        List<ProcessLink> links = [];
+        List<QuickLink> quickLinks = [];
+        List<StoragePlace> places = [];
+        List<StoragePlaceSeen> seen = [];
+        foreach (RecordRow row in rows)
+        {
+            try
+            {
+                using JsonDocument document = JsonDocument.Parse(row.Json);
+                if (document.RootElement.ValueKind != JsonValueKind.Object)
+                {
+                    continue;
+                }
+
+                Reader r = new(document.RootElement);
+                switch (row.Family)
+                {
+                    case GroupFamily:
+                        // A group without steps has no template; its limits then mean nothing.
+                        IReadOnlyList<string> titles = r.Strs("steps");
+                        groups.Add(new ProcessGroup(row.Uid, r.Str("title"), r.Num("order"))
+                        {
+                            Template = titles.Count > 0
+                                ? new GroupTemplate(titles, ProcessRules.Clamp(r.Int("maxInputs")), ProcessRules.Clamp(r.Int("maxOutputs")))
+                                : null
+                        });
+                        break;
+                    case ProcessFamily:
+                        processes.Add(new ProcessItem(row.Uid, r.Id("group") ?? Guid.Empty, r.Str("title"), r.Num("order"),
+                            ProcessRules.Clamp(r.Int("maxInputs")), ProcessRules.Clamp(r.Int("maxOutputs")), r.Bool("hidden")));
+                        break;
+                    case StepFamily:
+                        steps.Add(new ProcessStep(row.Uid, r.Id("process") ?? Guid.Empty, r.Str("title"), r.Num("order")));
+                        break;
+                    case LinkFamily:
+                        links.Add(new ProcessLink(row.Uid, r.Id("step") ?? Guid.Empty, ProcessRules.SideOf(r.Str("side")),
+                            r.Str("title"), r.Id("place"), r.Str("path"), r.Str("url"), r.Num("order"), r.Bool("hidden")));
+                        break;
+                    case QuickLinkFamily:
+                        quickLinks.Add(new QuickLink(row.Uid, r.Str("title"), r.Id("place"), r.Str("path"), r.Str("url"), r.Num("order")));
+                        break;
+                    case PlaceFamily:
+                        places.Add(new StoragePlace(row.Uid, r.Str("name"), ProcessRules.KindOf(r.Str("kind")), r.Str("folder")));
+                        break;
+                    default:
+                        seen.Add(new StoragePlaceSeen(row.Uid, r.Id("place") ?? Guid.Empty, r.Str("device"), r.Str("path"),
+                            ProcessRules.StateOf(r.Str("state")), r.Int("millis") ?? 0, r.Str("checked")));
+                        break;
+                }
+            }
+            catch (JsonException)
+            {
+                // A record that is not valid JSON is left out rather than failing the page.
+            }
+        }
+
+        return new ProcessData(groups, processes, steps, links, quickLinks, places, seen)
+        {
+            Quick = await QuickSettingsAsync(db, cancel),
+            Labels = await LabelsAsync(db, cancel)
+        };
+    }
+
+    /// <summary>
     /// Read the quick-link settings. Missing or bad input
     /// means the built-in defaults.
     /// </summary>

@@ -14,30 +14,10 @@ namespace TrailApp.ViewModels;
 /// </summary>
 public partial class LedgerViewModel : ViewModelBase
 {
-    private LedgerTab _financeTab = LedgerTab.Overview;
+    private LedgerTab _financeTab = LedgerTab.Accounts;
 
     /// <summary>What the last sheet export did, for the ledger's own line under the button.</summary>
     [ObservableProperty] public partial string? SheetMessage { get; set; }
-
-    /// <summary>Export the page on screen: the balance, the income statement or one
-    /// account's statement, depending on which is shown right now.</summary>
-    [RelayCommand]
-    private async Task ExportSheetAsync()
-    {
-        // The tab on screen picks the sheet. Any tab not listed here, the overview included,
-        // exports the combined chart sheet.
-        var (name, pdf) = CurrentTab switch
-        {
-            LedgerTab.Income => Report(IncomeSheet(), Layouts.IncomeSheet, FileName(Loc.T("ledgerSheet.income.title", PeriodLabel))),
-            LedgerTab.Balance => Report(BalanceSheetOf(), Layouts.LandscapeSheet, Loc.T("ledgerSheet.balance.title", Formats.Date(Range().To))),
-            LedgerTab.Account => Statement(),
-            _ => Report(ChartSheet(), Layouts.LandscapeSheet, Loc.T("ledgerSheet.chart.title", PeriodLabel)),
-        };
-        // The message is set only when the save reports success. A cancelled or failed save leaves
-        // the previous message in place.
-        if (await SheetExports.SaveAsync(name, pdf))
-            SheetMessage = Loc.T("ledger.sheetDone");
-    }
 
     /// <summary>
     /// The sheet's own title is always written into the PDF info. The file name falls back to that

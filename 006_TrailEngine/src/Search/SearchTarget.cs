@@ -11,4 +11,6 @@ public enum SearchTarget
     /// matches.
     /// </summary>
     Plan,     // a dated plan, addressed by its yyyy-MM-dd key
+    // What the app's search finds in its modules, each addressed by its own key.
+    Today, Calendar, Project, Account, Money, Trip, Person, Food, Ticket,
 }

@@ -117,4 +117,22 @@ public class MoneyTests
         Assert.Equal(PendingMatchKind.AlreadyRecorded,
             PendingPayments.Match(read.Payments.Take(1), [bills[0] with { PaidDate = "2024-02-20" }], Today, "CHF")[0].Kind);
     }
+
+    [Fact]
+    public void SearchNeedsEveryWordAndMarksTheLinesThatSayIt()
+    {
+        var rice = Guid.NewGuid();
+        var purchase = new Purchase
+        {
+            CompanyTitle = "Migros",
+            Items = [new ExpenseLine { Name = "Basmati", Product = rice }, new ExpenseLine { Name = "Café crème" }],
+        };
+        string? Title(Guid id) => id == rice ? "Rice" : null;
+        Assert.True(MoneySearch.Matches(purchase, "migros", Title));
+        Assert.Empty(MoneySearch.MatchingItems(purchase, "migros", Title));
+        Assert.Equal(["Basmati"], MoneySearch.MatchingItems(purchase, "RICE", Title).Select(i => i.Name));
+        Assert.Equal(["Café crème"], MoneySearch.MatchingItems(purchase, "crème café", Title).Select(i => i.Name));
+        Assert.False(MoneySearch.Matches(purchase, "rice coop", Title));
+        Assert.True(MoneySearch.Matches(new Bill { Title = "Power", CompanyTitle = "City Works" }, " works  power "));
+    }
 }
