@@ -77,10 +77,10 @@ public partial class BudgetEditorViewModel : EditSheet
             .Where(a => a.Closed is null)
             .Select(a => new AccountChoice(a))];
         List<AccountChoice> settle = [.. ledger.Accounts
-            .Where(a => a.Closed is null && a.Kind is AccountKind.Bank or AccountKind.Cash)
+            .Where(a => a.Closed is null && a.Kind is AccountKind.Asset)
             .Select(a => new AccountChoice(a))];
-        AccountChoice none = new(new Account { Number = 0, Title = Loc.T("budget.viaNone"), Kind = AccountKind.Bank });
-        AccountChoice inherited = new(new Account { Number = 0, Title = Loc.T("budget.viaFromBudget"), Kind = AccountKind.Bank });
+        AccountChoice none = new(new Account { Number = 0, Title = Loc.T("budget.viaNone"), Kind = AccountKind.Asset });
+        AccountChoice inherited = new(new Account { Number = 0, Title = Loc.T("budget.viaFromBudget"), Kind = AccountKind.Asset });
         Holding.Clear();
         foreach (AccountChoice a in settle.Prepend(none))
             Holding.Add(a);

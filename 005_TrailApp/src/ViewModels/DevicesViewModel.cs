@@ -655,16 +655,16 @@ public partial class DevicesViewModel : ViewModelBase
             // when nothing was picked.
             MemberRole level = chosen is not null
                 ? Household.Lower(chosen.Role, line.Role?.Role)
-                : line.Role?.Role ?? MemberRole.Writer;
+                : line.Role?.Role ?? MemberRole.Editor;
             // Count every device whose effective role is Writer or higher. The enum orders higher
             // rights first, so `<= Writer` covers both owners and writers. For example, devices at
             // Owner, Writer and Reader give 2.
             int writers = trusted.Members
                 .SelectMany(member => member.Devices)
-                .Count(device => trusted.RoleOf(device.Id) is { } role && role <= MemberRole.Writer);
+                .Count(device => trusted.RoleOf(device.Id) is { } role && role <= MemberRole.Editor);
             // The writer limit is checked only when the household is known. The new device counts
             // as a writer when its computed level is Writer or higher.
-            if (!Licences.MayApprove(writers, level <= MemberRole.Writer))
+            if (!Licences.MayApprove(writers, level <= MemberRole.Editor))
             {
                 // The message shows the licence's writer limit, or 0 when the licence sets none.
                 Message = Loc.T("licence.writersFull", Licences.Current.Writers ?? 0);
@@ -683,7 +683,7 @@ public partial class DevicesViewModel : ViewModelBase
             Space.Device.Approve(
                 line.Request, line.Fingerprint,
                 existing?.Id ?? MemberId(name), name,
-                existing?.Role ?? line.Role?.Role ?? MemberRole.Writer, existing is not null ? line.Role?.Role : null);
+                existing?.Role ?? line.Role?.Role ?? MemberRole.Editor, existing is not null ? line.Role?.Role : null);
             approved = true;
         });
 

@@ -307,7 +307,7 @@ public partial class HealthViewModel : ViewModelBase
         // missing its key. Anything else is read-only.
         WriteHint = CanWrite
             ? ""
-            : space.Device.Status is DeviceStatus.None or DeviceStatus.Pending
+            : space.Device.Status is DeviceStatus.Alone or DeviceStatus.Waiting
                 ? Loc.T("health.noHousehold")
                 : space.CanEdit ? Loc.T("health.noKey") : Loc.T("health.readOnly");
         Status = _opened.Unreadable > 0 ? Loc.T("health.unreadable", _opened.Unreadable) : "";

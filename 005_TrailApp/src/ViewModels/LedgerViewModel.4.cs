@@ -86,7 +86,7 @@ public partial class LedgerViewModel : ViewModelBase
         var status = AppServices.Device.Status;
         // Reader and follower devices never edit, whatever the licence says. Account management
         // also requires CanEdit.
-        CanEdit = status != DeviceStatus.Reader && status != DeviceStatus.Follower
+        CanEdit = status != DeviceStatus.Reader && status != DeviceStatus.Waiting
             && Licences.MayWrite(Module.Finance);
         CanManageAccounts = CanEdit && AccountSheetViewModel.MayManage(AppServices.Device.Status);
         LedgerData ledger;

@@ -822,8 +822,8 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
     /// the other spaces that sync.
     /// </summary>
     public static IReadOnlyList<SyncState> SyncShown(SyncState privateSpace, IEnumerable<SyncState> others)
-        => privateSpace.Status == DeviceStatus.Local
-            ? [.. others.Where(space => space.Status != DeviceStatus.Local)]
+        => privateSpace.Status == DeviceStatus.Alone
+            ? [.. others.Where(space => space.Status != DeviceStatus.Alone)]
             : [privateSpace];
 
     /// <summary>

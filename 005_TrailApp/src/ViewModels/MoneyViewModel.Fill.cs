@@ -44,8 +44,8 @@ public partial class MoneyViewModel
         // even though the lists still find them
         foreach (var (direction, label) in new[]
         {
-            (BillDirection.ToPay, Loc.T("money.owed")),
-            (BillDirection.ToReceive, Loc.T("money.owedToUs")),
+            (BillDirection.Incoming, Loc.T("money.owed")),
+            (BillDirection.Outgoing, Loc.T("money.owedToUs")),
         })
         {
             var totals = Currencies.SumByCurrency(
@@ -55,13 +55,13 @@ public partial class MoneyViewModel
 
             // When nothing is owed, a "-" keeps the owed figure on screen. Owed-to-us shows
             // nothing at all when empty.
-            if (totals.Count == 0 && direction == BillDirection.ToPay)
+            if (totals.Count == 0 && direction == BillDirection.Incoming)
                 Stats.Add(new MoneyStat(label, "-", false));
 
             // Only the to-pay figures carry true in the third argument.
             foreach (var (currency, sum) in totals)
                 Stats.Add(new MoneyStat(label,
-                    Formats.Money((decimal?)sum, currency), direction == BillDirection.ToPay));
+                    Formats.Money((decimal?)sum, currency), direction == BillDirection.Incoming));
         }
 
         // The period picks a bill by its issue date, or its due date where
@@ -73,11 +73,11 @@ public partial class MoneyViewModel
         var found = inPeriod.Where(x => Trail.Engine.Money.MoneySearch.Matches(x.b.Record, search)).ToList();
 
         var billsIn = found
-            .Where(x => x.b.Record.Direction == BillDirection.ToPay)
+            .Where(x => x.b.Record.Direction == BillDirection.Incoming)
             .Select(Row)
             .ToList();
         var owedToUs = found
-            .Where(x => x.b.Record.Direction == BillDirection.ToReceive)
+            .Where(x => x.b.Record.Direction == BillDirection.Outgoing)
             .Select(Row)
             .ToList();
 
@@ -117,7 +117,7 @@ public partial class MoneyViewModel
         // was a search and it found something
         BillsFound = search.Length == 0 || found.Count == 0 ? "" : FoundText(
             found.Count,
-            found.Where(x => x.b.Record.Direction == BillDirection.ToPay)
+            found.Where(x => x.b.Record.Direction == BillDirection.Incoming)
                 .Select(x => ((decimal?)x.b.Record.Amount, x.b.Record.Currency)),
             null);
 

@@ -518,7 +518,7 @@ public partial class NotfallViewModel : ViewModelBase
         : null;
 
     /// Ob das eigene Gerät sein Blatt selbst in die Freigabe schreibt.
-    public static bool WritesSheet(DeviceStatus status) => status == DeviceStatus.Master;
+    public static bool WritesSheet(DeviceStatus status) => status == DeviceStatus.Owner;
 
     [RelayCommand]
     private async Task PrintAsync()

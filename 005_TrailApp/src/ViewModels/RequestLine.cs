@@ -80,8 +80,8 @@ public partial class RequestLine : ObservableObject
 
     partial void OnMemberChanged(MemberChoice? value)
     {
-        // Falls back to MemberRole.Iou when no existing profile is chosen.
-        var memberRole = MemberRoleOf(value) ?? MemberRole.Iou;
+        // Falls back to MemberRole.Editor when no existing profile is chosen.
+        var memberRole = MemberRoleOf(value) ?? MemberRole.Editor;
         // Null when the fallback role is not among the offered roles, leaving the role unpicked.
         Role = Roles.FirstOrDefault(c => c.Role == memberRole);
     }

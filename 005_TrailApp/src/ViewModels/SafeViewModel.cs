@@ -159,7 +159,7 @@ public partial class SafeViewModel : ViewModelBase
         // and not at the key.
         WriteHint = CanWrite ? "" : space.Device.Status switch
         {
-            DeviceStatus.NoHousehold or DeviceStatus.Revoked => Loc.T("safe.noHousehold"),
+            DeviceStatus.Alone or DeviceStatus.Waiting => Loc.T("safe.noHousehold"),
             _ => space.CanEdit ? Loc.T("safe.noKey") : Loc.T("safe.readOnly"),
         };
         // Honest, not silent — but only what WE saw: a blob this build understands will decrypt

@@ -56,8 +56,8 @@ public partial class NotfallPage : UserControl
         var root = new Panel();
         Content = root;
         root.Children.Add(new ScrollViewer { Content = BuildOverview() });
-        root.Children.Add(BuildSheet("Detail.AreaEditor", "notfall.area", BuildAreaForm()));
-        root.Children.Add(BuildSheet("Detail.EntryEditor", "notfall.entry", BuildEntryForm()));
+        root.Children.Add(BuildSheet("AreaEditor", "notfall.area", BuildAreaForm()));
+        root.Children.Add(BuildSheet("Editor", "notfall.entry", BuildEntryForm()));
     }
 
     private StackPanel BuildOverview()
@@ -67,18 +67,18 @@ public partial class NotfallPage : UserControl
         BindTo(heading, TextBlock.TextProperty, "Title");
 
         var edit = new Button();
-        BindTo(edit, ContentControl.ContentProperty, "Detail.EditLabel");
+        BindTo(edit, ContentControl.ContentProperty, "EditButtonText");
         // The button gets the "primary" class while editing is on, marking it as active.
-        edit.BindClass("primary", new Binding("Detail.IsEditing"), null!);
-        BindTo(edit, Button.CommandProperty, "Detail.EditCommand");
-        BindTo(edit, IsVisibleProperty, "Detail.CanEdit");
+        edit.BindClass("primary", new Binding("IsEditing"), null!);
+        BindTo(edit, Button.CommandProperty, "ToggleEditingCommand");
+        BindTo(edit, IsVisibleProperty, "CanEdit");
 
         var actions = new WrapPanel
         {
             ItemSpacing = 8,
             LineSpacing = 8,
             VerticalAlignment = VerticalAlignment.Top,
-            Children = { CommandButton("notfall.print", "Detail.PrintCommand"), edit },
+            Children = { CommandButton("notfall.print", "PrintCommand"), edit },
         };
         Grid.SetColumn(actions, 1);
 
@@ -95,7 +95,7 @@ public partial class NotfallPage : UserControl
                     {
                         heading,
                         LocalizedText("notfall.explain", true, "soft"),
-                        BoundText("Detail.Status", "muted", "small"),
+                        BoundText("Status", "muted", "small"),
                     },
                 },
                 actions,
@@ -103,40 +103,40 @@ public partial class NotfallPage : UserControl
         };
 
         var empty = LocalizedText("notfall.empty", true, "soft");
-        BindTo(empty, IsVisibleProperty, "Detail.IsEmpty");
+        BindTo(empty, IsVisibleProperty, "IsEmpty");
 
         var filters = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
             ItemTemplate = new FuncDataTemplate<NotfallFilterChip>((_, _) => CreateFilterChipView()),
         };
-        BindTo(filters, ItemsControl.ItemsSourceProperty, "Detail.Filters");
+        BindTo(filters, ItemsControl.ItemsSourceProperty, "Filters");
         var segments = new Border { HorizontalAlignment = HorizontalAlignment.Stretch, Child = filters };
         segments.Classes.Add("segments");
-        BindTo(segments, IsVisibleProperty, "Detail.HasSections");
+        BindTo(segments, IsVisibleProperty, "HasFilters");
 
-        var addArea = CommandButton("notfall.newArea", "Detail.AddAreaCommand");
-        BindTo(addArea, IsVisibleProperty, "Detail.IsEditing");
+        var addArea = CommandButton("notfall.newArea", "NewAreaCommand");
+        BindTo(addArea, IsVisibleProperty, "IsEditing");
         addArea.HorizontalAlignment = HorizontalAlignment.Left;
 
         var sections = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<NotfallSectionView>((_, _) => CreateSectionView()),
         };
-        BindTo(sections, ItemsControl.ItemsSourceProperty, "Detail.Sections");
+        BindTo(sections, ItemsControl.ItemsSourceProperty, "Sections");
 
-        var find = CommandButton("notfall.find", "Detail.FindNearbyCommand");
+        var find = CommandButton("notfall.find", "FindInFolderCommand");
         find.HorizontalAlignment = HorizontalAlignment.Left;
 
         var found = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<NotfallFound>((_, _) => CreateFoundView()),
         };
-        BindTo(found, ItemsControl.ItemsSourceProperty, "Detail.FindResults");
+        BindTo(found, ItemsControl.ItemsSourceProperty, "Found");
 
-        var take = CommandButton("notfall.take", "Detail.FindCommand", "primary");
+        var take = CommandButton("notfall.take", "TakeFoundCommand", "primary");
         // The adopt button appears only once a search has produced a result to take over.
-        BindTo(take, IsVisibleProperty, "Detail.IsFindResult");
+        BindTo(take, IsVisibleProperty, "HasFound");
         take.HorizontalAlignment = HorizontalAlignment.Left;
 
         var findCard = new Border
@@ -157,7 +157,7 @@ public partial class NotfallPage : UserControl
         findCard.Classes.Add("card");
         // Finding nearby emergency details is offered only in editing mode, together with adding
         // areas.
-        BindTo(findCard, IsVisibleProperty, "Detail.IsEditing");
+        BindTo(findCard, IsVisibleProperty, "IsEditing");
 
         var content = new StackPanel
         {
@@ -169,7 +169,7 @@ public partial class NotfallPage : UserControl
                 addArea,
                 sections,
                 findCard,
-                BoundText("Detail.Loss", "soft"),
+                BoundText("SheetText", "soft"),
             },
         };
         // PagePadding and GapLarge come from the application's resources for the active theme
@@ -236,7 +236,7 @@ public partial class NotfallPage : UserControl
 
     private StackPanel BuildAreaForm()
     {
-        const string editor = "Detail.AreaEditor";
+        const string editor = "AreaEditor";
 
         var delete = CommandButton("notfall.deleteArea", editor + ".DeleteCommand");
         // The "!" prefix negates the bound value, so deleting is offered only for an area that
@@ -254,8 +254,8 @@ public partial class NotfallPage : UserControl
                 LocalizedText("notfall.title", false, "muted", "small"),
                 BoundTextBox(editor + ".Title"),
                 LocalizedText("notfall.after", false, "muted", "small"),
-                Choice(editor + ".PositionChoices", editor + ".SelectedPosition", CreatePositionChoiceView),
-                Warm(BoundText(editor + ".Error")),
+                Choice(editor + ".Choices", editor + ".After", CreatePositionChoiceView),
+                Warm(BoundText(editor + ".Message")),
                 delete,
             },
         };
@@ -263,7 +263,7 @@ public partial class NotfallPage : UserControl
 
     private StackPanel BuildEntryForm()
     {
-        const string editor = "Detail.EntryEditor";
+        const string editor = "Editor";
 
         // The main text accepts line breaks and wraps, with at least 90 pixels of height and the
         // cursor starting at the top, so longer notes stay readable.
@@ -273,10 +273,10 @@ public partial class NotfallPage : UserControl
         text.MinHeight = 90;
         text.VerticalContentAlignment = VerticalAlignment.Top;
 
-        var original = BoundTextBox(editor + ".Original");
+        var original = BoundTextBox(editor + ".Location");
         SetLocalized(original, TextBox.PlaceholderTextProperty, "notfall.originalHint");
 
-        var delete = CommandButton("notfall.delete", editor + ".DeleteCommand");
+        var delete = CommandButton("notfall.delete", editor + ".AskDeleteCommand");
         // As with areas, delete is hidden for an entry that has not been saved yet; the actual
         // removal runs through the separate confirm row below.
         BindTo(delete, IsVisibleProperty, "!" + editor + ".IsNew");
@@ -288,7 +288,7 @@ public partial class NotfallPage : UserControl
         {
             ItemSpacing = 8,
             LineSpacing = 8,
-            Children = { confirmText, CommandButton("notfall.deleteYes", editor + ".ConfirmDeleteCommand") },
+            Children = { confirmText, CommandButton("notfall.deleteYes", editor + ".DeleteCommand") },
         };
         // The confirmation row with the second delete button appears only while the editor is
         // asking to confirm, so deleting an entry takes two steps.
@@ -301,7 +301,7 @@ public partial class NotfallPage : UserControl
             Children =
             {
                 LocalizedText("notfall.sectionLabel", false, "muted", "small"),
-                Choice(editor + ".AreaChoices", editor + ".SelectedArea", CreateAreaChoiceView),
+                Choice(editor + ".Choices", editor + ".Area", CreateAreaChoiceView),
                 LocalizedText("notfall.title", false, "muted", "small"),
                 BoundTextBox(editor + ".Title"),
                 LocalizedText("notfall.text", false, "muted", "small"),
@@ -313,7 +313,7 @@ public partial class NotfallPage : UserControl
                 LocalizedText("notfall.original", false, "muted", "small"),
                 original,
                 LocalizedText("notfall.noSecrets", true, "muted", "small"),
-                Warm(BoundText(editor + ".Error")),
+                Warm(BoundText(editor + ".Message")),
                 delete,
                 confirm,
             },

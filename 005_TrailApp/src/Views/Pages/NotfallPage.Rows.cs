@@ -33,10 +33,30 @@ public partial class NotfallPage
         BindTo(entries, ItemsControl.ItemsSourceProperty, nameof(NotfallSectionView.Entries));
         var none = LocalizedText("notfall.none", true, "muted", "small");
         BindTo(none, IsVisibleProperty, nameof(NotfallSectionView.IsEmpty));
-        var section = new Border { Child = new StackPanel { Spacing = 6, Children = { BoundText(nameof(NotfallSectionView.Heading), "title"), none, entries } } };
+        var add = PageButton("notfall.newEntry", nameof(NotfallViewModel.NewEntryCommand));
+        add.Bind(IsVisibleProperty, PageBinding(nameof(NotfallViewModel.IsEditing)));
+        var change = PageButton("notfall.changeArea", nameof(NotfallViewModel.ChangeAreaCommand));
+        BindTo(change, IsVisibleProperty, nameof(NotfallSectionView.CanChange));
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { add, change } };
+        var section = new Border { Child = new StackPanel { Spacing = 6, Children = { BoundText(nameof(NotfallSectionView.Heading), "title"), none, entries, actions } } };
         section.Classes.Add("card");
         return section;
     }
+
+    /// <summary>A button on the page's own command, handed the row it stands in.</summary>
+    private static Button PageButton(string key, string command)
+    {
+        var button = new Button();
+        SetLocalized(button, ContentControl.ContentProperty, key);
+        button.Bind(Button.CommandProperty, PageBinding(command));
+        button.Bind(Button.CommandParameterProperty, new Binding());
+        return button;
+    }
+
+    private static Binding PageBinding(string path) => new("DataContext." + path)
+    {
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(NotfallPage) },
+    };
 
     private static Control CreateEntryView()
     {
