@@ -107,7 +107,7 @@ public partial class BillSheetViewModel : MoneySheetViewModel
         // The due date is moved to the day given, replacing the 30-day default that OpenNew set.
         DueDate = Writes.Day(day);
         // The empty inheritance means every field comes from the recurring cost itself.
-        var draft = RecurringCosts.InheritFromRecurring(new RecurringInheritance(null, null, null, null, null, null), cost, purchase: false);
+        var draft = RecurringCosts.InheritFromRecurring(new RecurringInheritance(null, null, null, null, null, null), cost, split: false);
         Company = draft.CompanyTitle ?? "";
         Area = draft.AreaTitle ?? "";
         Category = CategoryOf(draft.Category);

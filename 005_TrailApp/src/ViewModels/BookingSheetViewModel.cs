@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using Trail.Data;
 using Trail.Engine.Ledger;
 using Trail.Engine.Travel;
+using Trail.Engine.Travel.Costs;
 using Trail.Sync;
 using TrailApp.Localization;
 
@@ -66,6 +67,68 @@ public partial class BookingSheetViewModel : TravelSheet, IDocumentHolder
 
     /// <summary>The first attachment's path, or empty.</summary>
     public string DocumentPath => Documents.FirstOrDefault()?.Path ?? "";
+
+    /// <summary>
+    /// Opens the sheet on a booking of the trip, or on a new one: blank, or drawn from the cost
+    /// estimate it books. The link to its payment is looked up once the sheet is open.
+    /// </summary>
+    public void Open(TravelContext context, Trip trip, TravelBooking? booking = null, ItemEstimate? catalog = null)
+    {
+        Context = context;
+        _trip = trip;
+        _path = booking?.Path;
+        _uid = booking is null ? null : context.Travel.Ids.GetValueOrDefault(booking.Path);
+        _title = booking?.Title ?? "";
+        _posting = booking?.Posting;
+        IsNew = booking is null;
+        Heading = booking?.Title ?? trip.Title;
+        Message = "";
+        IsChoosingPayment = false;
+        PaymentFilter = "";
+
+        Fill(Categories, Enum.GetValues<BookingCategory>().Select(c => new TravelChoice(TravelVocabulary.Word(c), TravelWords.Category(c))));
+        Fill(Statuses, Enum.GetValues<BookingStatus>().Select(s => new TravelChoice(TravelVocabulary.Word(s), TravelWords.BookingState(s))));
+        // The first payer carries no value: nobody named.
+        Fill(Payers, new[] { new TravelChoice(null, Loc.T("trips.none")) }.Concat(trip.PersonTitles.Select(p => new TravelChoice(p, p))));
+        Fill(Suppliers, context.Companies);
+        Fill(PlaceTitles, context.Board.Cities.Select(c => c.Title).Concat(context.Board.Places.Select(p => p.Title))
+            .Distinct().Order(StringComparer.CurrentCulture));
+        Fill(Currencies, context.Currencies);
+
+        var category = booking?.Category ?? catalog?.Category ?? BookingCategory.Other;
+        var status = booking?.Status ?? BookingStatus.Booked;
+        Category = Categories.First(c => c.Value == TravelVocabulary.Word(category));
+        Status = Statuses.First(s => s.Value == TravelVocabulary.Word(status));
+        TitleText = booking?.Title ?? catalog?.Label.Text(TravelWords.EstimateWords) ?? "";
+        Supplier = booking?.SupplierTitle ?? "";
+        PlaceTitle = booking?.PlaceTitle ?? "";
+        Date = Writes.Day(booking?.Date);
+        AmountText = AmountText(booking?.Amount ?? catalog?.Amount);
+        Currency = booking?.Currency ?? catalog?.Currency ?? trip.Currency ?? "";
+        Reference = booking?.Reference ?? catalog?.Reference ?? "";
+        Payer = Payers.FirstOrDefault(p => p.Value is not null && p.Value == booking?.PayerTitle) ?? Payers[0];
+        // A line with nobody named is shared by everyone, so every traveller starts ticked.
+        var named = booking?.ForTitles ?? catalog?.Persons ?? [];
+        Fill(For, trip.PersonTitles.Select(p => new Tick(p, named.Count == 0 || named.Contains(p))));
+        Replaces = catalog is null ? "" : Loc.T("trips.replacesEstimate", catalog.Label.Text(TravelWords.EstimateWords));
+        Documents.Clear();
+        if (booking?.DocumentPath is { Length: > 0 } document) Documents.Add(DocumentItem.Of(document));
+        AddDocumentCommand.NotifyCanExecuteChanged();
+        ShowLink(null);
+
+        // Taken after every field is filled, so Save sends only what changed since opening.
+        _before = IsNew ? null : Fields();
+        IsOpen = true;
+        if (_posting is not null) Describing = DescribeLinkAsync();
+    }
+
+    /// <summary>Shows the payment the booking is linked to; a link whose payment is gone says so.</summary>
+    private void ShowLink(TripPayment? payment)
+    {
+        IsLinked = _posting is not null;
+        LinkedPayment = payment is not null ? Row(payment) is var row ? $"{row.Title} · {row.Detail} · {row.Amount}" : ""
+            : _posting is not null ? Loc.T("costs.paymentGone") : "";
+    }
 
     /// <summary>The payment this booking is linked to, if any, and whether it still exists.</summary>
     private async Task DescribeLinkAsync()

@@ -117,8 +117,8 @@ public partial class BudgetLineViewModel : ObservableObject {
                 Note      = Note.Trim(),
                 Overrides = Overrides.Where(o => PostingSheetViewModel.ParseAmount(o.Text) is not null)
                     .ToDictionary(o => o.Month, o => Balances.RoundCents(PostingSheetViewModel.ParseAmount(o.Text)!.Value)),
+                Via = Via.Account.Number == 0 ? null : Via.Account.Number,
             };
-            line.Via = Via.Account.Number == 0 ? null : Via.Account.Number;
             return line;
         }
     }

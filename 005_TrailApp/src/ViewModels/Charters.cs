@@ -95,7 +95,7 @@ public record BillRow(Stored<Trail.Engine.Money.Bill> Stored, Trail.Engine.Money
     /// <summary>
     /// Paid can be marked or changed in every state except void, including when already paid.
     /// </summary>
-    public bool CanMarkPaid => State != Trail.Engine.Money.BillStatus.Void;
+    public bool CanMarkPaid => State != Trail.Engine.Money.BillStatus.Cancelled;
     public string PaidAction => IsPaid ? Loc.T("money.changePaid") : Loc.T("money.markPaid");
     public bool HasDocument => Document is not null;
 }

@@ -25,7 +25,7 @@ public partial class DevicesViewModel : ViewModelBase
     }
 
     public DevicesViewModel(Func<Workspace?> space, bool isSafe = false)
-        : this(space, isSafe ? SealedKind.Safe : SealedKind.Normal)
+        : this(space, isSafe ? SealedKind.Safe : SealedKind.None)
     {
     }
 
@@ -79,7 +79,7 @@ public partial class DevicesViewModel : ViewModelBase
     /// clé de secours, son propre vocabulaire, et les contrôles qui ne peuvent
     /// pas survenir dans un compte normal.
     /// </summary>
-    public bool IsSealed => Kind != SealedKind.Normal;
+    public bool IsSealed => Kind != SealedKind.None;
 
     private readonly Func<Workspace?> _space;
 
@@ -214,9 +214,9 @@ public partial class DevicesViewModel : ViewModelBase
                             IsOwner && !thisOne,
                             remove: new RelayCommand(() => Remove(d.Id)),
                             memberRole: member.Role,
-                            levelAt: Household.Lower(member.Role, d.Role),
-                            ownerView: IsOwner,
-                            setLevel: role => SetDeviceRole(d.Id, role, member.Role));
+                            role: Household.Lower(member.Role, d.Role),
+                            canChange: IsOwner,
+                            change: role => SetDeviceRole(d.Id, role, member.Role));
                     })],
                     role => SetMemberRole(member.Id, role)));
             List<MemberChoice> choices = [.. trusted.Members.Select(m => new MemberChoice(m.Id, m.Name))];
@@ -365,6 +365,30 @@ public partial class DevicesViewModel : ViewModelBase
             Problems.Log(ex);
             return false;
         }
+    }
+
+    /// <summary>Shows the copy state this Load read; dropped when a newer Load has started since.</summary>
+    private async Task LoadCopyAsync(int load)
+    {
+        (CopyManifest? Own, OfferedCopy? Offered, bool Needs) state;
+        try
+        {
+            state = await Task.Run(ReadCopyStateAsync);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Problems.Log(ex);
+            return;
+        }
+        if (load != _loads) return;
+        _copy = state.Offered ?? _copy;
+        CanOfferCopy = Space.Device.Status is DeviceStatus.Owner or DeviceStatus.Editor;
+        OwnCopyText = state.Own is null ? "" : Loc.T("devices.copy.offered");
+        WantsCopy = state.Needs;
+        TakeCopyText = state.Offered is null ? "" : Loc.T("devices.copy.offeredFor", state.Offered.DeviceName);
+        ShowTakeCopy = state.Needs && state.Offered is not null;
+        CanRetakeCopy = !state.Needs && state.Offered is not null;
+        RetakeCopyText = TakeCopyText;
     }
 
     /// <summary>L’état des copies, lu en une fois : la mienne, celle offerte,
@@ -748,8 +772,8 @@ public partial class DevicesViewModel : ViewModelBase
             : RecoveryCodePdf(RecoveryCodeShown, Space.Device.Profile.SharedFolder);
         string? saved = await picker.SaveFileAsync(
             title: health ? Loc.T("health.print.title") : Loc.T("safe.print.title"),
-            suggestedFileName: health ? Loc.T("health.print.file") : Loc.T("safe.print.file"),
-            data: pdf,
+            suggestedName: health ? Loc.T("health.print.file") : Loc.T("safe.print.file"),
+            content: pdf,
             kind: SaveKind.Pdf);
         if (saved is not null)
             Message = Loc.T("safe.print.saved", saved);

@@ -29,11 +29,11 @@ public sealed record RepeatChoice(string? Rule, string Label)
         var l = new List<RepeatChoice>
         {
             new(null, Loc.T("edit.repeat.none")),
-            new(new TaskRepeat("day", 1).ToString(), Loc.T("edit.repeat.day")),
-            new(new TaskRepeat("week", 1).ToString(), Loc.T("edit.repeat.week")),
-            new(new TaskRepeat("week", 2).ToString(), Loc.T("edit.repeat.2weeks")),
-            new(new TaskRepeat("month", 1).ToString(), Loc.T("edit.repeat.month")),
-            new(new TaskRepeat("year", 1).ToString(), Loc.T("edit.repeat.year")),
+            new(new TaskRepeat("day", 1, false).ToString(), Loc.T("edit.repeat.day")),
+            new(new TaskRepeat("week", 1, false).ToString(), Loc.T("edit.repeat.week")),
+            new(new TaskRepeat("week", 2, false).ToString(), Loc.T("edit.repeat.2weeks")),
+            new(new TaskRepeat("month", 1, false).ToString(), Loc.T("edit.repeat.month")),
+            new(new TaskRepeat("year", 1, false).ToString(), Loc.T("edit.repeat.year")),
         };
         // Null and empty own rules add nothing; a rule equal to a preset string is not added
         // twice.

@@ -175,7 +175,7 @@ public partial class FoodViewModel : ViewModelBase
 		// caller then runs Build once the filters are settled.
 		if (_building) return;
 		var filter = new MealFilter(Search, Diet?.Value ?? "", Tag?.Value ?? "", FavoritesOnly, NeverEaten,
-			Enum.TryParse<MealSort>(Sort?.Value, out var sort) ? sort : MealSort.Eaten);
+			Enum.TryParse<MealSort>(Sort?.Value, out var sort) ? sort : MealSort.LastEaten);
 		var meals = FoodViews.Gallery(_food.Board, _eating, filter);
 		Cards.Clear();
 		foreach (var meal in meals) Cards.Add(CardOf(meal));

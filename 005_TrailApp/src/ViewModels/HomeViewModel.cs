@@ -68,7 +68,7 @@ public partial class HomeViewModel : ViewModelBase
             .Select(r => new { r.Path, r.Json })
             .ToListAsync();
         var bills = BillDue.Unpaid(billRows.Select(r => (r.Path, r.Json)));
-        var tasksAll = (await CalendarReads.TasksAsync(db)).Select(t => t.Line).ToList();
+        var tasksAll = (await CalendarReads.TasksAsync(db)).Select(t => t.Task).ToList();
 
         var trips = await Stores.TripsAsync(db, AppServices.Today);
 
@@ -88,8 +88,8 @@ public partial class HomeViewModel : ViewModelBase
 
         Tasks.Clear();
         if (ShowsPlan)
-            foreach (var (line, late) in agenda.Overdue.Select(t => (t, true))
-                .Concat(agenda.DueToday.Select(t => (t, false)))
+            foreach (var (line, late) in agenda.Overdue.Select(t => (t, late: true))
+                .Concat(agenda.DueToday.Select(t => (t, late: false)))
                 .OrderBy(x => Trail.Engine.Plan.TaskList.PriorityRank(x.t), Comparer<int>.Default)
                 .ThenBy(x => x.late ? 0 : 1, Comparer<int>.Default)
                 .ThenBy(x => x.t.Scheduled ?? x.t.Due ?? x.t.Day, StringComparer.Ordinal)

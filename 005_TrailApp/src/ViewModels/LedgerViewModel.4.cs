@@ -40,9 +40,9 @@ public partial class LedgerViewModel : ViewModelBase
 
     public event Action<string>? OpenTrip;
 
-    public string From => Range().Start;
+    public string From => Range().From;
 
-    public string To => Range().End;
+    public string To => Range().To;
 
     [RelayCommand]
     private void EditRates()
@@ -240,14 +240,14 @@ public partial class LedgerViewModel : ViewModelBase
     private void OpenChartImport()
     {
         if (CanManageAccounts)
-            ChartImport.Open(_ledger!, template: false);
+            ChartImport.Open(_ledger!, withTemplate: false);
     }
 
     [RelayCommand]
     private void OpenChartTemplate()
     {
         if (CanManageAccounts)
-            ChartImport.Open(_ledger!, template: true);
+            ChartImport.Open(_ledger!, withTemplate: true);
     }
 
     [RelayCommand]

@@ -187,11 +187,14 @@ public partial class LedgerViewModel : ViewModelBase
         // The chart is rebuilt from scratch. The currently selected account's rows are marked in
         // each section.
         Sections.Clear();
-        void add(AccountKind kind, ReportSection section, decimal total)
+        // Every account a group holds, those of its subgroups too, in the order the report has them.
+        static IEnumerable<ReportAccount> accounts(ReportGroup group) =>
+            group.Accounts.Concat(group.Children.SelectMany(accounts));
+        void add(AccountKind kind, ReportGroup section, decimal total)
         {
             Sections.Add(new ChartSection(
-                Loc.T($"section.{kind}"), section.Rows.Count, total,
-                section.Rows.Select(r => new ChartRow(r, r.Account.Number == selectedNumber)).ToList()));
+                Loc.T($"section.{kind}"), Formats.Money(total),
+                accounts(section).Select(r => new ChartRow(r.Account, r.Amount) { IsSelected = r.Account.Number == selectedNumber }).ToList()));
         }
         add(AccountKind.Asset, sheet.Assets, sheet.AssetTotal);
         add(AccountKind.Liability, sheet.Liabilities, sheet.LiabilityTotal);
@@ -240,8 +243,8 @@ public partial class LedgerViewModel : ViewModelBase
             // A year counts as missing only after its own photos, a covering account's photos and
             // the not-needed flag are all weighed, along with today's date.
             bool due = StatementRules.YearMissing(y, AppServices.Today, StatementRules.YearAsks(_ledger.Postings, account, y), own.Count > 0, covering.Count > 0, notNeeded);
-            StatementYears.Add(new StatementYearRow(account.Number, title, y, income, own, cover, covering, due, choices, CanEdit, ReloadStatementsAsync,
-                message => StatementMessage = message, notNeeded));
+            StatementYears.Add(new StatementYearRow(account.Number, title, y, own, CanEdit, ReloadStatementsAsync,
+                message => StatementMessage = message, cover, choices, income, notNeeded));
         }
 
         // Whether the account keeps no statements at all.

@@ -187,6 +187,12 @@ public partial class LedgerViewModel : ViewModelBase
             Plain(budgetMonth.PlannedTotal), Plain(budgetMonth.ActualTotal), Plain(budgetMonth.Variance), _home);
     }
 
+    /// <summary>Whether a budget is there to export.</summary>
+    [ObservableProperty] public partial bool CanExportBudget { get; set; }
+
+    /// <summary>Whether the budget's export or import is offered at all.</summary>
+    [ObservableProperty] public partial bool HasBudgetExchange { get; set; }
+
     /// <summary>One flow group with its accounts, and the groups under it.</summary>
     private void FlowRows(RollingGroup group, string name, int level, int closed)
     {

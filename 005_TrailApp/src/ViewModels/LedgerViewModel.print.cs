@@ -45,6 +45,69 @@ public partial class LedgerViewModel
             [.. months.Prepend(opening).Select(v => v < 0)]);
     }
 
+    /// <summary>A figure turned by the sign its section is shown with.</summary>
+    private static decimal Signed(decimal value, int sign) => value * sign;
+
+    /// <summary>A figure as the sheet prints it; with <paramref name="blankZero"/> a zero prints empty.</summary>
+    private static string Amount(decimal value, bool blankZero) => blankZero && value == 0 ? "" : Formats.Money(value);
+
+    /// <summary>
+    /// The anchor year's budget as the sheet prints it: each group's months, forecast, plan and
+    /// variance, the result, and the balances' groups; none while the year has no budget.
+    /// </summary>
+    private BudgetSheet? BudgetSheetOf()
+    {
+        if (CurrentBudget() is not { } stored) return null;
+        var budget = stored.Budget;
+        var lastYear = _budgets.FirstOrDefault(b => Budget.BudgetYearOf(b.Budget) == Anchor.Year - 1)?.Budget;
+        var year = RollingYears.RollingYear(budget.Lines, _ledger.Accounts, _ledger.Postings, Anchor.Year, budget.ClosedThrough,
+            new RollingYearOptions
+            {
+                Convert = Convert,
+                Via = budget.Via,
+                Previous = lastYear is null ? null : new PreviousBudgetYear(lastYear.Lines, lastYear.ClosedThrough, lastYear.Via),
+            });
+
+        var flows = new List<BudgetFlowRow>();
+        void Flow(RollingGroup group, string label, int depth, BudgetRowKind kind)
+        {
+            flows.Add(FlowGroupRow(group, 1, depth, kind, label));
+            foreach (var child in group.Children) Flow(child, child.Name, depth + 1, BudgetRowKind.Group);
+        }
+        Flow(year.Income, Loc.T("section.Income"), 0, BudgetRowKind.Section);
+        Flow(year.Expense, Loc.T("section.Expense"), 0, BudgetRowKind.Section);
+        var result = year.Result;
+        decimal[] resultTotals = [result.ForecastTotal, result.PlanTotal, result.Variance];
+        flows.Add(new BudgetFlowRow(BudgetRowKind.Result, Loc.T("ledger.result"), 0, [],
+            [.. result.Forecast.Select(v => Amount(v, false))],
+            Amount(resultTotals[0], false), Amount(resultTotals[1], false), Amount(resultTotals[2], false),
+            [.. result.Forecast.Concat(resultTotals).Select(v => v < 0)]));
+
+        var balances = new List<BudgetBalanceRow>();
+        void Balance(RollingBalanceGroup group, string label, int depth, BudgetRowKind kind)
+        {
+            balances.Add(BalanceGroupRow(group, 1, depth, kind, label));
+            foreach (var child in group.Children) Balance(child, child.Name, depth + 1, BudgetRowKind.Group);
+        }
+        Balance(year.Assets, Loc.T("section.Asset"), 0, BudgetRowKind.Section);
+        Balance(year.Liabilities, Loc.T("section.Liability"), 0, BudgetRowKind.Section);
+
+        var title = Loc.T("ledger.budgetHeading", Anchor.Year);
+        return new BudgetSheet(title,
+            [Loc.T("ledgerSheet.currency", _home)],
+            [.. Enumerable.Range(1, 12).Select(m => Formats.MonthShort(new DateOnly(Anchor.Year, m, 1)))],
+            year.ClosedThrough,
+            year.OpeningProjected,
+            new BudgetSheetLabels(Loc.T("ledgerSheet.budget.flows"), Loc.T("ledgerSheet.budget.balances"),
+                Loc.T("ledgerSheet.budget.opening"), Loc.T("ledgerSheet.budget.total"), Loc.T("ledgerSheet.budget.plan"),
+                Loc.T("ledgerSheet.budget.variance"), Loc.T("ledgerSheet.budget.actual"), Loc.T("ledgerSheet.budget.planned")),
+            flows,
+            balances,
+            year.StrayLines.Count > 0 ? [Loc.T("ledger.strayLines", string.Join(", ", year.StrayLines))] : [],
+            [],
+            Footer(_rateTable.Count > 0));
+    }
+
     /// <summary>Save the active sheet as a PDF.</summary>
     [RelayCommand]
     private async Task SavePdf()

@@ -80,7 +80,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 				// clears ChosenTarget and suggests a title. So the saved target must be chosen
 				// after this line, and the lookup below can find it in the freshly loaded _appAll.
 				ModuleIndex = AppModules.ToList().FindIndex(m => m.Module == module);
-				if (parsed.Kind != AppLinkKind.Picker)
+				if (parsed.Kind != AppLinkKind.Module)
 					ChosenTarget = _appAll.FirstOrDefault(t => t.Url == inApp.Url.Trim())
 						?? new AppTarget(inApp.Url.Trim(), inApp.Title);
 			}

@@ -33,6 +33,9 @@ public partial class OverrideCell : ObservableObject
     public string Name { get; }
     private Action _changed;
 
+    /// <summary>Whether the cell holds an amount that reads, and so overrides its month.</summary>
+    public bool Hit => PostingSheetViewModel.ParseAmount(Text) is not null;
+
 
     /// <summary>
     /// Fires on every change of text after construction; the first text is set through the field

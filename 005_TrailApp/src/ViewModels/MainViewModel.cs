@@ -63,7 +63,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         if (AppTargets.ModuleOf(link) is { } module && Modules.Any(m => m.Module == module))
             return link.Kind switch
             {
-                AppLinkKind.Day => TripPathOf(link) is not null,
+                AppLinkKind.Trip => TripPathOf(link) is not null,
                 AppLinkKind.Contact => Guid.TryParse(link.Key, out var uid)
                                         && People.All.Any(c => c.Uid == uid),
                 _ => true,
@@ -79,7 +79,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         if (!((IAppTargets)this).Has(link)) return false;
         switch (link.Kind)
         {
-            case AppLinkKind.Day:
+            case AppLinkKind.Trip:
                 // Has has already resolved this path to a trip, so Select receives a non-null path
                 // here.
                 Trips.Select(TripPathOf(link));
@@ -753,7 +753,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
     /// <summary>Why the open module is only read, or empty.</summary>
     public string ReadOnlyText
         => Licences.FeatureOf(Current) is { } feature
-           && Licence.Verdict?.For(feature) is { } verdict
+           && Licence.Verdict?.Verdicts.GetValueOrDefault(feature) is { } verdict
            && verdict.Reason != ReadOnlyReason.None
             ? Loc.T($"licence.readOnly.{verdict.Reason}")
             : "";
@@ -917,15 +917,16 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         var item = result.Item;
         switch (item.Target)
         {
-            case SearchTarget.Calendar:
+            case SearchTarget.Today:
                 await Plan.GoToAsync(item.Key);
                 Current = Module.Plan;
                 break;
             case SearchTarget.Note:
+            case SearchTarget.Project:
                 Para.Highlight(item.Key);
                 Current = Module.Para;
                 break;
-            case SearchTarget.Money:
+            case SearchTarget.Account:
                 // Money keys are integers written with the invariant culture, so they parse the
                 // same under any UI culture.
                 Ledger.Select(int.Parse(item.Key, System.Globalization.CultureInfo.InvariantCulture));
@@ -996,11 +997,11 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
     {
         var link = AppLink.Parse(url);
         if (link is null) return false;
-        // Shopping-list links and links carrying a trip uid go through OpenTarget. That returns
+        // Module links and links carrying a trip uid go through OpenTarget. That returns
         // false for a module that is hidden or a trip that cannot be found.
-        if (link.Kind is AppLinkKind.ShoppingList || link.TripId is not null)
+        if (link.Kind is AppLinkKind.Module || link.TripId is not null)
             return OpenTarget(link);
-        if (link.Kind == AppLinkKind.Day)
+        if (link.Kind == AppLinkKind.Trip)
         {
             Trips.Select(link.Key);
             Current = Module.Trips;

@@ -86,7 +86,7 @@ public partial class MealDashboardViewModel : ObservableObject
         var top = FoodDashboard.MostEaten(eating);
         if (top is not null)
         {
-            MostEaten = top.Value.MealTitle;
+            MostEaten = top.Value.Title;
             MostEatenCount = Loc.T("food.dash.times", top.Value.Count);
         }
         else

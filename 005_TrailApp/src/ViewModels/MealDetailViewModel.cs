@@ -141,7 +141,7 @@ public partial class MealDetailViewModel : ObservableObject
             // out, while the nutrient rows still follow.
             string energyValue = string.Join(" / ", energy.OfType<string>());
             if (energyValue.Length > 0)
-                Breakdown.Add(new BreakdownRow(Loc.T("food.energy"), energyValue, Sunk: false));
+                Breakdown.Add(new BreakdownRow(Loc.T("food.energy"), energyValue, IsSub: false));
             foreach (Nutrient nutrient in meal.Macronutrients.Concat(meal.Micronutrients))
             {
                 string label = FoodViews.NutrientLabel(nutrient.Name, german);

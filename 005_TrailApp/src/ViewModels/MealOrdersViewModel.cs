@@ -49,7 +49,7 @@ public partial class MealOrdersViewModel : ObservableObject
 
     static string SortLabel(OrderSort sort) => sort switch
     {
-        OrderSort.Delivery => Loc.T("food.orderSort.delivery"),
+        OrderSort.DeliveryDate => Loc.T("food.orderSort.delivery"),
         OrderSort.Supplier => Loc.T("food.orderSort.supplier"),
         OrderSort.Total => Loc.T("food.orderSort.total"),
         _ => Loc.T("food.orderSort.ordered"),
@@ -314,7 +314,7 @@ public partial class MealOrdersViewModel : ObservableObject
         }
         var delivery = _food.Board.Deliveries.FirstOrDefault(d => d.Path == path);
         if (delivery != null)
-            Delivery.Open(_food, delivery);
+            Delivery.Open(_food, delivery, null);
     }
 
     [RelayCommand]
@@ -351,7 +351,7 @@ public partial class MealOrdersViewModel : ObservableObject
         // The PDF is built on a worker thread so the UI stays responsive.
         var bytes = await Task.Run(() =>
             Trail.Print.Sheets.InvoicePdf.Pdf(document.Model,
-                SheetFrames.Info(name, cropped: true)));
+                SheetFrames.Info(name, headerFromSecond: true)));
         try
         {
             var saved = await picker.SaveFileAsync(document.Model.DocumentLabel,

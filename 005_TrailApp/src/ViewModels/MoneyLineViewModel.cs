@@ -88,7 +88,7 @@ public partial class MoneyLineViewModel : ObservableObject
         // WeightUnit is set whenever IsWeighed turns true, so it is taken as present here.
         get => IsWeighed
             ? WeightUnit!
-            : ProductWords.Units.First(u => u.Value == ProductUnit.Pieces);
+            : ProductWords.Units.First(u => u.Value == ProductUnit.Piece);
         [param: System.Diagnostics.CodeAnalysis.AllowNull]
         set
         {
@@ -98,7 +98,7 @@ public partial class MoneyLineViewModel : ObservableObject
             }
             // Pieces means a count; any other unit is a weight, and choosing it both sets the unit
             // and opens weighing.
-            if (value.Value == ProductUnit.Pieces)
+            if (value.Value == ProductUnit.Piece)
             {
                 IsWeighed = false;             // quantity counts instead of weight
             }
@@ -170,6 +170,12 @@ public partial class MoneyLineViewModel : ObservableObject
 
     /// <summary>What the linked product is, for the line.</summary>
     [ObservableProperty, NotAnEditAttribute] public partial string ProductText { get; set; } = "";
+    /// <summary>Whether the line names a product of the book; Described raises it with the product.</summary>
+    public bool IsLinked => Product is not null;
+
+    /// <summary>Whether the line can be written: it has an account and an amount.</summary>
+    public bool Complete => Account is not null && Amount is not null;
+
 
     /// <summary>
     /// A product can only be made from a named, unlinked line whose owner handles Picked.

@@ -24,7 +24,7 @@ public partial class MoneyViewModel
     {
         // False tells the caller nothing opened because the screen may not write.
         if (!CanEdit) return false;
-        PurchaseSheet.OpenFromReceipt(_context, draft);
+        PurchaseSheet.OpenFromReceipt(_context, draft, null);
         return true;
     }
 

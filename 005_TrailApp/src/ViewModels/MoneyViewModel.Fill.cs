@@ -311,7 +311,7 @@ public partial class MoneyViewModel
                 string.Join(" · ", detail),
                 Formats.Money(purchase.Amount ?? Trail.Engine.Money.Purchases.ComputedTotalOf(purchase), purchase.Currency),
                 Categories.Label(purchase.Category),
-                shown == PurchaseShownStatus.Personal ? "" : Categories.Status(shown),
+                shown == PurchaseShownStatus.Ordered ? "" : Categories.Status(shown),
                 Trail.Engine.Money.Purchases.TotalsDisagree(purchase))
             {
                 // A meal order row opens in shopping through EditPurchase, even when the screen

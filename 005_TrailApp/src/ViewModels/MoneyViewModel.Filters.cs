@@ -139,8 +139,8 @@ public partial class MoneyViewModel
             string cheapest =
                 best is null ? "" :
                 _context.ShopOff(best.Value.Offer.Company) is { } off
-                    ? Loc.T("product.cheapestAfterShop", ProductWords.PerUnit(best.Value.Perunit, best.Value.Package, best.Value.Offer.Currency ?? _context.Home), best.Value.Offer.Company, off.ToString("0.##", Loc.Culture))
-                    : Loc.T("product.cheapest", ProductWords.PerUnit(best.Value.Perunit, best.Value.Package, best.Value.Offer.Currency ?? _context.Home), best.Value.Offer.Company);
+                    ? Loc.T("product.cheapestAfterShop", ProductWords.PerUnit(best.Value.PerUnit, best.Value.Package, best.Value.Offer.Currency ?? _context.Home), best.Value.Offer.Company, off.ToString("0.##", Loc.Culture))
+                    : Loc.T("product.cheapest", ProductWords.PerUnit(best.Value.PerUnit, best.Value.Package, best.Value.Offer.Currency ?? _context.Home), best.Value.Offer.Company);
 
             // The sellers column names each company once, whatever its case.
             return new ProductRow(

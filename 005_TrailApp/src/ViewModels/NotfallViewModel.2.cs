@@ -66,7 +66,7 @@ public partial class NotfallViewModel : ViewModelBase
 
     /// Welcher Bereich gezeigt wird; `null` ist alle.
     [ObservableProperty]
-    private string? _filterKey = NotfallRules.Key(NotfallSection.Contact);
+    private string? _filterKey = NotfallRules.Key(NotfallSection.First);
 
     /// Tritt ein, sobald sich der Inhalt geändert hat.
     public event Action? Changed;
@@ -113,7 +113,7 @@ public partial class NotfallViewModel : ViewModelBase
     /// wird, sonst alle.
     public void ShowFirst()
     {
-        var first = NotfallRules.Key(NotfallSection.Contact);
+        var first = NotfallRules.Key(NotfallSection.First);
         // The first area is also kept while editing, so new entries can be added to it even when
         // it is empty.
         FilterKey = _entries.Any(e => AreaOf(e).Key == first) || IsEditing ? first : null;
@@ -203,7 +203,7 @@ public partial class NotfallViewModel : ViewModelBase
 
     [RelayCommand]
     private void NewEntry(NotfallSectionView? section) =>
-        Editor.OpenNew(section?.Area.Key ?? FilterKey ?? NotfallRules.Key(NotfallSection.Contact));
+        Editor.OpenNew(section?.Area.Key ?? FilterKey ?? NotfallRules.Key(NotfallSection.First));
 
     [RelayCommand]
     private void NewArea() => AreaEditor.OpenNew();

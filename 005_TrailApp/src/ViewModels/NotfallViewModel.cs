@@ -64,7 +64,7 @@ public partial class NotfallEntryRow : ObservableObject
         // Documents are built once from the entry's paths at construction; a changed path list
         // needs a new row.
         items.AddRange(entry.DocumentPaths.Select(p => DocumentItem.In(space, p)));
-        Documents = new BulkObservableCollection<DocumentItem>(items);
+        Documents = items;
         CanEdit = canEdit;
     }
 

@@ -7,7 +7,7 @@ namespace TrailApp.ViewModels;
 /// One card the way the library reads it: the row behind it (with its title), its
 /// picture, the lead line, and what comes under as real content.
 /// </summary>
-public sealed record ParaCard(ParaRow Row, PictureView? Picture, string? Line, string? Under)
+public sealed record ParaCard(ParaRow Row, PictureView? Picture, string? Line, string? Under = null)
 {
     public string Title => Row.Title;
     public bool Archived => Row.Archived;

@@ -76,6 +76,23 @@ public abstract partial class ParaRow : ObservableObject
 public sealed partial class ProjectRow : ParaRow
 {
     public override ParaFamily Family => ParaFamily.Project;
+
+    /// <summary>The row for a project: its status, its finish or deadline, and how many tasks it still has open.</summary>
+    public ProjectRow(Guid uid, ParaProject project, string? areaTitle, int openTasks)
+        : base(uid, project.Path, project.Title, project.Archived)
+    {
+        Project = project;
+        AreaTitle = areaTitle;
+        StatusText = ParaWords.Status(project.Note.Status);
+        // A completed project shows when it finished; the date stands in for the word.
+        IsFinishedDate = project.Note.Completed is { Length: > 0 };
+        Trailing = IsFinishedDate ? Loc.T("para.completedOn", Formats.Date(project.Note.Completed)) : "";
+        Meta = ParaWords.Meta(project.Note.Priority, project.Note.Deadline);
+        OpenTasks = openTasks;
+        OpenText = openTasks.ToString(Loc.Culture);
+        Tasks = [];
+        Picture = ParaCard.PictureOf(project.Note.Image);
+    }
     public ParaProject Project { get; }
     public string? AreaTitle { get; }
     public string StatusText { get; }                  // configured label, or the word itself
@@ -99,6 +116,18 @@ public sealed partial class ProjectRow : ParaRow
 public sealed class GoalNode : ParaRow
 {
     public override ParaFamily Family => ParaFamily.Goal;
+
+    /// <summary>The node for a goal, with the status groups its projects stand under.</summary>
+    public GoalNode(Guid uid, ParaGoal goal, IReadOnlyList<StatusGroupNode> groups)
+        : base(uid, goal.Path, goal.Title, goal.Archived)
+    {
+        Goal = goal;
+        StatusText = ParaWords.Status(goal.Note.Status);
+        IsFinishedDate = goal.Note.Achieved is { Length: > 0 };
+        Trailing = IsFinishedDate ? Loc.T("para.achievedOn", Formats.Date(goal.Note.Achieved)) : "";
+        AreaText = goal.Note.AreaTitle ?? "";
+        Groups = groups;
+    }
     public ParaGoal Goal { get; }
     public string StatusText { get; }
     public string Trailing { get; }
@@ -111,6 +140,13 @@ public sealed class GoalNode : ParaRow
 public sealed class ResourceRow : ParaRow
 {
     public override ParaFamily Family => ParaFamily.Resource;
+
+    public ResourceRow(Guid uid, ParaResource resource)
+        : base(uid, resource.Path, resource.Title, resource.Archived)
+    {
+        Resource = resource;
+        Topic = resource.Note.Topic;
+    }
     public ParaResource Resource { get; }
     public string? Topic { get; }
 }
@@ -121,6 +157,17 @@ public sealed class ResourceRow : ParaRow
 public sealed class AreaNode : ParaRow
 {
     public override ParaFamily Family => ParaFamily.Area;
+
+    /// <summary>An area's node, or with no area the <c>Unassigned</c> group under its own title.</summary>
+    public AreaNode(Guid? uid, ParaArea? area, string title, IReadOnlyList<GoalNode> goals,
+        IReadOnlyList<StatusGroupNode> direct, IReadOnlyList<ResourceRow> resources)
+        : base(uid ?? Guid.Empty, area?.Path ?? "", title, area?.Archived ?? false)
+    {
+        Area = area;
+        Goals = goals;
+        Direct = direct;
+        Resources = resources;
+    }
     /// The Area behind a card; null for the <c>Unassigned</c> group.
     public ParaArea? Area { get; }
     /// <summary>

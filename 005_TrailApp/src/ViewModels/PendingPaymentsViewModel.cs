@@ -13,6 +13,26 @@ namespace TrailApp.ViewModels;
 /// <summary>One row of the pending-payments panel - the match, and whether it's ticked to be marked.</summary>
 public partial class PendingRowViewModel : ObservableObject
 {
+    /// <summary>A payment as the panel lists it, beside the Bill it matched, if any.</summary>
+    public PendingRowViewModel(PendingMatch match, Guid? billUid)
+    {
+        Match = match;
+        BillUid = billUid;
+        var payment = match.Payment;
+        Date = Formats.Date(payment.Date);
+        Text = payment.Text;
+        Kind = payment.Kind;
+        Amount = Formats.Money(payment.Amount, payment.Currency);
+        Status = Loc.T($"pending.{match.Kind}");
+        Detail = match.Bill is { } bill ? bill.CompanyTitle ?? bill.Title : "";
+        // Only a payment that found its one open Bill is marked: the rest are shown, not written.
+        CanMark = billUid is not null && match.Kind is PendingMatchKind.Paid or PendingMatchKind.OutsideExpected;
+        isMarked = CanMark;
+    }
+
+    /// <summary>Whether marking this row pays a Bill.</summary>
+    public bool CanMark { get; }
+
     public PendingMatch Match { get; }
 
     /// <summary>The Uid of the matched Bill. It's null where the payment matched no Bill.</summary>

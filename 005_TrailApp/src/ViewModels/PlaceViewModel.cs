@@ -34,7 +34,7 @@ public sealed record PlaceFact(string Label, string Value);
 ///     The file is resolved here, so the view binds to a path and a string
 ///     and the XAML itself carries no conversion.
 /// </remarks>
-public sealed record PictureView(string? Path, string? Caption)
+public sealed record PictureView(string? Path, string? Caption = null)
 {
     /// <summary>The image's file, or <c>null</c> when none is set.</summary>
     public string? File

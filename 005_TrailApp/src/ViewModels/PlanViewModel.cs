@@ -325,7 +325,7 @@ public partial class PlanViewModel : ViewModelBase
                 ScheduleBands.Add(new ScheduleBand(Loc.T($"plan.band.{band}"),
                     [.. Schedule.Where(e =>
                         e.Entry.Start.Length > 0 && DayBands.BandOf(e.Entry.Start) == band)])
-                { IsLunch = band == DayBand.Midday });
+                { IsLunch = band == DayBand.Lunch });
         }
 
         Tasks.Clear();
@@ -335,7 +335,7 @@ public partial class PlanViewModel : ViewModelBase
         Deadlines.Clear();
         foreach (var row in PeriodItems.Deadlines((await Stores.ParaAsync(db)).Board, Day, Day))
             Deadlines.Add(new DeadlineRow(row.Title,
-                Loc.T($"plan.deadline.{(row.Kind == "goal" ? DeadlineKind.Goal : DeadlineKind.Deadline)}"), row.Path));
+                Loc.T($"plan.deadline.{(row.Kind == "goal" ? DeadlineKind.Goal : DeadlineKind.Project)}"), row.Path));
 
         Money.Clear();
         foreach (var row in await MoneyRowsAsync(db, Day, Day)) Money.Add(row);
@@ -384,7 +384,7 @@ public partial class PlanViewModel : ViewModelBase
         WeekLanes.Clear();
         // The lanes are built from the wider read, not the trimmed list, so a booking that starts
         // before Monday still draws as a bar carried in from before.
-        foreach (var lane in Lanes(Runs(around).Week(monday), around))
+        foreach (var lane in Lanes(SpanRuns.Week(Runs(around), monday), around))
             WeekLanes.Add(lane);
 
         await LoadPeriodNoteAsync(db, "week", Iso(monday));
@@ -505,7 +505,7 @@ public partial class PlanViewModel : ViewModelBase
             if (cells.Count != 7) continue;
             // d is the Sunday here, so d minus six days is that row's Monday, the week the lanes
             // are cut to.
-            MonthWeeks.Add(new MonthWeek(cells, Lanes(runs.Week(d.AddDays(-6)), around)));
+            MonthWeeks.Add(new MonthWeek(cells, Lanes(SpanRuns.Week(runs, d.AddDays(-6)), around)));
             cells = new List<MonthCell>();
         }
 
@@ -565,7 +565,7 @@ public partial class PlanViewModel : ViewModelBase
                     item.Record is Bill open && Bills.IsEnteredForPayment(open, today)
                         ? Loc.T("money.statusEntered") : status is null ? null : Loc.T("billStatus." + status),
                     status == BillStatus.Overdue && !(item.Record is Bill open2 && Bills.IsEnteredForPayment(open2, today)),
-                    status == BillStatus.Settled,
+                    status == BillStatus.Paid,
                     KindLabel(item, purchases));
             })];
     }
@@ -789,7 +789,7 @@ public partial class PlanViewModel : ViewModelBase
 
     private static string GroupTitle(TaskGroup group) => group switch
     {
-        TaskGroup.Overdue => Loc.T("plan.tasksLate"),
+        TaskGroup.Late => Loc.T("plan.tasksLate"),
         TaskGroup.Today => Loc.T("plan.tasksToday"),
         TaskGroup.Upcoming => Loc.T("plan.tasksUpcoming"),
         TaskGroup.Undated => Loc.T("plan.tasksUndated"),
@@ -799,7 +799,7 @@ public partial class PlanViewModel : ViewModelBase
     /// <summary>A list row, naming its space and page where that helps.</summary>
     private TaskItem ListItemOf((TaskLine Task, Workspace Space) task, TaskGroup group, bool severalSpaces)
     {
-        var view = TaskViews.Of(task.Task, group == TaskGroup.Overdue);
+        var view = TaskViews.Of(task.Task, group == TaskGroup.Late);
         if (group == TaskGroup.Done) view = view with { When = TaskViews.Finished(task.Task) };
         // A task without a day is named by the page it lives on, its file name without extension.
         var page = task.Task.Day is null && task.Task.Path.Length > 0 ? Path.GetFileNameWithoutExtension(task.Task.Path) : null;

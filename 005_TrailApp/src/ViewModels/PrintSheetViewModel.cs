@@ -123,10 +123,12 @@ public sealed partial class PrintSheetViewModel : ViewModelBase
     /// <summary>The sheet with the trip's pictures, as file paths.</summary>
     private static TripDocument WithPictures(TripDocument sheet, Trip trip)
     {
-        TripDocument copy = sheet with { };
         string? hero = File(trip.Image);
-        copy.Hero = hero is not null ? new TripDocumentPicture(hero) : sheet.Hero;
-        copy.Gallery = trip.Gallery.Select(p => new TripDocumentPicture(File(p.Image), p.Caption)).ToList();
+        TripDocument copy = sheet with
+        {
+            Hero = hero is not null ? new TripDocumentPicture(hero, sheet.Hero?.Caption ?? "") : sheet.Hero,
+            Gallery = trip.Gallery.Select(p => new TripDocumentPicture(File(p.Image), p.Caption)).ToList(),
+        };
         return copy;
     }
 
@@ -134,7 +136,7 @@ public sealed partial class PrintSheetViewModel : ViewModelBase
     public static byte[] Pdf(SheetKind kind, TravelBoard board, Trip trip, string noteBody)
     {
         var words = AppSheetWords.Instance;
-        var settings = new SheetSettings(Currency: "CHF", DateFormat: "");
+        var settings = new SheetSettings(HomeCurrency: "CHF");
         string print = AppServices.Today;
         PdfInfo info = SheetFrames.Info(Loc.T($"print.file.{kind}", trip.Title));
         switch (kind)

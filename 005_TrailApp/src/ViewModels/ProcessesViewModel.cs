@@ -187,7 +187,7 @@ public partial class ProcessesViewModel : ViewModelBase
     {
         // Any failure is logged here, so the task kept in NoteLoading always completes without
         // error.
-        try { await Note.LoadAsync(NoteText.AboutRecord(record), title: title); }
+        try { await Note.LoadAsync(NoteText.AboutRecord(record), "", title); }
         catch (Exception e) { Problems.Log(e); }
     }
     public ObservableCollection<StepColumn> Steps { get; } = new();
@@ -263,7 +263,7 @@ public partial class ProcessesViewModel : ViewModelBase
                 AppIcon = nav?.Icon,
                 AppAccent = nav?.Accent,
                 Reach = to is not null && module is not null && (AppTargets?.Has(to) ?? false)
-                    ? LinkReach.Reached
+                    ? LinkReach.Ok
                     : LinkReach.NotHere,
             };
         }
@@ -314,8 +314,8 @@ public partial class ProcessesViewModel : ViewModelBase
         var number = 0;
         foreach (var step in view.Steps)
             Steps.Add(new StepColumn(++number, step.Step.Title,
-                inputs: [.. step.Inputs.Select(link => ItemOf(link, places, own))],
-                outputs: [.. step.Outputs.Select(link => ItemOf(link, places, own))])
+                Inputs: [.. step.Inputs.Select(link => ItemOf(link, places, own))],
+                Outputs: [.. step.Outputs.Select(link => ItemOf(link, places, own))])
             {
                 Uid = step.Step.Uid,
                 HeldInputs = _data.Links.Count(l => l.Step == step.Step.Uid && l.Side == LinkSide.Input),
@@ -435,7 +435,7 @@ public partial class ProcessesViewModel : ViewModelBase
         }
         // A target that exists but still would not open is put back to unchecked rather than
         // called missing.
-        return await _probe.ThereAsync(target) is true ? LinkReach.Unchecked : LinkReach.Missing;
+        return await _probe.ThereAsync(target) is true ? LinkReach.Unknown : LinkReach.Missing;
     }
 
     /// <summary>Closes the explanation without opening anything; the table beneath is untouched.</summary>
@@ -471,7 +471,7 @@ public partial class ProcessesViewModel : ViewModelBase
     private void Fill(ProcessData data)
     {
         // Hidden processes are left off the tile map but kept in the editing structure.
-        var map = ProcessRules.Map(data, includeHidden: false);
+        var map = ProcessRules.Map(data, withHidden: false);
         var steps = data.Steps.GroupBy(s => s.Process).ToDictionary(g => g.Key, g => g.Select(s => s.Uid).ToHashSet());
         var last = AppSettings.Load().LastProcess;
         Groups.Clear();
@@ -540,7 +540,7 @@ public partial class ProcessesViewModel : ViewModelBase
     /// The first open sheet in this order; at most one is expected open, and any open sheet counts
     /// as unsaved.
     /// </summary>
-    private object? OpenSheet => (object?)GroupSheet ?? ProcessSheet ?? StepsSheet ?? LinkSheet;
+    private object? OpenSheet => (object?)GroupSheet ?? (object?)ProcessSheet ?? (object?)StepsSheet ?? LinkSheet;
 
     public UnsavedChanges Unsaved => _unsaved ??= new(() => OpenSheet, ShutSheets);
     private UnsavedChanges? _unsaved;
@@ -565,7 +565,7 @@ public partial class ProcessesViewModel : ViewModelBase
     /// an ungrouped process is put back with the empty pattern.</summary>
     private void FillStructure(ProcessData data)
     {
-        var map = ProcessRules.Map(data, includeHidden: true);
+        var map = ProcessRules.Map(data, withHidden: true);
         var steps = data.Steps.GroupBy(s => s.Process).ToDictionary(g => g.Key, g => g.Count());
         IReadOnlyList<EditProcessRow> Rows(IReadOnlyList<ProcessItem> processes) => processes.Select((p, i) =>
             new EditProcessRow(p.Uid, p.Title, steps.GetValueOrDefault(p.Uid), p.Hidden, i == 0, i == processes.Count - 1)).ToList();
@@ -574,7 +574,7 @@ public partial class ProcessesViewModel : ViewModelBase
         for (var g = 0; g < map.Groups.Count; g++)
             Structure.Add(new EditGroupRow(map.Groups[g].Group.Uid, map.Groups[g].Group.Title, Rows(map.Groups[g].Processes), g == 0, g == map.Groups.Count - 1));
         if (map.Ungrouped.Count > 0)
-            Structure.Add(new EditGroupRow(Guid.Empty, Loc.T("processes.ungrouped"), Rows(map.Ungrouped), FirstGroup: true, LastGroup: true));
+            Structure.Add(new EditGroupRow(Guid.Empty, Loc.T("processes.ungrouped"), Rows(map.Ungrouped), IsFirst: true, IsLast: true));
     }
 
     private async Task<bool> ChangeAsync(Func<ProcessEditor, Task> change, Action<string> say)
@@ -641,7 +641,7 @@ public partial class ProcessesViewModel : ViewModelBase
         var group = _data.Groups.FirstOrDefault(g => g.Uid == row.Uid);
         if (group is null) return;
         // The group's own processes, in the order the map shows them, offered as templates.
-        var showing = ProcessRules.Map(_data, includeHidden: true);
+        var showing = ProcessRules.Map(_data, withHidden: true);
         var sources = showing.Groups.Where(g => g.Group.Uid == group.Uid).SelectMany(g => g.Processes)
             .Select(p => new TemplateSource(p.Title, ProcessRules.TemplateOf(_data, p))).ToList();
         GroupSheet = new(group, sources, Defaults);
@@ -683,7 +683,7 @@ public partial class ProcessesViewModel : ViewModelBase
     private void NewProcess(EditGroupRow row)
     {
         if (OrderedGroups.Count == 0) return;
-        ProcessSheet = new(null, OrderedGroups, row.Uid, Steps: 0, Links: 0, DefaultSteps);
+        ProcessSheet = new(null, OrderedGroups, row.Uid, steps: 0, links: 0, DefaultSteps);
     }
 
     [RelayCommand]

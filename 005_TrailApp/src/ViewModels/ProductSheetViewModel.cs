@@ -164,7 +164,7 @@ public partial class ProductSheetViewModel : EditSheet
         _made = made;
         // A weighed item takes its title from the name as Products.FromName reads it. Any other
         // item uses the name as typed, trimmed.
-        Title = weighed is null ? name.Trim() : Products.FromName(name).Name;
+        Title = weighed is null ? name.Trim() : Products.FromName(name).Title;
         if (weighed is not null)
         {
             Packages[0].CountText = "1";
@@ -292,7 +292,7 @@ public partial class ProductSheetViewModel : EditSheet
                     DateOnly.ParseExact(p.Day, "yyyy-MM-dd",
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None),
-                    (double)p.Amount))]));
+                    (double)p.PerUnit))]));
             ChartLegend.Add(new LegendItem(
                 series[i].Company.Length > 0
                     ? series[i].Company : Loc.T("product.historyNoSeller"), colour));

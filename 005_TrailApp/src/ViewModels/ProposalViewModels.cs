@@ -44,7 +44,7 @@ public sealed record DocumentView(InvoiceModel Model)
                     ? t with { Amount = $"{t.Amount} {c}" }
                     : t));
 
-            return new ArrayView<InvoiceTotal>(totals);
+            return totals.AsReadOnly();
         }
     }
 

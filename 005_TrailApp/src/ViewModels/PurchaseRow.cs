@@ -27,6 +27,9 @@ public record PurchaseRow(
     /// <summary>Whether the purchase was a meal grocery order, so the surface can mark it apart from a receipt.</summary>
     public bool IsMealOrder { get; init; }
 
+    /// <summary>The lines a search matched, by name; empty without a search.</summary>
+    public string FoundItems { get; init; } = "";
+
     /// <summary>The first attached document — typically the source receipt — resolved to what a card paints for it, or null when none is attached.</summary>
     public DocumentItem? Document { get; }
         = Stored.Record.DocumentPaths.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p)) is { } first

@@ -207,13 +207,13 @@ public partial class PurchaseSheetViewModel : MoneySheetViewModel {
   /// Opens an empty purchase ordered on the given day.
   /// </summary>
   public void OpenNew(MoneyContext context, string day) {
-    Reset(context);
+    Reset(context, null, null, context.AccountsOf());
     _products = context.Products ?? StoredProducts.Empty;
     _wholeDiscount = null;
     _ticksLists = false;
     Items.Clear(); Items.Add(NewItem());
     OrderDate = Writes.Day(day); DeliveryDate = null;
-    Status = Statuses.First(s => s.Value == PurchaseStatus.New);
+    Status = Statuses.First(s => s.Value == PurchaseStatus.Ordered);
     ShowBills(null);
     Derive();
     Update();
@@ -238,7 +238,7 @@ public partial class PurchaseSheetViewModel : MoneySheetViewModel {
   /// </summary>
   public void OpenEdit(MoneyContext context, Stored<Purchase> stored) {
     Purchase p = stored.Record;
-    Reset(context, stored.Uid, stored.Record);
+    Reset(context, stored.Uid, stored.Record, context.AccountsOf());
     _products = context.Products ?? StoredProducts.Empty;
     _wholeDiscount = null;
     _ticksLists = false;
@@ -333,7 +333,7 @@ public partial class PurchaseSheetViewModel : MoneySheetViewModel {
     if(_bills is null || !CanMakeBill || await StoreAsync() is not { } stored) return;
     var context = Context;
     await DoneAsync();
-    _bills.OpenFromPurchase(context, stored, firstProject: true);
+    _bills.OpenFromPurchase(context, stored);
   }
 
   [RelayCommand]
@@ -500,9 +500,9 @@ public partial class PurchaseSheetViewModel : MoneySheetViewModel {
   partial void OnDeliveryDateChanged(DateTime? value) {
     // Setting a delivery day moves only a new purchase to delivered; clearing it moves only
     // delivered back to new. Other statuses are left as chosen.
-    if(value is not null && Status?.Value == PurchaseStatus.New)
+    if(value is not null && Status?.Value == PurchaseStatus.Ordered)
       Status = Statuses.First(s => s.Value == PurchaseStatus.Delivered);
     else if(value is null && Status?.Value == PurchaseStatus.Delivered)
-      Status = Statuses.First(s => s.Value == PurchaseStatus.New);
+      Status = Statuses.First(s => s.Value == PurchaseStatus.Ordered);
   }
 }

@@ -116,11 +116,11 @@ public partial class RetirementLineSheetViewModel : EditSheet
     /// field is never saved.
     /// </summary>
     public bool ShowsPerson =>
-        RetirementPlans.IsPersonal(Kind.Value) || Kind.Value is RetirementLineKind.Income or RetirementLineKind.Domain;
+        RetirementPlans.IsPersonal(Kind.Value) || Kind.Value is RetirementLineKind.OtherIncome or RetirementLineKind.OtherExpense;
 
-    public bool ShowsGroup => Kind.Value == RetirementLineKind.Group;
+    public bool ShowsGroup => Kind.Value == RetirementLineKind.ExpenseGroup;
 
-    public bool ShowsTitle => Kind.Value != RetirementLineKind.Group;
+    public bool ShowsTitle => Kind.Value != RetirementLineKind.ExpenseGroup;
 
     public bool ShowsThirteenth => Rhythm.Value == RetirementRhythm.Monthly && Kind.Value != RetirementLineKind.Transfer;
 
@@ -130,21 +130,21 @@ public partial class RetirementLineSheetViewModel : EditSheet
 
     // ── Where the wealth goes, and where it comes from ─────────────
 
-    public bool ShowsInto => Kind.Value is RetirementLineKind.Funding or RetirementLineKind.Spend;
+    public bool ShowsInto => Kind.Value is RetirementLineKind.PensionCapital or RetirementLineKind.Pillar3aCapital;
 
     /// <summary>The wealth a line pays into.</summary>
     public static IReadOnlyList<Choice<RetirementWealthGroup>> Intos { get; } =
-        [.. new[] { RetirementWealthGroup.Plan, RetirementWealthGroup.Person2, RetirementWealthGroup.Legacy }.Select(g => new Choice<RetirementWealthGroup>(g, RetirementViewModel.WealthLabel(g)))];
+        [.. new[] { RetirementWealthGroup.ShortTerm, RetirementWealthGroup.LongTerm, RetirementWealthGroup.House }.Select(g => new Choice<RetirementWealthGroup>(g, RetirementViewModel.WealthLabel(g)))];
 
     /// <summary><see cref="RetirementLine.Into"/> — what the line does not carry is the plan's own wealth.</summary>
     [ObservableProperty]
     public partial Choice<RetirementWealthGroup> Into { get; set; } = Intos[0];
 
-    public bool ShowsSource => Kind.Value == RetirementLineKind.Spend;
+    public bool ShowsSource => Kind.Value == RetirementLineKind.Pillar3aCapital;
 
     /// <summary>The wealth a withdrawal comes out of.</summary>
     public static IReadOnlyList<Choice<RetirementWealthGroup>> Sources { get; } =
-        [.. new[] { RetirementWealthGroup.Person1, RetirementWealthGroup.Person2 }.Select(g => new Choice<RetirementWealthGroup>(g, RetirementViewModel.WealthLabel(g)))];
+        [.. new[] { RetirementWealthGroup.Pillar3a, RetirementWealthGroup.LongTerm }.Select(g => new Choice<RetirementWealthGroup>(g, RetirementViewModel.WealthLabel(g)))];
 
     [ObservableProperty]
     public partial Choice<RetirementWealthGroup> Source { get; set; } = Sources[0];
@@ -155,9 +155,9 @@ public partial class RetirementLineSheetViewModel : EditSheet
     public static IReadOnlyList<Choice<(RetirementWealthGroup From, RetirementWealthGroup To)>> Directions { get; } =
         [.. new (RetirementWealthGroup, RetirementWealthGroup)[]
             {
-                (RetirementWealthGroup.Plan, RetirementWealthGroup.Person2), (RetirementWealthGroup.Person2, RetirementWealthGroup.Plan),
-                (RetirementWealthGroup.Person1, RetirementWealthGroup.Person2),
-                (RetirementWealthGroup.Plan, RetirementWealthGroup.Reserve), (RetirementWealthGroup.Reserve, RetirementWealthGroup.Plan),
+                (RetirementWealthGroup.ShortTerm, RetirementWealthGroup.LongTerm), (RetirementWealthGroup.LongTerm, RetirementWealthGroup.ShortTerm),
+                (RetirementWealthGroup.Pillar3a, RetirementWealthGroup.LongTerm),
+                (RetirementWealthGroup.ShortTerm, RetirementWealthGroup.Credits), (RetirementWealthGroup.Credits, RetirementWealthGroup.ShortTerm),
             }.Select(d => new Choice<(RetirementWealthGroup, RetirementWealthGroup)>(d, RetirementViewModel.TransferLabel(d.Item1, d.Item2)))];
 
     [ObservableProperty]
@@ -174,9 +174,9 @@ public partial class RetirementLineSheetViewModel : EditSheet
     /// Read saves no mortgage.
     /// </summary>
     public bool ShowsMortgage =>
-        Kind.Value == RetirementLineKind.Debt && MortgageChoices.Count > 1;
+        Kind.Value == RetirementLineKind.Amortisation && MortgageChoices.Count > 1;
 
-    public bool ShowsConverts => Kind.Value == RetirementLineKind.Need;
+    public bool ShowsConverts => Kind.Value == RetirementLineKind.Bvg;
 
     [ObservableProperty]
     public partial bool Converts { get; set; }
@@ -202,8 +202,8 @@ public partial class RetirementLineSheetViewModel : EditSheet
         _plan = plan;
         _line = line;
         IsNew = line == null;
-        // A new line starts out as a Domain line.
-        var l = line ?? new RetirementLine { Kind = RetirementLineKind.Domain };
+        // A new line starts out as an other-expense line.
+        var l = line ?? new RetirementLine { Kind = RetirementLineKind.OtherExpense };
 
         Persons.Clear();
         Persons.Add(new Choice<int?>(null, Loc.T("retirement.both")));
@@ -235,10 +235,10 @@ public partial class RetirementLineSheetViewModel : EditSheet
         ChangeText = l.Change != 0 ? l.Change.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
         Note = l.Note;
         // A line with no Into pays into the plan's own wealth.
-        Into = Intos.FirstOrDefault(i => i.Value == (l.Into ?? RetirementWealthGroup.Plan)) ?? Intos[0];
+        Into = Intos.FirstOrDefault(i => i.Value == (l.Into ?? RetirementWealthGroup.ShortTerm)) ?? Intos[0];
         // The stored source and direction are matched only when the kind fits. Otherwise the first
         // choice is used, so switching kind later starts from a valid value.
-        Source = Sources.FirstOrDefault(s => l.Kind == RetirementLineKind.Spend && s.Value == RetirementPlans.WithdrawnFrom(l)) ?? Sources[0];
+        Source = Sources.FirstOrDefault(s => l.Kind == RetirementLineKind.Pillar3aCapital && s.Value == RetirementPlans.WithdrawnFrom(l)) ?? Sources[0];
         Direction = Directions.FirstOrDefault(d => l.Kind == RetirementLineKind.Transfer && d.Value == RetirementPlans.TransferOf(l)) ?? Directions[0];
 
         MortgageChoices.Clear();
@@ -321,8 +321,8 @@ public partial class RetirementLineSheetViewModel : EditSheet
             Overrides = Overrides.Where(o => o.Hit)
                 .ToDictionary(o => o.Month, o => Balances.RoundCents(PostingSheetViewModel.ParseAmount(o.Text)!.Value)),
             Note = Note.Trim(),
-            Into = ShowsDirection ? Direction.Value.To : ShowsInto && Into.Value != RetirementWealthGroup.Plan ? Into.Value : null,
-            From = ShowsDirection ? Direction.Value.From : ShowsSource && Source.Value != RetirementWealthGroup.Person1 ? Source.Value : null,
+            Into = ShowsDirection ? Direction.Value.To : ShowsInto && Into.Value != RetirementWealthGroup.ShortTerm ? Into.Value : null,
+            From = ShowsDirection ? Direction.Value.From : ShowsSource && Source.Value != RetirementWealthGroup.Pillar3a ? Source.Value : null,
             Mortgage = ShowsMortgage ? Mortgage?.Value : null,
             Converts = ShowsConverts && Converts,
             Converted = converted is { } full ? Balances.RoundCents(Math.Abs(full)) : null,

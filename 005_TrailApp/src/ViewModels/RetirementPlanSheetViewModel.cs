@@ -79,13 +79,13 @@ public partial class RetirementPlanSheetViewModel : EditSheet
         var wealth = p.Wealth.Count > 0
             ? p.Wealth
             : p.Opening is { } cash
-                ? new Dictionary<RetirementWealthGroup, RetirementWealthStart> { [RetirementWealthGroup.Cash] = new(cash, 0m) }
+                ? new Dictionary<RetirementWealthGroup, RetirementWealthStart> { [RetirementWealthGroup.ShortTerm] = new(cash, 0m) }
                 : p.Wealth;
 
         Wealth.Clear();
         // Mortgage is left out of the wealth rows because it is entered through the mortgage rows
         // and summed back into it on save.
-        foreach (var group in Enum.GetValues<RetirementWealthGroup>().Where(g => g != RetirementWealthGroup.Mortgage))
+        foreach (var group in Enum.GetValues<RetirementWealthGroup>().Where(g => g != RetirementWealthGroup.Mortgages))
             Wealth.Add(wealth.TryGetValue(group, out var start)
                 ? new WealthGroupRow(group, Writes.Figure(start.Opening), Percent(start.Return))
                 : new WealthGroupRow(group, "", ""));
@@ -161,7 +161,7 @@ public partial class RetirementPlanSheetViewModel : EditSheet
         }
         // A mortgage group with per-account amounts becomes one mortgage per account; otherwise
         // the whole group is one mortgage named by its label.
-        var mortgages = BalanceRows.Where(b => b.Into.Value == RetirementWealthGroup.Mortgage)
+        var mortgages = BalanceRows.Where(b => b.Into.Value == RetirementWealthGroup.Mortgages)
             .SelectMany(b => b.Source.Accounts is { Count: > 0 } split ? split : new[] { new RetirementBalanceAccount(RetirementViewModel.GroupLabel(b.Source.Group), b.Source.Amount) })
             .ToList();
         // With nothing mapped to Mortgage the rows are kept but their amounts cleared, so names
@@ -237,7 +237,7 @@ public partial class RetirementPlanSheetViewModel : EditSheet
         }
         // Mortgage wealth is the rounded sum of all mortgage amounts, stored with a zero return
         // since each mortgage keeps its own rate.
-        if (mortgages.Count > 0) wealth[RetirementWealthGroup.Mortgage] = new RetirementWealthStart(Balances.RoundCents(mortgages.Sum(m => m.Opening)), 0m);
+        if (mortgages.Count > 0) wealth[RetirementWealthGroup.Mortgages] = new RetirementWealthStart(Balances.RoundCents(mortgages.Sum(m => m.Opening)), 0m);
         // Debt groups count against the total; for example cash 50,000 and a mortgage of 120,000
         // give an opening of -70,000. With no wealth at all the opening is null, not zero.
         var opening = wealth.Count == 0 ? (decimal?)null : Balances.RoundCents(wealth.Sum(w => RetirementPlans.IsDebt(w.Key) ? -w.Value.Opening : w.Value.Opening));
@@ -271,13 +271,13 @@ public partial class RetirementPlanSheetViewModel : EditSheet
             // general income line last.
             var order = 0;
             foreach (var person in new[] { 1, 2 })
-                foreach (var kind in new[] { RetirementLineKind.PersonAllowance, RetirementLineKind.PersonStatePension, RetirementLineKind.PersonPrivatePension })
+                foreach (var kind in new[] { RetirementLineKind.Iv, RetirementLineKind.Ahv, RetirementLineKind.Bvg })
                     await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = kind, Person = person, Order = ++order }));
             foreach (var group in RetirementPlans.ExpenseGroups(_accounts, info.GroupDepth))
-                await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = RetirementLineKind.Spending, Group = group, Order = ++order }));
+                await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = RetirementLineKind.ExpenseGroup, Group = group, Order = ++order }));
             foreach (var person in new[] { 1, 2 })
-                await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = RetirementLineKind.EarnedIncome, Person = person, Order = ++order }));
-            await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = RetirementLineKind.Income, Order = ++order }));
+                await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = RetirementLineKind.Earnings, Person = person, Order = ++order }));
+            await writer.AddAsync("retirementLine", RetirementStore.LineValues(uid, new RetirementLine { Kind = RetirementLineKind.OtherIncome, Order = ++order }));
         }
         else
         {

@@ -71,7 +71,7 @@ public partial class RetirementPrefillViewModel : EditSheet
         Rows.Clear();
 
         // What the plan already holds, by group, for reading alongside the new amounts.
-        var lines = plan.Lines.Where(l => l.Kind == Trail.Engine.Ledger.RetirementLineKind.Transaction)
+        var lines = plan.Lines.Where(l => l.Kind == Trail.Engine.Ledger.RetirementLineKind.ExpenseGroup)
             .GroupBy(l => l.Group)
             .ToDictionary(g => g.Key, g => g.First());
 
@@ -80,11 +80,11 @@ public partial class RetirementPrefillViewModel : EditSheet
             .Concat(sums.Keys.Where(k => !groups.Contains(k))))
             if (sums.TryGetValue(group, out var from))
             {
-                // A Yearly line is multiplied by 12 before comparing, so an amount of 100 compares
+                // An Annual line is multiplied by 12 before comparing, so an amount of 100 compares
                 // as 1,200; any other rhythm is taken as it stands.
                 var now = lines.TryGetValue(group, out var line)
                     // Scaled by rhythm so the two can be set side by side.
-                    ? line.Amount * (line.Rhythm == Trail.Engine.Ledger.RetirementRhythm.Yearly ? 12 : 1)
+                    ? line.Amount * (line.Rhythm == Trail.Engine.Ledger.RetirementRhythm.Annual ? 12 : 1)
                     : 0;
                 Rows.Add(new PrefillRow(group, now, from));
             }
@@ -118,13 +118,13 @@ public partial class RetirementPrefillViewModel : EditSheet
                 // Matches the first transaction line of the group, the same one the comparison in
                 // Open used, so the amended line is the one the row showed.
                 var existing = _plan.Lines.FirstOrDefault(l =>
-                    l.Kind == Trail.Engine.Ledger.RetirementLineKind.Transaction && l.Group == row.Group);
+                    l.Kind == Trail.Engine.Ledger.RetirementLineKind.ExpenseGroup && l.Group == row.Group);
 
                 if (existing is null)
                 {
                     var added = new Trail.Engine.Ledger.RetirementLine
                     {
-                        Kind = Trail.Engine.Ledger.RetirementLineKind.Transaction,
+                        Kind = Trail.Engine.Ledger.RetirementLineKind.ExpenseGroup,
                         Group = row.Group,
                         Amount = row.From,
                         Order = ++order,

@@ -181,8 +181,8 @@ public partial class RetirementViewModel : ViewModelBase
     {
         var what = kind switch
         {
-            RetirementLineKind.Expense => GroupLabel(group),
-            RetirementLineKind.Mortgage or RetirementLineKind.Credits when title.Length > 0 => title,
+            RetirementLineKind.ExpenseGroup => GroupLabel(group),
+            RetirementLineKind.OtherIncome or RetirementLineKind.OtherExpense when title.Length > 0 => title,
             _ => KindLabel(kind),
         };
         return person is null ? what : $"{what} {PersonName(plan, person)}";
@@ -196,7 +196,7 @@ public partial class RetirementViewModel : ViewModelBase
     {
         (RetirementWealthGroup.ShortTerm, RetirementWealthGroup.LongTerm) => Loc.T("retirement.transfer.toLongTerm"),
         (RetirementWealthGroup.LongTerm, RetirementWealthGroup.ShortTerm) => Loc.T("retirement.transfer.toShortTerm"),
-        (RetirementWealthGroup.Pillar3, RetirementWealthGroup.LongTerm) => Loc.T("retirement.transfer.pillar3aToLongTerm"),
+        (RetirementWealthGroup.Pillar3a, RetirementWealthGroup.LongTerm) => Loc.T("retirement.transfer.pillar3aToLongTerm"),
         (RetirementWealthGroup.ShortTerm, RetirementWealthGroup.Credits) => Loc.T("retirement.transfer.repayCredits"),
         (RetirementWealthGroup.Credits, RetirementWealthGroup.ShortTerm) => Loc.T("retirement.transfer.borrowCredits"),
         _ => Loc.T("retirement.transfer.between", WealthLabel(from), WealthLabel(into)),
@@ -238,9 +238,9 @@ public partial class RetirementViewModel : ViewModelBase
             : from == to ? from : $"{from} - {to}";
         var amount = Formats.Money(line.Amount);
         var rhythm = Loc.T($"retirement.rhythm.{line.Rhythm}");
-        // Mortgage and credit lines carry their title in the row label already, so it is not
+        // Other income and other expense lines carry their title in the row label already, so it is not
         // repeated on the part.
-        var labelled = line.Title.Length > 0 && line.Kind is not (RetirementLineKind.Mortgage or RetirementLineKind.Credits);
+        var labelled = line.Title.Length > 0 && line.Kind is not (RetirementLineKind.OtherIncome or RetirementLineKind.OtherExpense);
         return WithChange(labelled ? $"{line.Title}: {years} · {amount} {rhythm}" : $"{years} · {amount} {rhythm}", line);
     }
 
@@ -349,7 +349,7 @@ public partial class RetirementViewModel : ViewModelBase
         foreach (var block in Enum.GetValues<RetirementBlock>().Where(b => b != RetirementBlock.Transfers))
         {
             var section = table.Rows.Where(r => r.Block == block).ToList();
-            var interest = block == RetirementBlock.Spending ? table.Interest : null;
+            var interest = block == RetirementBlock.Expenses ? table.Interest : null;
             if (section.Count == 0 && interest is null)
             {
                 continue;
@@ -358,7 +358,7 @@ public partial class RetirementViewModel : ViewModelBase
             // The expenses block always starts a new page, and so does the block after it.
             Add(new(RetirementRowKind.Heading, BlockLabel(block), Cells([]))
             {
-                StartsPage = block == RetirementBlock.Spending || pageBreak,
+                StartsPage = block == RetirementBlock.Expenses || pageBreak,
             }, null);
             pageBreak = false;
 
@@ -371,7 +371,7 @@ public partial class RetirementViewModel : ViewModelBase
 
             foreach (var row in section)
             {
-                var orphan = row.Kind == RetirementLineKind.Expense && orphaned.Contains(row.Group);
+                var orphan = row.Kind == RetirementLineKind.ExpenseGroup && orphaned.Contains(row.Group);
                 // Such an expense row with nothing planned in any year is dropped, since its
                 // amount now sits beside the mortgage interest row.
                 if (orphan && row.Years.All(v => v == 0m))
@@ -387,18 +387,18 @@ public partial class RetirementViewModel : ViewModelBase
                 {
                     label = Loc.T("retirement.groupMissing", label);
                 }
-                // Needs are shown with the sign turned, on the row and on each of its parts.
-                var cells = row.Kind == RetirementLineKind.Needs
+                // Capital tax is shown with the sign turned, on the row and on each of its parts.
+                var cells = row.Kind == RetirementLineKind.CapitalTax
                     ? row.Years.Select(v => -v)
                     : row.Years;
                 // Only expense rows that are not orphaned get a prior amount, looked up by their
                 // group.
-                Add(new(RetirementRowKind.Row, label, Cells(cells, true), row.Lines.Count == 1 ? row.Lines[0] : null, open, row.GroupMissing), row.Kind is RetirementLineKind.Expense && !orphan && reference?.Expenses.TryGetValue(row.Group, out var old) == true ? old : null);
+                Add(new(RetirementRowKind.Row, label, Cells(cells, true), row.Lines.Count == 1 ? row.Lines[0] : null, open, row.GroupMissing), row.Kind is RetirementLineKind.ExpenseGroup && !orphan && reference?.Expenses.TryGetValue(row.Group, out var old) == true ? old : null);
                 if (row.Lines.Count > 1)
                 {
                     foreach (var line in row.Lines)
                     {
-                        Rows.Add(new(RetirementRowKind.Part, PartLabel(line), Cells(RetirementPlans.ExpandLine(line, plan).Select(v => row.Kind == RetirementLineKind.Needs ? -v : v), true), line, open, false));
+                        Rows.Add(new(RetirementRowKind.Part, PartLabel(line), Cells(RetirementPlans.ExpandLine(line, plan).Select(v => row.Kind == RetirementLineKind.CapitalTax ? -v : v), true), line, open, false));
                     }
                 }
             }
@@ -429,10 +429,10 @@ public partial class RetirementViewModel : ViewModelBase
             Add(total, block switch
             {
                 RetirementBlock.Income => reference?.Income,
-                RetirementBlock.Spending => reference?.ExpenseTotal,
+                RetirementBlock.Expenses => reference?.ExpenseTotal,
                 _ => null,
             });
-            if (block == RetirementBlock.Spending)
+            if (block == RetirementBlock.Expenses)
             {
                 // What follows the expenses starts on a new page.
                 pageBreak = true;
@@ -626,7 +626,7 @@ public partial class RetirementViewModel : ViewModelBase
         // The extra column holds each plan's sum over all years.
         YearHeads.Add(Loc.T("retirement.compareSum"));
 
-        foreach (var block in new[] { RetirementBlock.Income, RetirementBlock.Spending, RetirementBlock.Savings })
+        foreach (var block in new[] { RetirementBlock.Income, RetirementBlock.Expenses, RetirementBlock.Savings })
         {
             // Savings are left out when every plan's savings sum to zero.
             if (block == RetirementBlock.Savings && table.Plans.All(p => p.TotalSums[block] == 0))
@@ -634,7 +634,7 @@ public partial class RetirementViewModel : ViewModelBase
                 continue;
             }
             Section(Loc.T("retirement.total", BlockLabel(block)), table.Plans.Select(p => (p.Plan, p.Totals[block], (decimal?)p.TotalSums[block])));
-            if (block is RetirementBlock.Spending && table.Plans.Any(p => p.Interest is not null))
+            if (block is RetirementBlock.Expenses && table.Plans.Any(p => p.Interest is not null))
             {
                 // A plan without interest gets zeros for the years it covers and blanks where its
                 // totals are missing, so its row lines up with the others.
@@ -675,7 +675,7 @@ public partial class RetirementViewModel : ViewModelBase
     public static string BlockLabel(RetirementBlock block) => block switch
     {
         RetirementBlock.Income => Loc.T("retirement.block.income"),
-        RetirementBlock.Spending => Loc.T("retirement.block.expenses"),
+        RetirementBlock.Expenses => Loc.T("retirement.block.expenses"),
         RetirementBlock.Savings => Loc.T("retirement.block.savings"),
         RetirementBlock.Transfers => Loc.T("retirement.block.transfers"),
         _ => Loc.T("retirement.block.capital"),
@@ -827,11 +827,11 @@ public partial class RetirementViewModel : ViewModelBase
         // last drew.
         var rows = Rows.Select(r => new RetirementSheetRow(r.Kind switch
         {
-            RetirementRowKind.Heading => RetirementSheetRowKind.Heading,
+            RetirementRowKind.Heading => RetirementSheetRowKind.Section,
             RetirementRowKind.Part => RetirementSheetRowKind.Part,
             RetirementRowKind.Total => RetirementSheetRowKind.Total,
             RetirementRowKind.Result => RetirementSheetRowKind.Result,
-            _ => RetirementSheetRowKind.Plain,
+            _ => RetirementSheetRowKind.Row,
         }, r.Label, new List<string>(r.Cells.Select(c => c.Text)), new List<bool>(r.Cells.Select(c => c.Negative))) { PageBefore = r.StartsPage })
         .ToList();
 
@@ -867,7 +867,7 @@ public partial class RetirementViewModel : ViewModelBase
             footer,
             new(Loc.T("retirement.sheetTruth"), null, SheetFrames.Credit(Loc.T("ledgerSheet.creditAnonymous", Formats.Date(AppServices.Today)))),
             IsComparing || !_hasReference ? 0 : 1,
-            IsComparing);
+            IsComparing ? 1 : 0);
     }
 
     private async Task SavedAsync()

@@ -314,7 +314,7 @@ public partial class SafeViewModel : ViewModelBase
 
     /// <summary>Same editor, a login top template — named boxes, a password with a generator.</summary>
     [RelayCommand]
-    private void NewLogin() { SafeSpace.Touch(); if (CanWrite) Editor.OpenNew(isLogin: true); }
+    private void NewLogin() { SafeSpace.Touch(); if (CanWrite) Editor.OpenNew(login: true); }
 
     [RelayCommand]
     private void EditNote() { SafeSpace.Touch(); if (CanWrite && Selected is { } note) Editor.Open(note); }

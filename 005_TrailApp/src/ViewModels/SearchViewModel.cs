@@ -241,7 +241,7 @@ public partial class SearchViewModel : ViewModelBase
         // Up to 200 matches are taken from the index before the module filter, and only then are
         // 40 kept. If the hidden modules hold many of the best 200, fewer than 40 rows can show
         // even when more matches exist further down.
-        foreach (var item in _index.Find(Query, max: 200) // the first 200 found first, THEN the module the man chose
+        foreach (var item in _index.Find(Query, limit: 200) // the first 200 found first, THEN the module the man chose
                      .Where(i => ShownModules.IsShown(ModuleOf(i.Target)))
                      .Take(40))
             Results.Add(new SearchResult(item, ModuleNames.Of(ModuleOf(item.Target))));

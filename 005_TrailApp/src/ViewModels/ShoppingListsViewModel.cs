@@ -150,7 +150,7 @@ public partial class ShoppingListsViewModel : ViewModelBase
 
         var estimated = ShoppingLists.Estimate(lines, _home);
         // There is one figure per currency, for example "CHF 12.50, EUR 3.00".
-        var figure = string.Join(", ", estimated.Totals.Select(t => Formats.Money(t.Amount, t.Currency)));
+        var figure = string.Join(", ", estimated.Totals.Select(t => Formats.Money(t.Estimate, t.Currency)));
         // When every line is ticked, which includes a list with no lines, no estimate is shown.
         // "Partly" means some lines had no price, and that count is shown beside the totals.
         Estimate = lines.All(l => l.Item.Done)

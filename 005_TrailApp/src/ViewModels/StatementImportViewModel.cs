@@ -130,6 +130,51 @@ public partial class StatementImportViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// Reads the chosen file with the chosen profile and plans every row against the ledger as it
+    /// stands now: what books as it is, what needs a decision, what is booked already.
+    /// </summary>
+    private async Task PreviewAsync()
+    {
+        Rows.Clear();
+        CanImport = false;
+        Summary = Warning = "";
+        if (Into is null || Profile is null || File.Trim().Length == 0) return;
+        try { text = Decode(await System.IO.File.ReadAllBytesAsync(File.Trim())); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            Message = Loc.T("statement.failed", ex.Message);
+            Problems.Log(ex);
+            text = "";
+            rows = [];
+            return;
+        }
+        var parsed = Statement.ParseStatement(text, Profile.Profile);
+        rows = Statement.AcceptedRows(parsed, Profile.Profile);
+        IReadOnlyList<Stored<Bill>> stored;
+        await using (var db = AppServices.OpenDb())
+        {
+            ledger = await Stores.LedgerAsync(db);
+            stored = await Stores.BillsAsync(db);
+        }
+        bills = BillsForImport(stored);
+        var plan = ImportPlanner.Plan(rows, new ImportOptions
+        {
+            IntoAccount = Into.Account.Number,
+            Accounts = ledger.Accounts,
+            Rules = [.. AppSettings.Load().ImportRules.Select(r => new ImportRule(r.Match, r.Account, Learned: true))],
+            Existing = ledger.Postings,
+            Bills = [.. bills.Values.Select(b => b.Record.ToBillForMatching())],
+        });
+        var names = Chart.AccountsByNumber(ledger.Accounts);
+        foreach (var proposal in plan.Proposals) Rows.Add(RowFor(proposal, names));
+        Summary = Loc.T("statement.summary", plan.Ready, plan.NeedsAttention, plan.Skipped, Formats.Money(plan.ReadyTotal));
+        Warning = parsed.Problems.Count > 0
+            ? Loc.T("statement.problems", parsed.Problems.Count, string.Join(", ", parsed.Problems.Take(5).Select(p => p.Line)))
+            : rows.Count == 0 ? Loc.T("statement.noRows") : "";
+        CanImport = plan.Ready > 0 || plan.NeedsAttention > 0;
+    }
+
     private ImportRowViewModel RowFor(ImportProposal proposal, IReadOnlyDictionary<int, Account> names)
     {
         // Numbers missing from the lookup are shown as the bare number.

@@ -28,7 +28,7 @@ public partial class StatementYearRow: ObservableObject, IDocumentHolder
   public StatementYearRow(
     int account, string title, int year, IReadOnlyList<string> paths,
     bool canEdit, Func<Task> written, Action<string> failed,
-    int? covered = null, IReadOnlyList<int>? covering = null,
+    int? covered = null, IReadOnlyList<CoverChoice>? choices = null,
     bool isCertificate = false, bool isNotNeeded = false)
   {
     _account = account;
@@ -48,7 +48,7 @@ public partial class StatementYearRow: ObservableObject, IDocumentHolder
       ? ""
       : Loc.T("years.coveredBy", covered.Value);
     AddLabel = isCertificate ? Loc.T("statements.addCertificate") : Loc.T("statements.add");
-    Choices = AccountStatements.CoverChoices(account, covering ?? []);
+    Choices = choices ?? [new CoverChoice(null, Loc.T("statements.own"))];
     // First throws unless the choices include one whose Number equals covered; for an uncovered
     // year that is the choice with a null Number.
     _cover = Choices.First(c => c.Number == covered);

@@ -86,7 +86,7 @@ public partial class TaxAccountRow(
         {
             return;
         }
-        _ = await writer.EditAsync("accountStatements", Mapping.AccountStatementsUid(about),
+        await writer.EditAsync("accountStatements", Mapping.AccountStatementsUid(about),
             new Dictionary<string, JsonElement>
             {
                 ["about"] = JsonSerializer.SerializeToElement(about),
@@ -199,7 +199,7 @@ public partial class TaxPartList : ObservableObject, IDocumentHolder
         // Only this part's field is written, along with the year's "about", so saving one part
         // leaves the year's other parts as they were; the whole list of paths replaces the stored
         // one.
-        _ = await writer.EditAsync("taxYear", Mapping.TaxYearUid(year),
+        await writer.EditAsync("taxYear", Mapping.TaxYearUid(year),
             new Dictionary<string, JsonElement>
             {
                 ["about"] = JsonSerializer.SerializeToElement(TaxYears.About(year)),

@@ -72,7 +72,7 @@ public partial class TripDaySheetViewModel(Func<Task> saved) : TravelSheet(saved
         if (AppServices.WriterFor(db) is not { } writer) return;
         var ids = Context.Travel;
         await writer.EditAsync("trip", ids.Ids[_trip.Path],
-            new() { ["days"] = DaysJson(shifted.Days) });
+            new Dictionary<string, JsonElement> { ["days"] = DaysJson(shifted.Days) });
 
         // Only a removal drops stops; fewer stops after the shift means the removed day's stops
         // must be deleted.
@@ -94,7 +94,7 @@ public partial class TripDaySheetViewModel(Func<Task> saved) : TravelSheet(saved
             var stop = kept.Dequeue();
             // Only stops whose day moved are written; a stop with no stored line id is skipped.
             if (stop.Day != before.Day && id is not null)
-                await writer.EditAsync("tripStop", id.Value, new() { ["day"] = Writes.Json(stop.Day) });
+                await writer.EditAsync("tripStop", id.Value, new Dictionary<string, JsonElement> { ["day"] = Writes.Json(stop.Day) });
         }
         // Nights are indexed in both trips alike, so the shifted list must hold at least as many
         // nights as the original.
@@ -105,7 +105,7 @@ public partial class TripDaySheetViewModel(Func<Task> saved) : TravelSheet(saved
             // Unchanged nights are not written.
             if (checkIn == shiftedIn && checkOut == shiftedOut) continue;
             if (ids.LineId(_trip.Path, "nights", i) is { } id)
-                await writer.EditAsync("tripNight", id, new()
+                await writer.EditAsync("tripNight", id, new Dictionary<string, JsonElement>()
                 {
                     ["checkInDay"] = Writes.Json(shifted.Nights[i].CheckInDay),
                     ["checkOutDay"] = Writes.Json(shifted.Nights[i].CheckOutDay),
@@ -118,7 +118,7 @@ public partial class TripDaySheetViewModel(Func<Task> saved) : TravelSheet(saved
             var (day, toDay) = (_trip.Transport[i].Day, _trip.Transport[i].ToDay);
             if (day == shifted.Transport[i].Day && toDay == shifted.Transport[i].ToDay) continue;
             if (ids.LineId(_trip.Path, "transport", i) is { } id)
-                await writer.EditAsync("tripLeg", id, new()
+                await writer.EditAsync("tripLeg", id, new Dictionary<string, JsonElement>()
                 {
                     ["day"] = Writes.Json(shifted.Transport[i].Day),
                     ["toDay"] = Writes.Json(shifted.Transport[i].ToDay),

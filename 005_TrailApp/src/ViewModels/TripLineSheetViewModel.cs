@@ -87,7 +87,7 @@ public partial class TripLineSheetViewModel(Func<Task> saved) : TravelSheet(save
     [ObservableProperty] public partial TravelChoice? Unit { get; set; }
     [ObservableProperty] public partial bool IsOptional { get; set; }
     [ObservableProperty] public partial bool IsChosen { get; set; }
-    [ObservableProperty] public partial AlertChoice Alert { get; set; } = AlertChoice.None;
+    [ObservableProperty] public partial AlertChoice Alert { get; set; } = AlertChoice.List()[0];
     private int? _alertBefore;
 
     /// <summary>True when the leg has more than one segment and is typed as that segments list.</summary>
@@ -424,7 +424,7 @@ public partial class TripLineSheetViewModel(Func<Task> saved) : TravelSheet(save
                 // Rating values are "1" to "5", written with the invariant culture when the list
                 // is filled, so parsing them the same way gives 1 to 5. The "no rating" choice
                 // carries null.
-                fields["rating"] = Writes.Json(Rating?.Value is null ? null : int.Parse(Rating.Value, System.Globalization.CultureInfo.InvariantCulture));
+                fields["rating"] = Writes.Json<int?>(Rating?.Value is null ? null : int.Parse(Rating.Value, System.Globalization.CultureInfo.InvariantCulture));
                 break;
             case TripList.Nights:
                 fields["accommodationTitle"] = Writes.Json(Writes.Blank(AccommodationTitle));

@@ -51,8 +51,8 @@ public sealed partial class RetirementRowItem : ObservableObject
     private readonly Action<RetirementLine> open;
 
     public RetirementRowItem(RetirementRowKind kind, string label,
-        IReadOnlyList<RetirementCell> cells, RetirementLine? line,
-        Action<RetirementLine>? open, bool marked = false)
+        IReadOnlyList<RetirementCell> cells, RetirementLine? line = null,
+        Action<RetirementLine>? open = null, bool marked = false)
     {
         // The handler is stored as given even when null; every use checks for null before calling
         // it.
@@ -77,13 +77,13 @@ public sealed partial class RetirementRowItem : ObservableObject
 
     public bool IsPart => Kind == RetirementRowKind.Part;
 
-    public bool IsTotal => Kind is RetirementRowKind.RootTotal or RetirementRowKind.Total;
+    public bool IsTotal => Kind is RetirementRowKind.Result or RetirementRowKind.Total;
 
     public bool IsResult => Kind == RetirementRowKind.Result;
 
     public bool StartsPage { get; init; }
 
-    public bool IsStrong => Kind is RetirementRowKind.Heading or RetirementRowKind.RootTotal or RetirementRowKind.Total;
+    public bool IsStrong => Kind is RetirementRowKind.Heading or RetirementRowKind.Result or RetirementRowKind.Total;
 
     public bool IsMarked { get; }
 

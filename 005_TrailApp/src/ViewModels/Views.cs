@@ -25,7 +25,7 @@ public record WeekDay(
 public record TaskGroupView(TaskGroup Group, string Title,
     IReadOnlyList<TaskItem> Items, string? More)
 {
-    public bool IsLate => Group == TaskGroup.Overdue;
+    public bool IsLate => Group == TaskGroup.Late;
     /// <summary>
     /// Null means no "more" text; an empty string still counts as having more.
     /// </summary>

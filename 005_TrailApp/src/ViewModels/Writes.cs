@@ -89,4 +89,14 @@ public static class Writes
 
     /// <summary>The day the app runs on.</summary>
     public static DateOnly Today => DateOnly.ParseExact(AppServices.Today, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None);
+
+    /// <summary>Writes the fields that differ from those the sheet opened with; nothing when none does.</summary>
+    public static async Task SaveAsync(this IRecordWriter writer, string entity, Guid uid,
+        IReadOnlyDictionary<string, JsonElement>? before, IReadOnlyDictionary<string, JsonElement> after)
+    {
+        var changed = after
+            .Where(f => before is null || !before.TryGetValue(f.Key, out var was) || was.GetRawText() != f.Value.GetRawText())
+            .ToDictionary(f => f.Key, f => f.Value);
+        if (changed.Count > 0) await writer.EditAsync(entity, uid, changed);
+    }
 }

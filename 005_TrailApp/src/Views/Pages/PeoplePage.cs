@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Trail.Engine;
 using Trail.Ui;
 using TrailApp.ViewModels;
-using TrailApp.Views.Components;
 
 namespace TrailApp.Views.Pages
 {
