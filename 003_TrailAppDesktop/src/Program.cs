@@ -10,6 +10,9 @@ internal sealed class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // The desktop carries the support line: the business space, its tickets and the brand.
+        Platform.Support = true;
+
         // A command on the command line runs instead of the window.
         {
             // Commands take the folder lock themselves and return before the Keychain store is
