@@ -1532,6 +1532,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         if (WaitsForImport) await Ledger.LoadAsync();
         // The spaces start after the screens load. Each start method returns early when its space
         // is absent, and wires its handlers only once.
+        Devices.Load();
         await StartBusinessAsync();
         await StartFamilyAsync();
         await StartNotfallAsync();

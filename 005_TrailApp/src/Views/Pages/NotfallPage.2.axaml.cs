@@ -64,7 +64,7 @@ public partial class NotfallPage : UserControl
     {
         var heading = new TextBlock();
         heading.Classes.Add("heading");
-        BindTo(heading, TextBlock.TextProperty, "Title");
+        SetLocalized(heading, TextBlock.TextProperty, "nav.Notfall");
 
         var edit = new Button();
         BindTo(edit, ContentControl.ContentProperty, "EditButtonText");
