@@ -125,6 +125,8 @@ public partial class App : Avalonia.Application
         shared.Start();
         TrailApp.Services.CalendarPublisher.Shared.Start();
         TrailApp.Services.ContactPublisher.Shared.Start();
+        // The shell reads its screens, devices and spaces once it exists.
+        _ = shell.LoadAsync();
 
         return shell;
     }

@@ -23,7 +23,7 @@ public sealed partial class BackupViewModel : ViewModelBase
     public BackupViewModel() =>
         BackupService.Instance.Taken += () => Dispatcher.UIThread.Post(Load);
 
-    public IFolderPicker? Picker { get; set; }
+    public IFolderPicker? Picker { get => field ?? AppServices.Picker; set; }
 
     /// <summary>
     /// Raised after the private journal is replaced — by a restore of a private backup or by

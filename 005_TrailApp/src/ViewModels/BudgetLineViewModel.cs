@@ -30,8 +30,9 @@ public partial class BudgetLineViewModel : ObservableObject {
         Account  = accounts.FirstOrDefault(a => a.Account.Number == line?.Account);
         AmountText = line is null ? "" : Writes.Figure(line.Amount);
         // First, not FirstOrDefault: Rhythms and the month list must each hold a choice for every
-        // stored value, null included, or construction throws.
-        Rhythm   = Categories.Rhythms.First(c => c.Value == line?.Rhythm);
+        // stored value, or construction throws. A new line takes the engine's default rhythm; the
+        // month list holds the null choice.
+        Rhythm   = Categories.Rhythms.First(c => c.Value == (line?.Rhythm ?? BudgetRhythm.Monthly));
         StartMonth = months.First(m => m.Month == line?.StartMonth);
         FromMonth  = months.First(m => m.Month == line?.FromMonth);
         ToMonth    = months.First(m => m.Month == line?.ToMonth);

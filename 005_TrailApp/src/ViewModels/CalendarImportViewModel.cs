@@ -171,8 +171,8 @@ public partial class CalendarImportViewModel : ViewModelBase
     [RelayCommand]
     private async Task ChooseFileAsync()
     {
-        if (Picker is null) return;
-        var file = await Picker.PickFileAsync(Loc.T("calendar.pickTitle"), "*.ics");
+        if ((Picker ?? AppServices.Picker) is not { } picker) return;
+        var file = await picker.PickFileAsync(Loc.T("calendar.pickTitle"), "*.ics");
         if (file is null) return;
         File = file;
         // The first pick names the source — after that it does not change itself when another

@@ -137,6 +137,8 @@ public partial class LedgerViewModel : ViewModelBase
         BudgetEditor = new BudgetEditorViewModel(ReloadAsync);
         ChartImport = new ChartImportViewModel(ReloadAsync);
         AccountSheet = new AccountSheetViewModel(ReloadAsync);
+        // The statements open on the month that holds today.
+        Anchor = _monthStart;
     }
 
     public AccountSheetViewModel AccountSheet { get; }

@@ -1308,6 +1308,8 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         };
         Plan.Changed += () =>
         {
+            // The first record on an empty device: everything is read again.
+            if (IsEmpty) { _ = LoadAsync(); return; }
             _ = Home.LoadAsync();
             CalendarPublisher.Shared.Soon();
             _ = Trips.LoadAsync();
@@ -1343,6 +1345,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         };
         Para.Changed += () =>
         {
+            if (IsEmpty) { _ = LoadAsync(); return; }
             _ = Home.LoadAsync();
             _ = Plan.LoadAsync();
             _ = Search.LoadAsync();
@@ -1501,6 +1504,8 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         var privateHasNotes = await db.Notes.AnyAsync();
         // The accounts query runs only when there are no notes.
         if (!privateHasNotes) privateHasNotes = await db.Accounts.AnyAsync();
+        // The private space's own records and days count too: a project or an entry made here.
+        if (!privateHasNotes) privateHasNotes = await db.Records.AnyAsync() || await db.Periods.AnyAsync();
         // Example: no notes or accounts, an empty family space and a processes space give empty
         // false and privateEmpty true.
         var (empty, privateEmpty) = Emptiness(privateHasNotes, await FamilyHoldsSomethingAsync(), !(AppServices.Processes is null));

@@ -253,7 +253,7 @@ public partial class TripDetailViewModel : ViewModelBase
                     case ItineraryEntryKind.Stop:
                         lines.Add(StopLine(entry, Price(entry.Source)));
                         break;
-                    case ItineraryEntryKind.Leg:
+                    case ItineraryEntryKind.Leg or ItineraryEntryKind.LegDeparture:
                         // Record the leg as placed so it is not listed again under Unplaced.
                         placedLegs.Add(entry.Source.Index);
                         // First throws when a leg entry has no matching transport item, so the

@@ -29,7 +29,7 @@ public partial class TripsViewModel : ViewModelBase
 		StatusFilters = [new TripStatusFilter(null, Loc.T("trips.allStatuses")), .. TravelStatuses.All.Select(s => new TripStatusFilter(s, TravelWords.Status(s)))];
 		TypeFilters = [new PlaceTypeFilter(null, Loc.T("places.allTypes")), .. Enum.GetValues<PlaceType>().Where(IsPlace).Select(t => new PlaceTypeFilter(t, TravelWords.Type(t)))];
 		NewPlaceTypes = Enum.GetValues<PlaceType>();
-		Print = new PrintSheetViewModel();
+		Print = new PrintSheetViewModel { Picker = AppServices.Picker };
 		TripSheet = new TripSheetViewModel(async () =>
 		{
 			await SaveDone();
