@@ -26,7 +26,7 @@ public partial class AccountSheetViewModel : EditSheet
 
     /// Whether this device holds the ledger and may write this account; needed where writes are offered.
     public static bool MayManage(DeviceStatus status) =>
-        status is DeviceStatus.Owner or DeviceStatus.Editor;
+        status is DeviceStatus.Alone or DeviceStatus.Owner or DeviceStatus.Editor;
 
     /// The kinds a new account may have.
     public IReadOnlyList<AccountKindChoice> Kinds { get; } =

@@ -42,8 +42,8 @@ public partial class StatementImportViewModel : ViewModelBase
 
     public IReadOnlyList<ProfileChoice> Profiles { get; }
 
-    /// <summary>Opens the system picker. Injected by the host so the sheet does not touch the platform.</summary>
-    public Services.IFolderPicker? Picker { get; set; }
+    /// <summary>Opens the system picker. Injected by the host so the sheet does not touch the platform; the app's own picker otherwise.</summary>
+    public Services.IFolderPicker? Picker { get => field ?? AppServices.Picker; set; }
 
     [ObservableProperty] public partial bool IsOpen { get; set; }
     [ObservableProperty] public partial string File { get; set; } = "";

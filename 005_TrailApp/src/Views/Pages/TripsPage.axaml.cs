@@ -6,7 +6,7 @@ public partial class TripsPage : UserControl
 {
     public TripsPage()
     {
-        // Loads the markup, whose compiled bindings expect a TripsPageViewModel DataContext.
+        // Loads the markup, whose compiled bindings expect a TripsViewModel DataContext.
         InitializeComponent();
     }
 }
