@@ -1,6 +1,7 @@
 namespace Trail.Engine.Travel;
 
 /// <summary>How a line's cost is billed: once, per night, per day, or per person.</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(CostUnitJson))]
 public enum CostUnit
 {
     Total,
@@ -10,6 +11,7 @@ public enum CostUnit
 }
 
 /// <summary>The kind of thing a booking is.</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(BookingCategoryJson))]
 public enum BookingCategory
 {
     Flight,
@@ -20,6 +22,7 @@ public enum BookingCategory
 }
 
 /// <summary>Where a booking stands.</summary>
+[System.Text.Json.Serialization.JsonConverter(typeof(BookingStatusJson))]
 public enum BookingStatus
 {
     Tentative,
