@@ -34,7 +34,7 @@ public sealed class WindowTests
     public async Task EveryModuleOpensItsPageWithoutAProblem()
     {
         using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
-        await session.Dispatch(() =>
+        await await session.Dispatch(async () =>
         {
             Avalonia.Logging.Logger.Sink = new BindingErrors();
             var reported = new List<string>();
@@ -42,6 +42,7 @@ public sealed class WindowTests
             var shell = new MainViewModel();
             var window = new MainWindow { DataContext = shell };
             window.Show();
+            await shell.LoadAsync();
             foreach (var module in Enum.GetValues<Module>())
             {
                 shell.NavigateCommand.Execute(module);
