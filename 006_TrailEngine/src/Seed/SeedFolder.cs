@@ -108,7 +108,11 @@ public sealed class SeedFolder
     }
 
     /// <summary>How the wound seed serializes: camelCase, read case-insensitively.</summary>
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        // Records keep their kinds as words ("incoming", "ordered"), the enum names in camel case.
+        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
+    };
 }
 
 /// <summary>The envelope every wound seed file carries (Seeding.md, "The shape").</summary>
