@@ -86,7 +86,7 @@ public sealed partial class ProjectRow : ParaRow
         StatusText = ParaWords.Status(project.Note.Status);
         // A completed project shows when it finished; the date stands in for the word.
         IsFinishedDate = project.Note.Completed is { Length: > 0 };
-        Trailing = IsFinishedDate ? Loc.T("para.completedOn", Formats.Date(project.Note.Completed)) : "";
+        Trailing = IsFinishedDate ? Loc.T("para.completedOn") + " " + Formats.Date(project.Note.Completed) : "";
         Meta = ParaWords.Meta(project.Note.Priority, project.Note.Deadline);
         OpenTasks = openTasks;
         OpenText = openTasks.ToString(Loc.Culture);
@@ -124,7 +124,7 @@ public sealed class GoalNode : ParaRow
         Goal = goal;
         StatusText = ParaWords.Status(goal.Note.Status);
         IsFinishedDate = goal.Note.Achieved is { Length: > 0 };
-        Trailing = IsFinishedDate ? Loc.T("para.achievedOn", Formats.Date(goal.Note.Achieved)) : "";
+        Trailing = IsFinishedDate ? Loc.T("para.achievedOn") + " " + Formats.Date(goal.Note.Achieved) : "";
         AreaText = goal.Note.AreaTitle ?? "";
         Groups = groups;
     }
