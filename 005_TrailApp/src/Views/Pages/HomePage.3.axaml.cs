@@ -7,7 +7,7 @@ using Avalonia.Media;
 
 namespace TrailApp.Views.Pages;
 
-public partial class HomePage : UserControl
+public partial class HomePage
 {
     internal static Control BuildAgendaItemButton()
     {
