@@ -29,6 +29,9 @@ public partial class TicketSheetViewModel : EditSheet
     public ObservableCollection<string> Owners { get; } = new();
     /// <summary>Distinct countries the desk's tickets already carry.</summary>
     public ObservableCollection<string> Countries { get; } = new();
+    /// <summary>The impacts and outcomes the business suggests; their lists are open, so any other may be typed.</summary>
+    public ObservableCollection<string> ImpactChoices { get; } = new();
+    public ObservableCollection<string> OutcomeChoices { get; } = new();
 
     [ObservableProperty] private string titleText = "";
     [ObservableProperty] private string number = "";
@@ -88,6 +91,9 @@ public partial class TicketSheetViewModel : EditSheet
         Countries.Clear();
         foreach (var c in all.Tickets.Select(t => t.Ticket.Country).OfType<string>().Distinct(StringComparer.CurrentCultureIgnoreCase)
             .OrderBy(s => s)) Countries.Add(c);
+
+        DefectSheetViewModel.IdsInto(ImpactChoices, _lists[BusinessLists.Impacts]);
+        DefectSheetViewModel.IdsInto(OutcomeChoices, _lists[BusinessLists.Outcomes]);
 
         var t = _ticket;
 
