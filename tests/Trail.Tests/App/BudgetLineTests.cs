@@ -1,0 +1,49 @@
+using Trail.Data;
+using Trail.Engine.Ledger;
+using Trail.Tests.Cli;
+using TrailApp.Services;
+using TrailApp.ViewModels;
+using Xunit;
+
+namespace Trail.Tests.App;
+
+/// <summary>A budget line's months, route, note and monthly figure, as the budget sheet saves and reopens them.</summary>
+[Collection(AppHome.Name)]
+public sealed class BudgetLineTests
+{
+    [Fact]
+    public async Task ALineLimitedToSomeMonthsReadsBackAndKeepsAnEdit()
+    {
+        var ledger = new LedgerData(
+            [new Account { Number = 1020, Title = "Bank", Kind = AccountKind.Asset }, new Account { Number = 4000, Title = "Food", Kind = AccountKind.Expense }], []);
+        var editor = new BudgetEditorViewModel(() => Task.CompletedTask);
+        editor.Open(ledger, 2031, null, null, "CHF");
+        editor.AddLineCommand.Execute(null);
+        var line = editor.Lines[0];
+        line.Account = line.Accounts.First(a => a.Account.Number == 4000);
+        line.AmountText = "400";
+        line.FromMonth = line.Months.First(m => m.Month == 3);
+        line.ToMonth = line.Months.First(m => m.Month == 10);
+        line.Via = line.Holding.First(a => a.Account.Number == 1020);
+        line.Note = "market";
+        line.Overrides[5].Text = "600";
+        await editor.SaveCommand.ExecuteAsync(null);
+
+        // Reopened, the kept line takes a new note and end month alone.
+        editor.Open(ledger, 2031, await Stored(), null, "CHF");
+        line = editor.Lines.Single();
+        line.Note = "farm shop";
+        line.ToMonth = line.Months.First(m => m.Month == 9);
+        await editor.SaveCommand.ExecuteAsync(null);
+
+        var back = (await Stored()).Budget.Lines.Single();
+        Assert.Equal((3, 9, 1020, "farm shop", 600m), (back.FromMonth, back.ToMonth, back.Via, back.Note, back.Overrides[6]));
+        Assert.Equal(3000m, Budget.ExpandBudgetLine(back).Sum());
+    }
+
+    private static async Task<StoredBudget> Stored()
+    {
+        await using var db = AppServices.OpenDb();
+        return (await db.BudgetsAsync()).Single(b => b.Budget.Period == "2031");
+    }
+}
