@@ -69,7 +69,7 @@ public partial class ProductBatchViewModel : EditSheet
 				Title = title,
 				CountText = (package?.Count ?? 1).ToString(CultureInfo.InvariantCulture),
 				SizeText = package?.Size.ToString("0.###", CultureInfo.InvariantCulture) ?? "",
-				Unit = ProductWords.Units.First(c => c.Value == package?.Unit),
+				Unit = ProductWords.Units.FirstOrDefault(c => c.Value == package?.Unit) ?? ProductWords.Units[0],
 			});
 		}
 		// A fresh batch starts ungrouped every time it opens.
