@@ -248,7 +248,7 @@ public partial class MealEntrySheetViewModel : EditSheet
 			// so nothing is written and the sheet stays open.
 			case SheetMode.New when MealTitle is not null || Label is not null:
 				await writer.AddAsync("mealEntry", NewFields(_week, _person, Day?.Value ?? "", Slot?.Value ?? "",
-					MealTitle, Label, null, null, null, null, Leftovers));
+					MealTitle, Label, Eaten ? true : null, rating, time.Length > 0 ? time : null, note, Leftovers));
 				break;
 			case SheetMode.Edit when _uid is { } uid && _before is { } before:
 				var editedFields = new Dictionary<string, JsonElement>
