@@ -122,7 +122,7 @@ public partial class FoodPage : UserControl {
 	}
 
 	private static void SetProvided(AvaloniaObject target, AvaloniaProperty property, object value) {
-		if (value is IBinding binding) {
+		if (value is BindingBase binding) {
 			target.Bind(property, binding);
 		}
 		else {

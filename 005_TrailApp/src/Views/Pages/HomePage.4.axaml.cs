@@ -8,7 +8,7 @@ using Avalonia.Media;
 
 namespace TrailApp.Views.Pages
 {
-    public partial class HomePage : UserControl
+    public partial class HomePage
     {
         private partial class XamlClosure_9
         {
@@ -92,7 +92,7 @@ namespace TrailApp.Views.Pages
                 // value; binding it keeps that case working where SetValue would store the binding
                 // object itself.
                 object value = new StaticResourceExtension(key).ProvideValue(serviceProvider);
-                if (value is IBinding binding)
+                if (value is BindingBase binding)
                 {
                     target.Bind(property, binding);
                 }

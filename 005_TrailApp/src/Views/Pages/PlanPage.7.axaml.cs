@@ -11,9 +11,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using Trail.Engine.Models;
 using TrailApp.ViewModels;
-using TrailApp.ViewModels.Items;
 
 namespace TrailApp.Views.Pages;
 
