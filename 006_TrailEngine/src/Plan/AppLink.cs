@@ -26,7 +26,7 @@ public enum AppLinkKind
 /// </summary>
 public sealed record AppLink(AppLinkKind Kind, string Key)
 {
-    public const string Scheme = "selvorio";
+    public const string Scheme = "nodatrail";
 
     /// <summary>
     /// The address prefix of a module page: the scheme and the module route.

@@ -357,7 +357,7 @@ public static class ProcessRules
     /// </summary>
     public static bool IsAppAddress(string url) =>
         url.StartsWith("nodatrail:", StringComparison.Ordinal)
-        && AppLink.Parse(url.Trim()) is { Kind: AppLinkKind.Screen or AppLinkKind.Link or AppLinkKind.Quick };
+        && AppLink.Parse(url.Trim()) is { Kind: AppLinkKind.Screen or AppLinkKind.Link or AppLinkKind.Quick or AppLinkKind.Trip or AppLinkKind.Person };
 
     /// <summary>
     /// 線の記録の不具合の語。アドレスと置き場の両方があれば "both"、アドレスが

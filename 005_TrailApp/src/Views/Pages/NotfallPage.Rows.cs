@@ -62,9 +62,17 @@ public partial class NotfallPage
     {
         var title = BoundText(nameof(NotfallEntryRow.Title));
         title.FontWeight = FontWeight.SemiBold;
-        var edit = CommandButton("notfall.edit", nameof(NotfallEntryRow.EditCommand));
-        BindTo(edit, IsVisibleProperty, nameof(NotfallEntryRow.CanEdit));
-        edit.HorizontalAlignment = HorizontalAlignment.Left;
+        var up = new Button { Content = "↑" };
+        BindTo(up, Button.CommandProperty, nameof(NotfallEntryRow.MoveUpCommand));
+        var down = new Button { Content = "↓" };
+        BindTo(down, Button.CommandProperty, nameof(NotfallEntryRow.MoveDownCommand));
+        var actions = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 6,
+            Children = { CommandButton("notfall.edit", nameof(NotfallEntryRow.EditCommand)), up, down },
+        };
+        BindTo(actions, IsVisibleProperty, nameof(NotfallEntryRow.CanEdit));
         return new StackPanel
         {
             Spacing = 2,
@@ -76,10 +84,56 @@ public partial class NotfallPage
                 BoundText(nameof(NotfallEntryRow.Phone)),
                 BoundText(nameof(NotfallEntryRow.Email)),
                 BoundText(nameof(NotfallEntryRow.Location), "muted", "small"),
-                edit,
+                CreateDocumentsView(),
+                actions,
             },
         };
     }
+
+    /// <summary>The entry's documents, as the document list shows them: each opens, and while the
+    /// entry is edited each can be removed and more added.</summary>
+    private static Control CreateDocumentsView()
+    {
+        var documents = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<DocumentItem>((_, _) => CreateDocumentView()),
+        };
+        BindTo(documents, ItemsControl.ItemsSourceProperty, nameof(NotfallEntryRow.Documents));
+        var heading = LocalizedText("documents.heading", false, "muted", "small");
+        BindTo(heading, IsVisibleProperty, nameof(NotfallEntryRow.CanEdit));
+        var add = CommandButton("documents.add", nameof(NotfallEntryRow.AddDocumentsCommand));
+        BindTo(add, IsVisibleProperty, nameof(NotfallEntryRow.CanEdit));
+        add.HorizontalAlignment = HorizontalAlignment.Left;
+        return new StackPanel { Spacing = 4, Children = { heading, documents, add } };
+    }
+
+    private static Control CreateDocumentView()
+    {
+        var missing = LocalizedText("documents.missing", false, "caption");
+        BindTo(missing, IsVisibleProperty, nameof(DocumentItem.IsMissing));
+        var open = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            Content = new StackPanel { Spacing = 2, Children = { BoundText(nameof(DocumentItem.Name)), Warm(missing) } },
+        };
+        open.Classes.Add("nav");
+        BindTo(open, IsEnabledProperty, nameof(DocumentItem.IsHere));
+        open.Bind(Button.CommandProperty, RowBinding(nameof(NotfallEntryRow.OpenDocumentCommand)));
+        open.Bind(Button.CommandParameterProperty, new Binding());
+        var remove = new Button();
+        Grid.SetColumn(remove, 1);
+        SetLocalized(remove, ContentControl.ContentProperty, "documents.remove");
+        remove.Bind(IsVisibleProperty, RowBinding(nameof(NotfallEntryRow.CanEdit)));
+        remove.Bind(Button.CommandProperty, RowBinding(nameof(NotfallEntryRow.RemoveDocumentCommand)));
+        remove.Bind(Button.CommandParameterProperty, new Binding());
+        return new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8, Children = { open, remove } };
+    }
+
+    /// <summary>A path on the entry whose documents the list shows, from inside one document.</summary>
+    private static Binding RowBinding(string path) => new("DataContext." + path)
+    {
+        RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+    };
 
     private static Control CreateFoundView()
     {
