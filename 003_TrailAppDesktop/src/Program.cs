@@ -23,6 +23,8 @@ internal sealed class Program
 
         if (OperatingSystem.IsMacOS())
             Platform.Secret = service => new MacSecretItem(SealedSpace.ForThisFolder(service!));
+        else
+            Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
 
         // Held for as long as the window runs.
         FolderLock.TakeForApp();

@@ -71,7 +71,7 @@ public partial class HealthPage : UserControl
         // binding must be attached with Bind, since assigning it to Content would show the binding
         // object itself.
         var report = new LocExtension("health.visit.report").ProvideValue(serviceProvider);
-        if (report is IBinding reportBinding)
+        if (report is BindingBase reportBinding)
             reportButton.Bind(ContentControl.ContentProperty, reportBinding);
         else
             reportButton.Content = report;
