@@ -1250,9 +1250,14 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         RebuildModules();
         // The first row of the sidebar starts out selected, matching the default Home.
         Modules[0].IsSelected = true;
+        // The settings' rows: every module that may be hidden, every name and heading that may be changed.
+        foreach (var module in ShownModules.Hideable) ModuleChoices.Add(new ModuleChoice(module));
+        foreach (var module in ModuleNames.Renamable) NameChoices.Add(new NameChoice(module));
+        foreach (var group in Enum.GetValues<ModuleGroup>()) NameChoices.Add(new NameChoice(group));
         ShownModules.Changed += () =>
         {
             RebuildModules();
+            foreach (var choice in ModuleChoices) choice.Refresh();
             // Home reads the modules' places, so its numbers follow the setting.
             _ = Home.LoadAsync();
             _ = Plan.LoadAsync();

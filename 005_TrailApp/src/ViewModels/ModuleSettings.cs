@@ -166,6 +166,22 @@ public partial class NameChoice : ObservableObject
     /// that the refresh itself cannot be mistaken for a retyped name.</summary>
     private bool _refreshing;
 
+    /// <summary>A destination's own name; assigning the field skips OnNameChanged, so building
+    /// a row writes nothing back.</summary>
+    public NameChoice(Module module)
+    {
+        Module = module;
+        Group = ModuleNames.GroupOf(module);
+        _name = ModuleNames.Typed(module);
+    }
+
+    /// <summary>A group heading's name.</summary>
+    public NameChoice(ModuleGroup group)
+    {
+        Group = group;
+        _name = ModuleNames.Typed(group);
+    }
+
     public Module? Module { get; }
     public ModuleGroup Group { get; }
     /// <summary>
