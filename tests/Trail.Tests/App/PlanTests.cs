@@ -18,7 +18,7 @@ public sealed class PlanTests
     [Fact]
     public async Task RemovingACalendarAsksAndTheAnswerDecides()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var shell = new MainViewModel();

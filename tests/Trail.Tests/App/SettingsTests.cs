@@ -13,7 +13,7 @@ public sealed class SettingsTests
     [Fact]
     public async Task AModuleHiddenOrRenamedInTheChoicesIsFollowedByTheNavigation()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await session.Dispatch(() =>
         {
             var shell = new MainViewModel();

@@ -27,7 +27,7 @@ public sealed class TicketsTests
     [Fact]
     public async Task ATicketMadeOnTheSheetReadsBackWithEveryFieldAndItsCommentIsEdited()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var errors = new BindingErrors();

@@ -18,6 +18,10 @@ public sealed class WindowTests
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TrailApp.App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
+    /// <summary>One UI thread for every test of the window: the shell's static events reach the pages of
+    /// earlier tests too, and those may only be touched on the thread that made them.</summary>
+    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+
     private sealed class BindingErrors : Avalonia.Logging.ILogSink
     {
         public static readonly List<string> Said = [];
@@ -33,7 +37,7 @@ public sealed class WindowTests
     [Fact]
     public async Task EveryModuleOpensItsPageWithoutAProblem()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             Avalonia.Logging.Logger.Sink = new BindingErrors();
