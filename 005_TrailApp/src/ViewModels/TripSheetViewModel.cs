@@ -275,7 +275,7 @@ public partial class TripSheetViewModel : TravelSheet
         await Saved();
     }
 
-    /// <summary>File the open trip away, or put it back.</summary>
+    /// <summary>File the open trip away, or put it back, as the sheet's Archived box was just ticked.</summary>
     [RelayCommand]
     private async Task ToggleArchive()
     {
@@ -285,9 +285,9 @@ public partial class TripSheetViewModel : TravelSheet
             if (TrailApp.Services.AppServices.WriterFor(db) is not { } writer) return;
             await writer.EditAsync("trip", uid, new Dictionary<string, JsonElement>
             {
-                ["archived"] = Writes.Json(!IsArchived),
+                ["archived"] = Writes.Json(IsArchived),
                 // A sheet filed away keeps the day and can be restored.
-                ["archivedOn"] = Writes.Json(IsArchived ? null : TrailApp.Services.AppServices.Today),
+                ["archivedOn"] = Writes.Json(IsArchived ? TrailApp.Services.AppServices.Today : null),
             });
         }
         IsOpen = false;

@@ -1,0 +1,30 @@
+using Trail.Tests.Cli;
+using TrailApp.ViewModels;
+using Xunit;
+
+namespace Trail.Tests.App;
+
+/// <summary>The Trips area as the program joins it: a sheet writes, and a fresh read shows what it wrote.</summary>
+[Collection(AppHome.Name)]
+public sealed class TripsTests
+{
+    [Fact]
+    public async Task ATripArchivedFromItsSheetReadsBackArchived()
+    {
+        var trips = new TripsViewModel();
+        await trips.LoadAsync();
+        await trips.NewTripCommand.ExecuteAsync(null);
+        trips.TripSheet.TitleText = "Filed away";
+        await trips.TripSheet.SaveCommand.ExecuteAsync(null);
+        await trips.EditTripCommand.ExecuteAsync(null);
+        // The sheet's Archived box: ticking it sets IsArchived, then runs ToggleArchive.
+        trips.TripSheet.IsArchived = true;
+        await trips.TripSheet.ToggleArchiveCommand.ExecuteAsync(null);
+
+        var again = new TripsViewModel();
+        await again.LoadAsync();
+        again.Select(Assert.IsType<string>(trips.SelectedTrip));
+        await again.EditTripCommand.ExecuteAsync(null);
+        Assert.True(again.TripSheet.IsArchived);
+    }
+}
