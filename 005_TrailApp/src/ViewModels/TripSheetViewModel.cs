@@ -290,6 +290,7 @@ public partial class TripSheetViewModel : TravelSheet
                 ["archivedOn"] = Writes.Json(IsArchived ? TrailApp.Services.AppServices.Today : null),
             });
         }
+        LastSaved = uid;
         IsOpen = false;
         await Saved();
     }
