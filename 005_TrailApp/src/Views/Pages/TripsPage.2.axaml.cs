@@ -6,7 +6,7 @@ using Avalonia.Media;
 
 namespace TrailApp.Views.Pages;
 
-public class TripsPage : UserControl
+public partial class TripsPage : UserControl
 {
     // ------------------------------------------------------------------
     // Trip cards
