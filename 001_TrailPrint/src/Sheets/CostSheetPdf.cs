@@ -61,7 +61,7 @@ public static class CostSheetPdf
             Left = rule,
             Radius = 1.5f * Geometry.Pt,
         }).ToList();
-        // Cells flow across the page with the same padding as the table cells; 34 points is passed
+        // Cells flow across the page with the same padding as the table cells; 34 mm is passed
         // as the width each cell flows at.
         return new Stack(new Flow(cells, CellPad, 34f * Geometry.Pt)) { MarginBottom = 3f * Geometry.Pt };
     }

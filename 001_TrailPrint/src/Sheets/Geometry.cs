@@ -1,8 +1,8 @@
 namespace Trail.Print.Sheets;
 
-/// <summary>The sheets' point: the unit the layout measures in.</summary>
+/// <summary>The cost sheet's unit: the layout measures its gaps and widths in millimetres.</summary>
 public static class Geometry
 {
-    /// <summary>One PDF point, 1/72 inch.</summary>
-    public const float Pt = 1f;
+    /// <summary>One millimetre, in PDF points (as the booking and invoice sheets measure).</summary>
+    public const float Pt = Trail.Print.Layout.Units.Mm;
 }

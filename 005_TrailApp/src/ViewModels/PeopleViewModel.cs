@@ -299,6 +299,11 @@ public partial class PeopleViewModel : ViewModelBase
         HasTag = value?.Value != null;
         Apply();
     }
+    partial void OnListChanged(FilterChoice<Guid?>? value)
+    {
+        HasList = value?.Value != null;
+        Apply();
+    }
     partial void OnSearchChanged(string value) => Apply();
 
     private void Apply()

@@ -33,6 +33,7 @@ public partial class TicketsViewModel : ViewModelBase
             // find nothing to show.
             await LoadAsync();
             if (uid is { } saved) SelectedUid = saved;
+            Changed?.Invoke();
         });
         Defects.OpenTicketRequested += uid =>
         {

@@ -1,0 +1,53 @@
+using Avalonia.Headless;
+using Avalonia.Threading;
+using Trail.Tests.Cli;
+using TrailApp.Services;
+using TrailApp.ViewModels;
+using Xunit;
+
+namespace Trail.Tests.App;
+
+/// <summary>The People page: a contact made in its sheet, a vCard brought in, their lists and birthdays.</summary>
+[Collection(AppHome.Name)]
+public sealed class PeopleTests
+{
+    [Fact]
+    public async Task ContactsOfASheetAndAVCardFillTheirListsAndTheirBirthdaysOpenThem()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        await await session.Dispatch(async () =>
+        {
+            var shell = new MainViewModel();
+            await shell.LoadAsync();
+            var people = shell.People;
+            var today = AppServices.Today;
+            people.NewListCommand.Execute(null);
+            people.ListSheet.TitleText = "Family";
+            await people.ListSheet.SaveCommand.ExecuteAsync(null);
+            await people.NewPersonCommand.ExecuteAsync(null);
+            (people.Sheet.GivenName, people.Sheet.FamilyName, people.Sheet.BirthdayText) = ("Anna", "Weber", "1992" + today[4..]);
+            people.Sheet.Lists.Single(l => l.Title == "Family").IsOn = true;
+            await people.Sheet.SaveCommand.ExecuteAsync(null);
+            await people.Import.ReviewAsync("friends.vcf",
+                $"BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Ben Keller\r\nN:Keller;Ben;;;\r\nBDAY:--{today[5..]}\r\nEND:VCARD\r\n");
+            people.Import.ListName = "Friends";
+            await people.Import.ImportCommand.ExecuteAsync(null);
+
+            string[] Shown(string list)
+            {
+                people.List = people.ListChoices.Single(c => c.Label == list);
+                return [.. people.Contacts.Select(c => c.Title)];
+            }
+            Assert.Equal(["Ben Keller"], Shown("Friends"));
+            Assert.Equal(["Anna Weber"], Shown("Family"));
+
+            // Both birthdays stand on today's plan; one opens its contact with every list shown again.
+            await shell.Plan.GoToAsync(today);
+            Assert.Contains(shell.Plan.Occasions, o => o.Text.Contains("Anna Weber"));
+            shell.Plan.OpenOccasionCommand.Execute(shell.Plan.Occasions.Single(o => o.Text.Contains("Ben Keller")));
+            for (var i = 0; i < 100 && shell.Current != Module.People; i++) { Thread.Sleep(20); Dispatcher.UIThread.RunJobs(); }
+            Assert.Equal("Ben Keller", people.Selected?.Title);
+            Assert.Contains(people.Selected, people.Contacts);
+        }, CancellationToken.None);
+    }
+}
