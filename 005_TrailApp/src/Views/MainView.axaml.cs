@@ -29,9 +29,17 @@ public partial class MainView : UserControl
         if (_search is not null) _search.PropertyChanged += OnSearchChanged;
     }
 
+    /// <summary>The shell holds the keys from the start, so its shortcuts answer before any click.</summary>
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        Focus();
+    }
+
     private void OnSearchChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(SearchViewModel.IsOpen) && _search is { IsOpen: true })
-            Dispatcher.UIThread.Post(() => SearchBox.Focus());
+        // A closed search hands the keys back to the shell, whose row it opened is gone.
+        if (e.PropertyName == nameof(SearchViewModel.IsOpen))
+            Dispatcher.UIThread.Post(() => { if (_search is { IsOpen: true }) SearchBox.Focus(); else Focus(); });
     }
 }
