@@ -14,7 +14,7 @@ public sealed class HomeTests
     [Fact]
     public async Task TodaysOverviewGathersTheTaskBillShoppingMealAndTicketMadeElsewhere()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var shell = new MainViewModel();

@@ -15,7 +15,7 @@ public sealed class ParaTests
     [Fact]
     public async Task AProjectKeepsItsAreaStatusDateAndNotesAndGoesToTheArchive()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var shell = new MainViewModel();

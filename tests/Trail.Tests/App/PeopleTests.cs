@@ -14,7 +14,7 @@ public sealed class PeopleTests
     [Fact]
     public async Task ContactsOfASheetAndAVCardFillTheirListsAndTheirBirthdaysOpenThem()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var shell = new MainViewModel();

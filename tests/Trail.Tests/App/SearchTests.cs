@@ -14,7 +14,7 @@ public sealed class SearchTests
     [Fact]
     public async Task TheSearchBoxFindsRecordsOfEveryModuleAndOpensEachWhereItLives()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var shell = new MainViewModel();

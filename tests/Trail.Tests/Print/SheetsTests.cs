@@ -38,7 +38,7 @@ public sealed class SheetsTests
     [Fact]
     public async Task EachPrintButtonSavesItsSheetAsAPdfHoldingTheRecord()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
+        var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
             var (kept, before) = (new Kept(), AppServices.Picker);
