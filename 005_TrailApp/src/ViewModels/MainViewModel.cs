@@ -1421,6 +1421,8 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
             _ = Plan.LoadAsync();   // The week's listing cell is marked with the people present.
             _ = Ledger.LoadAsync();
             _ = Search.LoadAsync();
+            _ = Trips.LoadAsync();  // The trip sheets' people,
+            _ = Food.LoadAsync();   // and the meal plan's.
         };
     }
 
