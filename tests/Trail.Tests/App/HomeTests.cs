@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Avalonia.Threading;
 using Trail.Tests.Cli;
 using TrailApp.Services;

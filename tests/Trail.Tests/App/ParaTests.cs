@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Trail.Engine.Para;
 using Trail.Tests.Cli;
 using TrailApp.Localization;

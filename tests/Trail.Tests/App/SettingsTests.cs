@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Trail.Tests.Cli;
 using TrailApp.Services;
 using TrailApp.ViewModels;

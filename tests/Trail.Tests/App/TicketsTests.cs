@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Threading;
 using Trail.Tests.Cli;
 using TrailApp.Services;
@@ -13,24 +12,13 @@ namespace Trail.Tests.App;
 [Collection(AppHome.Name)]
 public sealed class TicketsTests
 {
-    private sealed class BindingErrors : Avalonia.Logging.ILogSink
-    {
-        public readonly List<string> Said = [];
-        public bool IsEnabled(Avalonia.Logging.LogEventLevel level, string area) => area == Avalonia.Logging.LogArea.Binding && level >= Avalonia.Logging.LogEventLevel.Warning;
-        public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string template) => Said.Add(template);
-        public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string template, params object?[] values)
-        {
-            if (values.LastOrDefault() is not "Value is null.") Said.Add(source + ": " + string.Join(" | ", values));
-        }
-    }
-
     [Fact]
     public async Task ATicketMadeOnTheSheetReadsBackWithEveryFieldAndItsCommentIsEdited()
     {
         var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
-            var errors = new BindingErrors();
+            var errors = new WindowTests.BindingErrors();
             Avalonia.Logging.Logger.Sink = errors;
             Platform.Support = true;
             if (AppServices.Business is null) AppServices.EnableBusiness();

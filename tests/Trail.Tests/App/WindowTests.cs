@@ -22,9 +22,10 @@ public sealed class WindowTests
     /// earlier tests too, and those may only be touched on the thread that made them.</summary>
     internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(WindowTests));
 
-    private sealed class BindingErrors : Avalonia.Logging.ILogSink
+    /// <summary>The binding warnings Avalonia logs while a test draws its views.</summary>
+    internal sealed class BindingErrors : Avalonia.Logging.ILogSink
     {
-        public static readonly List<string> Said = [];
+        public readonly List<string> Said = [];
         public bool IsEnabled(Avalonia.Logging.LogEventLevel level, string area) => area == Avalonia.Logging.LogArea.Binding && level >= Avalonia.Logging.LogEventLevel.Warning;
         public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string template) => Said.Add(template);
         public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string template, params object?[] values)
@@ -40,7 +41,8 @@ public sealed class WindowTests
         var session = WindowTests.Session;
         await await session.Dispatch(async () =>
         {
-            Avalonia.Logging.Logger.Sink = new BindingErrors();
+            var errors = new BindingErrors();
+            Avalonia.Logging.Logger.Sink = errors;
             var reported = new List<string>();
             Problems.Reported += reported.Add;
             var shell = new MainViewModel();
@@ -61,7 +63,7 @@ public sealed class WindowTests
             }
             Problems.Reported -= reported.Add;
             Assert.Empty(reported);
-            Assert.True(BindingErrors.Said.Count == 0, string.Join("\n", BindingErrors.Said.Distinct()));
+            Assert.True(errors.Said.Count == 0, string.Join("\n", errors.Said.Distinct()));
         }, CancellationToken.None);
     }
 }

@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using Trail.Engine.Travel;
