@@ -231,7 +231,7 @@ public partial class HealthViewModel : ViewModelBase
     public string PersonLine =>
         Person is { Height: { } height } person
             ? Loc.T("health.person.line", person.Name, Num(height, 0))
-            : Person?.Name ?? "";
+            : Person?.Name ?? Loc.T("health.person.me");
 
     public IReadOnlyList<Reading> Readings => _opened.Readings;
 

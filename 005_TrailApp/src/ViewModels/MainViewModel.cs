@@ -2049,7 +2049,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         // raised.
         if (SpaceRemoval.SpaceOf(kind) is not { } space) return;
         SpaceMessage = "";
-        var text = kind == SpaceKind.Family ? Loc.T("spaces.removeFamily") : Loc.T("spaces.remove");
+        var text = kind == SpaceKind.Family ? Loc.T("spaces.removeFamily") : Loc.T("spaces.removeAsk");
         if (SpaceRemoval.IsLastOwner(space))
             text += " " + Loc.T("spaces.removeLastOwner");
         RemovalText = text;

@@ -50,6 +50,7 @@ public sealed class SafeHealthTests
         SealedSpace.MakeHousehold(await HealthSpace.Space.SetUpAsync(), AppHome.Fresh("health"), "anna", "Anna");
         var health = new HealthViewModel();
         await health.LoadAsync();
+        Assert.Equal("Me", health.PersonLine);   // the person button reads before a first reading makes the person
         Assert.Null(await health.SaveAsync(new Reading(Guid.NewGuid(), Guid.Empty, "2026-03-09T08:00", 128, 82, 66), null));
         Assert.Null(await health.SaveMedicationAsync(new Medication(Guid.NewGuid(), Guid.Empty, "Ramipril", ["08:00"], "5 mg"), null));
 
@@ -60,5 +61,6 @@ public sealed class SafeHealthTests
         var reading = Assert.Single(health.Readings);
         Assert.Equal((128m, 82m, 66m), (reading.Systolic, reading.Diastolic, reading.Pulse));
         Assert.Equal("Ramipril", Assert.Single(health.CurrentPlan).Name);
+        Assert.Equal("0 of 1 doses taken today. Next at 08:00: Ramipril.", health.TodayLine);
     });
 }
