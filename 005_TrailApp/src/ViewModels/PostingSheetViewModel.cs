@@ -174,6 +174,8 @@ public partial class PostingSheetViewModel : EditSheet, IDocumentHolder
         if (from is { Kind: AccountKind.Expense or AccountKind.Income })
             Credit = Accounts.FirstOrDefault(a => a.Account.Number == from.Number);
         IsOpen = true;
+        Update();
+        Settled();
     }
 
     /// <summary>
