@@ -131,5 +131,5 @@ public partial class PictureEditor : ObservableObject
     public JsonElement HeroJson() => JsonSerializer.SerializeToElement(HeroPath);
     public JsonElement GalleryJson() =>
         JsonSerializer.SerializeToElement(Gallery.Select(g =>
-            new { Path = g.Path, Caption = string.IsNullOrWhiteSpace(g.Caption) ? null : g.Caption.Trim() }).ToList());
+            new { Image = g.Path, Caption = string.IsNullOrWhiteSpace(g.Caption) ? null : g.Caption.Trim() }).ToList());
 }

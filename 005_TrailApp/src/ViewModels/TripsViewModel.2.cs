@@ -28,7 +28,7 @@ public partial class TripsViewModel : ViewModelBase
 		// below.
 		StatusFilters = [new TripStatusFilter(null, Loc.T("trips.allStatuses")), .. TravelStatuses.All.Select(s => new TripStatusFilter(s, TravelWords.Status(s)))];
 		TypeFilters = [new PlaceTypeFilter(null, Loc.T("places.allTypes")), .. Enum.GetValues<PlaceType>().Where(IsPlace).Select(t => new PlaceTypeFilter(t, TravelWords.Type(t)))];
-		NewPlaceTypes = Enum.GetValues<PlaceType>();
+		NewPlaceTypes = [.. Enum.GetValues<PlaceType>().Select(t => new PlaceTypeFilter(t, TravelWords.Type(t)))];
 		Print = new PrintSheetViewModel { Picker = AppServices.Picker };
 		TripSheet = new TripSheetViewModel(async () =>
 		{
@@ -105,7 +105,7 @@ public partial class TripsViewModel : ViewModelBase
 		_ => TravelArea.Places,
 	};
 
-	public IReadOnlyList<PlaceType> NewPlaceTypes { get; }
+	public IReadOnlyList<PlaceTypeFilter> NewPlaceTypes { get; }
 
 	/// <summary>The area the buttons switch.</summary>
 	[ObservableProperty]

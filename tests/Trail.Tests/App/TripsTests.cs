@@ -1,3 +1,4 @@
+using Trail.Engine;
 using Trail.Tests.Cli;
 using TrailApp.ViewModels;
 using Xunit;
@@ -26,5 +27,19 @@ public sealed class TripsTests
         again.Select(Assert.IsType<string>(trips.SelectedTrip));
         await again.EditTripCommand.ExecuteAsync(null);
         Assert.True(again.TripSheet.IsArchived);
+    }
+
+    [Fact]
+    public async Task APictureAddedToAPlacesGalleryShowsOnThePlace()
+    {
+        var trips = new TripsViewModel();
+        await trips.LoadAsync();
+        await trips.NewPlaceCommand.ExecuteAsync(PlaceType.City);
+        trips.PlaceSheet.TitleText = "Gallery town";
+        trips.PlaceSheet.Pictures.Gallery.Add(new GalleryRow("_resources/city/dawn.png", "Dawn"));
+        await trips.PlaceSheet.SaveCommand.ExecuteAsync(null);
+
+        // The saved place opens on its page, its picture still naming its file.
+        Assert.Equal("_resources/city/dawn.png", Assert.Single(trips.Place.Gallery).Path);
     }
 }
