@@ -15,7 +15,12 @@ public static class AppHome
     public static string Folder { get; } = Directory.CreateTempSubdirectory("trail-home-").FullName;
 
     [ModuleInitializer]
-    internal static void Set() => Environment.SetEnvironmentVariable("TRAILAPP_HOME", Folder);
+    internal static void Set()
+    {
+        Environment.SetEnvironmentVariable("TRAILAPP_HOME", Folder);
+        // The device stand-ins and the keychain's keep their files in the local data folder: a fresh one too.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("trail-device-").FullName);
+    }
 
     public static string Fresh(string name) => Directory.CreateTempSubdirectory("trail-" + name + "-").FullName;
 }
