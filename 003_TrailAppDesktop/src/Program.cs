@@ -26,6 +26,9 @@ internal sealed class Program
         else
             Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
 
+        // The device's calendars: a plain file stands in for them on every desktop.
+        Platform.DeviceCalendars = new FileDeviceCalendars();
+
         // Held for as long as the window runs.
         FolderLock.TakeForApp();
 

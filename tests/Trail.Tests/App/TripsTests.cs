@@ -42,4 +42,31 @@ public sealed class TripsTests
         // The saved place opens on its page, its picture still naming its file.
         Assert.Equal("_resources/city/dawn.png", Assert.Single(trips.Place.Gallery).Path);
     }
+
+    [Fact]
+    public Task ATripPublishedToADeviceCalendarMovesWithTheTrip() => PlanTests.WithDeviceCalendars(new()
+    {
+        Calendars = [new("travel", "Travel", "", Writable: true)],
+    }, async file =>
+    {
+        var trips = new TripsViewModel();
+        await trips.LoadAsync();
+        await trips.NewTripCommand.ExecuteAsync(null);
+        (trips.TripSheet.TitleText, trips.TripSheet.DepartureDay, trips.TripSheet.ReturnDay) =
+            ("Lisbon", DateTime.Today.AddDays(10), DateTime.Today.AddDays(12));
+        await trips.TripSheet.SaveCommand.ExecuteAsync(null);
+        var calendars = new CalendarsViewModel(() => Task.CompletedTask);
+        await calendars.OpenAsync();
+        await calendars.StartPublishCommand.ExecuteAsync(null);
+        await calendars.SavePublishCommand.ExecuteAsync(null);
+        string[] Days() => [.. file.Read().Events.Where(e => e.Title == "Lisbon").Select(e => e.Start + "/" + e.End)];
+        Assert.Equal([$"{DateTime.Today.AddDays(10):yyyy-MM-dd}/{DateTime.Today.AddDays(13):yyyy-MM-dd}"], Days());
+
+        // A day later, the trip's days on the device follow it.
+        await trips.EditTripCommand.ExecuteAsync(null);
+        (trips.TripSheet.DepartureDay, trips.TripSheet.ReturnDay) = (DateTime.Today.AddDays(11), DateTime.Today.AddDays(13));
+        await trips.TripSheet.SaveCommand.ExecuteAsync(null);
+        await calendars.PublishNowCommand.ExecuteAsync(null);
+        Assert.Equal([$"{DateTime.Today.AddDays(11):yyyy-MM-dd}/{DateTime.Today.AddDays(14):yyyy-MM-dd}"], Days());
+    });
 }
