@@ -2,6 +2,7 @@
 // DeviceCalendars, DeviceReminders), a host that a desktop lacks: each stand-in keeps what the device would hold in
 // one plain JSON file of its own, beside the keychain stand-in in the user's local data folder.
 
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace TrailApp.Desktop;
@@ -9,7 +10,10 @@ namespace TrailApp.Desktop;
 /// <summary>One stand-in's file, read afresh on every call, so what the user writes there is seen at once.</summary>
 internal sealed class DeviceFile<T>(string name) where T : new()
 {
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, // text as the user writes it
+    };
 
     /// <summary>The file, in a folder beside (not inside) the app's data folder.</summary>
     public string Where => Path.Combine(
