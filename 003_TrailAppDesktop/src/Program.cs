@@ -25,6 +25,8 @@ internal sealed class Program
             Platform.Secret = service => new MacSecretItem(SealedSpace.ForThisFolder(service!));
         else
             Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
+        // The device's reminders: a plain stand-in on every desktop, which has none of its own.
+        Platform.DeviceReminders = new FileDeviceReminders();
 
         // Held for as long as the window runs.
         FolderLock.TakeForApp();

@@ -96,10 +96,10 @@ public sealed partial class CalendarPublisher
     }
 
     /// <summary>
-    /// The open to-dos of every space that publishes them, each in its space's list or else the shared one;
-    /// a list a space has left is emptied of them and forgotten.
+    /// The open to-dos of every space that publishes them, each in its space's list or else the shared one,
+    /// after what was ticked off there is ticked off here; a list a space has left is emptied of them and forgotten.
     /// </summary>
-    private static async Task<PublishResult> PublishTasksAsync(IDeviceReminders reminders, AppSettings settings, CancellationToken cancel)
+    private async Task<PublishResult> PublishTasksAsync(IDeviceReminders reminders, AppSettings settings, CancellationToken cancel)
     {
         var wanted = new Dictionary<string, List<PublishedReminder>>(StringComparer.Ordinal);
         foreach (var space in AppServices.Spaces.Where(CanPublishTasks))
@@ -109,6 +109,14 @@ public sealed partial class CalendarPublisher
             if (list.Length == 0) continue;
             await using var db = space.OpenDb();
             var tasks = await db.TasksAsync(cancel);
+            var done = reminders.Published(list, TaskPublish.Scheme)?.Where(r => r.Completed).Select(r => r.Reminder.Key).ToHashSet() ?? [];
+            if (tasks.Where(t => t.IsOpen && done.Contains(TaskPublish.Key(t.Uid))).ToList() is { Count: > 0 } ticked
+                && space.WriterFor(db) is { } writer)
+            {
+                foreach (var task in ticked) await TaskTicking.DoneAsync(db, writer, task, _today());
+                tasks = await db.TasksAsync(cancel);
+                TasksTicked?.Invoke();
+            }
             if (!wanted.TryGetValue(list, out var into)) wanted[list] = into = [];
             into.AddRange(TaskPublish.Reminders(tasks, TitleOf));
         }

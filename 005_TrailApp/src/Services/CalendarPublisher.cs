@@ -94,6 +94,11 @@ public sealed partial class CalendarPublisher
     /// </summary>
     public event Action? ShoppingTicked;
 
+    /// <summary>
+    /// Fires when a walk ticked off a to-do that was ticked off on the device.
+    /// </summary>
+    public event Action? TasksTicked;
+
     public static (string From, string To) Range(string today)
     {
         DateOnly day = DateOnly.ParseExact(today, "yyyy-MM-dd", CultureInfo.InvariantCulture);

@@ -1289,6 +1289,12 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
             _ = Ledger.ShoppingLists.ReloadAsync();
             _ = Home.LoadAsync();
         });
+        // A device ticked a to-do: the plan and today's overview read it again.
+        CalendarPublisher.Shared.TasksTicked += () => Dispatcher.UIThread.Post(() =>
+        {
+            _ = Plan.LoadAsync();
+            _ = Home.LoadAsync();
+        });
 
         // A household dealing changed the device table: everything is read again.
         Devices.HouseholdChanged += () => _ = LoadAsync();

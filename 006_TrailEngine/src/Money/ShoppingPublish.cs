@@ -17,7 +17,7 @@ public static class ShoppingPublish
     public static string Key(Guid item) => $"{item:N}";
 
     /// <summary>A notes line that marks a reminder as an item of a list</summary>
-    public static string MarkerLine(string key) => "SelvoRio: " + Scheme + Uri.EscapeDataString(key);
+    public static string MarkerLine(string key) => Travel.TripPublish.MarkerPrefix + Scheme + Uri.EscapeDataString(key);
 
     /// <summary>The item a reminder is marked one of</summary>
     public static string? KeyOf(string url, string notes) => TaskPublish.KeyOf(url, notes, Scheme);
