@@ -25,6 +25,8 @@ internal sealed class Program
             Platform.Secret = service => new MacSecretItem(SealedSpace.ForThisFolder(service!));
         else
             Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
+        // The device's reminders: a plain stand-in on every desktop, which has none of its own.
+        Platform.DeviceReminders = new FileDeviceReminders();
 
         // The device's calendars: a plain file stands in for them on every desktop.
         Platform.DeviceCalendars = new FileDeviceCalendars();
