@@ -166,7 +166,7 @@ public partial class PendingPaymentsViewModel : ViewModelBase
     {
         // Distinct keeps a Bill matched by more than one payment from being written twice. The
         // null-forgiving Value relies on a row only being markable when it has a Bill.
-        var ticked = Rows.Where(r => r.CanMark).Select(r => r.BillUid!.Value).Distinct().ToList();
+        var ticked = Rows.Where(r => r.CanMark && r.IsMarked).Select(r => r.BillUid!.Value).Distinct().ToList();
         if (ticked.Count == 0) { Message = Loc.T("pending.noneTicked"); return; }
 
         TrailDb db = AppServices.OpenDb();
