@@ -101,7 +101,7 @@ public partial class App : Avalonia.Application
     }
 
     // the shell exists: open a link that arrived before it, and start the
-    // calendar and contact exchange
+    // calendar and contact exchange and the backups
 
     private TrailApp.ViewModels.MainViewModel Started(MainViewModel shell)
     {
@@ -125,6 +125,7 @@ public partial class App : Avalonia.Application
         shared.Start();
         TrailApp.Services.CalendarPublisher.Shared.Start();
         TrailApp.Services.ContactPublisher.Shared.Start();
+        TrailApp.Services.BackupService.Instance.Start();
         // The shell reads its screens, devices and spaces once it exists.
         _ = shell.LoadAsync();
 

@@ -139,8 +139,8 @@ public static class FoodSpace
         await db.Records.Where(r => !Entities.Contains(r.Family)).ExecuteDeleteAsync(cancel);
         foreach (var table in db.Model.GetEntityTypes().Select(t => t.GetTableName()).Where(t => t is not ("Records" or "Notes")))
             await db.Database.ExecuteSqlRawAsync("delete from \"" + table + "\"", cancel);
-        // Reports how many notes were deleted and how many remain.
-        return new FoodSpaceCopy(doomed.Count, await db.Notes.CountAsync(cancel));
+        // Reports what the copy holds: the slice's records, and the companies, the only notes left.
+        return new FoodSpaceCopy(await db.Records.CountAsync(cancel), await db.Notes.CountAsync(cancel));
     }
 
     private static IEnumerable<string> Suppliers(string json)

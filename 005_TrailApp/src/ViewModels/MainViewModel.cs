@@ -1511,8 +1511,8 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
         var privateHasNotes = await db.Notes.AnyAsync();
         // The accounts query runs only when there are no notes.
         if (!privateHasNotes) privateHasNotes = await db.Accounts.AnyAsync();
-        // The private space's own records and days count too: a project or an entry made here.
-        if (!privateHasNotes) privateHasNotes = await db.Records.AnyAsync() || await db.Periods.AnyAsync();
+        // The private space's own records, days, contacts and to-dos count too: a project, an entry, a person or a to-do made here.
+        if (!privateHasNotes) privateHasNotes = await db.Records.AnyAsync() || await db.Periods.AnyAsync() || await db.Contacts.AnyAsync() || await db.Tasks.AnyAsync();
         // Example: no notes or accounts, an empty family space and a processes space give empty
         // false and privateEmpty true.
         var (empty, privateEmpty) = Emptiness(privateHasNotes, await FamilyHoldsSomethingAsync(), !(AppServices.Processes is null));

@@ -1,4 +1,5 @@
 using Avalonia.Threading;
+using Microsoft.Data.Sqlite;
 using Trail.Tests.Cli;
 using TrailApp.Services;
 using TrailApp.ViewModels;
@@ -6,7 +7,7 @@ using Xunit;
 
 namespace Trail.Tests.App;
 
-/// <summary>The People page: a contact made in its sheet, a vCard brought in, their lists and birthdays.</summary>
+/// <summary>The People page: a contact made in its sheet, a vCard brought in, their lists and birthdays; contacts alone kept over a restart.</summary>
 [Collection(AppHome.Name)]
 public sealed class PeopleTests
 {
@@ -48,5 +49,33 @@ public sealed class PeopleTests
             Assert.Equal("Ben Keller", people.Selected?.Title);
             Assert.Contains(people.Selected, people.Contacts);
         }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task ADeviceHoldingOnlyAContactShowsItAfterARestart()
+    {
+        // The shared database is set aside for a fresh one, and put back after.
+        using (AppServices.OpenDb()) { }
+        SqliteConnection.ClearAllPools();
+        File.Move(AppServices.DatabaseFile, AppServices.DatabaseFile + ".aside");
+        try
+        {
+            await await WindowTests.Session.Dispatch(async () =>
+            {
+                var first = new MainViewModel();
+                await first.LoadAsync();
+                await first.People.NewPersonCommand.ExecuteAsync(null);
+                (first.People.Sheet.GivenName, first.People.Sheet.FamilyName) = ("Rosa", "Alone");
+                await first.People.Sheet.SaveCommand.ExecuteAsync(null);
+                var restarted = new MainViewModel();
+                await restarted.LoadAsync();
+                Assert.Contains(restarted.People.Contacts, c => c.Title == "Rosa Alone");
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            File.Move(AppServices.DatabaseFile + ".aside", AppServices.DatabaseFile, overwrite: true);
+        }
     }
 }

@@ -54,7 +54,7 @@ public sealed class FoodSpaceTests : IDisposable
         var family = Path.Combine(_root, "family", "nodatrail.db");
         var made = await FoodSpace.MakeAsync(desk, family);
 
-        Assert.Equal((3, 1), (made.Records, made.Companies));
+        Assert.Equal((1, 1), (made.Records, made.Companies));
         await using (var db = TrailDb.Open(family))
         {
             var food = await db.FoodAsync();
