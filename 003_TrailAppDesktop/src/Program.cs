@@ -25,6 +25,9 @@ internal sealed class Program
             Platform.Secret = service => new MacSecretItem(SealedSpace.ForThisFolder(service!));
         else
             Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
+        // The device's own services have no native door on any desktop: each is a stand-in's file.
+        Platform.DeviceHealth = new FileDeviceHealth();
+        Platform.DeviceNotifications = new FileDeviceNotifications();
 
         // Held for as long as the window runs.
         FolderLock.TakeForApp();

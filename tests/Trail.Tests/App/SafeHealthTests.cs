@@ -2,6 +2,7 @@ using Trail.Engine.Health;
 using Trail.Sync;
 using Trail.Tests.Cli;
 using TrailApp.Desktop;
+using TrailApp.Localization;
 using TrailApp.Services;
 using TrailApp.ViewModels;
 using Xunit;
@@ -12,15 +13,17 @@ namespace Trail.Tests.App;
 [Collection(AppHome.Name)]
 public sealed class SafeHealthTests
 {
+    private static int _removals;
+
     private static async Task WithKeychain(SealedSpace space, Func<Task> job)
     {
         Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
         try { await job(); }
         finally
         {
-            await space.LockAsync();
-            space.Secret()!.Delete();
-            Platform.Secret = null;
+            // Removed with its key, so the next test sets it up afresh; each removal stamped apart, as one second holds one.
+            await space.RemoveAsync(DateTime.Now.AddDays(++_removals));
+            (Platform.Secret, Platform.DeviceHealth, Platform.DeviceNotifications) = (null, null, null);
         }
     }
 
@@ -62,5 +65,47 @@ public sealed class SafeHealthTests
         Assert.Equal((128m, 82m, 66m), (reading.Systolic, reading.Diastolic, reading.Pulse));
         Assert.Equal("Ramipril", Assert.Single(health.CurrentPlan).Name);
         Assert.Equal("0 of 1 doses taken today. Next at 08:00: Ramipril.", health.TodayLine);
+    });
+
+    [Fact]
+    public Task AppleHealthReadsTheChosenSourceOnceAndTakesOutWhatTheDeviceDeleted() => WithKeychain(HealthSpace.Space, async () =>
+    {
+        Platform.DeviceHealth = new FileDeviceHealth();
+        var file = new DeviceFile<FileDeviceHealth.Held>("health.json");
+        static AppleHealthSample Pressure(string uuid, string source, string hour, decimal high) =>
+            new(uuid, AppleHealthKind.BloodPressure, $"{AppServices.Today}T{hour}:00", high, source, source, 80);
+        AppleHealthSample[] samples = [Pressure("a1", "cuff", "07", 131), Pressure("a2", "cuff", "08", 126), Pressure("b1", "watch", "09", 140)];
+        file.Write(new() { Samples = [.. samples] });
+        SealedSpace.MakeHousehold(await HealthSpace.Space.SetUpAsync(), AppHome.Fresh("apple"), "anna", "Anna");
+        var health = new HealthViewModel();
+        await health.LoadAsync();
+        await health.ToggleAppleCommand.ExecuteAsync(null);
+        health.AppleSources.Single(s => s.Name == "cuff").IsChosen = true;
+
+        await health.ReadAppleCommand.ExecuteAsync(null);
+        Assert.Equal([131m, 126m], health.Readings.OrderBy(r => r.At).Select(r => r.Systolic));
+        await health.ReadAppleCommand.ExecuteAsync(null);
+        Assert.Equal(Loc.T("health.apple.read", 0, 0, 0), health.AppleStatus);
+
+        file.Write(new() { Samples = [samples[0], samples[2]], Deleted = ["a2"] });
+        await health.ReadAppleCommand.ExecuteAsync(null);
+        Assert.Equal(131m, Assert.Single(health.Readings).Systolic);
+    });
+
+    [Fact]
+    public Task MedicationTimesStayOnTheDeviceAsNotificationsUntilTheSpaceGoes() => WithKeychain(HealthSpace.Space, async () =>
+    {
+        Platform.DeviceNotifications = new FileDeviceNotifications();
+        var file = new DeviceFile<List<DeviceNotification>>("notifications.json");
+        SealedSpace.MakeHousehold(await HealthSpace.Space.SetUpAsync(), AppHome.Fresh("remind"), "anna", "Anna");
+        var shell = new MainViewModel();
+        await shell.Health.LoadAsync();
+        Assert.Null(await shell.Health.SaveMedicationAsync(new Medication(Guid.NewGuid(), Guid.Empty, "Ramipril", ["08:00", "20:00"], "5 mg"), null));
+        Assert.Equal(["Medication due at 08:00", "Medication due at 20:00"], file.Read().Select(n => n.Body));
+
+        shell.Health.ReminderNames = true;
+        Assert.Equal(["Medication due at 08:00: Ramipril", "Medication due at 20:00: Ramipril"], file.Read().Select(n => n.Body));
+        await shell.RemoveHealthCommand.ExecuteAsync(null);
+        Assert.Empty(file.Read());
     });
 }
