@@ -4,6 +4,7 @@
 
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace TrailApp.Desktop;
 
@@ -13,6 +14,7 @@ internal sealed class DeviceFile<T>(string name) where T : new()
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, // text as the user writes it
+        Converters = { new JsonStringEnumConverter() }, // a kind by its name
     };
 
     /// <summary>The file, in a folder beside (not inside) the app's data folder.</summary>

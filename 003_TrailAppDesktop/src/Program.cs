@@ -25,11 +25,12 @@ internal sealed class Program
             Platform.Secret = service => new MacSecretItem(SealedSpace.ForThisFolder(service!));
         else
             Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
-        // The device's reminders: a plain stand-in on every desktop, which has none of its own.
-        Platform.DeviceReminders = new FileDeviceReminders();
 
-        // The device's calendars: a plain file stands in for them on every desktop.
+        // The device's own services have no native door on any desktop: each is a stand-in's file.
+        Platform.DeviceHealth = new FileDeviceHealth();
+        Platform.DeviceNotifications = new FileDeviceNotifications();
         Platform.DeviceCalendars = new FileDeviceCalendars();
+        Platform.DeviceReminders = new FileDeviceReminders();
 
         // Held for as long as the window runs.
         FolderLock.TakeForApp();
