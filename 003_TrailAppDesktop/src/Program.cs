@@ -25,6 +25,7 @@ internal sealed class Program
             Platform.Secret = service => new MacSecretItem(SealedSpace.ForThisFolder(service!));
         else
             Platform.Secret = service => new FileSecretItem(SealedSpace.ForThisFolder(service!));
+        Platform.DeviceContacts = new FileDeviceContacts();
 
         // Held for as long as the window runs.
         FolderLock.TakeForApp();

@@ -128,7 +128,7 @@ public static class ContactImporting
             if (merge.Added.Count > 0)
                 person["details"] = Writes.Json(
                     (existing?.Details ?? Array.Empty<ContactDetail>()).Concat(merge.Added)
-                        .Select(d => new { d.Kind, d.Label, d.Value }));
+                        .Select(d => new { kind = d.Kind, label = d.Label, value = d.Value }));
             var cats = (existing?.Lists ?? Array.Empty<Guid>()).Concat(targetCats).Distinct().ToList();
             // Lists are written only when the union grows past what the contact already had. A
             // card whose categories are all present leaves lists untouched.

@@ -1,12 +1,14 @@
 using Avalonia.Threading;
 using Trail.Tests.Cli;
+using TrailApp.Desktop;
 using TrailApp.Services;
 using TrailApp.ViewModels;
 using Xunit;
 
 namespace Trail.Tests.App;
 
-/// <summary>The People page: a contact made in its sheet, a vCard brought in, their lists and birthdays.</summary>
+/// <summary>The People page: a contact made in its sheet, a vCard brought in, their lists and birthdays, and the
+/// device's contacts (kept as the desktop program keeps them, in its stand-in's file) brought in and published to.</summary>
 [Collection(AppHome.Name)]
 public sealed class PeopleTests
 {
@@ -49,4 +51,63 @@ public sealed class PeopleTests
             Assert.Contains(people.Selected, people.Contacts);
         }, CancellationToken.None);
     }
+
+    /// <summary>Dora and Emil of the given family on the device, in an account of their own.</summary>
+    private static Task WithDevice(string family, Func<PeopleViewModel, DeviceFile<FileDeviceContacts.Book>, Task> job) =>
+        WindowTests.Session.Dispatch(async () =>
+        {
+            Platform.DeviceContacts = new FileDeviceContacts();
+            var book = new DeviceFile<FileDeviceContacts.Book>("contacts.json");
+            book.Read();   // made empty, as at the program's first look, for the user to fill
+            File.WriteAllText(book.Where, $$"""
+                { "accounts": [ { "id": "home", "title": "Home" }, { "id": "book", "title": "Book", "hasGroups": true } ],
+                  "cards": [ { "id": "1", "account": "home", "card": { "title": "Dora {{family}}", "givenName": "Dora", "familyName": "{{family}}",
+                                 "details": [ { "kind": "email", "label": "", "value": "dora@{{family}}.example" } ] } },
+                             { "id": "2", "account": "home", "card": { "title": "Emil {{family}}", "givenName": "Emil", "familyName": "{{family}}" } } ] }
+                """);
+            var shell = new MainViewModel();
+            await shell.LoadAsync();
+            try { await job(shell.People, book); }
+            finally { Platform.DeviceContacts = null; }
+            return true;   // a result, so that the session runs the UI thread until the job is done (the device is read off it)
+        }, CancellationToken.None);
+
+    [Fact]
+    public Task TheDevicesContactsComeInThroughTheReviewSheet() => WithDevice("Lang", async (people, _) =>
+    {
+        await people.ImportDeviceCommand.ExecuteAsync(null);
+        Assert.Equal(["Dora Lang", "Emil Lang"], people.Import.Rows.Select(r => r.Title));
+        (people.Import.MarkPrivate, people.Import.ListName) = (false, "Club");
+        await people.Import.ImportCommand.ExecuteAsync(null);
+        Assert.Equal(2, people.Contacts.Count(c => c.Title is "Dora Lang" or "Emil Lang"));
+    });
+
+    [Fact]
+    public Task PublishedCardsChangedOrDeletedOnTheDeviceWaitForADecision() => WithDevice("Roth", async (people, book) =>
+    {
+        await people.ImportDeviceCommand.ExecuteAsync(null);
+        (people.Import.MarkPrivate, people.Import.ListName) = (false, "Club");
+        await people.Import.ImportCommand.ExecuteAsync(null);
+        await people.OpenPublishCommand.ExecuteAsync(null);
+        people.Publish.Account = people.Publish.Accounts.Single(a => a.Value == "book");
+        await people.Publish.Reading;
+        FileDeviceContacts.AccountCard Card(FileDeviceContacts.Book file, string title) =>
+            file.Cards.Single(c => c.Account == "book" && c.Card.Title == title);
+        var published = book.Read();
+        string[] ids = [Card(published, "Dora Roth").Id, Card(published, "Emil Roth").Id];
+        Assert.All(ids, id => Assert.Contains(id, published.Groups.Single(g => g.Name == "Club").Members));
+
+        // Dora's card gets a second address on the device, Emil's is deleted there.
+        var dora = Card(published, "Dora Roth");
+        dora.Card = dora.Card with { Details = [.. dora.Card.Details, new("email", "", "dora@work.example")] };
+        published.Cards.Remove(Card(published, "Emil Roth"));
+        book.Write(published);
+        await people.Publish.PublishCommand.ExecuteAsync(null);
+        await Assert.Single(people.Publish.Held).TakeCommand.ExecuteAsync(null);
+        await Assert.Single(people.Publish.Deleted).DeleteHereCommand.ExecuteAsync(null);
+
+        Assert.DoesNotContain(people.Contacts, c => c.Title == "Emil Roth");
+        Assert.Equal("dora@work.example", Assert.Single(people.Contacts, c => c.Title == "Dora Roth").Details.Single().Value);
+        Assert.Equal(["dora@Roth.example", "dora@work.example"], Card(book.Read(), "Dora Roth").Card.Details.Select(d => d.Value));
+    });
 }
