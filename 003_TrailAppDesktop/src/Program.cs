@@ -29,6 +29,7 @@ internal sealed class Program
         // The device's own services have no native door on any desktop: each is a stand-in's file.
         Platform.DeviceHealth = new FileDeviceHealth();
         Platform.DeviceNotifications = new FileDeviceNotifications();
+        Platform.DeviceContacts = new FileDeviceContacts();
         Platform.DeviceCalendars = new FileDeviceCalendars();
         Platform.DeviceReminders = new FileDeviceReminders();
 
