@@ -140,4 +140,29 @@ public sealed class PeopleTests
         Assert.Equal("dora@work.example", Assert.Single(people.Contacts, c => c.Title == "Dora Roth").Details.Single().Value);
         Assert.Equal(["dora@Roth.example", "dora@work.example"], Card(book.Read(), "Dora Roth").Card.Details.Select(d => d.Value));
     });
+
+    [Fact]
+    public Task ABirthdayPublishedToADeviceCalendarFollowsTheBirthday() => WithDevice("Berg", (people, _) => PlanTests.WithDeviceCalendars(new()
+    {
+        Calendars = [new("days", "Birthdays", "", Writable: true)],
+    }, async file =>
+    {
+        await people.NewPersonCommand.ExecuteAsync(null);
+        (people.Sheet.GivenName, people.Sheet.FamilyName, people.Sheet.BirthdayText) = ("Ida", "Berg", "12.6.1990");
+        await people.Sheet.SaveCommand.ExecuteAsync(null);
+        await people.OpenPublishCommand.ExecuteAsync(null);
+        people.Publish.OccasionCalendar = people.Publish.OccasionCalendars.Single(c => c.Value == "days");
+        await people.Publish.Reading;
+        people.Publish.OccasionAlert = people.Publish.OccasionAlerts.Single(a => a.Value == 900);
+        await people.Publish.Reading;
+        string[] Days() => [.. file.Read().Events.Where(e => e.Title.Contains("Ida Berg")).Select(e => e.Start[4..] + "/" + e.Alert).Distinct()];
+        Assert.Equal(["-06-12/900"], Days());
+
+        // A later birthday moves the events on the next pass.
+        await people.EditCommand.ExecuteAsync(null);
+        people.Sheet.BirthdayText = "20.6.1990";
+        await people.Sheet.SaveCommand.ExecuteAsync(null);
+        await people.Publish.Calendars.PublishAsync();
+        Assert.Equal(["-06-20/900"], Days());
+    }));
 }
