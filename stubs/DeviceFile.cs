@@ -33,4 +33,13 @@ internal sealed class DeviceFile<T>(string name) where T : new()
         Directory.CreateDirectory(Path.GetDirectoryName(Where)!);
         File.WriteAllText(Where, JsonSerializer.Serialize(data, Json));
     }
+
+    /// <summary>Changes what the file holds and writes it back where the change was made.</summary>
+    public bool Change(Func<T, bool> change)
+    {
+        T data = Read();
+        if (!change(data)) return false;
+        Write(data);
+        return true;
+    }
 }

@@ -68,13 +68,7 @@ internal sealed class FileDeviceCalendars : IDeviceCalendars, IDeviceCalendarWri
         return true;
     }
 
-    public bool Remove(string id)
-    {
-        var data = file.Read();
-        if (data.Events.RemoveAll(e => e.Id == id) == 0) return false;
-        file.Write(data);
-        return true;
-    }
+    public bool Remove(string id) => file.Change(data => data.Events.RemoveAll(e => e.Id == id) > 0);
 
     private static IEnumerable<EventInFile>? In(CalendarsFile data, string calendar, DateTime from, DateTime to) =>
         data.Calendars.All(c => c.Id != calendar) ? null

@@ -40,7 +40,7 @@ internal sealed class FileDeviceContacts : IDeviceContacts
     }
 
     /// <summary>Takes the key off the card, which then is the device's own.</summary>
-    public bool Unmark(string id) => Change(book =>
+    public bool Unmark(string id) => _file.Change(book =>
     {
         if (book.Cards.FirstOrDefault(c => c.Id == id) is not { } card) return false;
         card.Key = null;
@@ -48,7 +48,7 @@ internal sealed class FileDeviceContacts : IDeviceContacts
     });
 
     /// <summary>Deletes the card, and so takes it out of its groups.</summary>
-    public bool Delete(string id) => Change(book =>
+    public bool Delete(string id) => _file.Change(book =>
     {
         foreach (Group group in book.Groups) group.Members.Remove(id);
         return book.Cards.RemoveAll(c => c.Id == id) > 0;
@@ -65,21 +65,21 @@ internal sealed class FileDeviceContacts : IDeviceContacts
     public string MakeGroup(string account, string name)
     {
         string id = Guid.NewGuid().ToString();
-        Change(book => { book.Groups.Add(new Group { Id = id, Account = account, Name = name }); return true; });
+        _file.Change(book => { book.Groups.Add(new Group { Id = id, Account = account, Name = name }); return true; });
         return id;
     }
 
-    public bool RenameGroup(string id, string name) => Change(book =>
+    public bool RenameGroup(string id, string name) => _file.Change(book =>
     {
         if (book.Groups.FirstOrDefault(g => g.Id == id) is not { } group) return false;
         group.Name = name;
         return true;
     });
 
-    public bool RemoveGroup(string id) => Change(book => book.Groups.RemoveAll(g => g.Id == id) > 0);
+    public bool RemoveGroup(string id) => _file.Change(book => book.Groups.RemoveAll(g => g.Id == id) > 0);
 
     /// <summary>Adds the card to the group or takes it out; false where either is not there.</summary>
-    public bool SetMember(string group, string card, bool member) => Change(book =>
+    public bool SetMember(string group, string card, bool member) => _file.Change(book =>
     {
         if (book.Groups.FirstOrDefault(g => g.Id == group) is not { } g || !book.Cards.Any(c => c.Id == card)) return false;
         g.Members.Remove(card);
@@ -88,15 +88,6 @@ internal sealed class FileDeviceContacts : IDeviceContacts
     });
 
     private IEnumerable<AccountCard> Of(string account) => _file.Read().Cards.Where(c => c.Account == account);
-
-    /// <summary>Changes the book and writes it back where the change was made.</summary>
-    private bool Change(Func<Book, bool> change)
-    {
-        Book book = _file.Read();
-        if (!change(book)) return false;
-        _file.Write(book);
-        return true;
-    }
 
     /// <summary>The file: the accounts, the cards of each account (a published one marked with its key), and each
     /// account's groups by their cards' ids.</summary>

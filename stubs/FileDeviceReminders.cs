@@ -56,11 +56,5 @@ internal sealed class FileDeviceReminders : IDeviceReminders
         return true;
     }
 
-    public bool Remove(string id)
-    {
-        var kept = file.Read();
-        if (kept.Reminders.RemoveAll(r => r.Id == id) == 0) return false;
-        file.Write(kept);
-        return true;
-    }
+    public bool Remove(string id) => file.Change(kept => kept.Reminders.RemoveAll(r => r.Id == id) > 0);
 }
