@@ -69,7 +69,8 @@ public sealed partial class CalendarPublisher
                             .ToListAsync(cancel);
                         var entries = rows.Select(r => r.ToEntry())
                             .Where(e => Calendars.Of(stored, e.Kind, e.Calendar)?.Uid == calendar.Uid);
-                        return (EntryPublish.Events(entries, calendar.Uid, from, to), key => EntryPublish.Owns(calendar.Uid, key));
+                        return (TripPublish.WithAlert(EntryPublish.Events(entries, calendar.Uid, from, to),
+                            settings.CalendarAlerts.TryGetValue(id, out var alert) ? alert : null), key => EntryPublish.Owns(calendar.Uid, key));
                     });
                 }
             }

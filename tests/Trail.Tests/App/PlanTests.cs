@@ -118,5 +118,9 @@ public sealed class PlanTests
         var mirrored = Assert.Single(file.Read().Events);
         Assert.Equal(("home", "Plumber", Iso(2) + "T14:00", Iso(2) + "T15:00"),
             (mirrored.Calendar, mirrored.Title, mirrored.Start, mirrored.End));
+
+        row.Alert = row.Alerts.Single(a => a.Minutes == 15);
+        await plan.Calendars.PublishNowCommand.ExecuteAsync(null);
+        Assert.Equal(15, Assert.Single(file.Read().Events).Alert);
     });
 }
