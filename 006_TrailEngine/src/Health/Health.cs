@@ -23,12 +23,11 @@ public sealed record Reading(Guid Id, Guid Person, string At, decimal? Systolic 
     // Which kind of reading this is follows from which measures are present.
     public bool IsBloodPressure => Systolic != null && Diastolic != null;
     /// <summary>
-    /// A body reading needs all five of these composition measures; a weight alone, or weight with
-    /// only some of them, is not counted as one.
+    /// A body reading holds at least one of the measures the body sheet writes; a weight alone counts.
     /// </summary>
     public bool IsBody =>
-        Weight != null && BodyFat != null && SkeletalMuscle != null && VisceralFat != null &&
-        RestingMetabolism != null;
+        Weight != null || BodyFat != null || SkeletalMuscle != null || VisceralFat != null ||
+        RestingMetabolism != null || Bmi != null || BodyAge != null;
     /// <summary>
     /// These checks are independent, so one reading can count as more than one kind when it carries
     /// measures of each.

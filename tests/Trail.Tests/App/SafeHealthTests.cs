@@ -68,6 +68,22 @@ public sealed class SafeHealthTests
     });
 
     [Fact]
+    public Task HealthTakesAWeightAloneAsABodyReading() => WithKeychain(HealthSpace.Space, async () =>
+    {
+        SealedSpace.MakeHousehold(await HealthSpace.Space.SetUpAsync(), AppHome.Fresh("weight"), "anna", "Anna");
+        var health = new HealthViewModel();
+        await health.LoadAsync();
+        health.Editor.OpenNew(ReadingKind.Body, DateTimeOffset.Now);
+        health.Editor.Weight = "72.5";
+        await health.Editor.SaveCommand.ExecuteAsync(null);
+
+        Assert.Equal("", health.Editor.Message);
+        Assert.Equal(Loc.T("health.row.weight", HealthViewModel.Num(72.5m, 1)), health.LastBody);
+        health.ShowTabCommand.Execute(HealthTab.Body);
+        Assert.Equal(72.5m, Assert.Single(health.Rows).Reading.Weight);
+    });
+
+    [Fact]
     public Task AppleHealthReadsTheChosenSourceOnceAndTakesOutWhatTheDeviceDeleted() => WithKeychain(HealthSpace.Space, async () =>
     {
         Platform.DeviceHealth = new FileDeviceHealth();
