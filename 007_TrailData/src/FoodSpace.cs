@@ -88,8 +88,8 @@ public static class FoodSpace
 
     /// <summary>
     /// Cuts a database down to the food slice: the notes of its families and
-    /// the companies a nutrition entry names. Every other note is deleted,
-    /// a chunk of paths at a time.
+    /// the companies a nutrition entry names, as notes or as contacts. Every
+    /// other note is deleted, a chunk of paths at a time.
     /// </summary>
     public static async Task<FoodSpaceCopy> PruneAsync(TrailDb db, CancellationToken cancel = default)
     {
@@ -135,12 +135,16 @@ public static class FoodSpace
             await db.Database.ExecuteSqlRawAsync(
                 "delete from \"Notes\" where \"Path\" in (" + string.Join(", ", placeholders) + ")", chunk, cancel);
         }
-        // Records outside the slice families go too, and every other table with them.
+        // Records outside the slice families go too, and every other table with them; of the
+        // contacts, the companies a slice record names stay, matched by title as the notes are.
         await db.Records.Where(r => !Entities.Contains(r.Family)).ExecuteDeleteAsync(cancel);
-        foreach (var table in db.Model.GetEntityTypes().Select(t => t.GetTableName()).Where(t => t is not ("Records" or "Notes")))
+        await db.Contacts.Where(c => c.Kind != "company" || !suppliers.Contains(c.Title)).ExecuteDeleteAsync(cancel);
+        foreach (var table in db.Model.GetEntityTypes().Select(t => t.GetTableName()).Where(t => t is not ("Records" or "Notes" or "Contacts")))
             await db.Database.ExecuteSqlRawAsync("delete from \"" + table + "\"", cancel);
-        // Reports what the copy holds: the slice's records, and the companies, the only notes left.
-        return new FoodSpaceCopy(await db.Records.CountAsync(cancel), await db.Notes.CountAsync(cancel));
+        // Reports what the copy holds: the slice's records, and the companies, the only notes and
+        // contacts left, a company with both a note and a contact at one path counted once.
+        return new FoodSpaceCopy(await db.Records.CountAsync(cancel),
+            await db.Notes.Select(n => n.Path).Union(db.Contacts.Select(c => c.Path)).CountAsync(cancel));
     }
 
     private static IEnumerable<string> Suppliers(string json)

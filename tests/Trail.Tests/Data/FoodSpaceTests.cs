@@ -3,6 +3,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Trail.Data;
 using Trail.Engine.Seed;
+using Trail.Sync;
 using Xunit;
 
 namespace Trail.Tests.Data;
@@ -37,8 +38,6 @@ public sealed class FoodSpaceTests : IDisposable
                 Notes =
                 [
                     Note("Food/Curry.md", "Curry", new { type = "meal", supplier = "[[Chef Co]]" }),
-                    Note("Companies/Chef Co.md", "Chef Co", new { type = "company" }),
-                    Note("Companies/Bank.md", "Bank", new { type = "company" }),
                     Note("Diary.md", "Diary", null),
                 ],
             },
@@ -48,6 +47,12 @@ public sealed class FoodSpaceTests : IDisposable
         {
             await Importer.ImportAsync(db, seed, DateTimeOffset.Now);
             db.Records.Add(new RecordRow { Source = SafeStore.Source, Family = SafeStore.Family, Path = "", Json = """{ "title": "pin" }""" });
+            // Companies are made as People makes them: contacts of kind company.
+            foreach (var title in new[] { "Chef Co", "Bank" })
+                await new LocalWriter(db).AddAsync("contact", new Dictionary<string, JsonElement>
+                {
+                    ["kind"] = JsonSerializer.SerializeToElement("company"), ["title"] = JsonSerializer.SerializeToElement(title),
+                });
             await db.SaveChangesAsync();
         }
 
@@ -57,12 +62,12 @@ public sealed class FoodSpaceTests : IDisposable
         Assert.Equal((1, 1), (made.Records, made.Companies));
         await using (var db = TrailDb.Open(family))
         {
-            var food = await db.FoodAsync();
-            Assert.Equal(("Curry", "Chef Co"), (Assert.Single(food.Board.Meals).Title, Assert.Single(food.Board.Companies).Title));
+            Assert.Equal("Curry", Assert.Single((await db.FoodAsync()).Board.Meals).Title);
             Assert.Empty(await SafeStore.ReadAsync(db));
-            Assert.Equal(["Companies/Chef Co.md"], await db.Notes.Select(n => n.Path).ToListAsync());
+            Assert.Empty(await db.Notes.ToListAsync());
+            Assert.Equal(["Chef Co"], await db.Contacts.Select(c => c.Title).ToListAsync());
         }
         await using (var db = TrailDb.Open(desk))
-            Assert.Equal(4, await db.Notes.CountAsync());
+            Assert.Equal((2, 2), (await db.Notes.CountAsync(), await db.Contacts.CountAsync()));
     }
 }
