@@ -747,7 +747,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
     /// Whether the open module is only read: its licence does not allow writing.
     /// </summary>
     public bool IsCurrentReadOnly
-        => _modules.Append(_ticketsItem).Append(_notfallItem)
+        => _modules.Append(_ticketsItem).Append(_notfallItem).Append(_processesItem)
                    .Any(item => item.Module == Current && item.IsUnlicensed);
 
     /// <summary>Why the open module is only read, or empty.</summary>
@@ -777,7 +777,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
     /// <summary>Marks every module the licence does not let write to.</summary>
     internal void MarkLocks()
     {
-        foreach (var item in _modules.Append(_ticketsItem).Append(_notfallItem))
+        foreach (var item in _modules.Append(_ticketsItem).Append(_notfallItem).Append(_processesItem))
             item.IsUnlicensed = Licences.Enforcing && Licence.NeedsLicence
                                 && Licences.FeatureOf(item.Module) is { } feature
                                 && Licence.Verdict is { } verdict
@@ -1282,6 +1282,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
                     _ = LoadAsync();
                 CalendarPublisher.Shared.Arrived(report);
             });
+        SyncService.Instance.Start();
         Ledger.ShoppingLists.Changed += () => { _ = Home.LoadAsync(); };
         // A device checked an item: read again, where the tick was set.
         CalendarPublisher.Shared.ShoppingTicked += () => Dispatcher.UIThread.Post(() =>
