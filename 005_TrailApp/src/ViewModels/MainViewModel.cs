@@ -946,6 +946,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
                 break;
             case SearchTarget.Ticket:
                 // An unreadable uid still opens: the tickets screen with everything on it.
+                Tickets.ShowTicketsTabCommand.Execute(null);
                 if (Guid.TryParse(item.Key, out var ticketUid))
                     Tickets.Select(ticketUid);
                 Current = Module.Tickets;

@@ -48,6 +48,8 @@ public sealed class SearchTests
             Assert.Equal(modules.Order(), Found());
 
             var found = shell.Search.Results.ToDictionary(r => SearchViewModel.ModuleOf(r.Item.Target));
+            // A ticket opens on the Tickets tab, whichever tab Tickets was left on.
+            shell.Tickets.ShowDefectsTabCommand.Execute(null);
             foreach (var (module, result) in found)
             {
                 await shell.OpenResultCommand.ExecuteAsync(result);
@@ -56,7 +58,7 @@ public sealed class SearchTests
             Assert.Equal("Hanna Harbour", shell.People.Selected?.Title);
             Assert.Equal("Harbour clean-up", shell.Para.Areas.SelectMany(a => a.Direct).SelectMany(g => g.Items).Single(p => p.IsHighlighted).Title);
             Assert.Equal(found[Module.Food].Item.Key, shell.Food.SelectedMeal);
-            Assert.Equal(Guid.Parse(found[Module.Tickets].Item.Key), shell.Tickets.SelectedUid);
+            Assert.Equal((Guid.Parse(found[Module.Tickets].Item.Key), true), (shell.Tickets.SelectedUid, shell.Tickets.ShowsTickets));
         }, CancellationToken.None);
     }
 }
