@@ -249,6 +249,7 @@ public partial class HealthReadingEditor : EditSheet
         Afib = false;
         Weight = BodyFat = SkeletalMuscle = VisceralFat = RestingMetabolism = "";
         Bmi = BodyAge = Glucose = "";
+        GlucoseChoice = null;
         GlucoseWhen = "";
         Note = "";
         Message = "";
