@@ -84,6 +84,24 @@ public sealed class SafeHealthTests
     });
 
     [Fact]
+    public Task HealthKeepsTheGlucoseTimeWhenAReadingIsOpenedAgain() => WithKeychain(HealthSpace.Space, async () =>
+    {
+        SealedSpace.MakeHousehold(await HealthSpace.Space.SetUpAsync(), AppHome.Fresh("glucose"), "anna", "Anna");
+        var health = new HealthViewModel();
+        await health.LoadAsync();
+        health.AddCommand.Execute(ReadingKind.Glucose);
+        (health.Editor.Glucose, health.Editor.GlucoseChoice) = ("5.6", health.Editor.GlucoseTimes[1]);
+        await health.Editor.SaveCommand.ExecuteAsync(null);
+        health.ShowTabCommand.Execute(HealthTab.Glucose);
+
+        health.Open(Assert.Single(health.Rows));
+        health.Editor.Glucose = "5.8";
+        await health.Editor.SaveCommand.ExecuteAsync(null);
+        var reading = Assert.Single(health.Readings);
+        Assert.Equal((5.8m, "fasting"), (reading.Glucose, reading.GlucoseWhen));
+    });
+
+    [Fact]
     public Task AppleHealthReadsTheChosenSourceOnceAndTakesOutWhatTheDeviceDeleted() => WithKeychain(HealthSpace.Space, async () =>
     {
         Platform.DeviceHealth = new FileDeviceHealth();
