@@ -1,6 +1,6 @@
 namespace Trail.Engine.Tests;
 
-// The engine's own test (006_TrailEngine/src/Tests) is written as [Test] with
+// The engine's own test (Trail.Engine/src/Tests) is written as [Test] with
 // `await Assert.That(actual).IsEqualTo(expected)` / `.IsEquivalentTo(items)`; these let it run under xunit.
 public sealed class TestAttribute : Xunit.FactAttribute;
 
