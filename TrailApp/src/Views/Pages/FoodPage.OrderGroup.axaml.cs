@@ -13,9 +13,9 @@ namespace TrailApp.Views.Pages
 {
     public partial class FoodPage : UserControl
     {
-        private partial class XamlClosure_7
+        private partial class OrderGroupTemplate
         {
-            public static object Build_47(IServiceProvider services)
+            public static object BuildGroup(IServiceProvider services)
             {
                 var border = new Border { Margin = new Thickness(0, 0, 0, 8) };
                 border.Classes.Add("group");
@@ -29,10 +29,10 @@ namespace TrailApp.Views.Pages
 
                 var dishes = new ItemsControl();
                 dishes.Bind(ItemsControl.ItemsSourceProperty, new Binding("OrderDishes"));
-                dishes.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_48(services));
+                dishes.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildDishPanel(services));
                 // Both lambda arguments are ignored, so each chip is built fresh and gets its data
                 // only through bindings.
-                dishes.ItemTemplate = new FuncDataTemplate<OrderDishRow>((_, _) => (Control)Build_49(services));
+                dishes.ItemTemplate = new FuncDataTemplate<OrderDishRow>((_, _) => (Control)BuildDishChip(services));
                 stack.Children.Add(dishes);
 
                 var addRow = new Grid
@@ -67,7 +67,7 @@ namespace TrailApp.Views.Pages
                 return border;
             }
 
-            public static object Build_48(IServiceProvider services)
+            public static object BuildDishPanel(IServiceProvider services)
             {
                 var panel = new WrapPanel();
                 // Template priority lets these spacings yield to locally set values.
@@ -76,7 +76,7 @@ namespace TrailApp.Views.Pages
                 return panel;
             }
 
-            public static object Build_49(IServiceProvider services)
+            public static object BuildDishChip(IServiceProvider services)
             {
                 var chip = new Border { Padding = new Thickness(10, 2, 2, 2) };
                 chip.Classes.Add("chip");

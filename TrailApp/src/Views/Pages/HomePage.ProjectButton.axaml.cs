@@ -10,9 +10,9 @@ namespace TrailApp.Views.Pages
 {
     public partial class HomePage
     {
-        private partial class XamlClosure_9
+        private partial class ProjectButtonTemplate
         {
-            public static object Build_7(IServiceProvider serviceProvider)
+            public static object Build(IServiceProvider serviceProvider)
             {
                 Button button = new Button();
                 button.Classes.Add("nav");

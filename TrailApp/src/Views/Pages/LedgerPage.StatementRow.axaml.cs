@@ -10,13 +10,13 @@ namespace TrailApp.Views.Pages;
 
 public partial class LedgerPage : UserControl
 {
-    private partial class XamlClosure_12
+    private partial class StatementRowTemplate
     {
         /// <summary>
         /// Builds one ledger row as a stretched button whose content is a five-column grid: date,
         /// description, other account, debit, running balance.
         /// </summary>
-        public static object Build_5([NotNull] IServiceProvider prov)
+        public static object Build([NotNull] IServiceProvider prov)
         {
             var navRow = new Button
             {
