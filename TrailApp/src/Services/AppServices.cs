@@ -439,15 +439,15 @@ public static class AppServices
             if (here is not null) return here;
         }
         // None: the platform is asked to fetch it into the first place that takes it.
-        var press = Platform.Folders;
-        if (press is not null)
+        var folders = Platform.Folders;
+        if (folders is not null)
             foreach (var space in spaces)
             {
                 var wanted = space.AttachmentPlaces.Resolve(relative);
                 // The fetch is asked for at most once, for the first space whose path resolves and
                 // whose request the platform takes. Null is returned either way, so a caller sees
                 // the file only on a later call.
-                if (wanted is not null && press.Fetch(wanted)) break;
+                if (wanted is not null && folders.Fetch(wanted)) break;
             }
         return null;
     }

@@ -121,20 +121,20 @@ public sealed partial class CalendarPublisher
         await _one.WaitAsync(cancel);
         try
         {
-            Dictionary<string, PublishResult> spines = await PublishUnderGateAsync(cancel);
+            Dictionary<string, PublishResult> results = await PublishUnderGateAsync(cancel);
             // Results is swapped for the new dictionary in one assignment, so a reader sees either
             // the whole last pass or the whole one before it.
-            Results = spines;
+            Results = results;
             // Nothing to report counts as off. The error is carried over only when no calendar or
             // relay ran, and it is the first one's, so a mix of ran and failed reports no error.
-            Last = spines.Count == 0
+            Last = results.Count == 0
                 ? Failure(Off)
                 : new PublishResult(
-                    spines.Values.Sum(r => r.Added),
-                    spines.Values.Sum(r => r.Changed),
-                    spines.Values.Sum(r => r.Removed),
-                    spines.Values.Sum(r => r.Failed),
-                    spines.Values.All(r => !r.Ran) ? spines.Values.First().Error : "");
+                    results.Values.Sum(r => r.Added),
+                    results.Values.Sum(r => r.Changed),
+                    results.Values.Sum(r => r.Removed),
+                    results.Values.Sum(r => r.Failed),
+                    results.Values.All(r => !r.Ran) ? results.Values.First().Error : "");
             Published?.Invoke();
 
             return Last;
@@ -216,11 +216,11 @@ public sealed partial class CalendarPublisher
         string to,
         Func<string, bool> mine)
     {
-        DateTime day = DateTime.ParseExact(from, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        DateTime start = DateTime.ParseExact(from, "yyyy-MM-dd", CultureInfo.InvariantCulture);
         // The query runs to the start of the day after the last day, so events on the window's
         // final day are read back and compared too.
-        DateTime week = DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1);
-        IReadOnlyList<EventOnDevice>? here = writer.Published(target, day, week);
+        DateTime end = DateTime.ParseExact(to, "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1);
+        IReadOnlyList<EventOnDevice>? here = writer.Published(target, start, end);
         // A null list means the target calendar can no longer be found, which is a different
         // result from an empty one.
         if (here is null)

@@ -101,13 +101,13 @@ public sealed partial class ContactPublisher
         string? id, PublishedCard card)
     {
         // An empty photo clears the one on the device; one whose bytes cannot be read is left as it was.
-        string write = memory.Cards.GetValueOrDefault(card.Key)?.Photo;
+        string written = memory.Cards.GetValueOrDefault(card.Key)?.Photo;
         // last is what the record will say was written: it stays as before where the photo is
         // unchanged or unreadable, becomes null where the photo was cleared, and becomes the new
         // path only once its bytes were read.
-        string last = write;
+        string last = written;
         byte[] photo = null;
-        if (card.Photo != write)
+        if (card.Photo != written)
         {
             // An empty array rather than null is sent, since null means the photo is left alone.
             if (card.Photo is null) { photo = []; last = null; }

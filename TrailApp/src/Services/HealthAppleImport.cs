@@ -75,10 +75,10 @@ public static class HealthAppleImport
 
         // Only samples from the chosen sources are read in, though the anchors still move past all
         // of them.
-        foreach (var (db, read) in AppleHealth.ToReadings(
+        foreach (var (uuid, read) in AppleHealth.ToReadings(
                      batch.Samples.Where(s => chosen.Contains(s.Source)), person))
         {
-            var id = HealthStore.AppleReadingId(db);
+            var id = HealthStore.AppleReadingId(uuid);
             if (byId.TryGetValue(id, out var had))
             {
                 // Already held: filled in from the new reading.
@@ -114,9 +114,9 @@ public static class HealthAppleImport
         }
         // Deletions run after the adds, so a reading added in this pass and deleted in the same
         // batch is taken out again.
-        foreach (var db in batch.Deleted)
+        foreach (var uuid in batch.Deleted)
         {
-            var id = HealthStore.AppleReadingId(db);
+            var id = HealthStore.AppleReadingId(uuid);
             // Only readings that came from Health are taken out.
             if (byId.TryGetValue(id, out var existing) && existing.Source == "health")
             {
