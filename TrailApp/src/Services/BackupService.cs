@@ -189,8 +189,7 @@ namespace TrailApp.Services
                     // applied to a fresh database.
                     foreach (var suffix in new[] { "", "-wal", "-shm" })
                     {
-                        var path = AppServices.DatabaseFile + suffix;
-                        File.Delete(path);
+                        File.Delete(AppServices.DatabaseFile + suffix);
                     }
                     return copy;
                 }));

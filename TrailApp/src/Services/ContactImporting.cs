@@ -43,13 +43,11 @@ public static class ContactImporting
         // never merges into null.
         var decided = decisions.Where(d => d.Choice != ImportChoice.Skip && (d.Choice != ImportChoice.Merge || d.Into is not null)).ToList();
 
-        var list = await Stores.ContactsAsync(db, cancel);
-        var contacts = list.ToList();
+        var contacts = (await Stores.ContactsAsync(db, cancel)).ToList();
         var notes = await ContactImporting.NotesAsync(db, contacts, cancel);
         // When empty, no spheres field is written at all, rather than an empty array.
         var spheres = markPrivate ? new[] { "private" } : Array.Empty<string>();
-        var lls = await ContactLists.ContactListsAsync(db, cancel);
-        var lists = lls.ToDictionary(l => ContactImport.Fold(l.Title), l => l.Uid);
+        var lists = (await ContactLists.ContactListsAsync(db, cancel)).ToDictionary(l => ContactImport.Fold(l.Title), l => l.Uid);
         int madeLists = 0;
         async Task<Guid> ListAsync(string name)
         {

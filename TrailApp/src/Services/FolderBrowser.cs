@@ -63,11 +63,10 @@ public sealed class FolderBrowser
             // Timeout raises TimeoutException; cancellation raises OperationCanceledException,
             // which is not caught here and reaches the caller.
             var all = await listing.WaitAsync(Timeout, cancel);
-            List<FolderEntry> rows = [];
             // Folders first, since true sorts after false and the order is descending, then by
             // name ignoring case.
-            rows.AddRange(all.OrderByDescending(e => e.IsFolder)
-                .ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase));
+            List<FolderEntry> rows = [.. all.OrderByDescending(e => e.IsFolder)
+                .ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase)];
             return new FolderListing(rows, LinkReach.Ok);
         }
         catch (TimeoutException)

@@ -105,7 +105,7 @@ public static class HealthAppleImport
             }
 
             // A reading with a problem is skipped.
-            if (Readings.Problem(read) is { } refusal) continue;
+            if (Readings.Problem(read) is not null) continue;
 
             // The id comes from Health's sample, so a later pass finds this reading in the held
             // list and fills it in rather than adding it again.

@@ -73,20 +73,17 @@ public static class HealthData
     static Opened Sorted(List<HealthPerson> people, List<Reading> readings,
         List<Medication> medications, List<Dose> doses, List<Visit> visits, int unreadable)
     {
-        var sortedReadings = new List<Reading>();
         // The order of readings with the same moment is kept as read, since OrderByDescending is
         // stable.
-        sortedReadings.AddRange(readings.OrderByDescending(r => r.Moment));
+        List<Reading> sortedReadings = [.. readings.OrderByDescending(r => r.Moment)];
 
-        var sortedMedications = new List<Medication>();
-        sortedMedications.AddRange(medications
+        List<Medication> sortedMedications = [.. medications
             .OrderBy(m => m.Name, StringComparer.CurrentCultureIgnoreCase)
-            .ThenBy(m => m.From, StringComparer.Ordinal));
+            .ThenBy(m => m.From, StringComparer.Ordinal)];
 
-        var sortedVisits = new List<Visit>();
         // Days are compared ordinally, which puts the newest first only while they are stored in a
         // form that sorts as text.
-        sortedVisits.AddRange(visits.OrderByDescending(v => v.Day, StringComparer.Ordinal));
+        List<Visit> sortedVisits = [.. visits.OrderByDescending(v => v.Day, StringComparer.Ordinal)];
 
         // People and doses are passed through in the order they were read.
         return new Opened(

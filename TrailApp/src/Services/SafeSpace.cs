@@ -149,9 +149,7 @@ public static class SafeSpace
         var keys = space.Device.SpaceKeys;
         var changes = SafeHistory.Read(folder, trust.Trusted, keys);
         IReadOnlyList<SafeVersion> versions = SafeHistory.Versions(changes, uid, keys);
-        var list = new List<SafeVersion>();
-        list.AddRange(versions.Reverse());  // the walk is oldest-first; the dialog reads newest first
-        return list;
+        return versions.Reverse().ToList();  // the walk is oldest-first; the dialog reads newest first
     });
 
     /// <summary>How a device reads in the household — the name it has there, else its id.</summary>

@@ -56,10 +56,8 @@ public static class UiStalls
     /// <summary>What is running on the thread now, oldest first.</summary>
     public static IReadOnlyList<string> Now()
     {
-        var list = new List<string>();
-        list.AddRange(Running.Values.OrderBy(r => r.Since)
-            .Select(r => $"{r.What} (since {r.Since.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture)})"));
-        return list;
+        return Running.Values.OrderBy(r => r.Since)
+            .Select(r => $"{r.What} (since {r.Since.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture)})").ToList();
     }
 
     public static void Watch()

@@ -146,7 +146,7 @@ public sealed class Workspace
 
     // Only a key this device holds for the space's current encryption is sealed with.
     private (int Index, byte[] Key)? CopySeal() =>
-        Device.Trust?.Trusted.Encryption is { On: true, Current: var current } space
+        Device.Trust?.Trusted.Encryption is { On: true, Current: var current }
             && Device.SpaceKeys.TryGetValue(current, out byte[]? key) ? (current, key) : null;
 
     /// <summary>This device's own copy manifest on the shared folder; nothing where there is no folder.</summary>
