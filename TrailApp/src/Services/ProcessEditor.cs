@@ -132,13 +132,12 @@ public sealed class ProcessEditor(Workspace space)
     {
         if (template.Steps.Count == 0)
             throw new ProcessEditException(Loc.T("processes.edit.needsStep"));
-        // Both limits must be within 1 to 20; the 20 is passed into the message as well, so the
-        // two have to change together.
-        if (template.MaxInputs < 1 || template.MaxInputs > 20
+        // Both limits must be within 1 to MaxLimit, which is passed into the message as well.
+        if (template.MaxInputs < 1 || template.MaxInputs > ProcessRules.MaxLimit
                 || template.MaxOutputs < 1
-                || template.MaxOutputs > 20)
+                || template.MaxOutputs > ProcessRules.MaxLimit)
             throw new ProcessEditException(Loc.T("processes.edit.limitRange",
-                    20));
+                    ProcessRules.MaxLimit));
         // Each step title is trimmed and a blank one refused, so a template with one empty step
         // fails as a whole.
         return template with { Steps = template.Steps.Select(Named).ToList() };
@@ -301,10 +300,10 @@ public sealed class ProcessEditor(Workspace space)
                     ?? throw new ProcessEditException(Loc.T("processes.edit.gone"));
             if (steps.Count == 0)
                 throw new ProcessEditException(Loc.T("processes.edit.needsStep"));
-            if (inputs < 1 || inputs > 20
-                    || outputs < 1 || outputs > 20)
+            if (inputs < 1 || inputs > ProcessRules.MaxLimit
+                    || outputs < 1 || outputs > ProcessRules.MaxLimit)
                 throw new ProcessEditException(Loc.T("processes.edit.limitRange",
-                        20));
+                        ProcessRules.MaxLimit));
             // Every title is checked before any delete, so one blank title refuses the whole save
             // rather than failing halfway through.
             foreach (StepDraft draft in steps)
@@ -563,9 +562,9 @@ public sealed class ProcessEditor(Workspace space)
             CancellationToken cancel = default) =>
         WriteAsync(async (w, data) =>
         {
-            if (settings.Max is < 1 or > 20)
+            if (settings.Max is < 1 or > QuickLinkSettings.Most)
                 throw new ProcessEditException(Loc.T("processes.edit.limitRange",
-                        20));
+                        QuickLinkSettings.Most));
             // The maximum may not go below the quick links already stored; lowering it means
             // removing links first.
             if (settings.Max < data.QuickLinks.Count)
@@ -590,12 +589,12 @@ public sealed class ProcessEditor(Workspace space)
         WriteAsync(async (w, data) =>
         {
             // Labels are rebuilt through ProcessLabels.Of before the length check, so the limit of
-            // 24 applies to the values that will be stored.
+            // Longest applies to the values that will be stored.
             labels = ProcessLabels.Of(labels.Process, labels.Input, labels.Output);
             if (new[] { labels.Process, labels.Input, labels.Output }
-                    .Any(l => l.Length > 24))
+                    .Any(l => l.Length > ProcessLabels.Longest))
                 throw new ProcessEditException(Loc.T("processes.labels.tooLong",
-                        24));
+                        ProcessLabels.Longest));
             // Labels equal to the stored ones write nothing.
             if (labels == data.Labels)
                 return;
