@@ -14,7 +14,7 @@ public sealed record AppTarget(string Url, string Label)
 
 /// <summary>
 /// Die Ziele einer Liste-eni-App-Verknüpfung — die eigenständigen Module, eine
-/// Reise, eine Person (JZS-126249). Eine Verknüpfung trägt nur ein Modul als
+/// Reise, eine Person. Eine Verknüpfung trägt nur ein Modul als
 /// <see cref="AppLinkKind.App"/>-Key; die anderen Ziele führen zur Reisen- bzw.
 /// Personen-Ansicht.
 /// </summary>
@@ -32,7 +32,7 @@ public static class AppTargets
     /// Das Ziel einer Verknüpfung, in Kürze: ein eigenständiges Modul, die Ansicht
     /// einer Reise oder einer Person. Null ist der Liste-eni-Start — und bei einem
     /// unbekannten Modul eines fremden Zeitstands, der nicht raten, sondern zur
-    /// Listenansicht führen soll (KIN-248).
+    /// Listenansicht führen soll.
     /// </summary>
     public static Module? ModuleOf(AppLink link) => link.Kind switch
     {

@@ -9,7 +9,7 @@ using TrailApp.Services;
 
 namespace TrailApp.ViewModels;
 
-/// <summary>The non-purchase bill sheet ("anything to pay", <c>money-spec §§2.6.3–2.6.7</c> "+ More") and, being the common ground,
+/// <summary>The non-purchase bill sheet ("anything to pay", "+ More") and, being the common ground,
 /// every costing except an ordinary purchase — rent, a utility bill, a professional fee, tax, insurance, a salary run or asset hire.
 /// The three buttons that open it just differ.</summary>
 public partial class BillSheetViewModel : MoneySheetViewModel
@@ -99,7 +99,7 @@ public partial class BillSheetViewModel : MoneySheetViewModel
         Settled();
     }
 
-    /// <summary>Opened from a row in the recurring register (<c>money-spec §2.6.13</c>). One saved becomes an ordinary bill, naming
+    /// <summary>Opened from a row in the recurring register. One saved becomes an ordinary bill, naming
     /// itself back to its row.</summary>
     public void OpenFromRecurring(MoneyContext context, RecurringCost cost, string day)
     {
@@ -239,10 +239,10 @@ public partial class BillSheetViewModel : MoneySheetViewModel
         // paid-from account and purchase title the stored bill carries are kept.
         if (IsNew)
         {
-            // Drawn the first time only — so nothing drawn up later is ever telling someone paid (posting-spec §2.12.2).
+            // Drawn the first time only — so nothing drawn up later is ever telling someone paid.
             payload["paidDate"] = Writes.Json((string?)null);
             payload["paidFrom"] = Writes.Json((int?)null);
-            // Said back once only — never keyed by hand (posting-spec §2.10.3).
+            // Said back once only — never keyed by hand.
             payload["purchaseTitle"] = Writes.Json(_purchaseTitle);
         }
         if (!await WriteAsync("bill", payload)) return;

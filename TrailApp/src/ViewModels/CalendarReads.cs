@@ -9,7 +9,7 @@ namespace TrailApp.ViewModels;
 /// with the space it belongs to attached, and that space's calendar rows.
 public static class CalendarReads
 {
-    /// #11: a space's display name. The built-in spaces use their localized
+    /// A space's display name. The built-in spaces use their localized
     /// names; any other space uses its folder's name.
     public static string SpaceName(Workspace space)
         => ReferenceEquals(space, AppServices.Private) ? Localization.Loc.T("space.private")
@@ -18,7 +18,7 @@ public static class CalendarReads
          : ReferenceEquals(space, AppServices.Processes) ? Localization.Loc.T("nav.Processes")
          : Path.GetFileName(space.Folder.TrimEnd(Path.DirectorySeparatorChar));
 
-    /// The uid of the trips (#19) calendar, so a trip has an origin like
+    /// The uid of the trips calendar, so a trip has an origin like
     /// any entry.
     public static readonly Guid TripsUid = new("5f0c3a1e-7a52-4e1b-9d36-747269707300");
 
@@ -33,11 +33,11 @@ public static class CalendarReads
         => ShownModules.IsShown(Module.Trips)
          && !AppSettings.Load().HiddenCalendars.Contains(TripsUid.ToString());
 
-    /// The trips (#19) overlapping [from…to], as entries in the trips
+    /// The trips overlapping [from…to], as entries in the trips
     /// calendar: each trip day and each trip item.
     public static async Task<List<PlacedEntry>> TripDaysAsync(Trail.Data.TrailDb home, string from, string to)
     {
-        // #52: trips come only from the trips module's space.
+        // Trips come only from the trips module's space.
         if (!ShowsTrips()) return new List<PlacedEntry>();
         Workspace space = AppServices.SpaceOf(Module.Trips);
         IReadOnlyList<Trip> trips;
@@ -91,7 +91,7 @@ public static class CalendarReads
                 Connection = connections.FirstOrDefault(x => x.Calendar == c.Uid)
             }));
         }
-        // #11 — spaces' names in the labels when the calendars come from
+        // Spaces' names in the labels when the calendars come from
         // more than one space.
         var several = all.Select(c => c.Space).Distinct().Count() > 1;
         // The record copy sets only Label, as in "Name · SpaceName". With a single space the
@@ -101,7 +101,7 @@ public static class CalendarReads
     }
 
     /// Every space's entries in [from…to] together with the trips, ordered
-    /// by day; within a day by section, start and position (#11).
+    /// by day; within a day by section, start and position.
     public static async Task<List<PlacedEntry>> EntriesAsync(
         Trail.Data.TrailDb home, string from, string to, bool noteOrder = false)
     {
@@ -136,9 +136,9 @@ public static class CalendarReads
             }
         }
         // Schedule order in a day: by clock time, entries without a time
-        // first; a note reads notes and tasks in order (#11).
+        // first; a note reads notes and tasks in order.
         //
-        // Trip items (#19) take their place among the timed entries of their
+        // Trip items take their place among the timed entries of their
         // day; trip days lead the day.
         IEnumerable<PlacedEntry> entries = placed
             .OrderBy(p => p.Row.Day, StringComparer.Ordinal)
@@ -164,7 +164,7 @@ public static class CalendarReads
         return odd.Concat(timed).OrderBy(e => e.Entry.Day, StringComparer.Ordinal).ToList();
     }
 
-    /// Puts each trip item (#19) before the first schedule entry of its day
+    /// Puts each trip item before the first schedule entry of its day
     /// that starts later; without one, after the last entry on or before
     /// its day.
     internal static List<PlacedEntry> AmongSchedule(
@@ -191,7 +191,7 @@ public static class CalendarReads
     }
 
     /// Everything placed somewhere in any space — meetings and stays with a
-    /// place (#18), latest day first.
+    /// place, latest day first.
     public static async Task<List<PlacedEntry>> AtPlacesAsync(Trail.Data.TrailDb home)
     {
         var plan = AppServices.SpaceOf(Module.Plan);
@@ -229,7 +229,7 @@ public static class CalendarReads
         => entries.Select(e => new EntryAtPlace(e.Entry.Day, e.Entry.Attendance,
             e.Entry.Place?.Title, e.Entry.Place?.Note?.Ref));
 
-    /// Every task in any space, tagged with its space (#11).
+    /// Every task in any space, tagged with its space.
     public static async Task<List<(Trail.Engine.Plan.TaskLine Task, Workspace Space)>> TasksAsync(
         Trail.Data.TrailDb home)
     {

@@ -75,7 +75,7 @@ public partial class DevicesViewModel : ViewModelBase
     public bool IsSafe => Kind == SealedKind.Safe;
 
     /// <summary>
-    /// Coffre ou compte santé (#208) : mêmes utilisateurs, même clé, sa propre
+    /// Coffre ou compte santé : mêmes utilisateurs, même clé, sa propre
     /// clé de secours, son propre vocabulaire, et les contrôles qui ne peuvent
     /// pas survenir dans un compte normal.
     /// </summary>
@@ -110,7 +110,7 @@ public partial class DevicesViewModel : ViewModelBase
     /// <summary>
     /// Le chargement en cours, attendable. La vue d’accueil s’en sert pour ne
     /// pas passer à l’action qui suit avant de savoir l’état des espaces
-    /// partagés (#162).
+    /// partagés.
     /// </summary>
     public Task Loaded { get; private set; } = Task.CompletedTask;
 
@@ -122,7 +122,7 @@ public partial class DevicesViewModel : ViewModelBase
     [ObservableProperty] private bool showTakeCopy;
     [ObservableProperty] private string takeCopyText = "";
     [ObservableProperty] private bool wantsCopy;
-    /// <summary>Avant d’écraser — le geste irréversible le plus destructif (#126*).</summary>
+    /// <summary>Avant d’écraser — le geste irréversible le plus destructif.</summary>
     [ObservableProperty] private bool isConfirmingTake;
     /// <summary>Pendant qu’une copie est offerte ou prise.</summary>
     [ObservableProperty] private bool isCopying;
@@ -246,7 +246,7 @@ public partial class DevicesViewModel : ViewModelBase
             string text = Loc.T("devices.lastSync",
                 sync.LastSync!.Value.LocalDateTime, report.Applied, report.Refused, report.Conflicts, report.Waiting);
 
-            // Une liste d’appareils refusée entière (#80) est bruyante D’EXPRÈS :
+            // Une liste d’appareils refusée entière est bruyante D’EXPRÈS :
             // les compteurs ci-dessus restent à zéro, comme si tout s’était
             // passé, alors que rien d’autre n’est entré dans l’espace.
             if (report.MemberListRefusal is { } refusal)
@@ -259,7 +259,7 @@ public partial class DevicesViewModel : ViewModelBase
         } // fin du grand busy
     }
 
-    /// <summary>État du chiffrement, depuis l’espace (#102*(b)) : allumé, éteint,
+    /// <summary>État du chiffrement, depuis l’espace : allumé, éteint,
     /// ou éteint avec des clés qui restent.</summary>
     private void LoadEncryption()
     {
@@ -291,7 +291,7 @@ public partial class DevicesViewModel : ViewModelBase
         CanMakeRecoveryCode = IsSealed && IsOwner && IsEncrypted;
 
         // Un geste qu’on ne peut pas faire reste clos : un drapeau traînant
-        // d’avant le chiffrement ne doit pas rouvrir le bloc rouge (#102*(b)).
+        // d’avant le chiffrement ne doit pas rouvrir le bloc rouge.
         if (!CanStopEncrypting) IsConfirmingStop = false;
     }
 
@@ -351,7 +351,7 @@ public partial class DevicesViewModel : ViewModelBase
         await LoadCopyAsync(load);
     }
 
-    /// <summary>L’appareil décliné (#27).</summary>
+    /// <summary>L’appareil décliné.</summary>
     private static bool Declined(DeviceSession device)
     {
         try
@@ -603,17 +603,17 @@ public partial class DevicesViewModel : ViewModelBase
     /// <summary>Bouton de l’attente.</summary>
     [RelayCommand]
     private void AskAgain()
-        => Run(() => Space.Device.AskAgain(DateTimeOffset.Now));  // ICI seulement, jamais au rafraîchissement périodique (#27, #106)
+        => Run(() => Space.Device.AskAgain(DateTimeOffset.Now));  // ICI seulement, jamais au rafraîchissement périodique
 
     /// <summary>Retirer sa demande en attente.</summary>
     [RelayCommand]
     private void WithdrawRequest() => Run(() => Space.Device.WithdrawRequest());
 
-    /// <summary>Le rôle que quelqu’un tient (#171) — <c>null</c> s’il ne siège plus.</summary>
+    /// <summary>Le rôle que quelqu’un tient — <c>null</c> s’il ne siège plus.</summary>
     internal MemberRole? MemberRoleOf(string memberId)
         => Space.Device.Trust?.Trusted.Find(memberId)?.Role;
 
-    // ---- les rôles (#131*(e)) --------------------------------------------------
+    // ---- les rôles --------------------------------------------------
 
     /// <summary>
     /// Un appareil peut RESTER lecteur là où sa personne est écrivain (un
@@ -702,7 +702,7 @@ public partial class DevicesViewModel : ViewModelBase
             Member? existing = line.Member?.Id is { } memberId
                 ? Space.Device.Trust!.Trusted.Find(memberId) : null;
             string name = existing?.Name ?? line.NewName.Trim();
-            // Lu depuis L’APPROBATEUR, jamais depuis la demande (#171 F1) : le
+            // Lu depuis L’APPROBATEUR, jamais depuis la demande : le
             // demandeur n’a rien à proposer sur son propre niveau.
             Space.Device.Approve(
                 line.Request, line.Fingerprint,

@@ -6,7 +6,7 @@ using TrailApp.Localization;
 
 namespace TrailApp.ViewModels;
 
-/// <summary>Editing a process group (SQ04, §5.13, §5.14). A group with a template is a <i>process</i>: a fixed sequence of steps
+/// <summary>Editing a process group. A group with a template is a <i>process</i>: a fixed sequence of steps
 /// that every member runs through in order, with its own input/output limits; a group without one opens as today.</summary>
 public sealed partial class GroupSheetViewModel : ObservableObject
 {
