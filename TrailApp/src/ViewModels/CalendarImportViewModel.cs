@@ -204,10 +204,9 @@ public partial class CalendarImportViewModel : ViewModelBase
         if (File.Trim().Length == 0 || From is null || To is null) return;
         try
         {
-            var text = await System.IO.File.ReadAllTextAsync(File.Trim());
             // This is the text that is archived after an import, so the archive holds what was
             // previewed, not what the file holds later.
-            _text = text;
+            _text = await System.IO.File.ReadAllTextAsync(File.Trim());
             var from = Iso(From.Value);
             var to = Iso(To.Value);
             var zone = TimeZoneInfo.Local.Id;

@@ -107,14 +107,14 @@ public partial class LedgerViewModel : ViewModelBase
 
         // Without a budget the close and reopen actions are switched off before returning, so they
         // never carry over from the previous anchor year.
-        if (stored is not { } stored2)
+        if (stored is null)
         {
             BudgetNote = Loc.T("ledger.noBudget", Anchor.Year);
             CanClose = CanReopen = false;
             return;
         }
 
-        var budget = stored2.Budget;
+        var budget = stored.Budget;
         // Last year's lines, closing and via are handed on, presumably so the rolling year can
         // draw from the earlier plan.
         var lastYear = _budgets.FirstOrDefault(b => Budget.BudgetYearOf(b.Budget) == Anchor.Year - 1)?.Budget;

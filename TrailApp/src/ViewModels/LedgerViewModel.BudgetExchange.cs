@@ -224,6 +224,6 @@ public partial class LedgerViewModel : ViewModelBase
     /// <summary>The lines the import skipped, appended to the outcome line when there are any.</summary>
     private static string Skipped(IReadOnlyList<BudgetSkip> skipped) =>
         skipped.Count == 0 ? "" : Loc.T("budget.import.skipped",
-            string.Join("; ", skipped.OrderBy(s => s.Sheet, StringComparer.Ordinal).ThenBy(s => s.Row).Take(10).Select(s => Loc.T("budget.import.row", s.Sheet, (object)s.Row, Loc.T($"budget.import.trouble.{s.Trouble}")))))
+            string.Join("; ", skipped.OrderBy(s => s.Sheet, StringComparer.Ordinal).ThenBy(s => s.Row).Take(10).Select(s => Loc.T("budget.import.row", s.Sheet, s.Row, Loc.T($"budget.import.trouble.{s.Trouble}")))))
             + (skipped.Count > 10 ? " " + Loc.T("budget.import.more", skipped.Count - 10) : "");
 }

@@ -95,10 +95,8 @@ public partial class LedgerViewModel : ViewModelBase
         {
             ledger = await Stores.LedgerAsync(db);
             _ledger = ledger;
-            var receipts = await Receipts.AllAsync(db);
-            _receipts = receipts;
-            var paid = await Stores.PaidBookingsAsync(db);
-            _paid = paid;
+            _receipts = await Receipts.AllAsync(db);
+            _paid = await Stores.PaidBookingsAsync(db);
             var statements = await AccountStatements.RecordsAsync(db);
             _statements = new Dictionary<string, StoredStatement>(statements, StringComparer.Ordinal);
             _taxYears = await TaxYears.AllAsync(db);

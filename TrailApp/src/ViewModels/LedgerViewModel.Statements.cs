@@ -66,8 +66,7 @@ public partial class LedgerViewModel : ViewModelBase
             // The statements map is rebuilt with ordinal keys, matching the ordinal prefix test in
             // YearsOf.
             _statements = new Dictionary<string, StoredStatement>(all, StringComparer.Ordinal);
-            var taxes = await TaxYears.AllAsync(db);
-            _taxYears = taxes;
+            _taxYears = await TaxYears.AllAsync(db);
         }
         // The sheets and the tax tab both read the statements just read.
         FillStatementDocuments();

@@ -331,8 +331,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 					: string.Join(" › ", new[] { place.Place.Name }.Concat(
 						(ProcessRules.CleanPath(FormPath) ?? FormPath)
 							.Split('/', StringSplitOptions.RemoveEmptyEntries)));
-			var url = FormUrl.Trim();
-			return url;
+			return FormUrl.Trim();
 		}
 	}
 
