@@ -19,7 +19,7 @@ using ProcessRules = Trail.Engine.Processes.ProcessRules;
 namespace TrailApp.ViewModels;
 
 /// <summary>
-/// Point 9: the source/destination sheet. A saved one (and a branch of a Choice card) edits a
+/// The source/destination sheet. A saved one (and a branch of a Choice card) edits a
 /// <see cref="LinkItem"/>; a row field is the same sheet carrying its step; a quick one just
 /// makes another link.
 /// </summary>
@@ -61,7 +61,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 		foreach (var place in data.Places.OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase))
 			Places.Add(new PlaceOption(place, ProcessRules.FolderOf(place, own)));
 
-		// Point 46: a saved application link opens the pane on its module and, where it names
+		// A saved application link opens the pane on its module and, where it names
 		// one, its target.
 		var inApp = editing?.Link;
 		if (inApp is { IsApp: true })
@@ -144,7 +144,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 	[ObservableProperty] [NotifyPropertyChangedFor(nameof(IsDocument), nameof(SavedAs))]
 	private bool _isWeb;
 
-	// Point 46: an identity, one app rather than a place or a web address.
+	// An identity, one app rather than a place or a web address.
 	[ObservableProperty] [NotifyPropertyChangedFor(nameof(IsDocument), nameof(SavedAs))]
 	private bool _isApp;
 
@@ -252,7 +252,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 
 	/// <summary>Changing the destination starts the folder panel again at that destination's own
 	/// folder - the listing at the old one would name folders the new one does not have and then
-	/// refuse them (point 11) - and lists what is there (point 14).</summary>
+	/// refuse them - and lists what is there.</summary>
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(Place), nameof(SavedAs), nameof(Crumbs))]
 	private int _placeIndex = -1;
@@ -305,7 +305,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 	public bool HasMessage => Message.Length > 0;
 
 	/// <summary>Removing a link that still holds things is confirmed once more; the wording says
-	/// what goes (point 34).</summary>
+	/// what goes.</summary>
 	[ObservableProperty] [property: NotAnEdit]
 	private bool _isConfirmingRemove;
 
@@ -317,7 +317,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 		{
 			if (IsApp)
 			{
-				// The destination's word leads, for an application link too (point 46).
+				// The destination's word leads, for an application link too.
 				var parts = new[]
 				{
 					ModuleIndex is >= 0 && ModuleIndex < AppModules.Count
@@ -345,11 +345,11 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 			IsWeb ? "" : FormPath, IsWeb ? FormUrl : "", Hidden);
 
 	/// <summary>The listing in flight, awaitable by a caller that needs it done before it
-	/// reports. None is, so one not yet asked is already finished. Point 41.</summary>
+	/// reports. None is, so one not yet asked is already finished.</summary>
 	public Task Listing { get; private set; } = Task.CompletedTask;
 
 	/// <summary>Lists the place's folder at the path being browsed; empty folders and a box with
-	/// no reply (point 24) are named apart.</summary>
+	/// no reply are named apart.</summary>
 	public Task ListAsync()
 	{
 		// Only the newest listing may fill Entries. An earlier one is cancelled and its token is
@@ -429,8 +429,8 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 		return ListAsync();
 	}
 
-	/// <summary>A link at a folder: the folder itself, not an entry of it (point 36 chose the
-	/// folder's own identity).</summary>
+	/// <summary>A link at a folder: the folder itself, not an entry of it (the folder's own
+	/// identity).</summary>
 	[RelayCommand]
 	private void ChooseFolder() => Choose(BrowsePath.Length > 0 ? BrowsePath : "");
 
