@@ -1,7 +1,7 @@
 namespace Trail.Engine.Health;
 
 /// <summary>
-/// What someone is on, and whether each dose was taken (issue #788). The plan ("metformin 850mg, with
+/// What someone is on, and whether each dose was taken. The plan ("metformin 850mg, with
 /// breakfast and supper") and the answer ("yes, took it, 08:14" / "no, skipped it") are kept apart for the
 /// same reason a workout's plan is apart from what was done to it: the plan changes shape without the past
 /// changing, and an old entry reads the same years on (so a reminder that fired unanswered stays

@@ -13,7 +13,7 @@ public sealed record UnresolvedLink<TNote>(ParaRecord<TNote> Record, string Targ
 /// The Projects board: all four families of a Convergence seed, linked by title — a goal names its
 /// area, a project its goals, a resource its area. The board is polymorphic over
 /// <see cref="IParaNote"/> and over the family records; the rules that hold between the families
-/// (plan.md §10) live here as queries rather than as fields nobody maintains.
+/// live here as queries rather than as fields nobody maintains.
 /// </summary>
 public sealed record ParaBoard(
     IReadOnlyList<ParaArea> Areas,
@@ -65,7 +65,7 @@ public sealed record ParaBoard(
     public static IReadOnlyList<ParaGoal> GoalsInArea(string areaTitle, IEnumerable<ParaGoal> goals) =>
         [.. goals.Where(goal => Text.CaseFold.TitlesMatch(goal.Note.AreaTitle, areaTitle))];
 
-    /// <summary>The projects whose goals name this one — the area-board membership of plan.md §10.</summary>
+    /// <summary>The projects whose goals name this one — the area-board membership.</summary>
     public static IReadOnlyList<ParaProject> ProjectsForGoal(string goalTitle, IEnumerable<ParaProject> projects) =>
         [.. projects.Where(project => project.Note.GoalTitles.Any(title => Text.CaseFold.TitlesMatch(title, goalTitle)))];
 
@@ -127,7 +127,7 @@ public sealed record ParaBoard(
         ];
     }
 
-    /// <summary>The board behind a resolved seed (plan.md WS-B P2): the four families.</summary>
+    /// <summary>The board behind a resolved seed: the four families.</summary>
     public static ParaBoard From(Seed.SeedFolder folder) => new(
         Read<ParaArea, ParaAreaNote>(folder, "area"),
         Read<ParaGoal, ParaGoalNote>(folder, "goal"),

@@ -2,11 +2,11 @@ namespace Trail.Engine.Travel;
 
 /// <summary>One rendered day of an itinerary — maximal run of consecutive stops whose
 /// endpoints all resolve to the same date — plus its resolved <c>TRIP.md</c> annotation
-/// (#100: shared by the renderer, the web `/itinerary`, and this method).</summary>
+/// (shared by the renderer, the web `/itinerary`, and this method).</summary>
 public sealed record ItineraryDayGroup(string? Date, int? Number, string? Title, string? Note,
     IReadOnlyList<int> Stops);
 
-/// <summary>Itinerary day grouping, extracted from the renderer (#100) so the web
+/// <summary>Itinerary day grouping, extracted from the renderer so the web
 /// `/itinerary`, the renderer, and the iCal exporter all consume the SAME grouping
 /// and attach each `TRIP.md` note once.</summary>
 public static class ItineraryDays
@@ -45,7 +45,7 @@ public static class ItineraryDays
         return [.. groups.Select(g => new ItineraryDayGroup(g.Date, g.Number, null, null, g.Stops))];
     }
 
-    /// <summary>The event list's resolved days (#100 / #109): <see cref="Group"/>'s
+    /// <summary>The event list's resolved days: <see cref="Group"/>'s
     /// stop-carrying days, each with its resolved <c>TRIP.md</c> annotation attached,
     /// PLUS one stop-less, annotation-only group per numbered day in <paramref name="days"/>
     /// not covered by a stop day — a "transit day" whose content is only its note. Transit
@@ -73,7 +73,7 @@ public static class ItineraryDays
         // ascending order.
         foreach (var day in days.OrderBy(d => d.Day))
             AddTransitDay(day.Day, day.Title, day.Note);
-        // #109: transit gaps are DERIVED from the dated legs' own spans via LegDays —
+        // Transit gaps are DERIVED from the dated legs' own spans via LegDays —
         // there's nothing to author, and no `kind: "transit"` escape hatch, same as the
         // web `/itinerary`. `??`: the dateless IR path has no legs.
         foreach (var number in LegDays.DayNumbers(legs ?? [], departure))

@@ -4,9 +4,9 @@ namespace Trail.Engine.Travel.Costs;
 /// <summary>The words a <see cref="EstimateLabel"/> renders with — language, so the engine does not pick them (the caller supplies them).</summary>
 public sealed record EstimateLabelWords(string Joiner, string LegFallback, string NightFallback, string StopFallback);
 
-/// <summary>A trip line's estimate label — its parts; the line renders it in one language (§7.2).
+/// <summary>A trip line's estimate label — its parts; the line renders it in one language.
 /// A transport leg's route is its places' titles; a <tt>Nights</tt> line is a stay — the place's title (or <see cref="EstimateLabelWords.NightFallback"/>); a stop or excursion item is titles
-/// joined with " · " (§7.3); and the <paramref name="VariantName"/> rides along. (§7.1 · TT_T444, TT_T446, TT_TMV7)</summary>
+/// joined with " · "; and the <paramref name="VariantName"/> rides along.</summary>
 public sealed record EstimateLabel(TripList Kind,
                                    IReadOnlyList<string> Route,
                                    string? Reference,
@@ -42,10 +42,10 @@ public sealed record EstimateLabel(TripList Kind,
     }
 }
 
-/// <summary>One trip item's estimate — the item, its label (§7.1), its bucket (§9.1), the amount and the currency the booking carries in its price,
-/// what the booking and the quote carry in the <see cref="BookingReference" /> "Reference" column (empty where the supplier does not itemize — the bare TT_T313 default),
+/// <summary>One trip item's estimate — the item, its label, its bucket, the amount and the currency the booking carries in its price,
+/// what the booking and the quote carry in the <see cref="BookingReference" /> "Reference" column (empty where the supplier does not itemize — the bare default),
 /// the lines in the <see cref="BookingReference" /> "People" column (one per person, with their type — the count too — when the supplier itemizes, else a single line of the plain count),
-/// and the <see cref="LineCost" /> (the amount grossed up by the kind's default regime) from which the one rolled number — and its split — is read (§5.2 · TT_T443, TT_T456, TT_T319, TT_TAJK).</summary>
+/// and the <see cref="LineCost" /> (the amount grossed up by the kind's default regime) from which the one rolled number — and its split — is read.</summary>
 public sealed record ItemEstimate(TripItemRef Source,
                                   EstimateLabel Label,
                                   BookingCategory Category,
@@ -56,8 +56,8 @@ public sealed record ItemEstimate(TripItemRef Source,
                                   LineCost Cost,
                                   bool Optional);
 
-/// <summary>A trip item and its real-bookings row (TT_T371 §5.2) — the view's rows · TT_T393</summary>
+/// <summary>A trip item and its real-bookings row — the view's rows</summary>
 public sealed record EstimateLine(ItemEstimate Estimate, TravelBooking Booking);
 
-/// <summary>A planned line — the planned sheet's lines (§7.3) and the budget tab's planned side (TT_T385): a category and an amount.</summary>
+/// <summary>A planned line — the planned sheet's lines and the budget tab's planned side: a category and an amount.</summary>
 public sealed record PlannedLine(string Category, decimal Amount);
