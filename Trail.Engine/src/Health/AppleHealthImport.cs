@@ -87,7 +87,7 @@ public static class AppleHealth
                 "", "", "", "health", g.SourceName)));
 
         // Sorted newest first across all kinds together.
-        return new SortedArrayAgainstEveryOtherKind<AppleHealthReading>([.. out_.OrderByDescending(r => Moment(r.Reading.At))]);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<AppleHealthReading>([.. out_.OrderByDescending(r => Moment(r.Reading.At))]);
     }
 
     /// <summary>Heart rate and body on one day are one reading: the held reading's gaps are filled from

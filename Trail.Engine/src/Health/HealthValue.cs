@@ -27,6 +27,3 @@ public enum AppleHealthKind
     Bmi,
     Glucose,
 }
-
-/// <summary>A list already sorted across every kind of reading, newest first, handed out read-only.</summary>
-public sealed class SortedArrayAgainstEveryOtherKind<T>(T[] items) : System.Collections.ObjectModel.ReadOnlyCollection<T>(items);
