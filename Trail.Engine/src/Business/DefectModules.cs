@@ -28,15 +28,15 @@ public static class DefectModules
     public static (string? Module, string? Detected, string? Target) Separate(string? found, string? target)
     {
         // Raw keeps the trimmed entry so a stamp of another module can be written out unchanged.
-        static List<(string? Module, string Release, string Raw)> Ones(string? field) =>
+        static List<(string? Module, string Release, string Raw)> Stamps(string? field) =>
             (field ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(r => { var (m, v) = Split(r); return (m, v, r); }).ToList();
-        var found_ = Ones(found);
-        var target_ = Ones(target);
+        var foundStamps = Stamps(found);
+        var targetStamps = Stamps(target);
 
         // Found is searched before target, so a module named only in target still wins when found
         // names none.
-        var module = found_.Concat(target_).Select(r => r.Module).FirstOrDefault(m => m is not null);
+        var module = foundStamps.Concat(targetStamps).Select(r => r.Module).FirstOrDefault(m => m is not null);
         // «CCH_5.0.6, ABC_1.2» with module CCH renders «5.0.6, ABC_1.2»; the module match is
         // case-blind.
         string? Render(List<(string? Module, string Release, string Raw)> releases) =>
@@ -44,7 +44,7 @@ public static class DefectModules
                 .Select(r => r.Module is null || string.Equals(r.Module, module, StringComparison.OrdinalIgnoreCase) ? r.Release : r.Raw));
 
         // An absent or all-blank cell renders null, not an empty string.
-        return (module, Render(found_), Render(target_));
+        return (module, Render(foundStamps), Render(targetStamps));
     }
 
     /// <summary>A <see cref="Defect"/> refined to its module: its <c>module</c> taken from its

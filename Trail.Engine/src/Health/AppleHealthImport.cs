@@ -29,65 +29,65 @@ public static class AppleHealth
     {
         // Materialised once because the samples are walked several times.
         var all = samples.ToList();
-        var out_ = new List<AppleHealthReading>();
+        var readings = new List<AppleHealthReading>();
 
         // Heart rate, looked up for the pulse of each blood pressure reading.
-        var body = all.Where(s => s.Kind == AppleHealthKind.HeartRate).ToList();
+        var heartRates = all.Where(s => s.Kind == AppleHealthKind.HeartRate).ToList();
 
         // Blood pressure: one reading per sample.
         foreach (var bp in all.Where(v => v.Kind == AppleHealthKind.BloodPressure))
         {
             var at = Moment(bp.At);
             // Picks the pulse nearest in either direction, from the same source and within
-            // Together; ties keep the earlier sample in body's order, and with none in range the
+            // Together; ties keep the earlier sample in heartRates' order, and with none in range the
             // pulse stays null.
-            var before = body.Where(h => h.Source == bp.Source && (Moment(h.At) - at).Duration() <= Together)
+            var pulse = heartRates.Where(h => h.Source == bp.Source && (Moment(h.At) - at).Duration() <= Together)
                 .OrderBy(h => (Moment(h.At) - at).Duration()).FirstOrDefault();
-            out_.Add(new AppleHealthReading(bp.Uuid, new Reading(Guid.Empty, person, bp.At,
-                Math.Round(bp.Value), Math.Round(bp.Second.Value), before is not null ? Math.Round(before.Value) : null,
+            readings.Add(new AppleHealthReading(bp.Uuid, new Reading(Guid.Empty, person, bp.At,
+                Math.Round(bp.Value), Math.Round(bp.Second.Value), pulse is not null ? Math.Round(pulse.Value) : null,
                 false, false, null, null, null, null, null, null, null, null,
                 "", "", "", "", "health", bp.SourceName)));
         }
 
         // Weight, body fat and BMI taken together from one source are one reading, one value per kind.
-        var consensus = new HashSet<AppleHealthSample>();
+        var claimed = new HashSet<AppleHealthSample>();
         // Ordering by time then kind makes each group start from its earliest sample.
         var bodies = all.Where(s => s.Kind is AppleHealthKind.Weight or AppleHealthKind.BodyFat or AppleHealthKind.Bmi)
             .OrderBy(s => Moment(s.At)).ThenBy(s => s.Kind).ToList();
         foreach (var first in bodies)
         {
             // Samples already claimed by an earlier group start no reading of their own.
-            if (consensus.Contains(first)) continue;
+            if (claimed.Contains(first)) continue;
             var at = Moment(first.At);
             // The window is measured from first and does not chain, so samples 50 and 100 seconds
             // after first split across two readings. Only the first sample of each kind is
             // claimed; a second weight in the window stays free and later starts its own reading.
-            var group = bodies.Where(s => !consensus.Contains(s) && s.Source == first.Source && (Moment(s.At) - at).Duration() <= Together)
+            var group = bodies.Where(s => !claimed.Contains(s) && s.Source == first.Source && (Moment(s.At) - at).Duration() <= Together)
                 .GroupBy(s => s.Kind).Select(g => g.First()).ToList();
-            foreach (var s in group) consensus.Add(s);
+            foreach (var s in group) claimed.Add(s);
             decimal? Take(AppleHealthKind kind) => group.FirstOrDefault(s => s.Kind == kind)?.Value;
             // The reading takes the weight's Uuid and time when there is one, so it keeps one
             // identity whatever joins it; otherwise it takes the earliest sample.
-            var morning = group.FirstOrDefault(s => s.Kind == AppleHealthKind.Weight) ?? first;
-            out_.Add(new AppleHealthReading(morning.Uuid, new Reading(Guid.Empty, person, morning.At,
+            var anchor = group.FirstOrDefault(s => s.Kind == AppleHealthKind.Weight) ?? first;
+            readings.Add(new AppleHealthReading(anchor.Uuid, new Reading(Guid.Empty, person, anchor.At,
                 null, null, null, false, false,
                 Take(AppleHealthKind.Weight) is { } w ? decimal.Round(w, 2) : null,
                 Take(AppleHealthKind.BodyFat) is { } f ? decimal.Round(f, 1) : null,
                 null, null, null,
                 Take(AppleHealthKind.Bmi) is { } b ? decimal.Round(b, 1) : null,
-                null, null, "", "", "", "", "health", morning.SourceName)));
+                null, null, "", "", "", "", "health", anchor.SourceName)));
         }
 
         // Glucose: each test on its own, with its meal time where it is a known one.
         foreach (var g in all.Where(v => v.Kind == AppleHealthKind.Glucose))
-            out_.Add(new AppleHealthReading(g.Uuid, new Reading(Guid.Empty, person, g.At,
+            readings.Add(new AppleHealthReading(g.Uuid, new Reading(Guid.Empty, person, g.At,
                 null, null, null, false, false, null, null, null, null, null, null, null,
                 Math.Round(g.Value, 1),
                 Readings.GlucoseTimes.Contains(g.MealTime) ? g.MealTime : "",
                 "", "", "", "health", g.SourceName)));
 
         // Sorted newest first across all kinds together.
-        return new System.Collections.ObjectModel.ReadOnlyCollection<AppleHealthReading>([.. out_.OrderByDescending(r => Moment(r.Reading.At))]);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<AppleHealthReading>([.. readings.OrderByDescending(r => Moment(r.Reading.At))]);
     }
 
     /// <summary>Heart rate and body on one day are one reading: the held reading's gaps are filled from

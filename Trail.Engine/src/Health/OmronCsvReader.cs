@@ -34,7 +34,7 @@ public static class OmronCsv
     public const string Source = "omron";
 
     /// <summary>The device name given to readings whose row names none.</summary>
-    const string BodyName = "OMRON connect";
+    const string DefaultDeviceName = "OMRON connect";
 
     // One reading of blood pressure, before TruRead intermediates are dropped.
     sealed record PressureRow(
@@ -160,7 +160,7 @@ public static class OmronCsv
                     Irregular: r.Irregular || group.Any(m => m.Irregular),
                     // Same all-or-nothing rule for Possible AFib.
                     Afib: r.Afib || group.Any(m => m.Afib),
-                    Source: Source, SourceName: r.Device.Length > 0 ? r.Device : BodyName)));
+                    Source: Source, SourceName: r.Device.Length > 0 ? r.Device : DefaultDeviceName)));
         }
 
         // This counts the dropped intermediates, not the Averages; three readings folded into one
@@ -188,7 +188,7 @@ public static class OmronCsv
                     VisceralFat: Number(body.Cell(row, "Visceral Fat Level"), 1),
                     RestingMetabolism: Number(body.Cell(row, "Resting Metabolism"), 0),
                     Bmi: Number(body.Cell(row, "BMI"), 1),
-                    Source: Source, SourceName: BodyName);
+                    Source: Source, SourceName: DefaultDeviceName);
                 // Rows with no body values are dropped; a later row at the same minute replaces an
                 // earlier one.
                 if (r.IsBody) merged[r.At] = r;
@@ -210,7 +210,7 @@ public static class OmronCsv
                     RestingMetabolism: Number(detail.Cell(row, "Resting Metabolism"), 0),
                     Bmi: Number(detail.Cell(row, "BMI"), 1),
                     BodyAge: Number(detail.Cell(row, "Body age"), 0),
-                    Source: Source, SourceName: BodyName);
+                    Source: Source, SourceName: DefaultDeviceName);
                 if (!r.IsBody) continue;
 
                 // When the detailed section repeats an instant already held, it only fills what

@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Trail.Engine.Seed;
 using Trail.Engine.Text;
-using JsonText = Trail.Engine.Text.JsText;
 
 namespace Trail.Engine.Travel;
 
@@ -125,7 +124,7 @@ public static partial class Visits
     private static partial Regex DayTitle();
 
     /// <summary>Is this note a day in the one shared log (see <see cref="DayVisits(IEnumerable{RawNote})"/>)?</summary>
-    public static bool IsDayTitle(string title) => DayTitle().IsMatch(JsonText.Trim(title));
+    public static bool IsDayTitle(string title) => DayTitle().IsMatch(JsText.Trim(title));
 
     /// <summary>
     /// Note path → ISO day titles of the day notes that link to it, through any frontmatter string
@@ -243,7 +242,7 @@ public static partial class Visits
         string? last = null;
         if (Find(fm, lastVisitProperty) is { ValueKind: JsonValueKind.String } date)
         {
-            var text = JsonText.Trim(date.GetString() ?? "");
+            var text = JsText.Trim(date.GetString() ?? "");
             if (text.Length > 0)
             {
                 var start = DateStart().Match(text);
@@ -286,7 +285,7 @@ public static partial class Visits
     /// to pick a different note.</summary>
     static string? Resolve(string target, List<RawNote> files, Dictionary<string, string> byTitle)
     {
-        var t = JsonText.Trim(target);
+        var t = JsText.Trim(target);
         if (t.EndsWith(".md", StringComparison.Ordinal))
         {
             // An explicit extension is dropped so link targets with and without .md resolve alike.
