@@ -145,8 +145,7 @@ public sealed record ParaBoard(
                        ?? throw new Seed.SeedException(entry.Path + ": " + family + " record is empty.");
             // The deserialised record is copied with the path set on the copy, so the entry's
             // location travels with the record.
-            var copy = (TRecord)((ParaRecord<TNote>)note with { Path = entry.Path });
-            return copy;
+            return (TRecord)((ParaRecord<TNote>)note with { Path = entry.Path });
         })];
     }
 }
