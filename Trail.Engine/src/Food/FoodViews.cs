@@ -95,17 +95,17 @@ public static partial class FoodViews
                 // The library's wording for this appliance carries the
                 // meal's figures: filled in where it has tokens, followed
                 // by them where it has none.
-                var library2 = l.Step?.Text;
-                text = library2 is null ? joined
-                    : Token().IsMatch(library2) ? Fill(library2, temp, time)
-                    : library2 + "\n" + joined;
+                var libraryWording = l.Step?.Text;
+                text = libraryWording is null ? joined
+                    : Token().IsMatch(libraryWording) ? Fill(libraryWording, temp, time)
+                    : libraryWording + "\n" + joined;
             }
             else
             {
                 // Without figures, a library wording with tokens drops the
                 // step; only a wording that names no figure survives.
-                var library2 = l.Step?.Text;
-                text = library2 is not null && !Token().IsMatch(library2) ? library2 : null;
+                var libraryWording = l.Step?.Text;
+                text = libraryWording is not null && !Token().IsMatch(libraryWording) ? libraryWording : null;
             }
             if (text is not null)
                 steps.Add(new ReheatStep(

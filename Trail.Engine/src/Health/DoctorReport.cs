@@ -68,7 +68,7 @@ public static class DoctorReport
 
 		// Sorted by moment, so the last entry is the latest body reading, which is what the report
 		// shows as current.
-		List<Reading> wights = inRange.Where(r => r.IsBody).OrderBy(r => r.Moment).ToList();
+		List<Reading> bodyReadings = inRange.Where(r => r.IsBody).OrderBy(r => r.Moment).ToList();
 		List<Reading> glucoses = inRange.Where(r => r.IsGlucose).ToList();
 		// Null when there is no glucose reading at all. Readings with an empty GlucoseWhen count
 		// toward the overall average, minimum and maximum but get no per-timing average.
@@ -100,14 +100,14 @@ public static class DoctorReport
 				if (!Medications.IsDueOn(m, key)) continue;
 				foreach (string time in m.Times)
 				{
-					string due2 = Medications.Due(key, time);
+					string dueStamp = Medications.Due(key, time);
 					// Ordinal comparison against now assumes both values share the same timestamp
 					// layout.
-					if (string.CompareOrdinal(due2, now) > 0) continue; // not due yet: can't have been missed
+					if (string.CompareOrdinal(dueStamp, now) > 0) continue; // not due yet: can't have been missed
 					due++;
 					// A due dose with no answer counts as neither taken nor skipped, so it is
 					// missed: due minus taken minus skipped.
-					Dose? answer = answers.FirstOrDefault(d => d.Medication == m.Id && d.Due == due2);
+					Dose? answer = answers.FirstOrDefault(d => d.Medication == m.Id && d.Due == dueStamp);
 					if (answer?.IsTaken == true) taken++;
 					else if (answer?.IsSkipped == true) skipped++;
 				}
@@ -117,11 +117,11 @@ public static class DoctorReport
 			if (due > 0) adherence.Add(new Adherence(m, due, taken, skipped));
 		}
 
-		Reading? last = wights.LastOrDefault();
+		Reading? last = bodyReadings.LastOrDefault();
 		return new DoctorReportData(
 			from, through,
 			Readings.Pressure(pressures, person), pressureDays, pressures,
-			Readings.Change(wights, r => r.Weight), wights, last, glucose,
+			Readings.Change(bodyReadings, r => r.Weight), bodyReadings, last, glucose,
 			active, started, quit, adherence);
 
 		bool InRange(string day) => day.Length > 0

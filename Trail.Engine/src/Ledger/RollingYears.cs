@@ -331,14 +331,14 @@ public static class RollingYears
                 // Without a recomputed previous year the opening balance is the converted balance
                 // at the previous year end; when that fails the row is flagged and starts from
                 // zero.
-                decimal? carried1 = valueAt(yearEnd);
-                if (carried1 is null)
+                decimal? carriedBalance = valueAt(yearEnd);
+                if (carriedBalance is null)
                 {
                     inTotal = false;
                 }
 
-                carryOver = carried1 is not null
-                    ? Balances.RoundCents(carried1.Value)
+                carryOver = carriedBalance is not null
+                    ? Balances.RoundCents(carriedBalance.Value)
                     : 0m;
             }
             

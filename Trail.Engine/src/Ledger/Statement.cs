@@ -310,22 +310,22 @@ public static partial class Statement
 
             // Reference, batch count and transfer are all read from the uncleaned text, because
             // the profile's strip patterns remove those markers from the cleaned text.
-            var text2 = At(profile.Columns.Text);
-            var reference = ReferencePattern().Match(text2);
+            var rawText = At(profile.Columns.Text);
+            var reference = ReferencePattern().Match(rawText);
 
             rows.Add(new BankStatementRow
             {
                 Line = line,
                 Date = date,
                 ValueDate = valueDate,
-                Text = CleanText(text2, profile),
-                RawText = text2,
+                Text = CleanText(rawText, profile),
+                RawText = rawText,
                 Amount = amount.Value,
                 Currency = NullIfEmpty(At(profile.Columns.Currency)) ?? currency ?? profile.Currency,
                 Balance = ParseStatementAmount(At(profile.Columns.Balance)),
                 Reference = reference.Success ? reference.Groups[1].Value : null,
-                BatchCount = ReadBatch(text2),
-                Transfer = ReadTransfer(text2),
+                BatchCount = ReadBatch(rawText),
+                Transfer = ReadTransfer(rawText),
                 Status = status,
                 Accepted = accepted,
             });

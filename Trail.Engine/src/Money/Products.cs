@@ -357,12 +357,12 @@ public static partial class Products
         foreach (var ((product, package), line) in newest)
         {
             // The package as the catalogue holds it.
-            var package0 = shelf.FirstOrDefault(p => p.Id == product) is { } catalogued
+            var catalogPackage = shelf.FirstOrDefault(p => p.Id == product) is { } catalogued
                 ? PackageOf(catalogued, package) : null;
-            if (Weighed(line) != null && package0 == null) continue;
+            if (Weighed(line) != null && catalogPackage == null) continue;
             // A line that was not weighed is priced as listed even when its package is not in the
             // catalogue.
-            if (PackagePrice(line, package0) is not { } price) continue;
+            if (PackagePrice(line, catalogPackage) is not { } price) continue;
             var existing = bought.FirstOrDefault(o => o.Product == product && o.Package == package);
             if (existing == null)
                 updates.Add(new OfferUpdate(null, product, package, seller,

@@ -165,17 +165,17 @@ public static class ContactPublish
 
             // A card already on the phone is held rather than overwritten when it changed there
             // since it was last written; with no memory it is always rewritten.
-            if (byKey.TryGetValue(card.Key, out var there1))
+            if (byKey.TryGetValue(card.Key, out var keyedCard))
             {
                 // A changed phone card is only held when its contact is still known; otherwise it
                 // is left untouched this run.
-                if (was is not null && Fingerprint(there1.Card) != was.Device)
+                if (was is not null && Fingerprint(keyedCard.Card) != was.Device)
                 {
                     if (contact.TryGetValue(card.Key, out var person))
-                        held.Add(new(card.Key, there1.Id, there1.Card, person, card, Differences(person, card, there1.Card), false));
+                        held.Add(new(card.Key, keyedCard.Id, keyedCard.Card, person, card, Differences(person, card, keyedCard.Card), false));
                 }
                 else if (was is null || Fingerprint(card.Card) != was.Source || card.Photo != was.Photo)
-                    writes.Add(new(there1.Id, card));
+                    writes.Add(new(keyedCard.Id, card));
             }
             else if (was is not null)
                 made.Add(card);
@@ -198,7 +198,7 @@ public static class ContactPublish
         // Cards never written before may already exist on the phone unkeyed; matching them first
         // avoids making a duplicate.
         var loose = there.Where(c => c.Key is null).ToList();
-        var taken2 = new HashSet<string>(StringComparer.Ordinal);
+        var claimed = new HashSet<string>(StringComparer.Ordinal);
         var people = taken.Select(c => contact.GetValueOrDefault(c.Key)).OfType<Contact>().ToList();
         var alternatives = new List<VCardEntry>();
         foreach (var card in loose.Select(c => c.Card))
@@ -209,20 +209,20 @@ public static class ContactPublish
         {
             // Each unkeyed phone card is claimed by at most one published card, the first that
             // matches it.
-            var match = colleagues.FirstOrDefault(r => Key(r.Match!.Uid) == card.Key && !taken2.Contains(loose[r.Index].Id));
+            var match = colleagues.FirstOrDefault(r => Key(r.Match!.Uid) == card.Key && !claimed.Contains(loose[r.Index].Id));
             if (match is null || !contact.TryGetValue(card.Key, out var person))
                 writes.Add(new(null, card));
             else
             {
-                var there2 = loose[match.Index];
-                taken2.Add(there2.Id);
-                var delta = Differences(person, card, there2.Card);
+                var looseCard = loose[match.Index];
+                claimed.Add(looseCard.Id);
+                var delta = Differences(person, card, looseCard.Card);
                 // A matched card whose merge would change the contact is held for review;
                 // otherwise it is simply taken over by writing over it.
                 if (delta.ChangesAnything)
-                    held.Add(new(card.Key, there2.Id, there2.Card, person, card, delta, true));
+                    held.Add(new(card.Key, looseCard.Id, looseCard.Card, person, card, delta, true));
                 else
-                    writes.Add(new(there2.Id, card));
+                    writes.Add(new(looseCard.Id, card));
             }
         }
 

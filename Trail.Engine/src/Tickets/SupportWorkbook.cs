@@ -94,19 +94,19 @@ public static class SupportWorkbook
     {
         var tooLong = 0;
 
-        var tickets1 = tickets.ToList();
-        var defects1 = defects.ToList();
+        var ticketList = tickets.ToList();
+        var defectList = defects.ToList();
 
-        var ticketBook = tickets1.SelectMany(t => ticketComments(t.Id)
+        var ticketBook = ticketList.SelectMany(t => ticketComments(t.Id)
             .OrderBy(c => c.Created, StringComparer.Ordinal).Where(c => Fits(c.Text)).Select(c => new BookComment(Reference(t.Ticket.Number, t.Ticket.Title), c.Created, c.Author, c.Text))).ToList();
 
-        var defectBook = defects1.SelectMany(d => defectComments(d.Id)
+        var defectBook = defectList.SelectMany(d => defectComments(d.Id)
             .OrderBy(c => c.Created, StringComparer.Ordinal).Where(c => Fits(c.Text)).Select(c => new BookComment(Reference(d.Defect.Number, d.Defect.Title), c.Created, c.Author, c.Text))).ToList();
 
         var book = new SupportBook(
-            tickets1.Select(t => t.Ticket with { SourceId = null }).ToArray(),
+            ticketList.Select(t => t.Ticket with { SourceId = null }).ToArray(),
             ticketBook,
-            defects1.Select(d => Fits(d.Defect.Notes) ? d.Defect : d.Defect with { Notes = null }).ToArray(),
+            defectList.Select(d => Fits(d.Defect.Notes) ? d.Defect : d.Defect with { Notes = null }).ToArray(),
             defectBook);
         return new SupportExport(book, tooLong);
 
