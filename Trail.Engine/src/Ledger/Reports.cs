@@ -50,11 +50,11 @@ public static class Reports
 
         // Adds only the amount each entry holds after conversion, so an entry whose conversion
         // returned null counts as zero in the total.
-        var rubleSum = entries.Sum(entry => entry.Amount);
+        var entrySum = entries.Sum(entry => entry.Amount);
         var childSum = children.Sum(child => child.Total);
         return new ReportGroup(
             group.Name, group.Path, entries, children,
-            Balances.RoundCents(rubleSum + childSum),
+            Balances.RoundCents(entrySum + childSum),
             entries.Count(entry => !entry.InTotal) + children.Sum(child => child.Missing));
     }
 

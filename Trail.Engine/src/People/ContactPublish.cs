@@ -284,11 +284,11 @@ public static class ContactPublish
             {
                 // A forgotten list's tab is deleted only when every member is ours; otherwise only
                 // our members leave it.
-                var ourOf = group.Members.Where(ours.Contains).ToList();
-                if (ourOf.Count == group.Members.Count)
+                var ourMembers = group.Members.Where(ours.Contains).ToList();
+                if (ourMembers.Count == group.Members.Count)
                     gone.Add(group.Id);
                 else
-                    dropped.AddRange(ourOf.Select(m => (group.Id, m)));
+                    dropped.AddRange(ourMembers.Select(m => (group.Id, m)));
             }
 
         return new(created, renamed, added, dropped, gone, lists);

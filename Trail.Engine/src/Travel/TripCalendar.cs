@@ -25,7 +25,7 @@ public static class TripCalendar
     {
         // Each entry is one trip on one day, with that day's non-optional lines; a day with no
         // lines still gets an entry, so every day between departure and end shows.
-        var planned_days = new List<PlannedTripDay>();
+        var plannedDays = new List<PlannedTripDay>();
         foreach (Trip trip in trips)
         {
             // A status worked out elsewhere wins; only without one is it derived from the travel
@@ -56,12 +56,12 @@ public static class TripCalendar
                     .SelectMany(d => d.Lines)
                     .Where(l => !l.Optional)
                     .ToList();
-                planned_days.Add(new(trip, point, lines));
+                plannedDays.Add(new(trip, point, lines));
             }
         }
         // Sorted by day, then departure, then path, so trips on the same day keep a stable order
         // from one call to the next.
-        return new ReadOnlyCollection<PlannedTripDay>(planned_days
+        return new ReadOnlyCollection<PlannedTripDay>(plannedDays
             .OrderBy(d => d.Day, StringComparer.Ordinal)
             .ThenBy(d => d.Trip.Departure ?? "", StringComparer.Ordinal)
             .ThenBy(d => d.Trip.Path, StringComparer.Ordinal)
@@ -82,11 +82,11 @@ public static class TripCalendar
 
             // Itinerary days whose date can't be read are skipped, and so are optional lines and
             // lines with empty text.
-            foreach (ItineraryDay plan_day in Itinerary.Build(trip))
+            foreach (ItineraryDay itineraryDay in Itinerary.Build(trip))
             {
-                if (Itinerary.DatePart(plan_day.Date) is not string day)
+                if (Itinerary.DatePart(itineraryDay.Date) is not string day)
                     continue;
-                foreach (ItineraryLine line in plan_day.Lines.Where(l => !l.Optional && l.Text.Length > 0))
+                foreach (ItineraryLine line in itineraryDay.Lines.Where(l => !l.Optional && l.Text.Length > 0))
                 {
                     if (line.Kind == ItineraryLineKind.Night)
                     {
