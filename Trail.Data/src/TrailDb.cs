@@ -4,7 +4,7 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 
 /// <summary>
-/// The local database's tables (declared, made and opened in TrailDb.2.cs).
+/// The local database's tables (declared, made and opened in TrailDb.Model.cs).
 /// </summary>
 public partial class TrailDb : DbContext {
   /// <summary>Brings the schema up to date and makes sure its indexes exist.</summary>
