@@ -5,29 +5,29 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Trail.Data;
 
-/// <summary>What one <c>UpdateCalendar</c> reader run did (§8) — the document's <c>lastResult</c>.</summary>
+/// <summary>What one <c>UpdateCalendar</c> reader run did — the document's <c>lastResult</c>.</summary>
 public sealed record ReadResult(int New, int Changed, int Answered, int Gone, string Error)
 {
     public bool Failed => Error.Length > 0;
 }
 
-/// <summary>One connection a calendar takes occurrences from (§8.4) — the reader Trail runs them through.</summary>
+/// <summary>One connection a calendar takes occurrences from — the reader Trail runs them through.</summary>
 public sealed record CalendarConnection(Guid Uid, Guid Calendar, string Kind, string Source,
     string Reader, string ReaderName, string LastRead, ReadResult? LastResult)
 {
     /// <summary>The <c>sourceName</c> the document beside <see cref="Uid"/> holds, kept apart because
-    /// the constructor binds the row's columns, which <c>source</c> names differently (§9.9).</summary>
+    /// the constructor binds the row's columns, which <c>source</c> names differently.</summary>
     public string SourceName { get; init; } = "";
 
     public bool IsDevice => Kind == Calendars.DeviceKind;
 
     /// <summary>The name the user knows the source by — the one the phone put on the calendar
-    /// (§8.4) — falling back to the device's identifier when it gave none.</summary>
+    /// — falling back to the device's identifier when it gave none.</summary>
     public string Shown => SourceName.Length > 0 ? SourceName : Source;
 }
 
 /// <summary>
-/// Calendars (§8.6) and the connections that feed them (§8.4): document-stored architectures under the
+/// Calendars and the connections that feed them: document-stored architectures under the
 /// dedicated
 /// families <c>calendar</c> and <c>calendarConnection</c>, as busy-time, publication and reader
 /// blocks see them.
@@ -43,13 +43,13 @@ public static class Calendars
     /// <summary>The family the connections a calendar takes occurrences from are stored under.</summary>
     public const string ConnectionFamily = "calendarConnection";
 
-    /// <summary>What the phone read the source for (§8.4.1) — RFC 5546 scheduling on one address.</summary>
+    /// <summary>What the phone read the source for — RFC 5546 scheduling on one address.</summary>
     public const string AddressKind = "address";
 
-    /// <summary>Read on the phone (§8.4.1) — device displayed-time occurrences, across the platform's sources.</summary>
+    /// <summary>Read on the phone — device displayed-time occurrences, across the platform's sources.</summary>
     public const string DeviceKind = "device";
 
-    /// <summary>The fields a connection holds beside its <c>uid</c> and <c>client</c> (§8.4): which calendar
+    /// <summary>The fields a connection holds beside its <c>uid</c> and <c>client</c>: which calendar
     /// it feeds, the kind of connection (<c>address</c>, <c>device</c>), the source it reads (the address
     /// itself, the device's identifier for it), what it was called when made, the metadata to read it with,
     /// and when Trail last read against it and the outcome.</summary>
@@ -58,14 +58,14 @@ public static class Calendars
         "calendar", "kind", "source", "sourceName", "reader", "readerName", "lastRead", "lastResult"
     ];
 
-    /// <summary>Every connection the user has made, posted or stored (§8.4.4). A document no longer
+    /// <summary>Every connection the user has made, posted or stored. A document no longer
     /// valid as a connection — a retired contract its reader no longer carries, say — is skipped
     /// rather than an error thrown, so a stored connection outliving its reader cannot take the
-    /// whole listing down (§9.9).</summary>
+    /// whole listing down.</summary>
     public static async Task<IReadOnlyList<CalendarConnection>>
         ConnectionsAsync(this TrailDb db, CancellationToken cancel = default)
     {
-        // One statement (§9.3); lastResult is rehydrated from the document (§8.4).
+        // One statement; lastResult is rehydrated from the document.
         var rows = await db.Records.AsNoTracking()
             .Where(r => r.Family == ConnectionFamily)
             .ToListAsync(cancel);
@@ -87,7 +87,7 @@ public static class Calendars
                     S("kind"), S("source"), S("reader"), S("readerName"),
                     S("lastRead"), last) { SourceName = S("sourceName") });
 
-                // The strings a connection's document holds under — kept beside the handler that writes them (§9.2).
+                // The strings a connection's document holds under — kept beside the handler that writes them.
                 string S(string name)
                 {
                     return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
@@ -97,26 +97,26 @@ public static class Calendars
             }
             catch (JsonException)
             {
-                // Not valid as a connection — skipped as the subset test skips it (§9.9).
+                // Not valid as a connection — skipped as the subset test skips it.
             }
         }
 
         return found;
     }
 
-    /// <summary>A reader run's outcome as a <c>lastResult</c> document (§8.4.3).</summary>
+    /// <summary>A reader run's outcome as a <c>lastResult</c> document.</summary>
     public static JsonElement Result(ReadResult result) => JsonSerializer.SerializeToElement(result, Json);
 
     private static readonly JsonSerializerOptions Json =
         new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
-    /// <summary>Every calendar (§8.6), in ascending <c>uid</c> order. A document no longer valid as a calendar
+    /// <summary>Every calendar, in ascending <c>uid</c> order. A document no longer valid as a calendar
     /// is skipped rather than an error thrown, so a stored document outliving its shape cannot take the
-    /// whole listing down as it takes one validated on the way in would (§9.9).</summary>
+    /// whole listing down as it takes one validated on the way in would.</summary>
     public static async Task<IReadOnlyList<StoredCalendar>> CalendarsAsync(
         this TrailDb db, CancellationToken cancel = default)
     {
-        // One statement (§9.3); lastImport is rehydrated from the document (§8.3).
+        // One statement; lastImport is rehydrated from the document.
         var rows = await db.Records.AsNoTracking()
             .Where(r => r.Family == Family)
             .ToListAsync(cancel);
@@ -133,7 +133,7 @@ public static class Calendars
                 if (root.TryGetProperty("lastImport", out var p) && p.ValueKind == JsonValueKind.Object)
                     last = p.Deserialize<CalendarHistory>(Json);
 
-                // Nothing else validates a calendar (§8.3), so an unknown colour is tolerated here and
+                // Nothing else validates a calendar, so an unknown colour is tolerated here and
                 // shown as the first one.
                 var color = S("color");
                 found.Add(new StoredCalendar(r.Uid, S("name"),
@@ -141,7 +141,7 @@ public static class Calendars
                     S("email"), last));
 
                 // The strings a calendar's document holds under — kept beside the handlers that write
-                // them (§9.2), since what the app offers once names only what its document holds.
+                // them, since what the app offers once names only what its document holds.
                 string S(string name)
                 {
                     return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
@@ -151,7 +151,7 @@ public static class Calendars
             }
             catch (JsonException)
             {
-                // Not valid as a calendar — skipped as the subset test skips it (§9.9).
+                // Not valid as a calendar — skipped as the subset test skips it.
             }
         }
 
@@ -160,13 +160,13 @@ public static class Calendars
         return ordered;
     }
 
-    /// <summary>A reading's record as the <c>lastImport</c> document (§8.3) — the reader Trail chose, what
+    /// <summary>A reading's record as the <c>lastImport</c> document — the reader Trail chose, what
     /// reading it came to, and the occurrences it returned, so its history can be watched over.</summary>
     public static JsonElement History(string from, string to,
         IReadOnlyList<CalendarOccurrence> occurrences)
         => JsonSerializer.SerializeToElement(new CalendarHistory(from, to, occurrences), Json);
 
-    /// <summary>Which calendar a schedule refers to (§8.6): the one its architecture names
+    /// <summary>Which calendar a schedule refers to: the one its architecture names
     /// (<paramref name="named"/>), or — where none does — the first calendar. A kind outside the
     /// schedule section refers to none.</summary>
     public static StoredCalendar? Of(IReadOnlyList<StoredCalendar> calendars, string kind, Guid? named)
@@ -182,15 +182,15 @@ public static class Calendars
         return null;
     }
 
-    /// <summary>The fields a calendar holds beside its Ophiuchus <c>uid</c> (§8.3): its name, its colour, the
-    /// shared history Trail imported from (§8.4), and an address no phone calendar carries but the shared
+    /// <summary>The fields a calendar holds beside its Ophiuchus <c>uid</c>: its name, its colour, the
+    /// shared history Trail imported from, and an address no phone calendar carries but the shared
     /// one a network calendar belongs to — so importing from somewhere arrives at that shared one rather
-    /// than becoming one of yours (§8.1) and a second import into it appends instead of replacing (§8.3).</summary>
+    /// than becoming one of yours and a second import into it appends instead of replacing.</summary>
     public static readonly IReadOnlyList<string> Fields = ["name", "color", "email", "lastImport"];
 
-    /// <summary>The colours a calendar may be shown in (§8.6) and the one a new one is given — chosen where
-    /// it is made and changed after, like any of its properties (§8.7); the first is the one a calendar that
-    /// stores none of its own shows in (§8.3).</summary>
+    /// <summary>The colours a calendar may be shown in and the one a new one is given — chosen where
+    /// it is made and changed after, like any of its properties; the first is the one a calendar that
+    /// stores none of its own shows in.</summary>
     public static readonly IReadOnlyList<string> Colors =
     [
         "cyan", "blue", "violet", "green", "orange", "red", "pink", "grey"

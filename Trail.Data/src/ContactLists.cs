@@ -3,11 +3,11 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Trail.Data;
 
-/// <summary>One titled list (§6.14) as the schedules block scans it for a contact list's title.</summary>
+/// <summary>One titled list as the schedules block scans it for a contact list's title.</summary>
 public sealed record ContactList(Guid Uid, string Title, string? Description);
 
 /// <summary>
-/// The contact lists in use (§6.14), as the schedules block sees them (§6.8). Kept apart from
+/// The contact lists in use, as the schedules block sees them. Kept apart from
 /// <see cref="ContactWriter"/> — naming one is a document writer's end to end — because this side
 /// only scans every stored list for the title a comma-separated name in a learner's contacts field
 /// carries.
@@ -20,15 +20,15 @@ public static class ContactLists
     /// <summary>Where they originate.</summary>
     public const string Source = "app";
 
-    /// <summary>The fields a list holds beside its Ophiuchus <c>uid</c> (§6.14): its title, which
+    /// <summary>The fields a list holds beside its Ophiuchus <c>uid</c>: its title, which
     /// names it inline and keys the schedules block's scan for it, and an optional description.</summary>
     public static readonly IReadOnlyList<string> Fields = ["title", "description"];
 
-    /// <summary>Every list naming someone's contacts (§6.14), in title order with case ignored
+    /// <summary>Every list naming someone's contacts, in title order with case ignored
     /// — so the order does not vary by server or catalog. A document
     /// no longer valid as a list, or one with no title to go by, is skipped rather than an error
     /// thrown, so a stored list outliving its shape cannot take the scan down as it takes one
-    /// validated on the way in would (§9.9).</summary>
+    /// validated on the way in would.</summary>
     public static async Task<IReadOnlyList<ContactList>> ContactListsAsync(
         this TrailDb db, CancellationToken cancel = default)
     {
@@ -51,7 +51,7 @@ public static class ContactLists
                         : null));
 
                 // The strings a list's document holds under — kept beside the writer that names its
-                // fields (§9.2).
+                // fields.
                 string? Text(string name)
                 {
                     return root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
@@ -61,7 +61,7 @@ public static class ContactLists
             }
             catch (JsonException)
             {
-                // Not valid as a list — skipped as the subset test skips it (§9.9).
+                // Not valid as a list — skipped as the subset test skips it.
             }
         }
 

@@ -4,5 +4,5 @@ using Trail.Engine;
 
 namespace Trail.Data;
 
-/// <summary>An error raised while producing the data export (§12.6).</summary>
+/// <summary>An error raised while producing the data export.</summary>
 public sealed class DataExportException(string message) : Exception(message);

@@ -7,8 +7,8 @@ using Microsoft.EntityFrameworkCore;
 namespace Trail.Data;
 
 /// <summary>
-/// Cut of the nutrition slice of a database, the first slice a phone copy
-/// (FOOD-SPACE.md). <c>Trail.Food</c> logs to the note store and owns no
+/// Cut of the nutrition slice of a database, the first slice a phone copy.
+/// <c>Trail.Food</c> logs to the note store and owns no
 /// tables, so cutting a copy is a question about notes: which exist in the
 /// slice and which point into it. A nutrition entry names what was eaten by
 /// its supplier, so a copy carries a company when a slice entry names it
@@ -16,7 +16,7 @@ namespace Trail.Data;
 ///
 /// <para>The family list is the slice and nothing else. That constraint is
 /// the whole reason this is cheap: everything a copy must drop is a
-/// <em>note</em>, and a note is the access control (DATA.md), so
+/// <em>note</em>, and a note is the access control, so
 /// <c>DELETE</c> is the entire ACL story.</para>
 /// </summary>
 public static class FoodSpace
@@ -25,7 +25,7 @@ public static class FoodSpace
     public static readonly IReadOnlyList<string> Entities = ["meal", "mealEntry", "mealOrder", "mealDelivery"];
 
     /// <summary>
-    /// Makes a phone copy of a desk database and cuts it down (FOOD-SPACE.md).
+    /// Makes a phone copy of a desk database and cuts it down.
     /// A backup, not an update path.
     ///
     /// <para>The source is opened read-only, and that is a guarantee rather

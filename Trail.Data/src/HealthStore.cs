@@ -5,8 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Trail.Data;
 
 /// <summary>
-/// The health notes: people, readings, medications, doses and visits, the
-/// building blocks <c>docs/HEALTH.md</c> records.
+/// The health notes: people, readings, medications, doses and visits.
 ///
 /// <para>Health owns no tables, exactly as Food owns none: every one of
 /// these is a note in a family of its own, so they sync like the rest and
@@ -20,7 +19,7 @@ public static class HealthStore
     /// <summary>The origin a hand entry carries. An adapter names itself.</summary>
     public const string Source = "app";
 
-    /// <summary>The family profile notes are recorded under (<c>HEALTH.md</c> #1).</summary>
+    /// <summary>The family profile notes are recorded under.</summary>
     public const string PersonFamily = "healthPerson";
 
     /// <summary>A reading's family.</summary>
@@ -37,7 +36,7 @@ public static class HealthStore
     public const string VisitFamily = "healthVisit";
 
     /// <summary>
-    /// The id a dose note lives under (<c>HEALTH.md</c> #83): the medication
+    /// The id a dose note lives under: the medication
     /// and its slot, so working one slot twice is an update and never a
     /// second note. One place derives it, because the editor that works a
     /// slot and the screen that reschedules it must say the same id.
@@ -46,8 +45,7 @@ public static class HealthStore
         => Mapping.RecordUid(DoseFamily, $"{medication:N}|{due}");
 
     /// <summary>The id an Apple Health sample lands under, so importing the
-    /// same sample twice is an update and never a duplicate
-    /// (<c>HEALTH.md</c> #28).</summary>
+    /// same sample twice is an update and never a duplicate.</summary>
     /// <remarks>
     /// The UUID is uppercased before it derives, so the same sample written
     /// in lowercase or in capitals lands under one id.
@@ -57,7 +55,7 @@ public static class HealthStore
 
     /// <summary>
     /// The id an OMRON reading lands under: the device's timestamp and the
-    /// two values (<c>HEALTH-import.md</c> walk 4). OMRON exports no unique
+    /// two values. OMRON exports no unique
     /// id at all, so these fields are the whole identity it offers: a
     /// reading taken twice from the device really is the same reading.
     /// </summary>
@@ -65,7 +63,7 @@ public static class HealthStore
         => Mapping.RecordUid(ReadingFamily, "omron:" + key);
 
     /// <summary>The id a mySugr reading lands under: the timestamp and the
-    /// glucose value (<c>HEALTH-import.md</c> walk 5), with the same
+    /// glucose value, with the same
     /// guarantee as OMRON's: a reading exported twice is the same reading.</summary>
     public static Guid MySugrReadingId(string key)
         => Mapping.RecordUid(ReadingFamily, "mysugr:" + key);
@@ -122,12 +120,12 @@ public static class HealthStore
         return records;
     }
 
-    /// <summary>Hand-entry capacity for a person's profile (<c>HEALTH.md</c> #1).</summary>
+    /// <summary>Hand-entry capacity for a person's profile.</summary>
     public static readonly string[] PersonFields =
         ["name", "height", "born", "targetSystolic", "targetDiastolic"];
 
     /// <summary>Hand-entry capacity for a reading: every column the two
-    /// adapters use (<c>HEALTH.md</c> #32, #44). One shape for both kinds,
+    /// adapters use. One shape for both kinds,
     /// so the editor does not branch on whether a field applies: a pressure
     /// has no weight, a weight has no systolic.</summary>
     public static readonly string[] ReadingFields =
@@ -137,20 +135,19 @@ public static class HealthStore
         "glucoseWhen", "arm", "position", "note", "source", "sourceName",
     ];
 
-    /// <summary>Hand-entry capacity for a medication (<c>HEALTH.md</c> #75,
-    /// #83).</summary>
+    /// <summary>Hand-entry capacity for a medication.</summary>
     public static readonly string[] MedicationFields =
         ["person", "name", "strength", "dose", "times", "days", "from", "until", "asNeeded", "purpose", "prescribedBy", "note", "remind"];
 
-    /// <summary>Hand-entry capacity for a dose (#83): the medication, its
+    /// <summary>Hand-entry capacity for a dose: the medication, its
     /// slot, when it was taken and its status.</summary>
     public static readonly string[] DoseFields = ["medication", "due", "at", "status"];
 
-    /// <summary>Hand-entry capacity for a visit (<c>HEALTH.md</c> #83).</summary>
+    /// <summary>Hand-entry capacity for a visit.</summary>
     public static readonly string[] VisitFields = ["person", "day", "doctor", "questions", "note"];
 
-    /// <summary>Records captured before profiles existed carry no person
-    /// (<c>HEALTH.md</c> #87): the desk holds one profile and a pre-profile
-    /// reading is that profile's.</summary>
+    /// <summary>Records captured before profiles existed carry no person:
+    /// the desk holds one profile and a pre-profile reading is that
+    /// profile's.</summary>
     public static readonly Guid FirstPerson = Mapping.RecordUid(PersonFamily, "first");
 }

@@ -4,8 +4,8 @@ namespace Trail.Data;
 public record ImportSummary(int Notes, int Records, int Accounts, int Postings, int Trips)
 {
     /// <summary>
-    /// Food lines the import recorded as day entries (FOOD-PLAN.md,
-    /// FOOD-SPACE.md). Added off to one side of the positional record.
+    /// Food lines the import recorded as day entries. Added off to one side
+    /// of the positional record.
     /// </summary>
     public int Lines { get; init; }
 

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Trail.Sync;
 
-/// Private keys in files in the data folder [5.7, 7.7].
+/// Private keys in files in the data folder.
 /// On Windows the file is encrypted with DPAPI, under this user account's key: the file
 /// copied with the library folder means nothing without that account and that machine.
 public sealed class FileKeyStore(string folder) : IKeyStore

@@ -12,10 +12,10 @@ namespace Trail.Sync;
 ///
 /// Authority is the key signature in the list, not the list's place in the folder. Only
 /// `Household.Sign` can put one there, and it gives itself only to a key that is in the
-/// list and whose signature is the list's own [8.94].
+/// list and whose signature is the list's own.
 public static class HouseholdAdmin
 {
-    /// The folder's first household [7.8]: one member — the owner — one device, this one.
+    /// The folder's first household: one member — the owner — one device, this one.
     public static Household Create(ChangeFolder folder, DeviceKey ownerDevice, string memberId, string name, string deviceName)
     {
         // Creating over an existing household would replace its signed list, so any household
@@ -39,7 +39,7 @@ public static class HouseholdAdmin
             .Where(r => trusted.Declined?.Any(d => d.Is(r)) != true)
             .ToList();
 
-    /// Say no [7.9]. The device's key and the fingerprint we saw stay in the record, so a
+    /// Say no. The device's key and the fingerprint we saw stay in the record, so a
     /// later join with a different key is a different request, not this one again.
     public static Household Decline(ChangeFolder folder, HouseholdTrust trust, DeviceKey ownerDevice, JoinRequest request)
     {
@@ -49,13 +49,13 @@ public static class HouseholdAdmin
             [.. declined, new DeclinedRequest(request.DeviceId, request.Fingerprint, request.RequestedAt)]);
     }
 
-    /// Add the joining device to the watched list — as a member, if the person is new [7.4,
-    /// 7.9]. The fingerprint travels on the request, so the typed confirmation is against
+    /// Add the joining device to the watched list — as a member, if the person is new. The
+    /// fingerprint travels on the request, so the typed confirmation is against
     /// the record that asked, not one taken from the folder a second time. The member's
-    /// role is set then [7.5]; "a member's role is chosen when the member is added".
+    /// role is set then; "a member's role is chosen when the member is added".
     ///
     /// `deviceRole` is what this device may do here, only where it is weaker than the
-    /// member's (end note 39): a device cannot be granted more than its person has. Null
+    /// member's: a device cannot be granted more than its person has. Null
     /// is "no lower, no raise" — no note in the household.
     public static Household Approve(ChangeFolder folder, HouseholdTrust trust, DeviceKey ownerDevice,
         JoinRequest request, string confirmedFingerprint,
@@ -90,8 +90,8 @@ public static class HouseholdAdmin
         return Publish(folder, trust, ownerDevice, members);
     }
 
-    /// Change what one device may do here [7.5]. Never more than its member's role — the
-    /// household refuses the list otherwise (end note 39). Throws when no such device.
+    /// Change what one device may do here. Never more than its member's role — the
+    /// household refuses the list otherwise. Throws when no such device.
     public static Household SetDeviceRole(ChangeFolder folder, HouseholdTrust trust,
         DeviceKey ownerDevice, string deviceId, MemberRole? role)
     {
@@ -109,7 +109,7 @@ public static class HouseholdAdmin
 
     /// Change a member's role everywhere it applies — each of their devices is re-capped
     /// against the new role, so a spare role note that now goes past it is taken away
-    /// rather than refused (end note 39). Throws when there is no such member.
+    /// rather than refused. Throws when there is no such member.
     public static Household SetMemberRole(ChangeFolder folder, HouseholdTrust trust,
         DeviceKey ownerDevice, string memberId, MemberRole role)
     {
@@ -127,18 +127,18 @@ public static class HouseholdAdmin
     }
 
     /// A member's role as a device may spend it: itself, weakened to the device's note
-    /// where the note is weaker (end note 39). No note is no change.
+    /// where the note is weaker. No note is no change.
     static MemberRole? OwnRole(MemberRole member, MemberRole? device)
         => device is { } role && role > member ? role : null;
 
-    /// Take a device off the list [7.9]: it stops counting for syncing at the next
+    /// Take a device off the list: it stops counting for syncing at the next
     /// household pass. Its fingerprint is kept among the declined, so its key cannot come
     /// back as a pending request.
     ///
     /// When encryption is on, the space is rotated so the device cannot read anything
-    /// sealed from then on [10.5]. That needs the owner to be able to re-wrap the new key,
+    /// sealed from then on. That needs the owner to be able to re-wrap the new key,
     /// so it needs the owner's (private) agreement key here — without it there is nothing
-    /// to wrap with and the removal throws (end note 41).
+    /// to wrap with and the removal throws.
     public static Household RemoveDevice(ChangeFolder folder, HouseholdTrust trust,
         DeviceKey ownerDevice, string deviceId, AgreementKey? ownerAgreement = null)
     {
@@ -160,7 +160,7 @@ public static class HouseholdAdmin
         if (encryption is { Keys.Count: > 0 })
         {
             /// The removed device is no longer a recipient and the new key is not given to
-            /// it: it reads the older keys and nothing sealed since [10.5].
+            /// it: it reads the older keys and nothing sealed since.
             var keys = encryption.Keys.Select(k => k with
             {
                 For = Ordered(k.For.Where(w => w.Key != deviceId)),
@@ -177,7 +177,7 @@ public static class HouseholdAdmin
             encryption = encryption with { Current = next, Keys = keys };
             /// Rotation needs an own key (above). Without one this device cannot keep the
             /// space's key under the new number, and the removal would leave it locked out
-            /// of sealing [10.5]; the owner turns encryption off instead.
+            /// of sealing; the owner turns encryption off instead.
             if (ownerAgreement is null || !keys[^1].For.ContainsKey(ownerDevice.DeviceId))
                 throw new HouseholdException(HouseholdError.NoSpaceKey,
                     "This device has no agreement key of its own to keep the space's new key with.");
@@ -187,7 +187,7 @@ public static class HouseholdAdmin
         return Publish(folder, trust, ownerDevice, members, encryption, declined);
     }
 
-    /// Turn encryption on or off [10.4]. Turning on mints the folder's first space key and
+    /// Turn encryption on or off. Turning on mints the folder's first space key and
     /// hands it to every device holding an agreement key to that device; turning off keeps
     /// the keys (set aside, ready if wanted again).
     public static Household SetEncryption(ChangeFolder folder, HouseholdTrust trust,
@@ -208,7 +208,7 @@ public static class HouseholdAdmin
             throw new HouseholdException(HouseholdError.EncryptionUnsupported,
                 "This device has no AES-GCM.");
         var agreements = Agreements(folder, trust.Trusted);
-        /// No change mid-sync [10.3]: every device we know about must already have an
+        /// No change mid-sync: every device we know about must already have an
         /// agreement key on this folder before the key is handed out — we cannot give what
         /// we cannot reach. Names are enough for the message.
         var bare = trust.Trusted.Members.SelectMany(m => m.Devices)
@@ -230,14 +230,14 @@ public static class HouseholdAdmin
                 new SpaceEncryption(true, 1, [first]) { Recovery = encryption?.Recovery });
         }
         /// Keys minted on other machines raise the bar before the switch: every key of the
-        /// space reaches every recipient, of that device and of the recovery code [10.7].
+        /// space reaches every recipient, of that device and of the recovery code.
         var sharedWhenOn = WithKeysShared(folder, trust.Trusted, ownerDevice, ownerAgreement)
             ?? encryption;
         return Publish(folder, trust, ownerDevice, trust.Trusted.Members.ToList(), sharedWhenOn with { On = true });
     }
 
     /// Make sure this (owner's) device holds every key of the space and every recipient
-    /// gets every key: the raise-the-bar rule of joining an enrolled space [10.7]. Runs at
+    /// gets every key: the raise-the-bar rule of joining an enrolled space. Runs at
     /// each `Trust` pass — a device that came to this folder with an already-enrolled
     /// encryption has keys this device never saw, and some device the owner hand-carried a
     /// key to lacks every key but the newest. This publishes only when there was something
@@ -287,7 +287,7 @@ public static class HouseholdAdmin
         return changed ? encryption with { Keys = keys } : null;
     }
 
-    /// Set the recovery code [10.8]. The space needs at least one key to wrap against:
+    /// Set the recovery code. The space needs at least one key to wrap against:
     /// enrol it first (SetEncryption on), then code. The code may be replaced later; the
     /// device entries stay as they are.
     public static Household SetRecovery(ChangeFolder folder, HouseholdTrust trust,
@@ -306,7 +306,7 @@ public static class HouseholdAdmin
         var keys = encryption.Keys.Select(k => k with
         {
             /// The recovery entry is the code's own wrapping: replacing it never touches
-            /// the device entries or the wraps of files already sealed [10.8].
+            /// the device entries or the wraps of files already sealed.
             For = Ordered(k.For.Where(w => w.Key != "recovery")
                 .Append(KeyValuePair.Create("recovery",
                     SpaceCrypto.Wrap(mine[k.Id], recovery.PublicKey, "recovery", k.Id)))),
@@ -317,8 +317,8 @@ public static class HouseholdAdmin
 
     /// Who holds which key: every agreement key on this folder, and the recovery code's
     /// public one where the household keeps it — a wrap is made for every recipient whose
-    /// key is here [10.2, 10.8]. A recipient without a key noted on this folder yet gets
-    /// none until then — "no change mid-sync" [10.3].
+    /// key is here. A recipient without a key noted on this folder yet gets
+    /// none until then — "no change mid-sync".
     static IReadOnlyDictionary<string, string> Recipients(ChangeFolder folder, Household household,
         SpaceEncryption? encryption)
     {
