@@ -41,8 +41,8 @@ public static class ChangeCompaction
     /// hash and be signed.
     public static long Floor(ChangeFolder folder, Household household, string self)
     {
-        // MaxValue means no reader has been seen yet; line 210 turns it back into 0 so no deletion
-        // happens.
+        // MaxValue means no reader has been seen yet; the return at the end turns it back into 0 so
+        // no deletion happens.
         long floor = long.MaxValue;
         foreach (var other in household.Members.SelectMany(m => m.Devices)
                      .Select(d => d.Id).Where(d => d != self))

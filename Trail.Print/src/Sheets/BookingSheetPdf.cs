@@ -94,8 +94,8 @@ public static class BookingSheetPdf
             Block sub = cell.Sub is null ? null
                 : new Text([Parts.S(cell.Sub, Sub)], num ? Align.Right : Align.Left)
                     { MarginTop = 1.1338583f };
-            // Cells beyond the declared columns reuse the last column's width, and line 80 treats
-            // them as non-numeric.
+            // Cells beyond the declared columns reuse the last column's width, and the numeric check
+            // above treats them as non-numeric.
             return ((Column)columns[Math.Min(i, columns.Count - 1)].Item1,
                 (Block)new Stack(main, sub));
         }))).ToList();
