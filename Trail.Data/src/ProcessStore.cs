@@ -417,7 +417,7 @@ public static class ProcessStore
         string? Raw(string name) =>
             (from row in rows where row.Uid == Mapping.SettingUid(name) select row.ValueJson).FirstOrDefault();
 
-        (byte[]? Width, string Name) Image(string name)
+        (byte[]? Data, string Name) Image(string name)
         {
             try
             {
@@ -450,8 +450,8 @@ public static class ProcessStore
             }
         }
 
-        (byte[]? Width, string WidthName) wide = Image(LogoWideSetting);
-        (byte[]? Width, string WidthName) square = Image(LogoSquareSetting);
+        (byte[]? Data, string Name) wide = Image(LogoWideSetting);
+        (byte[]? Data, string Name) square = Image(LogoSquareSetting);
         // The plate switch is stored as a bare JSON value, not an object, so it is read as raw
         // text.
         string? plateRaw = Raw(LogoPlateSetting);
@@ -459,10 +459,10 @@ public static class ProcessStore
         // a quoted "true", an object or a missing row all mean off.
         bool plate = plateRaw != null && plateRaw.Trim() == "true";
         return new CompanyLogo(
-            wide.Width,
-            wide.WidthName,
-            square.Width,
-            square.WidthName,
+            wide.Data,
+            wide.Name,
+            square.Data,
+            square.Name,
             plate);
     }
 

@@ -136,11 +136,11 @@ public static class ProductStore
             if (Products.ParseUnit(Str(entry, "unit")) is not { } unit) continue;
             // A package needs a numeric size that fits a decimal; otherwise the whole package is
             // skipped rather than given a default.
-            if (Get(entry, "size") is not { } size || size.ValueKind != JsonValueKind.Number || !size.TryGetDecimal(out var size2)) continue;
+            if (Get(entry, "size") is not { } sizeElement || sizeElement.ValueKind != JsonValueKind.Number || !sizeElement.TryGetDecimal(out var size)) continue;
             // A missing, non-integer or out-of-range count becomes 1, and any count below 1 is
             // raised to 1, so a stored count of -3 reads back as 1.
-            var count = Get(entry, "count") is { } count2 && count2.ValueKind == JsonValueKind.Number && count2.TryGetInt32(out var count3) ? Math.Max(1, count3) : 1;
-            packages.Add(new ProductPackage(id, count, size2, unit, Str(entry, "label")));
+            var count = Get(entry, "count") is { } countElement && countElement.ValueKind == JsonValueKind.Number && countElement.TryGetInt32(out var storedCount) ? Math.Max(1, storedCount) : 1;
+            packages.Add(new ProductPackage(id, count, size, unit, Str(entry, "label")));
         }
         return packages;
     }

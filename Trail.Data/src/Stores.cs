@@ -228,15 +228,15 @@ public static partial class Stores
     /// </summary>
     public static async Task<IReadOnlyList<string>> PaymentProvidersAsync(this TrailDb db, CancellationToken cancel = default)
     {
-        var numbers = await db.Contacts.AsNoTracking()
+        var companies = await db.Contacts.AsNoTracking()
             .Where(c => c.Kind == "company").Select(c => new { c.Path, c.Title }).ToListAsync(cancel);
-        var paths = numbers.Select(c => c.Path).ToList();
+        var paths = companies.Select(c => c.Path).ToList();
         var notes = await db.Notes.AsNoTracking()
             .Where(n => paths.Contains(n.Path) && n.FrontmatterJson != null)
             .ToDictionaryAsync(n => n.Path, n => n.FrontmatterJson!, cancel);
         // Companies with no frontmatter never appear in the dictionary, so they are never
         // providers.
-        return [.. numbers.Where(c => notes.TryGetValue(c.Path, out var j) && ReadsAsYes(j!, "paymentProvider")).Select(c => c.Title)];
+        return [.. companies.Where(c => notes.TryGetValue(c.Path, out var j) && ReadsAsYes(j!, "paymentProvider")).Select(c => c.Title)];
     }
 
     private static bool ReadsAsYes(string frontmatter, string property)

@@ -56,8 +56,8 @@ public static class BudgetImport
 
         // The book's own skips are reported along with the per-year exclusions found below.
         var skipped = new List<BudgetSkip>(book.Skipped);
-        var created = new List<int>();
-        int createdN = 0, updated = 0, unchanged = 0, lineCreated = 0, lineUpdated = 0, lineDeleted = 0;
+        var leftOut = new List<int>();
+        int created = 0, updated = 0, unchanged = 0, lineCreated = 0, lineUpdated = 0, lineDeleted = 0;
 
         foreach (BookYear year in book.Years)
         {
@@ -69,9 +69,9 @@ public static class BudgetImport
             if (excluded.Count > 0 || book.Skipped.Any(s => s.Sheet == year.Sheet
                 && s.Trouble != BudgetTrouble.WorkbookMalformed))
             {
-                // Skipped years are still recorded in this list but are never counted in createdN,
+                // Skipped years are still recorded in this list but are never counted in created,
                 // updated or unchanged.
-                created.Add(year.Year); // cascade: considered, not applied (swallow over reject)
+                leftOut.Add(year.Year); // cascade: considered, not applied (swallow over reject)
                 continue;
             }
 
@@ -80,7 +80,7 @@ public static class BudgetImport
             StoredBudget? match = held.FirstOrDefault(b => Budget.BudgetYearOf(b.Budget) == year.Year);
             bool changedRow = false;
             Guid uid;
-            List<(Guid Uid, double Position, AccountBudgetLine Line)> held_lines;
+            List<(Guid Uid, double Position, AccountBudgetLine Line)> heldLines;
             if (match is null)
             {
                 string title = year.Year.ToString(CultureInfo.InvariantCulture);
@@ -95,8 +95,8 @@ public static class BudgetImport
                     ["closedThrough"] = Json(0),
                     ["via"] = Json(year.HasVia ? year.Via : null),
                 }, cancel);
-                held_lines = new();
-                createdN++;
+                heldLines = new();
+                created++;
             }
             else
             {
@@ -115,10 +115,10 @@ public static class BudgetImport
                 }
 
                 // Held lines of this budget in stored order; those left unmatched are deleted.
-                held_lines = await HeldAsync(db, match, cancel);
+                heldLines = await HeldAsync(db, match, cancel);
             }
 
-            var queues = held_lines.GroupBy(h => h.Line.Account)
+            var queues = heldLines.GroupBy(h => h.Line.Account)
                 .ToDictionary(g => g.Key, g => new Queue<(Guid Uid, double Position, AccountBudgetLine Line)>(g));
             var kept = new HashSet<Guid>();
             for (int i = 0; i < year.Lines.Count; i++)
@@ -158,19 +158,19 @@ public static class BudgetImport
             }
             // Deletes run only after every row has been matched, so a held line is removed only
             // when no row of its account was left to claim it.
-            foreach (var h in held_lines.Where(h => !kept.Contains(h.Uid)))
+            foreach (var h in heldLines.Where(h => !kept.Contains(h.Uid)))
             {
                 await writer.DeleteAsync("budgetLine", h.Uid, cancel);
                 lineDeleted++;
                 changedRow = true;
             }
 
-            // Budgets created in this run are counted by createdN only, never as updated or
+            // Budgets created in this run are counted by created only, never as updated or
             // unchanged.
             if (match is not null) { if (changedRow) updated++; else unchanged++; }
         }
 
-        return new(createdN, updated, unchanged, lineCreated, lineUpdated, lineDeleted, created, skipped);
+        return new(created, updated, unchanged, lineCreated, lineUpdated, lineDeleted, leftOut, skipped);
     }
 
     // A budget's held lines, stored order, each with its uid and order field — the shape

@@ -206,11 +206,11 @@ public sealed partial class SyncEngine : IRecordWriter
         // The frontier is read untracked so publishing it cannot mark the sync rows for saving.
         var frontier = await db.Seen.AsNoTracking().ToDictionaryAsync(s => s.Device, s => s.Seq, StringComparer.Ordinal, cancel);
         ChangeCompaction.Publish(folder, deviceKey, frontier);
-        var env = trust.Trusted;
+        var household = trust.Trusted;
         // Only a member who may write prunes; a reader or a device not in the list publishes its
         // frontier and returns 0.
-        if (env.RoleOf(Device) is { } my && my != MemberRole.Reader)
-            return ChangeCompaction.Prune(folder, env, Device, frontier.GetValueOrDefault(Device), now);
+        if (household.RoleOf(Device) is { } role && role != MemberRole.Reader)
+            return ChangeCompaction.Prune(folder, household, Device, frontier.GetValueOrDefault(Device), now);
         return 0;
         }
         finally { Gate.Release(); }
@@ -228,16 +228,16 @@ public sealed partial class SyncEngine : IRecordWriter
         // Matches the reason strings stored by earlier builds; this build stores the wait text for
         // unknown fields and entities, so those never land in this table.
         var rows = await db.Refused.Where(r => r.Reason == "unknown field" || r.Reason.StartsWith("unknown entity")).ToListAsync(cancel);
-        var by = new Dictionary<string, Dictionary<Guid, RefusedRow>>(StringComparer.Ordinal);
-        foreach (var link in rows)
-            if (Guid.TryParse(link.ChangeId, out var uid))
+        var byDevice = new Dictionary<string, Dictionary<Guid, RefusedRow>>(StringComparer.Ordinal);
+        foreach (var row in rows)
+            if (Guid.TryParse(row.ChangeId, out var uid))
             {
-                if (!by.TryGetValue(link.Device, out var per)) by[link.Device] = per = [];
+                if (!byDevice.TryGetValue(row.Device, out var byChange)) byDevice[row.Device] = byChange = [];
                 // The first row kept per change id wins; a duplicate refusal for the same id is
                 // ignored.
-                per.TryAdd(uid, link);
+                byChange.TryAdd(uid, row);
             }
-        return by;
+        return byDevice;
     }
 
     private async Task<bool> RetryAsync(Household household, HashSet<string> removed, string device, long seq, Change change, RefusedRow row, CancellationToken cancel)
