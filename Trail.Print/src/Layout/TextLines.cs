@@ -73,9 +73,9 @@ public sealed class TextLines
                 Collapse(text.Replace('\n', ' ')), style);
             // A badge reserves its horizontal padding on both sides. For example, text 30 wide
             // with PadX 2 gives a piece 34 wide, and Draw adds PadX before and after the text.
-            float aw = atomic.Sum(r => r.Width)
+            float atomicWidth = atomic.Sum(r => r.Width)
                      + (span.Pill is null ? 0f : 2f * span.Pill.PadX);
-            yield return new Piece(atomic, style, aw, false, false,
+            yield return new Piece(atomic, style, atomicWidth, false, false,
                                    span.Pill, span.Link);
             yield break;
         }

@@ -12,7 +12,7 @@ namespace Trail.Print.Sheets;
 /// </summary>
 public static class CostSheetPdf
 {
-    private const float CellPad = 2f * Geometry.Pt;
+    private const float CellPad = 2f * Geometry.Mm;
 
     private static readonly TextStyle Head = new(8f, Weight.SemiBold, Ink: Inks.Quiet, Tracking: 0.6f,
         Upper: true);
@@ -51,19 +51,19 @@ public static class CostSheetPdf
             Parts.Line(cell.Label, new(7.5f, Ink: Inks.Quiet, Tracking: 0.6f, Upper: true, LineHeight: 1.45f), 0f, 0f),
             new Text([new(Parts.Page(cell.Value), new TextStyle(12f), Bold: true)], Align.Left)))
         {
-            PadTop = 1.5f * Geometry.Pt,
-            PadBottom = 1.5f * Geometry.Pt,
-            PadLeft = 3f * Geometry.Pt,
-            PadRight = 3f * Geometry.Pt,
+            PadTop = 1.5f * Geometry.Mm,
+            PadBottom = 1.5f * Geometry.Mm,
+            PadLeft = 3f * Geometry.Mm,
+            PadRight = 3f * Geometry.Mm,
             Top = rule,
             Right = rule,
             Bottom = rule,
             Left = rule,
-            Radius = 1.5f * Geometry.Pt,
+            Radius = 1.5f * Geometry.Mm,
         }).ToList();
         // Cells flow across the page with the same padding as the table cells; 34 mm is passed
         // as the width each cell flows at.
-        return new Stack(new Flow(cells, CellPad, 34f * Geometry.Pt)) { MarginBottom = 3f * Geometry.Pt };
+        return new Stack(new Flow(cells, CellPad, 34f * Geometry.Mm)) { MarginBottom = 3f * Geometry.Mm };
     }
 
     /// <summary>
@@ -108,8 +108,8 @@ public static class CostSheetPdf
         ])
         {
             CellPadRight = CellPad,
-            PadTop = 1.2f * Geometry.Pt,
-            PadBottom = 1.2f * Geometry.Pt,
+            PadTop = 1.2f * Geometry.Mm,
+            PadBottom = 1.2f * Geometry.Mm,
             RuleBelow = new Stroke(0.5f, Inks.Text),
         };
         var lines = sheet.Rows.Select(row =>
@@ -131,8 +131,8 @@ public static class CostSheetPdf
             ])
             {
                 CellPadRight = CellPad,
-                PadTop = 1.2f * Geometry.Pt,
-                PadBottom = 1.2f * Geometry.Pt,
+                PadTop = 1.2f * Geometry.Mm,
+                PadBottom = 1.2f * Geometry.Mm,
                 RuleBelow = new Stroke(0.3f, Inks.Hairline),
             };
         }).ToList();
@@ -176,15 +176,15 @@ public static class CostSheetPdf
                 (new Column.Auto(), new Text([new(Parts.Page(total.Amount), style, Bold: true)], Align.Right)),
             ])
             {
-                Gap = 4f * Geometry.Pt,
-                PadTop = (strong ? 1.5f : 0.8f) * Geometry.Pt,
-                PadBottom = 0.8f * Geometry.Pt,
+                Gap = 4f * Geometry.Mm,
+                PadTop = (strong ? 1.5f : 0.8f) * Geometry.Mm,
+                PadBottom = 0.8f * Geometry.Mm,
                 RuleAbove = strong ? new Stroke(0.8f, Inks.Text) : null,
-                MarginTop = strong ? 1f * Geometry.Pt : 0f,
+                MarginTop = strong ? 1f * Geometry.Mm : 0f,
             };
         }).ToArray())
         { Keep = true },
-            width: 90f * Geometry.Pt, below: 3f * Geometry.Pt);
+            width: 90f * Geometry.Mm, below: 3f * Geometry.Mm);
     }
 
     /// <summary>
@@ -206,13 +206,13 @@ public static class CostSheetPdf
             (new Column.Auto(), new Text([new(Parts.Page(l.Amount), style, Bold: true)], Align.Right)),
         ])
         {
-            Gap = 4f * Geometry.Pt,
-            PadTop = 0.8f * Geometry.Pt,
-            PadBottom = 0.8f * Geometry.Pt,
+            Gap = 4f * Geometry.Mm,
+            PadTop = 0.8f * Geometry.Mm,
+            PadBottom = 0.8f * Geometry.Mm,
             RuleBelow = new Stroke(0.3f, Inks.Hairline),
         })
                 .ToArray())
-        { MarginTop = 1f * Geometry.Pt, MarginBottom = 3f * Geometry.Pt };
+        { MarginTop = 1f * Geometry.Mm, MarginBottom = 3f * Geometry.Mm };
         return Parts.Section(optional.Label, [lines]);
     }
 
@@ -233,10 +233,10 @@ public static class CostSheetPdf
         var section = Parts.Section(sheet.Labels.Settlement,
         [
             sheet.Balances.Count > 0 ? Parts.Bullets(sheet.Balances, style,
-                    above: 1f * Geometry.Pt, below: 3f * Geometry.Pt)
+                    above: 1f * Geometry.Mm, below: 3f * Geometry.Mm)
                 : null,
             sheet.Transfers.Count > 0 ? Parts.Bullets(sheet.Transfers, style,
-                    above: 1f * Geometry.Pt, below: 3f * Geometry.Pt)
+                    above: 1f * Geometry.Mm, below: 3f * Geometry.Mm)
                 : null,
         ]);
         // The section is kept together so balances and transfers are not split across pages.
@@ -261,8 +261,8 @@ public static class CostSheetPdf
             sheet.CurrencyLines.Count == 0
                 ? null
                 : new Stack(sheet.CurrencyLines
-                    .Select(l => (Block)Parts.Line(l, Rates, 0.6f * Geometry.Pt, 0f)).ToArray())
-                { MarginBottom = 3f * Geometry.Pt },
+                    .Select(l => (Block)Parts.Line(l, Rates, 0.6f * Geometry.Mm, 0f)).ToArray())
+                { MarginBottom = 3f * Geometry.Mm },
             Parts.Section(sheet.Labels.Bookings, [RowsTable(sheet), Totals(sheet.Totals)]),
             Optional(sheet.Optional),
             Settlement(sheet),

@@ -4,5 +4,5 @@ namespace Trail.Print.Sheets;
 public static class Geometry
 {
     /// <summary>One millimetre, in PDF points (as the booking and invoice sheets measure).</summary>
-    public const float Pt = Trail.Print.Layout.Units.Mm;
+    public const float Mm = Trail.Print.Layout.Units.Mm;
 }

@@ -107,14 +107,14 @@ public static class LedgerSheetPdf
         {
             // The money columns are as wide as their widest figure, the opening and closing
             // balances included; the text columns share what is left over.
-            var info = Math.Max(sheet.Rows.Select(r => Math.Max(Math.Max(Natural(r.Inward),
+            var moneyWidth = Math.Max(sheet.Rows.Select(r => Math.Max(Math.Max(Natural(r.Inward),
                     Natural(r.Outward)), Natural(r.Balance))).DefaultIfEmpty(0f).Max(),
                 Math.Max(Natural(sheet.Opening), Natural(sheet.Closing)))
                 + 2 * Paper.Millimetre;
             var widths = new Column[]
             {
                 new Column.Fixed(22 * Paper.Millimetre), new Column.Star(3), new Column.Star(2),
-                new Column.Fixed(info), new Column.Fixed(info), new Column.Fixed(info)
+                new Column.Fixed(moneyWidth), new Column.Fixed(moneyWidth), new Column.Fixed(moneyWidth)
             };
             var bold = StatementCell with { Weight = Weight.SemiBold };
             // Cells are paired with widths by position, so a row takes at most six cells, in

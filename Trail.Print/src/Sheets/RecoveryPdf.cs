@@ -15,7 +15,7 @@ namespace Trail.Print.Sheets;
 public static class RecoveryPdf
 {
     /// <summary>One millimetre, in points.</summary>
-    private const float Gap = 72f / 25.4f;
+    private const float Mm = 72f / 25.4f;
 
     /// <summary>The copy's name under the header.</summary>
     private static readonly TextStyle CopyLine = new(12, Weight.SemiBold);
@@ -57,19 +57,19 @@ public static class RecoveryPdf
     private static Block Page(RecoverySheet sheet, string copy)
         => new Stack([
             Parts.Header(sheet.Title, null, [sheet.Subtitle]),
-            Parts.Line(copy, CopyLine, 6 * Gap, 0),
+            Parts.Line(copy, CopyLine, 6 * Mm, 0),
             new Box(new Stack(Rows(sheet.Code).Select(row =>
                     (Block)new Text([new Span(row, CodeLine)]) { BreakWords = false })))
             {
                 // 4 mm inside each rule keeps the code rows clear of the strokes above and below
                 // them.
-                PadTop = 4 * Gap,
-                PadBottom = 4 * Gap,
+                PadTop = 4 * Mm,
+                PadBottom = 4 * Mm,
                 Top = new Stroke(0.5f, Inks.Rule),
                 Bottom = new Stroke(0.5f, Inks.Rule),
-                MarginBottom = 6 * Gap,
+                MarginBottom = 6 * Mm,
             },
-            .. sheet.Lines.Select(line => Parts.Line(line, Paragraph, 2.5f * Gap, 0)),
+            .. sheet.Lines.Select(line => Parts.Line(line, Paragraph, 2.5f * Mm, 0)),
         ]);
 
     /// <summary>
