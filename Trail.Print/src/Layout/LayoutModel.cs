@@ -22,7 +22,7 @@ public sealed record PageSetup(
 public sealed record Pill(
     SKColor Border,
     bool Dashed = true,
-    float Radius = 2.8346457f,          // ≈ 1 mm
+    float Radius = Mm,                  // 1 mm
     float PadX = 3.401575f,             // ≈ 1.2 mm
     float PadY = 0.56692916f            // ≈ 0.2 mm
 );

@@ -10,7 +10,7 @@ public static class Paper
 {
     /// <summary>The sheet the reports are printed onto: A4 with 12 mm at the sides and 14 mm at top and bottom.</summary>
     public static readonly PageSetup Portrait = new(
-        Width: 210 * Mm, Height: 297 * Mm,
+        Width: PageWidth, Height: PageHeight,
         MarginX: 12 * Mm, MarginY: 14 * Mm, BodyTop: 10 * Mm);
 
     /// <summary>A4 across, with smaller margins than a portrait sheet.</summary>
@@ -30,7 +30,7 @@ public static class Paper
     /// <summary>The space above the body on the first page.</summary>
     public const float BodyTop = 10 * Mm;
 
-    public static float ContentWidth => 210 * Mm - 2 * MarginX;
+    public static float ContentWidth => PageWidth - 2 * MarginX;
 
     public static IReadOnlyList<IReadOnlyList<(Slice Slice, float Top)>> Pages(Block body) =>
         Pages(body, Portrait);

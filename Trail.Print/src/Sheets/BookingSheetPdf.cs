@@ -121,7 +121,7 @@ public static class BookingSheetPdf
              (new Column.Auto(), new Text([new Span(Parts.Page(amount),
                  i == 0 ? style with { Weight = Weight.SemiBold } : style, Pill: null,
                  Link: null)], Align.Right))])
-        { Gap = 11.338583f, PadTop = (i == 0 ? 1.5f : 0.8f) * 2.8346457f, PadBottom = 2.2677166f,
+        { Gap = 11.338583f, PadTop = (i == 0 ? 1.5f : 0.8f) * Mm, PadBottom = 2.2677166f,
             RuleAbove = i == 0 ? new Stroke(0.8f, Inks.Text) : null }).ToList();
 
         // The note joins the amounts stack, so it is kept together with them.

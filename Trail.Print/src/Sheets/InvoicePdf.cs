@@ -13,9 +13,9 @@ public static class InvoicePdf
     static readonly TextStyle Cell = new(10);
     static readonly TextStyle Small = new(9, Ink: Inks.Soft);
     /// <summary>
-    /// 2.8346457 converts millimetres to points, so 2 mm is about 5.67 pt.
+    /// Mm converts millimetres to points, so 2 mm is about 5.67 pt.
     /// </summary>
-    const float CellPad = 2.0f * 2.8346457f; // 2 mm either side of every cell
+    const float CellPad = 2.0f * Mm; // 2 mm either side of every cell
 
     public static byte[] Pdf(InvoiceModel model, PdfInfo info) => Paper.Pdf(Body(model), info);
 
@@ -44,7 +44,7 @@ public static class InvoicePdf
             spans.Add(Parts.S(fact.Label + " ", Small with { Ink = Inks.Quiet }));
             spans.Add(new Span(Parts.Page(fact.Value), Small with { Ink = Inks.Text }, null, null, true));
         }
-        return new Text(spans, Align.Left) { MarginBottom = 5 * 2.8346457f };
+        return new Text(spans, Align.Left) { MarginBottom = 5 * Mm };
     }
 
     /// <summary>The purchase: a table under a ruled head, each line closed by a thin rule.</summary>
@@ -75,8 +75,8 @@ public static class InvoicePdf
             [..cells.Select((b, i) => (widths[i], b))])
         {
             CellPadRight = CellPad,
-            PadTop = 1.2f * 2.8346457f,
-            PadBottom = 1.2f * 2.8346457f,
+            PadTop = 1.2f * Mm,
+            PadBottom = 1.2f * Mm,
             RuleBelow = rule
         };
         // The head row takes the heavier 0.5 pt text-ink rule; item rows take a 0.3 pt hairline.
@@ -106,13 +106,13 @@ public static class InvoicePdf
                 (new Column.Auto(), new Text([new Span(Parts.Page(amount), figure, null, null, true)], Align.Right))
             ])
             {
-                Gap = 4 * 2.8346457f,
-                PadTop = 1.5f * 2.8346457f,
-                PadBottom = 0.8f * 2.8346457f,
+                Gap = 4 * Mm,
+                PadTop = 1.5f * Mm,
+                PadBottom = 0.8f * Mm,
                 RuleAbove = new Stroke(0.8f, Inks.Text),
-                MarginTop = 1.0f * 2.8346457f
+                MarginTop = 1.0f * Mm
             };
-        })) { Keep = true }, 80f * 2.8346457f, 3f * 2.8346457f);
+        })) { Keep = true }, 80f * Mm, 3f * Mm);
     }
 
     /// <summary>The notes: titled groups, each group's entries bulleted.</summary>
@@ -122,8 +122,8 @@ public static class InvoicePdf
         if (model.FooterHeading is not { } heading || model.Footer.Count == 0) return null;
         var groups = model.Footer.Select(g => (Block)new Stack(
         [
-            Parts.Line(g.Label, Parts.Bold, 0.8f * 2.8346457f, 0f),
-            Parts.Bullets(g.Entries, Cell, 0f, 3f * 2.8346457f)
+            Parts.Line(g.Label, Parts.Bold, 0.8f * Mm, 0f),
+            Parts.Bullets(g.Entries, Cell, 0f, 3f * Mm)
         ]));
         return Parts.Section(heading, groups);
     }
