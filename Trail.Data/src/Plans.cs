@@ -19,13 +19,12 @@ public static class Plans
     public static async Task<string> DayPathAsync(TrailDb db, string isoDay, CancellationToken cancel = default)
     {
         // Ordering by path makes the pick stable when several stored day folders share one date.
-        var earliest = await db.Periods.Where(p => p.Level == "day" && p.FirstDay == isoDay)
+        var path = await db.Periods.Where(p => p.Level == "day" && p.FirstDay == isoDay)
             .OrderBy(p => p.Path).Select(p => p.Path).FirstOrDefaultAsync(cancel);
-        var path = earliest?.ToString();
         // Day folders added to this context but not saved yet already belong to the day; without this a second
         // day period would be created for the same date.
         path ??= db.Periods.Local.Where(p => p.Level == "day" && p.FirstDay == isoDay)
-            .Select(p => p.Path).FirstOrDefault()?.ToString();
+            .Select(p => p.Path).FirstOrDefault();
         if (path is not null) return path;
         path = VirtualDayPath(isoDay);
         // Only added to the context; the caller's save writes it, and until then the local lookup

@@ -441,7 +441,7 @@ public static class ProcessStore
                 // base64 of an unreadable image gives the same result as no row.
                 return data.Length > 0 && LogoRules.Read(data) != null
                     ? (data, reader.Str("name"))
-                    : ((byte[]?)null, "");
+                    : (null, "");
             }
             catch (Exception ex) when (
                 ex is JsonException or FormatException)

@@ -81,7 +81,7 @@ public static class BookingSheetPdf
     private static Block Table(BookingSheetTable table)
     {
         var columns = table.Columns
-            .Select(c => ((Column)new Column.Percent((float)c.Width), c.Label, c.Num))
+            .Select(c => ((Column)new Column.Percent(c.Width), c.Label, c.Num))
             .ToList();
         var body = table.Rows.Select(row => (Block)BodyRow(row.Select((cell, i) =>
         {
@@ -96,7 +96,7 @@ public static class BookingSheetPdf
                     { MarginTop = 1.1338583f };
             // Cells beyond the declared columns reuse the last column's width, and the numeric check
             // above treats them as non-numeric.
-            return ((Column)columns[Math.Min(i, columns.Count - 1)].Item1,
+            return (columns[Math.Min(i, columns.Count - 1)].Item1,
                 (Block)new Stack(main, sub));
         }))).ToList();
 

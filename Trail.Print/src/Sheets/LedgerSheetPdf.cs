@@ -62,7 +62,7 @@ public static class LedgerSheetPdf
         Parts.Header(sheet.Title, null, [.. sheet.Meta]),
         Stats(sheet.Stats),
         new Stack(sheet.Sections.Select(ReportSection)),
-        sheet.Notes.Count == 0 ? (Block)null : new Stack(sheet.Notes.Select(n =>
+        sheet.Notes.Count == 0 ? null : new Stack(sheet.Notes.Select(n =>
             Parts.Line(n, new TextStyle(8.5f, Ink: Inks.Soft, LineHeight: 1.45f), below: 2 * Paper.Millimetre))),
         Footer(sheet.Footer));
 

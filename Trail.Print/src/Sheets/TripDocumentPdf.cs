@@ -207,7 +207,7 @@ public static class TripDocumentPdf
         // Empty parts are dropped before joining, so "Mon" and "09:00" give "Mon · 09:00", and one
         // part alone appears without the dot.
         var stamp = string.Join(" · ", new[] { row.When, row.Time }.Where(p => !string.IsNullOrEmpty(p)));
-        var meta = new Box(new Stack(
+        return new Box(new Stack(
             Parts.Line(row.Label, Parts.Bold),
             stamp == "" ? null : Parts.Line(stamp, Muted),
             row.Detail is { } d ? Parts.Line(d, Muted) : null,
@@ -217,7 +217,6 @@ public static class TripDocumentPdf
             Fares(row.Fares, chosenWord),
             Rooms(row.Rooms, chosenWord)))
         { PadTop = PaperSizes.MmToPt(1.2f), PadBottom = PaperSizes.MmToPt(1.2f) };
-        return meta;
     }
 
     /// <summary>
