@@ -81,7 +81,7 @@ public static class BookingSheetPdf
     private static Block Table(BookingSheetTable table)
     {
         var columns = table.Columns
-            .Select(c => ((Column)new Column.Percent((float)c.Width), c.Label, c.Num))
+            .Select(c => ((Column)new Column.Percent(c.Width), c.Label, c.Num))
             .ToList();
         var body = table.Rows.Select(row => (Block)BodyRow(row.Select((cell, i) =>
         {
@@ -94,9 +94,9 @@ public static class BookingSheetPdf
             Block sub = cell.Sub is null ? null
                 : new Text([Parts.S(cell.Sub, Sub)], num ? Align.Right : Align.Left)
                     { MarginTop = 1.1338583f };
-            // Cells beyond the declared columns reuse the last column's width, and line 80 treats
-            // them as non-numeric.
-            return ((Column)columns[Math.Min(i, columns.Count - 1)].Item1,
+            // Cells beyond the declared columns reuse the last column's width, and the numeric check
+            // above treats them as non-numeric.
+            return (columns[Math.Min(i, columns.Count - 1)].Item1,
                 (Block)new Stack(main, sub));
         }))).ToList();
 
@@ -121,7 +121,7 @@ public static class BookingSheetPdf
              (new Column.Auto(), new Text([new Span(Parts.Page(amount),
                  i == 0 ? style with { Weight = Weight.SemiBold } : style, Pill: null,
                  Link: null)], Align.Right))])
-        { Gap = 11.338583f, PadTop = (i == 0 ? 1.5f : 0.8f) * 2.8346457f, PadBottom = 2.2677166f,
+        { Gap = 11.338583f, PadTop = (i == 0 ? 1.5f : 0.8f) * Mm, PadBottom = 2.2677166f,
             RuleAbove = i == 0 ? new Stroke(0.8f, Inks.Text) : null }).ToList();
 
         // The note joins the amounts stack, so it is kept together with them.
