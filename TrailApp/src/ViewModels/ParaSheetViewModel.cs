@@ -40,7 +40,7 @@ public partial class ParaSheetViewModel : EditSheet
 
     public PictureEditor Pictures { get; }
 
-    /// <summary>Notes, files and any link, with its own insert buttons ([SERIES.md][S3]).</summary>
+    /// <summary>Notes, files and any link, with its own insert buttons.</summary>
     [ObservableProperty] public partial RecordDocuments? Documents { get; set; }
 
     public ObservableCollection<ParaPriorityChoice> Priorities { get; }
@@ -49,19 +49,19 @@ public partial class ParaSheetViewModel : EditSheet
     public IReadOnlyList<StatusChoice> Statuses { get; }
     [NotAnEdit] public ObservableCollection<ProjectTaskRow> Tasks { get; }
 
-    /// <summary>A new record has no history to keep, so there is no Inbox item to make ([SERIES.md][D15]).</summary>
+    /// <summary>A new record has no history to keep, so there is no Inbox item to make.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowsTasks))] public partial bool IsNew { get; set; } = true;
 
     [ObservableProperty] public partial string Heading { get; set; } = "";
 
-    /// <summary>The row's id, when it has one ([SERIES.md][D17]); a project is read by its title.</summary>
+    /// <summary>The row's id, when it has one; a project is read by its title.</summary>
     [ObservableProperty] public partial Guid? Uid { get; set; }
 
-    /// <summary>Which sheet this is — its own fields and words ([PARA.md][P4]).</summary>
+    /// <summary>Which sheet this is — its own fields and words.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasStatus), nameof(HasArea), nameof(IsProject),
         nameof(IsResource), nameof(DoneLabel), nameof(ShowsTasks))] public partial ParaFamily Family { get; set; }
 
-    /// <summary>Status and dates — an area and a resource have none ([PARA.md][P4]).</summary>
+    /// <summary>Status and dates — an area and a resource have none.</summary>
     public bool HasStatus => Family is ParaFamily.Goal or ParaFamily.Project;
 
     /// <summary>A project or goal belongs to an area; an area and a resource do not.</summary>
@@ -77,7 +77,7 @@ public partial class ParaSheetViewModel : EditSheet
 
     [ObservableProperty] public partial ParaPriorityChoice? Priority { get; set; }
 
-    /// <summary>The area the record belongs to ([PARA.md][P6]).</summary>
+    /// <summary>The area the record belongs to.</summary>
     [ObservableProperty] public partial ParaChoice? Area { get; set; }
 
     /// <summary>The goal a project is chiefly about; the rest are kept as written.</summary>
@@ -93,24 +93,24 @@ public partial class ParaSheetViewModel : EditSheet
 
     [ObservableProperty] public partial string Summary { get; set; } = "";
 
-    /// <summary>The note's one prose field, opened on its anchor ([SERIES.md][E16]).</summary>
+    /// <summary>The note's one prose field, opened on its anchor.</summary>
     public NoteTextViewModel Note { get; }
 
     [ObservableProperty] public partial string Topic { get; set; } = "";
 
-    /// <summary>Where a resource came from — a URL or a book ([PARA.md][P7]).</summary>
+    /// <summary>Where a resource came from — a URL or a book.</summary>
     [ObservableProperty] public partial string Source { get; set; } = "";
 
     [ObservableProperty] public partial string Tags { get; set; } = "";
 
     [ObservableProperty] public partial bool IsArchived { get; set; }
 
-    /// <summary>The project's tasks, done from here ([PARA.md][P6]).</summary>
+    /// <summary>The project's tasks, done from here.</summary>
     [ObservableProperty] public partial string NewTask { get; set; } = "";
 
     [ObservableProperty] public partial string Message { get; set; } = "";
 
-    /// <summary>A goal beyond the chosen one ([PARA.md][P3]); said, and kept on save.</summary>
+    /// <summary>A goal beyond the chosen one; said, and kept on save.</summary>
     [ObservableProperty] public partial string OtherGoals { get; set; } = "";
 
     /// <summary>
@@ -282,7 +282,7 @@ public partial class ParaSheetViewModel : EditSheet
 
     private ParaChoice AreaOf(string title) => ChoiceOf(AreaChoices, title);
 
-    /// <summary>Every field the sheet shows, as the worksheet names it ([PARA.md][P7]).</summary>
+    /// <summary>Every field the sheet shows, as the worksheet names it.</summary>
     private Dictionary<string, JsonElement> Fields()
     {
         // Keys are the worksheet's dotted paths; which ones appear depends on the family, so the
@@ -291,7 +291,7 @@ public partial class ParaSheetViewModel : EditSheet
         {
             ["note.priority"] = Writes.Json(Priority?.Value),
             ["note.image"] = Pictures.HeroJson(),
-            // Always written, so blanking the box clears it ([D16]).
+            // Always written, so blanking the box clears it.
             ["summary"] = Writes.Json(Summary.Trim()),
         };
         // An area has no area of its own, so the key is left out for that family.
@@ -417,7 +417,7 @@ public partial class ParaSheetViewModel : EditSheet
         await _saved();
     }
 
-    /// <summary>A task of the project, with the title written as the worksheet does ([PARA.md][P6]).</summary>
+    /// <summary>A task of the project, with the title written as the worksheet does.</summary>
     [RelayCommand]
     private async Task AddTask()
     {
@@ -444,7 +444,7 @@ public partial class ParaSheetViewModel : EditSheet
         NewTask = "";
     }
 
-    /// <summary>Ticks a task from here ([TASKS.md][K25]); one badged done becomes the next copy ([K27]).</summary>
+    /// <summary>Ticks a task from here; one badged done becomes the next copy.</summary>
     private async Task TickAsync(TaskLine task)
     {
         TaskLine? next = null;
@@ -470,7 +470,7 @@ public partial class ParaSheetViewModel : EditSheet
     /// <summary>Clears the message when the title changes.</summary>
     partial void OnTitleTextChanged(string value) => Message = "";
 
-    /// <summary>Reaching or leaving done tells the dates to follow ([K54]); only a change the user made.</summary>
+    /// <summary>Reaching or leaving done tells the dates to follow; only a change the user made.</summary>
     partial void OnStatusChanged(StatusChoice? oldValue, StatusChoice? newValue)
     {
         // Skips changes made while loading and any change to or from no status, so dates move only

@@ -179,7 +179,7 @@ public partial class PlacesViewModel : ViewModelBase
     };
 
     /// <summary>The reading the process made of these measurements — named
-    /// where the sentence was spoken (engine/docs/22-processes.md).</summary>
+    /// where the sentence was spoken.</summary>
     static string ResultText(string word) =>
         Loc.T($"storage.result.{ProcessRules.StateOf(word)}");
 
@@ -210,8 +210,8 @@ public partial class PlacesViewModel : ViewModelBase
                 row.Show(check);
                 checks.Add(check);
             }
-            // What was measured is reported for the other devices to read
-            // (engine/docs/22-processes.md).  An unchanged repeat inside the
+            // What was measured is reported for the other devices to read.
+            // An unchanged repeat inside the
             // hour is skipped by the report, so checking often does not flood
             // the record.
             var reported = await ReportAsync(space, checks);
@@ -223,7 +223,7 @@ public partial class PlacesViewModel : ViewModelBase
         finally { IsChecking = false; }
     }
 
-    /// <summary>Record what this device saw of the storages (engine/docs/22-processes.md).
+    /// <summary>Record what this device saw of the storages.
     /// A repeat inside the hour with the same state and folder is skipped, so
     /// checking often does not flood the record.  A write that could not
     /// happen is logged and answered with false.</summary>
@@ -281,8 +281,7 @@ public partial class PlacesViewModel : ViewModelBase
     }
 
     /// <summary>Whether a check is worth recording: the state or the folder
-    /// changed, or enough time has passed that the figure has gone stale
-    /// (engine/docs/22-processes.md § "How a device reports").</summary>
+    /// changed, or enough time has passed that the figure has gone stale.</summary>
     public static bool ShouldReport(StoragePlaceSeen? last, PlaceCheck check) =>
         last is null ||
         last.State != check.State ||
@@ -377,7 +376,7 @@ public partial class PlacesViewModel : ViewModelBase
             }
         }
         // The save is refused by the refusal list where folders are banned,
-        // refused by the OS where folders are allowed (mobile/platform.md).
+        // refused by the OS where folders are allowed.
         catch (Exception error) when (IsFolderTrouble(error))
         {
             Problems.Log(error);
@@ -423,7 +422,7 @@ public partial class PlacesViewModel : ViewModelBase
         await LoadAsync();
     }
 
-    /// <summary>Point this device at a folder for the place (resolution.md):
+    /// <summary>Point this device at a folder for the place:
     /// the place carries its agreed name, this file carries this computer's
     /// address for it.  An empty folder takes the agreed name again.</summary>
     [RelayCommand]

@@ -14,7 +14,7 @@ using TrailApp.Services;
 namespace TrailApp.ViewModels;
 
 /// <summary>
-/// <para>The import of a workbook of the same shape as the app's own – open reads, check reaches, do the write (PLAN-AUTO.md, step 4.4).</para>
+/// <para>The import of a workbook of the same shape as the app's own – open reads, check reaches, do the write.</para>
 /// <para>Unlike Contacts there is no preview here: a processes workbook writes no message text, so its counts and its findings stand for the whole result – and the one thing a look would change is whether the place's existing arrangement is replaced, which importing asks plainly first.</para>
 /// </summary>
 public partial class ProcessImportViewModel : ViewModelBase
@@ -290,7 +290,7 @@ public partial class ProcessImportViewModel : ViewModelBase
     private static JsonElement J<T>(T value) => JsonSerializer.SerializeToElement(value);
 
     /// <summary>
-    /// <para>Write the book's arrangement into a set's processes ledgers – the held shape taken down first, whatever its writer's making of an edit would be of it (SYNC.md) – and return what was written.</para>
+    /// <para>Write the book's arrangement into a set's processes ledgers – the held shape taken down first, whatever its writer's making of an edit would be of it – and return what was written.</para>
     /// <para>A link's target is the place its choice names, else a place the write makes from the book's name and folder; a target that is neither is left out, and counted. Public for the import's tests.</para>
     /// </summary>
     /// <param name="notes">What every process and group the held arrangement has says, keyed by its id – in its place once the row is made again, under the one key the book's name gives it.</param>

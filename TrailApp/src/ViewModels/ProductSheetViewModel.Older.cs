@@ -17,7 +17,7 @@ using TrailApp.Services;
 namespace TrailApp.ViewModels;
 
 /// <summary>
-/// The editing sheet for one product (07B-findings.md §8.2): its title,
+/// The editing sheet for one product: its title,
 /// what a package of it holds, and where it is sold. The sheet is shared –
 /// creating a product and correcting one is the same form, told apart by
 /// <see cref="IsNew"/>. The store arrives with Open: the form holds copies,
@@ -32,14 +32,14 @@ public partial class ProductSheetViewModel : EditSheet
     public partial string Title { get; set; } = "";
 
     /// <summary>
-    /// The group the product is tidied under (findings.md §8). Empty when
+    /// The group the product is tidied under. Empty when
     /// none is chosen.
     /// </summary>
     [ObservableProperty]
     public partial string Group { get; set; } = "";
 
     /// <summary>
-    /// The group names already in use, offered in the editor (§8).
+    /// The group names already in use, offered in the editor.
     /// </summary>
     [NotAnEdit]
     public ObservableCollection<string> Groups { get; } = [];
@@ -59,13 +59,13 @@ public partial class ProductSheetViewModel : EditSheet
 
     /// <summary>
     /// What the product is a kind of – the same choices the books'
-    /// categories are (findings.md §15, §83).
+    /// categories are.
     /// </summary>
     [NotAnEdit]
     public ObservableCollection<CategoryChoice> CategoryChoices { get; } = [];
 
     /// <summary>
-    /// One chosen kind of purchase (findings.md §15, §83): the tagged
+    /// One chosen kind of purchase: the tagged
     /// category's entry, or the holding one on a product tagged with a
     /// category since retired. Null when the product is untagged.
     /// </summary>
@@ -73,7 +73,7 @@ public partial class ProductSheetViewModel : EditSheet
     public partial CategoryChoice? Category { get; set; }
 
     /// <summary>
-    /// What the product is filed by (findings.md §38).
+    /// What the product is filed by.
     /// </summary>
     [ObservableProperty]
     public partial string Area { get; set; } = "";
@@ -97,7 +97,7 @@ public partial class ProductSheetViewModel : EditSheet
     public ObservableCollection<PackageRowViewModel> Packages { get; } = [];
 
     /// <summary>
-    /// Where the product can be bought (findings.md §8.2).
+    /// Where the product can be bought.
     /// </summary>
     public ObservableCollection<OfferRowViewModel> Offers { get; } = [];
 
@@ -116,14 +116,13 @@ public partial class ProductSheetViewModel : EditSheet
     private Func<Task> _saved;
 
     /// <summary>
-    /// How many lines of the history table show before "Show all"
-    /// (findings.md §37).
+    /// How many lines of the history table show before "Show all".
     /// </summary>
     public const int HistoryShown = 12;
 
     /// <summary>
     /// The sheet's price-history table – the first lines and every doubtful
-    /// one, all of them behind "Show all" (findings.md §21).
+    /// one, all of them behind "Show all".
     /// </summary>
     [NotAnEdit]
     public ObservableCollection<PriceEntryRow> History { get; } = [];
@@ -137,19 +136,19 @@ public partial class ProductSheetViewModel : EditSheet
 
     /// <summary>
     /// The price-history chart's lines, or empty when there is less of a
-    /// per-unit history than two graph points (findings.md §37).
+    /// per-unit history than two graph points.
     /// </summary>
     [NotAnEdit]
     public ObservableCollection<PriceChartLine> ChartLines { get; } = [];
 
     /// <summary>
-    /// The chart's per-company legend (findings.md §37, chart redesign).
+    /// The chart's per-company legend.
     /// </summary>
     [NotAnEdit]
     public ObservableCollection<LegendItem> ChartLegend { get; } = [];
 
     /// <summary>
-    /// The unit the chart's figures are per – "€/g", "€/dl", … (findings.md §37).
+    /// The unit the chart's figures are per – "€/g", "€/dl", ….
     /// Empty without a chart.
     /// </summary>
     [ObservableProperty]
@@ -157,7 +156,7 @@ public partial class ProductSheetViewModel : EditSheet
     public partial string ChartUnit { get; set; } = "";
 
     /// <summary>
-    /// Whether there is a price curve to show (findings.md §37, chart redesign).
+    /// Whether there is a price curve to show.
     /// </summary>
     [ObservableProperty]
     [NotAnEdit]
@@ -172,7 +171,7 @@ public partial class ProductSheetViewModel : EditSheet
     public partial string HistoryEmpty { get; set; } = "";
 
     /// <summary>
-    /// The link's caption when purchases can be linked (findings.md §21): the
+    /// The link's caption when purchases can be linked: the
     /// count of them. Empty when there is nothing to link or the
     /// product is new.
     /// </summary>
@@ -199,7 +198,7 @@ public partial class ProductSheetViewModel : EditSheet
     private IReadOnlyList<Stored<Purchase>> _purchases = [];
 
     /// <summary>
-    /// Opens a purchase the history line came from (findings.md §21). The
+    /// Opens a purchase the history line came from. The
     /// sheet is closed before it is called.
     /// </summary>
     [NotAnEdit]
@@ -223,8 +222,8 @@ public partial class ProductSheetViewModel : EditSheet
 
     /// <summary>
     /// Opens the sheet over <paramref name="product"/>, or over an empty
-    /// form when it is null (07B-findings.md §8.2). Every offer is told
-    /// what the shops take off (findings.md §6.2).
+    /// form when it is null. Every offer is told
+    /// what the shops take off.
     /// </summary>
     public void Open(Product? product, StoredProducts all, MoneyContext context,
         IReadOnlySet<(Guid Product, string Package)> bought)
@@ -251,7 +250,7 @@ public partial class ProductSheetViewModel : EditSheet
         Title = product?.Title ?? "";
         Group = product?.Group ?? "";
         // Chosen among the visible ones, or it shows and saves nothing
-        // but an entry already gone from the field (findings.md §83).
+        // but an entry already gone from the field.
         var id = product?.Category;
         // A product tagged with a category no longer among the choices gets a holding entry built
         // from the id alone, so saving writes the same id back instead of clearing the tag.
@@ -296,9 +295,9 @@ public partial class ProductSheetViewModel : EditSheet
     }
 
     /// <summary>
-    /// Fills the price-history table from the purchases
-    /// (findings.md §21): the rows themselves, the yearly lines, the
-    /// chart's lines beside them (findings.md §37), and the link for
+    /// Fills the price-history table from the purchases:
+    /// the rows themselves, the yearly lines, the
+    /// chart's lines beside them, and the link for
     /// purchases that could have been this product.
     /// </summary>
     private void FillHistory()
@@ -352,7 +351,7 @@ public partial class ProductSheetViewModel : EditSheet
                 color));
         }
 
-        // Fewer than two points give nothing to draw (findings.md §37).
+        // Fewer than two points give nothing to draw.
         if (ChartLines.Sum(l => l.Points.Count) < 2)
         {
             ChartLines.Clear();
@@ -421,8 +420,8 @@ public partial class ProductSheetViewModel : EditSheet
 
     /// <summary>
     /// Writes the product of every purchase that could be ours into its
-    /// package-product column (findings.md §21). Purchases stay the
-    /// record; the column is derived enrichment (design.md §4.7).
+    /// package-product column. Purchases stay the
+    /// record; the column is derived enrichment.
     /// </summary>
     [RelayCommand]
     private async Task LinkPurchasesAsync()
@@ -468,13 +467,13 @@ public partial class ProductSheetViewModel : EditSheet
         FillHistory();
         HistoryMessage = TrailApp.Localization.Loc.T(
             "product.historyLinked", found.Count.ToString(Loc.Culture));
-        // The correction in the journal (findings.md §86).
+        // The correction in the journal.
         await _saved();
     }
 
     /// <summary>
     /// Opens a new product under construction from an expense line's name
-    /// and price (findings.md §5.1), with its first offer already filled –
+    /// and price, with its first offer already filled –
     /// the seller known, the price and the day of the purchase – and
     /// <paramref name="made"/> to give the new product back once saved.
     /// </summary>
@@ -532,9 +531,9 @@ public partial class ProductSheetViewModel : EditSheet
     private void AddPackage() => Packages.Add(new PackageRowViewModel());
 
     /// <summary>
-    /// A package goes; the offers of it go with it (findings.md §8.2) –
+    /// A package goes; the offers of it go with it –
     /// declined while the products in it have been bought, for their value
-    /// must stay traceable (findings.md §25).
+    /// must stay traceable.
     /// </summary>
     [RelayCommand]
     private void RemovePackage(PackageRowViewModel? row)
@@ -545,8 +544,7 @@ public partial class ProductSheetViewModel : EditSheet
         // always go.
         if (_product is { } product && _bought.Contains((product.Id, row.Id)))
         {
-            // A decline is not an edit: nothing happened, so no mark
-            // (findings.md §86).
+            // A decline is not an edit: nothing happened, so no mark.
             Message = TrailApp.Localization.Loc.T("product.packageBought");
             return;
         }
@@ -650,7 +648,7 @@ public partial class ProductSheetViewModel : EditSheet
                 Seen = seen,
             }));
         }
-        // A price per package and seller has one figure (findings.md §8.2).
+        // A price per package and seller has one figure.
         if (offers.GroupBy(o => (o.Offer.Package, o.Offer.Company.ToUpperInvariant()))
             .Any(g => g.Count() > 1))
         {
@@ -711,7 +709,7 @@ public partial class ProductSheetViewModel : EditSheet
         // The first package's id goes back to the caller, which is the package an offer made by
         // OpenFromItem points at.
         _made?.Invoke(product, packages[0].Id);
-        // The correction in the journal (findings.md §86).
+        // The correction in the journal.
         await _saved();
     }
 
@@ -719,7 +717,7 @@ public partial class ProductSheetViewModel : EditSheet
     private void Delete()
     {
         // What a package is bought under stays whole: erasing it would
-        // change the value of the books behind it (findings.md §25).
+        // change the value of the books behind it.
         if (_product is { } product && _bought.Any(b => b.Product == product.Id))
         {
             Message = TrailApp.Localization.Loc.T("product.deleteBought");
@@ -746,7 +744,7 @@ public partial class ProductSheetViewModel : EditSheet
             await writer.DeleteAsync("product", product.Id);
         }
         IsOpen = false;
-        // The correction in the journal (findings.md §86).
+        // The correction in the journal.
         await _saved();
     }
 }

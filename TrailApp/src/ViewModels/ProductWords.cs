@@ -6,7 +6,7 @@ using TrailApp.Localization;
 
 namespace TrailApp.ViewModels;
 
-/// <summary>What a product costs, said as the shelf reads it (§5.7.8, SQ03): a package "330 ml box", a package's price per
+/// <summary>What a product costs, said as the shelf reads it: a package "330 ml box", a package's price per
 /// litre, and a product sold "0,850 kg, 76,50 SEK, 100 gram, 9 SEK" — the declared price at the unit it was weighed at, then
 /// per the base the store shelves by. The same wording on a sheet, a list, the pick pane and the catalogue.</summary>
 public static class ProductWords
@@ -47,7 +47,7 @@ public static class ProductWords
 	public static IReadOnlyList<Choice<ProductUnit>> Weights { get; } = new List<Choice<ProductUnit>>(
 		Units.Where(u => u.Value != ProductUnit.Piece));
 
-	/// <summary>The amounts offered against a weighing: the usual unit price by, not every multiple of a gram — §5.7.8.</summary>
+	/// <summary>The amounts offered against a weighing: the usual unit price by, not every multiple of a gram.</summary>
 	public static IReadOnlyList<Choice<ProductBasis>> Bases { get; } = new List<Choice<ProductBasis>>
 	{
 		new(new ProductBasis(1, ProductUnit.Kilogram), Loc.T("productBasis.kg")),
@@ -61,12 +61,12 @@ public static class ProductWords
 		=> Loc.T("productPer." + Products.MeasureOf(package.Unit), Formats.Money(perUnit, currency));
 }
 
-/// <summary><paramref name="Size"/> of <paramref name="Unit"/> (§5.7.8) — "one kilogram", "one hundred grams", "one litre",
+/// <summary><paramref name="Size"/> of <paramref name="Unit"/> — "one kilogram", "one hundred grams", "one litre",
 /// "one hundred millilitres". A scale, not a unit price: one kilogram and one hundred grams are different bases.</summary>
 public sealed record ProductBasis(decimal Size, ProductUnit Unit);
 
 /// <summary>One row of the pick pane: <see cref="Pick"/> and what it reads as. The pane types one thing, it offers the ways it
-/// could mean; the box applies the pick and settles the price (SQ04, §5.6).</summary>
+/// could mean; the box applies the pick and settles the price.</summary>
 public sealed record ProductPickItem(ProductPick Pick, string Text, string Detail)
 {
 	public static ProductPickItem Of(ProductPick pick, string home)

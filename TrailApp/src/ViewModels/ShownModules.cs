@@ -24,7 +24,7 @@ public static partial class ShownModules
     /// <summary>
     /// Everything the user may put away. Vault, Documents, Search and
     /// Settings are not here: they are not entries on the landing at all
-    /// (audit 2026-08-07, C2) and are reached from pages instead.
+    /// and are reached from pages instead.
     /// </summary>
     public static IReadOnlyList<Module> Hideable { get; } =
     [

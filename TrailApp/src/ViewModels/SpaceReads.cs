@@ -6,7 +6,7 @@ namespace TrailApp.ViewModels;
 
 /// <summary>
 /// Reads that depend on the space a module is paired with, kept in one
-/// place (audit 2026-08-07, D3/E4) so that every view model opens and reads
+/// place so that every view model opens and reads
 /// the same handle.
 /// </summary>
 public static class SpaceReads
@@ -28,7 +28,7 @@ public static class SpaceReads
         finally { if (food is not null) await food.DisposeAsync(); }
     }
 
-    /// Shopping's purchases attributed to meals (audit 2026-08-06, C6) —
+    /// Shopping's purchases attributed to meals —
     /// read from wherever Food is paired.
     public static async Task<IReadOnlyList<Stored<Trail.Engine.Money.Purchase>>>
         MealPurchasesAsync(TrailDb home)
