@@ -564,7 +564,7 @@ public partial class PlanViewModel : ViewModelBase
                     Formats.Money(item.Amount, item.Currency),
                     item.Record is Bill open && Bills.IsEnteredForPayment(open, today)
                         ? Loc.T("money.statusEntered") : status is null ? null : Loc.T("billStatus." + status),
-                    status == BillStatus.Overdue && !(item.Record is Bill open2 && Bills.IsEnteredForPayment(open2, today)),
+                    status == BillStatus.Overdue && !(item.Record is Bill overdueBill && Bills.IsEnteredForPayment(overdueBill, today)),
                     status == BillStatus.Paid,
                     KindLabel(item, purchases));
             })];

@@ -326,7 +326,7 @@ public partial class ProcessImportViewModel : ViewModelBase
             var about = NoteText.AboutRecord(to);
             await writer.EditAsync("noteText", Mapping.NoteTextUid(about),
                 new Dictionary<string, JsonElement> { ["about"] = J(about), ["text"] = J(put) });
-            if (said is { } old2) await writer.DeleteAsync("noteText", Mapping.NoteTextUid(NoteText.AboutRecord(old2)));
+            if (said is { } replaced) await writer.DeleteAsync("noteText", Mapping.NoteTextUid(NoteText.AboutRecord(replaced)));
             carried++;
         }
 

@@ -62,8 +62,8 @@ public partial class SearchViewModel : ViewModelBase
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             // A record counts only when both "about" and "text" are JSON strings. A later record
             // with the same about overwrites an earlier one.
-            if (doc.RootElement.TryGetProperty("about", out var about) && about.GetString() is { } about1 && doc.RootElement.TryGetProperty("text", out var text) && text.GetString() is { } text1)
-                written[about1] = text1;
+            if (doc.RootElement.TryGetProperty("about", out var about) && about.GetString() is { } aboutValue && doc.RootElement.TryGetProperty("text", out var text) && text.GetString() is { } textValue)
+                written[aboutValue] = textValue;
         }
         // A path can carry several records, so the first uid per path is kept. Which one is first
         // depends on the order the query returns them in.
@@ -176,8 +176,8 @@ public partial class SearchViewModel : ViewModelBase
             {
                 // Tickets are read from the business space's own database, and only when a
                 // business space exists.
-                await using var tdb = business.OpenDb();
-                var tickets = await Trail.Data.TicketStore.TicketsAsync(tdb);
+                await using var businessDb = business.OpenDb();
+                var tickets = await Trail.Data.TicketStore.TicketsAsync(businessDb);
                 foreach (var (own, ticket) in tickets.Tickets.Select(t => (t.Uid, t.Ticket)))
                 {
                     // The comments come first, followed by whichever of defect, outcome, impact

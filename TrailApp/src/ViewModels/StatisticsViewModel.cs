@@ -138,9 +138,9 @@ public partial class StatisticsViewModel : ViewModelBase
       }
 
       var risks = _defects.Lists["business.risks"];
-      var data2 = Statistics.DefectsByVersion(_defects.Defects, d => d.Defect, _tickets.Tickets, t => t.Ticket,
+      var byVersion = Statistics.DefectsByVersion(_defects.Defects, d => d.Defect, _tickets.Tickets, t => t.Ticket,
          chart == ByTarget, risks, new DefectFilter(chart.Type?.Value, chart.Module?.Value));
-      Draw(chart, data2, d => d.Uid, data2.Series.ToDictionary(s => s, s => risks.Find(s)?.Color ?? ""),
+      Draw(chart, byVersion, d => d.Uid, byVersion.Series.ToDictionary(s => s, s => risks.Find(s)?.Color ?? ""),
          Statistics.Label);
    }
 
