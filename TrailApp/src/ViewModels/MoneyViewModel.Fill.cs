@@ -61,7 +61,7 @@ public partial class MoneyViewModel
             // Only the to-pay figures carry true in the third argument.
             foreach (var (currency, sum) in totals)
                 Stats.Add(new MoneyStat(label,
-                    Formats.Money((decimal?)sum, currency), direction == BillDirection.Incoming));
+                    Formats.Money(sum, currency), direction == BillDirection.Incoming));
         }
 
         // The period picks a bill by its issue date, or its due date where

@@ -291,15 +291,15 @@ public partial class PurchaseSheetViewModel : MoneySheetViewModel {
   public static JsonElement ItemsJson(IEnumerable<ExpenseLine> lines) =>
     Writes.Json(lines.Select(l => new {
       name = l.Name,
-      price = (decimal?)l.Price,
+      price = l.Price,
       quantity = l.Quantity,
-      discount = (decimal?)l.Discount,
+      discount = l.Discount,
       note = l.Note,
-      product = (Guid?)l.Product,
+      product = l.Product,
       package = l.Package,
-      amount = (decimal?)l.Amount,
+      amount = l.Amount,
       amountUnit = l.AmountUnit,
-      per = (decimal?)l.Per
+      per = l.Per
     }));
 
   void Update() {
