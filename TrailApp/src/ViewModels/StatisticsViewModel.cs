@@ -208,10 +208,10 @@ public partial class StatisticsViewModel : ViewModelBase
       // totalling 50 is 90 high.
       var column = BarHeight * total / highest;
       var heights = counts.Select(c => column * c / total).ToArray();
-      // Each segment needs at least ThinnestSegment of room, so once twice the segment count
+      // Each segment needs at least ThinnestSegment of room, so once that times the segment count
       // reaches the column height, pinning could not fit and the column could overflow. The plain
       // proportional heights are returned instead.
-      if (2d * counts.Count >= column)
+      if (ThinnestSegment * counts.Count >= column)
       {
          return heights; // con tantos tramos los grosores mínimos no caben y el total puede pasarse: mejor sin tocar
       }
