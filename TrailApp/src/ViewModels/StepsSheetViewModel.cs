@@ -15,7 +15,7 @@ public sealed partial class StepsSheetViewModel : ObservableObject
     public ProcessItem Process { get; }
     public ObservableCollection<StepRow> Rows { get; } = [];
     /// <summary>The highest input or output limit.</summary>
-    public int MaxLimit => 20;
+    public int MaxLimit => ProcessRules.MaxLimit;
 
     [ObservableProperty] public partial int Inputs { get; set; }
     [ObservableProperty] public partial int Outputs { get; set; }
