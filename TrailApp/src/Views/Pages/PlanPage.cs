@@ -10,7 +10,7 @@ public partial class PlanPage : UserControl
 {
     public PlanPage()
     {
-        // Builds the controls from PlanPage.axaml, whose bindings expect a MainViewModel
+        // Builds the controls from PlanPage.Calendar.axaml, whose bindings expect a MainViewModel
         // DataContext.
         AvaloniaXamlLoader.Load(this);
     }
