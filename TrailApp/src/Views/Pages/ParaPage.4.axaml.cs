@@ -1,9 +1,0 @@
-using Avalonia.Controls;
-using Avalonia.Interactivity;
-using TrailApp.ViewModels;
-
-namespace TrailApp.Views.Pages;
-
-public partial class ParaPage : UserControl
-{
-}

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace TrailApp.Views.Pages;
-
-public partial class ProcessesPage : UserControl
-{
-}
