@@ -38,10 +38,10 @@ public class ViewLocator : IDataTemplate
         {
             // A cached non-InwardModule type returns null, while the uncached path falls back to
             // the placeholder.
-            if (Activator.CreateInstance(cachedType) is InwardModule expressView)
+            if (Activator.CreateInstance(cachedType) is InwardModule view)
             {
-                expressView.DataContext = param;
-                return expressView;
+                view.DataContext = param;
+                return view;
             }
             return null;
         }
@@ -50,10 +50,10 @@ public class ViewLocator : IDataTemplate
         if (type is not null)
         {
             _viewCache[name] = type;
-            if (Activator.CreateInstance(type) is InwardModule expressView)
+            if (Activator.CreateInstance(type) is InwardModule view)
             {
-                expressView.DataContext = param;
-                return expressView;
+                view.DataContext = param;
+                return view;
             }
         }
 

@@ -13,7 +13,7 @@ public partial class PlanPage : UserControl
 {
     private partial class XamlClosure_21
     {
-        public static object Build_1(IServiceProvider provider)
+        public static object BuildAccentBrush(IServiceProvider provider)
         {
             var brush = new SolidColorBrush();
             // If the accent colour is missing or not a Color, the brush keeps its default colour
@@ -25,7 +25,7 @@ public partial class PlanPage : UserControl
             return brush;
         }
 
-        public static object Build_2(IServiceProvider provider)
+        public static object BuildWeekColumns(IServiceProvider provider)
         {
             var grid = new Grid
             {
@@ -34,7 +34,7 @@ public partial class PlanPage : UserControl
             return grid;
         }
 
-        public static object Build_3(IServiceProvider provider)
+        public static object BuildSpanBar(IServiceProvider provider)
         {
             var button = new Button();
             button.Classes.Add("spanBar");
@@ -67,7 +67,7 @@ public partial class PlanPage : UserControl
             return button;
         }
 
-        public static object Build_4(IServiceProvider provider)
+        public static object BuildSingleRowGrid(IServiceProvider provider)
         {
             var grid = new UniformGrid();
             // Template priority lets a style or local value still override the single row; the
@@ -76,7 +76,7 @@ public partial class PlanPage : UserControl
             return grid;
         }
 
-        public static object Build_5(IServiceProvider provider)
+        public static object BuildDayChip(IServiceProvider provider)
         {
             var button = new Button();
             button.Classes.Add("chip");

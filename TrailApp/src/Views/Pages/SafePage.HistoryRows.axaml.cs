@@ -12,13 +12,13 @@ using TrailApp.Localization;
 
 public partial class SafePage : UserControl
 {
-    private partial class XamlClosure_30
+    private partial class HistoryTemplates
     {
         /// <summary>
         /// Builds one history row: a top rule, a header line of date, day and deleted flag, then
         /// title, optional subtitle, preview and a restore button.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildHistoryRow(IServiceProvider serviceProvider)
         {
             var border = new Border();
             ApplyValue(border, Border.BorderBrushProperty, new StaticResourceExtension("LineBrush").ProvideValue(serviceProvider));
@@ -97,7 +97,7 @@ public partial class SafePage : UserControl
         /// Template for the panel that arranges a list's items; spacing of 6 on both axes is set at
         /// template priority, so a style or local value can override it.
         /// </summary>
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildWrapPanel(IServiceProvider serviceProvider)
         {
             var panel = new WrapPanel();
             panel.SetValue(WrapPanel.ItemSpacingProperty, 6d, BindingPriority.Template);
@@ -109,7 +109,7 @@ public partial class SafePage : UserControl
         /// Template for a row button; the "selected" style class follows IsSelected, and the button
         /// content comes from the item's Tag.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildRowButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Bind(ContentControl.ContentProperty, new Binding("Tag"));

@@ -22,15 +22,15 @@ public partial class SafePage : UserControl
     {
         // Handler exits silently unless every piece is present: view model, a control sender, a
         // string Tag used as the entry key, and a clipboard from the top level.
-        if (this.DataContext is not MainViewModel m
-            || sender is not Control c
-            || c.Tag is not string s
-            || TopLevel.GetTopLevel(this)?.Clipboard is not { } b)
+        if (this.DataContext is not MainViewModel main
+            || sender is not Control control
+            || control.Tag is not string key
+            || TopLevel.GetTopLevel(this)?.Clipboard is not { } clipboard)
             return;
 
         try
         {
-            await b.SetTextAsync(m.Safe.ValueToCopy(s));
+            await clipboard.SetTextAsync(main.Safe.ValueToCopy(key));
         }
         catch (Exception ex)
         {

@@ -12,7 +12,7 @@ namespace TrailApp.Views.Pages
 {
     public partial class ShoppingListsView : UserControl
     {
-        private partial class XamlClosure_31
+        private partial class ItemRowTemplate
         {
             /// <summary>
             /// Every member path below starts from the enclosing UserControl's DataContext, so it
@@ -24,7 +24,7 @@ namespace TrailApp.Views.Pages
             /// Builds one row; the row's own DataContext is the list item, so bindings without a
             /// RelativeSource read item members such as Name, IsDone and Quantity.
             /// </summary>
-            public static object Build_4(IServiceProvider serviceProvider)
+            public static object BuildItemRow(IServiceProvider serviceProvider)
             {
                 var row = new Border();
                 row.Classes.Add("shoppingRow");
