@@ -27,11 +27,10 @@ public partial class PlanPage : UserControl
 
         public static object BuildWeekColumns(IServiceProvider provider)
         {
-            var grid = new Grid
+            return new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,*,*,*,*,*,*")
             };
-            return grid;
         }
 
         public static object BuildSpanBar(IServiceProvider provider)
