@@ -1,8 +1,7 @@
 namespace Trail.Engine.Business;
 
 /// <summary>One defect of the csv. Every value stays a string: the csv is authoritative and
-/// holds the raw answer (constitution Principle II.2).
-/// ADR-010.</summary>
+/// holds the raw answer.</summary>
 public sealed record Defect
 {
     public required string Title { get; init; }

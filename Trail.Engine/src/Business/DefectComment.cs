@@ -1,7 +1,6 @@
 namespace Trail.Engine.Business;
 
-/// <summary>A comment on a defect.
-/// ADR-010.</summary>
+/// <summary>A comment on a defect.</summary>
 public sealed record DefectComment
 {
     public required Guid Defect { get; init; }

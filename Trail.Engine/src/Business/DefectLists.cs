@@ -1,7 +1,7 @@
 namespace Trail.Engine.Business;
 
 /// <summary>
-/// ADR-019 — names the defect sheet draws its dropdowns from, checked against the values the
+/// The names the defect sheet draws its dropdowns from, checked against the values the
 /// defects carry: «a defect carries a value the table does not list».
 /// </summary>
 public static class DefectLists

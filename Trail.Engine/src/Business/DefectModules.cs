@@ -2,7 +2,7 @@ namespace Trail.Engine.Business;
 
 /// <summary>
 /// A defect is found and fixed on a release, and a release may carry its module — «CCH_5.0.6».
-/// Module is new to the truth (ADR-008).
+/// Module is new to the truth.
 /// </summary>
 public static class DefectModules
 {

@@ -75,7 +75,7 @@ public static class Balances
 
     /// <summary>The postings of a ledger that name a currency in which an account does not keep its balance</summary>
     /// <remarks>
-    /// This is an error of the entries, and it is caught before the ledger is sent (clients/clients.md §7).
+    /// This is an error of the entries, and it is caught before the ledger is sent.
     /// </remarks>
     public static IReadOnlyList<CurrencyMismatch> CurrencyMismatches(IEnumerable<Account> accounts, IEnumerable<Posting> postings)
     {
@@ -140,7 +140,7 @@ public static class Balances
 
     /// <summary>Postings that put one and the same account on both sides — a tool of a currency conversion, and otherwise an error</summary>
     /// <remarks>
-    /// Its net effect on any balance is zero, which is why a ledger that nets to zero per entry accepts it — so a chart both new and broken reads empty (clients/clients.md §5.9.1).
+    /// Its net effect on any balance is zero, which is why a ledger that nets to zero per entry accepts it — so a chart both new and broken reads empty.
     /// </remarks>
     public static IReadOnlyList<Posting> SelfPostings(IEnumerable<Posting> postings)
         => [.. postings.Where(posting => posting.Debit is not null && posting.Debit == posting.Credit)];

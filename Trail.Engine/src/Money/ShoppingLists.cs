@@ -3,7 +3,7 @@ using Trail.Engine.Plan;
 namespace Trail.Engine.Money;
 
 /// <summary>
-/// Pure rules for shopping lists (`docs/features/shopping.md §2`)
+/// Pure rules for shopping lists
 /// </summary>
 public static class ShoppingLists
 {

@@ -5,7 +5,7 @@ namespace Trail.Engine.Money;
 
 /// <summary>
 /// What it takes to put the shopping list onto the device's reminders,
-/// and to tick an item off the list from one (`docs/features/shopping.md §6`)
+/// and to tick an item off the list from one
 /// </summary>
 public static class ShoppingPublish
 {

@@ -3,7 +3,7 @@ using Trail.Engine.Ledger;
 namespace Trail.Engine.Money;
 
 /// <summary>
-/// Pure line and receipt arithmetic (`docs/features/receipts.md §5.3`)
+/// Pure line and receipt arithmetic
 /// </summary>
 public static class Totals
 {

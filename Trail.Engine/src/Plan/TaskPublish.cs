@@ -143,11 +143,11 @@ public static class TaskPublish
         {
             keys.Add(want.Key);
             // A wanted key absent from the device is added as a new reminder.
-            if (!by.TryGetValue(want.Key, out var there1)) { add.Add(want); continue; }
+            if (!by.TryGetValue(want.Key, out var onDevice)) { add.Add(want); continue; }
             // A completed reminder that is still wanted is reopened even when its fields already
             // match.
-            if (there1.Completed || !Same(there1.Reminder, want))
-                change.Add(there1 with { Reminder = want, Completed = false });
+            if (onDevice.Completed || !Same(onDevice.Reminder, want))
+                change.Add(onDevice with { Reminder = want, Completed = false });
         }
         // Anything on the device that is no longer wanted is removed, checked off or not.
         extra.AddRange(from r in @by.Values where !keys.Contains(r.Reminder.Key) select r.Id);

@@ -376,7 +376,7 @@ public static class ProcessRules
         return CleanPath(path) is null ? "path" : null;
     }
 
-    // ---- 共通①②（TASK-0064）: JSON に書く語彙 ----
+    // ---- 共通①②: JSON に書く語彙 ----
 
     /// <summary>
     /// 線の向きを JSON に書くときの語。

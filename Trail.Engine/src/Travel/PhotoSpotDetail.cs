@@ -3,7 +3,7 @@ namespace Trail.Engine.Travel;
 /// <summary>
 /// Versioned document expanding any photo spot with data that is not the map
 /// marker, following <c>data/photography/spot-detail.schema.json</c>. The
-/// binding contract lives in the deliverable spec's schema section [A04]/[A09];
+/// binding contract lives in the deliverable spec's schema section;
 /// nothing here may contradict it.
 /// </summary>
 /// <remarks>
@@ -14,9 +14,9 @@ namespace Trail.Engine.Travel;
 /// read leniently, so a malformed or partially filled sidecar degrades to
 /// "no detail" away from buildable pages and to a visible build message once
 /// the page's spot carries a <c>fact-confirmed</c> detail with the matching
-/// spot id (checks [C01]-[C03]). Detail <c>note</c> fields are the sanctioned
+/// spot id. Detail <c>note</c> fields are the sanctioned
 /// owner-override channel for the rendered text, and are prose-only for the
-/// committed owner [A03].
+/// committed owner.
 /// </para>
 /// <para>
 /// <b>Honesty, per field</b> (schema <c>field_status</c>,
@@ -25,7 +25,7 @@ namespace Trail.Engine.Travel;
 /// and eventDate absent are <i>not-collected-live</i>, entryFee and parking
 /// absent mean no permit administration was found, the same machine discovery
 /// exclusions); the only in-schema value with no binding display rule stays an
-/// honest question [C17]. The <c>placement</c> field has no consumer in the
+/// honest question. The <c>placement</c> field has no consumer in the
 /// delivered contract.
 /// </para>
 /// </remarks>
@@ -49,13 +49,13 @@ public record PhotoSpotDetail
     public string? EntryFee { get; init; }
 
     /// <summary>Owner-collected accessibility text; absent means
-    /// status-unknown [C17].</summary>
+    /// status-unknown.</summary>
     public string? Accessibility { get; init; }
 
     /// <summary>Mandatory parking status text; absent means no permit
     /// administration was found (discovery exclusions stand, plus a visible
     /// meta-drafter handoff entry where the evidence tripwire fired). Prose
-    /// only for the committed-owner carve-out [A03].</summary>
+    /// only for the committed-owner carve-out.</summary>
     public string? Parking { get; init; }
 
     /// <summary>Owner-collected transit availability entries.</summary>
@@ -73,7 +73,7 @@ public record PhotoSpotDetail
 /// <summary>
 /// One transit-availability entry: a declared-vocabulary mode and free-text
 /// detail. Rendering sits inside the mandatory transit-visitor route-safety
-/// framing [B20]: the current map works as the instrument, the photographer
+/// framing: the current map works as the instrument, the photographer
 /// owns the routing, the tool publishes no route data.
 /// </summary>
 /// <param name="Mode">
@@ -87,15 +87,14 @@ public record PhotoSpotTransit(string Mode, string Detail);
 /// <summary>
 /// One motif record: WHERE to shoot and WHAT gear is valid, structurally
 /// parallel for named people and named places. The site-experiment framing
-/// renders only for captured motif records [C09]; the gear paired with a
+/// renders only for captured motif records; the gear paired with a
 /// captured record is the best evidence the photographer captured it with
 /// that gear and is rendered exactly that, never as a lens recommendation or
-/// an ownership claim ([A08]/[A09] and the deliverable spec's prose rules).
+/// an ownership claim (the deliverable spec's prose rules).
 /// </summary>
 public record PhotoSpotMotif
 {
-    /// <summary>Display name; empty display name is a hard build error
-    /// [C13].</summary>
+    /// <summary>Display name; empty display name is a hard build error.</summary>
     public string Name { get; init; } = "";
 
     /// <summary>Free-text role (e.g. player, coach, owner).</summary>
@@ -118,7 +117,7 @@ public record PhotoSpotMotif
 
     /// <summary>Named lens as noted by the owner; specificity is the personal
     /// detail that carries prose affinity and survives alongside the general
-    /// gear-role decision [A08] [C12].</summary>
+    /// gear-role decision.</summary>
     public string? Lens { get; init; }
 
     /// <summary>Free-text additional gear.</summary>
@@ -128,16 +127,16 @@ public record PhotoSpotMotif
     public string? Technique { get; init; }
 
     /// <summary>Owner's free use; the sanctioned owner-override channel for
-    /// this record's rendered prose [A03] [C05]. Blocklisted owner names
-    /// remain hard errors regardless of the note's origin [C06].</summary>
+    /// this record's rendered prose. Blocklisted owner names
+    /// remain hard errors regardless of the note's origin.</summary>
     public string? Note { get; init; }
 
     /// <summary>Owner flag; true only for record sets the owner captured
-    /// herself. Satisfies the site-experiment register [C09].</summary>
+    /// herself. Satisfies the site-experiment register.</summary>
     public bool Captured { get; init; }
 
     /// <summary>Capture date, e.g. "2025-10"; absent means
-    /// not-collected-live. No placeholder date is stated anywhere [C16].</summary>
+    /// not-collected-live. No placeholder date is stated anywhere.</summary>
     public string? CapturedOn { get; init; }
 }
 
@@ -146,7 +145,7 @@ public record PhotoSpotMotif
 /// heading, no named photographer credit, and no signed "submitted:" line for any
 /// collaborator (owner-locked, the deliverable spec's prose rules); the only
 /// human credit is the owner's own sameness statement, "Shot by me:"
-/// [A03] handled at the rendering procedure, not here.
+/// handled at the rendering procedure, not here.
 /// </summary>
 public record PhotoSpotSample
 {
@@ -156,7 +155,7 @@ public record PhotoSpotSample
     public string? Image { get; init; }
 
     /// <summary>Muted name link to the in-scope motif record's anchor;
-    /// resolution is a hard build error [C07].</summary>
+    /// resolution is a hard build error.</summary>
     public string? MotifName { get; init; }
 
     /// <summary>Owner note: light observed in the reference image.</summary>
@@ -165,7 +164,7 @@ public record PhotoSpotSample
     /// <summary>Owner note: exposure from the reference capture.</summary>
     public string? Exposure { get; init; }
 
-    /// <summary>Collaborator note: declaration wording as handoff text only
-    /// [A03]; never rendered on a collaborator path.</summary>
+    /// <summary>Collaborator note: declaration wording as handoff text only;
+    /// never rendered on a collaborator path.</summary>
     public string? Credit { get; init; }
 }

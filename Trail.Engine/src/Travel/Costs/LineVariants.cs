@@ -1,8 +1,8 @@
 namespace Trail.Engine.Travel.Costs;
 
 /// <summary>
-/// Pure helpers over the additive <see cref="ITripCostLine.Variants"/> seam
-/// (legacy.md §1.2). The ONE canonical chosen-or-optional-mass discipline every
+/// Pure helpers over the additive <see cref="ITripCostLine.Variants"/> seam.
+/// The ONE canonical chosen-or-optional-mass discipline every
 /// consumer (ledger, comparison async/hover, cost chart/SVG, currency
 /// convert-back, trip medium, settlement consumer) routes through: anchored
 /// manual lines (no variants) keep EXACT legacy <c>Cost ?? 0</c> / chart
@@ -20,7 +20,7 @@ public static class LineVariants
         => line.Variants.Count > 0;
 
     /// <summary>
-    /// The ONE optional-mass discipline (legacy.md §1.2): an optional estimate
+    /// The ONE optional-mass discipline: an optional estimate
     /// fork with no chosen variant contributes NOTHING to any figure or mass
     /// (ledger / conversion / settlement / trip-medium totals); once a variant
     /// is chosen it counts like any other line. Required lines and unforked
