@@ -386,6 +386,7 @@ public partial class PlacesViewModel : ViewModelBase
         // The cached result for the old folder is dropped only for an edit; a new place has
         // nothing cached.
         if (Editing is { } changed) _probe.Forget(changed.Place.Uid, changed.Used);
+        Message = "";
         IsFormOpen = false;
         // Changed fires before the reload so an open link dialog learns of the change even if the
         // reload takes a while.
