@@ -157,6 +157,7 @@ public static class Mapping
         Description = contact.Description,
         TagsJson = JsonSerializer.Serialize(contact.Tags, Json),
         RolesJson = JsonSerializer.Serialize(contact.Roles, Json),
+        SpheresJson = JsonSerializer.Serialize(contact.Spheres, Json),
         Address = contact.Address,
         Website = contact.Website,
         Email = contact.Email,

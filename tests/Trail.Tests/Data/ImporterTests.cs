@@ -42,6 +42,10 @@ public sealed class ImporterTests : IDisposable
                 task = new[] { new { path = "Days/2026-03-01.md", line = 1, record = new { raw = "- [ ] buy milk", text = "buy milk", status = "todo" } } },
             },
         });
+        Write("apertrail.json", "apertrail", new Dictionary<string, object>
+        {
+            ["families"] = new { person = new[] { new { path = "Humans/Ann.md", record = new { title = "Ann", spheres = new[] { "private" } } } } },
+        });
         File.WriteAllText(Path.Combine(folder, "other.json"), """{ "format": "something else" }""");
         return folder;
     }
@@ -55,7 +59,7 @@ public sealed class ImporterTests : IDisposable
         await using (var db = TrailDb.Open(file))
         {
             var summary = await Importer.ImportAsync(db, seed, DateTimeOffset.Now);
-            Assert.Equal((2, 1, 1), (summary.Notes, summary.Records, summary.Tasks));
+            Assert.Equal((2, 2, 1), (summary.Notes, summary.Records, summary.Tasks));
         }
         await using (var db = TrailDb.Open(file))
         {
@@ -65,6 +69,7 @@ public sealed class ImporterTests : IDisposable
             var task = Assert.Single(await db.TasksAsync());
             Assert.Equal(("buy milk", "Days/2026-03-01.md", 1), (task.Text, task.Path, task.Line));
             Assert.Equal("The house.", await db.OwnTextAsync("Areas/Home.md"));
+            Assert.Equal(["private"], Assert.Single(await db.ContactsAsync()).Spheres);
             // A second import into the same database is refused and leaves it as it was.
             await Assert.ThrowsAsync<InvalidOperationException>(() => Importer.ImportAsync(db, seed, DateTimeOffset.Now));
             Assert.Single((await db.ParaAsync()).Board.Areas);
