@@ -91,6 +91,10 @@ public partial class PostingSheetViewModel : EditSheet, IDocumentHolder
     [ObservableProperty]
     string counterCurrency = "";
 
+    partial void OnIsForeignChanged(bool value) => Update();
+    partial void OnCounterAmountTextChanged(string value) => Update();
+    partial void OnCounterCurrencyChanged(string value) => Update();
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowsDebit), nameof(ShowsCredit))]
     bool isSplit;

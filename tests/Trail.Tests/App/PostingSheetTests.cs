@@ -37,7 +37,7 @@ public sealed class PostingSheetTests
             shell.NavigateCommand.Execute(Module.Finance);
             var sheet = shell.Ledger.Sheet;
             sheet.OpenNew(new LedgerData([new Account { Number = 1020, Title = "Bank", Kind = AccountKind.Asset, Currency = "CHF" },
-                new Account { Number = 4400, Title = "Travel", Kind = AccountKind.Expense }], []), "2031-05-04");
+                new Account { Number = 4400, Title = "Travel", Kind = AccountKind.Expense, Currency = "EUR" }], []), "2031-05-04");
             Dispatcher.UIThread.RunJobs();
             window.UpdateLayout();
             // Only a box the sheet shows can be ticked.
@@ -45,6 +45,7 @@ public sealed class PostingSheetTests
                 .Single(c => c.IsEffectivelyVisible && c.Content as string == Loc.T("ledgerPage.counterAmount")).IsChecked = true;
             (sheet.Debit, sheet.Credit) = (sheet.Accounts[1], sheet.Accounts[0]);
             (sheet.AmountText, sheet.Text, sheet.CounterAmountText, sheet.CounterCurrency) = ("470", "Hotel in Lyon", "500", "EUR");
+            Assert.Equal(Formats.Money(500m), sheet.Preview.Single(l => l.Label.StartsWith("4400")).After);
             await sheet.SaveCommand.ExecuteAsync(null);
 
             await using var db = AppServices.OpenDb();
