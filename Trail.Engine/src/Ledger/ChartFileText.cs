@@ -255,6 +255,7 @@ public static class ChartTemplates
             Title = $"{a.Number} {(language == ChartLanguage.De ? a.De : a.En)}",
             Kind = a.Kind,
             Group = language == ChartLanguage.De ? a.DeGroup : a.EnGroup,
+            Currency = "CHF",
         }), language);
 
     /// <summary>The name the template is saved under.</summary>

@@ -157,5 +157,6 @@ public class LedgerTests
         Assert.Empty(written.Problems);
         Assert.All(ChartFile.Plan(written.Lines, Chart), c => Assert.Equal(ChartChangeKind.Same, c.Kind));
         Assert.All(ChartFile.Plan(ChartFile.Read(ChartTemplates.Household(ChartLanguage.De)).Lines, []), c => Assert.Equal(ChartChangeKind.New, c.Kind));
+        Assert.Equal("CHF", ChartFile.Read(ChartTemplates.Household(ChartLanguage.En)).Lines[0].Currency);
     }
 }
