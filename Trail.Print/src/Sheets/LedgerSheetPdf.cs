@@ -109,7 +109,7 @@ public static class LedgerSheetPdf
             // balances included; the text columns share what is left over.
             var moneyWidth = Math.Max(sheet.Rows.Select(r => Math.Max(Math.Max(Natural(r.Inward),
                     Natural(r.Outward)), Natural(r.Balance))).DefaultIfEmpty(0f).Max(),
-                Math.Max(Natural(sheet.Opening), Natural(sheet.Closing)))
+                Math.Max(NaturalBold(sheet.Opening), NaturalBold(sheet.Closing)))
                 + 2 * Paper.Millimetre;
             var widths = new Column[]
             {
@@ -155,6 +155,10 @@ public static class LedgerSheetPdf
     /// </summary>
     static float Natural(string text) =>
         TextLines.Natural([new Span(Parts.Page(text), StatementCell, null, null, false)]);
+
+    // The natural width of a balance figure, which is drawn semi-bold.
+    static float NaturalBold(string text) =>
+        TextLines.Natural([new Span(Parts.Page(text), StatementCell with { Weight = Weight.SemiBold }, null, null, false)]);
 
     // --- Planning sheets ---------------------------------------------------------------------------
 
