@@ -30,7 +30,16 @@ public sealed class LocalWriter : IRecordWriter
       // Version 7 uids carry their creation time first, so records made later sort after earlier
       // ones.
       Guid uid = Guid.CreateVersion7();
-      await kind.CreateAsync(db, uid.ToString(), values, cancel);
+      try
+      {
+         await kind.CreateAsync(db, uid.ToString(), values, cancel);
+      }
+      catch
+      {
+         // A record half made is dropped, so a later save does not store it.
+         db.ChangeTracker.Clear();
+         throw;
+      }
       await db.SaveChangesAsync(cancel);
       return uid;
    }
@@ -43,6 +52,8 @@ public sealed class LocalWriter : IRecordWriter
    {
       var kind = Kind(entity, values.Keys);
       object row = await kind.FindAsync(db, uid.ToString(), cancel);
+      try
+      {
       if (row != null)
       {
       foreach ((string field, JsonElement value) in values)
@@ -54,6 +65,14 @@ public sealed class LocalWriter : IRecordWriter
       }
       else
          throw new InvalidOperationException($"No {entity} {uid} on this device.");
+      }
+      catch
+      {
+         // Fields already set, or a record half made, are dropped, so a later save does not store
+         // part of this edit.
+         db.ChangeTracker.Clear();
+         throw;
+      }
 
       // All field changes and any create go out in one save, so a failure in one field leaves none
       // of them stored.
