@@ -59,7 +59,9 @@ public static class SupportImport
                 // Registering the new uid lets a later row with the same number or title edit this
                 // ticket instead of adding a second one. It also lets comments in this book find
                 // the ticket.
-                tickets.Add(await writer.AddAsync("ticket", fields, cancel), ticket.Number, ticket.Title);
+                var added = await writer.AddAsync("ticket", fields, cancel);
+                tickets.Add(added, ticket.Number, ticket.Title);
+                atTicket[added] = ticket;
                 ticketsAdded++;
                 continue;
             }
@@ -78,7 +80,9 @@ public static class SupportImport
             var fields = Only(DefectStore.FieldsOf(defect), book.DefectFields);
             if (defectIds.Find(defect.Number, defect.Title) is not { } uid)
             {
-                defectIds.Add(await writer.AddAsync("defect", fields, cancel), defect.Number, defect.Title);
+                var added = await writer.AddAsync("defect", fields, cancel);
+                defectIds.Add(added, defect.Number, defect.Title);
+                atDefect[added] = defect;
                 defectsAdded++;
                 continue;
             }
