@@ -121,9 +121,9 @@ public sealed partial class SyncEngine : IRecordWriter
         var removed = Removed(household);
         var judged = new HashSet<string>(StringComparer.Ordinal);
         // Order by HLC across all devices so field clocks compare in causal order; a null change
-        // sorts first under "", and ties fall to device then sequence so every pass sees the same
-        // order.
-        foreach (var (device, seq, found) in readable.OrderBy(change => change.Change?.Hlc ?? "", StringComparer.Ordinal).ThenBy(change => change.Device, StringComparer.Ordinal).ThenBy(change => change.Seq))
+        // sorts under the latest HLC of its device's lower-sequence records (or "" if none), and
+        // ties fall to device then sequence so every pass sees the same order.
+        foreach (var (device, seq, found) in readable.OrderBy(change => change.Change?.Hlc ?? readable.Where(c => c.Device == change.Device && c.Seq < change.Seq && c.Change is not null).Select(c => c.Change!.Hlc).DefaultIfEmpty("").Max(StringComparer.Ordinal) ?? "", StringComparer.Ordinal).ThenBy(change => change.Device, StringComparer.Ordinal).ThenBy(change => change.Seq))
         {
             var change = found;
             // A record at or below the frontier can only be here because it was refused earlier as

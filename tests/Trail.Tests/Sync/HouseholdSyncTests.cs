@@ -147,6 +147,37 @@ public sealed class HouseholdSyncTests : IDisposable
     }
 
     [Fact]
+    public async Task RecordsWaitingBeforeAnUnreadableOneApplyOnceTheirDeviceIsListed()
+    {
+        var (owner, other) = JoinedPair();
+        using var _ = owner;
+        using var __ = other;
+        var folder = new ChangeFolder(Shared);
+        var phoneList = folder.ReadHousehold()!;
+        using var tablet = DeviceSession.Open(Home("c"), "tablet");
+        tablet.RequestJoin(Shared, owner.Fingerprint, DateTimeOffset.Now);
+        var asked = owner.PendingRequests().Single(r => r.DeviceId == tablet.Key.DeviceId);
+        owner.Approve(asked, asked.Fingerprint, "carol", "Carol", MemberRole.Editor);
+        tablet.Refresh();
+        var tabletList = folder.ReadHousehold()!;
+
+        using var dbC = Db("c");
+        IRecordWriter writer = tablet.Engine(dbC)!;
+        var uid = await writer.AddAsync("task", Text("water the plants"));
+        await writer.AddAsync("task", Text("feed the cat"));
+        // The tablet's second record arrives broken, and the list that names the tablet arrives
+        // after its records.
+        File.WriteAllText(Path.Combine(Shared, "changes", tablet.Key.DeviceId, "000000000002.json"), "{");
+        folder.WriteHousehold(phoneList);
+
+        using var dbB = Db("b");
+        Assert.Equal(0, (await other.Engine(dbB)!.SyncAsync()).Applied);
+        folder.WriteHousehold(tabletList);
+        Assert.Equal(1, (await other.Engine(dbB)!.SyncAsync()).Applied);
+        Assert.Equal("water the plants", (await dbB.Tasks.SingleAsync(t => t.Uid == uid)).Text);
+    }
+
+    [Fact]
     public async Task SealedRecordsTravelSealedAndOpenOnTheOtherDevice()
     {
         var (owner, other) = JoinedPair();
