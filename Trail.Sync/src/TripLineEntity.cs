@@ -30,7 +30,10 @@ internal sealed class TripLineEntity(string name, string list, params string[] f
 		}, .. Money]);
 
 	// the line inside its trip
-	private sealed record LineRef(RecordRow Trip, Guid Uid);
+	private sealed record LineRef(RecordRow Trip, Guid Uid)
+	{
+		public RecordRow Trip { get; set; } = Trip;
+	}
 
 	public string Name { get; } = name;
 
@@ -116,6 +119,7 @@ internal sealed class TripLineEntity(string name, string list, params string[] f
 				lines.Remove(moved);
 			});
 			Write(toTrip, record => ((JsonArray)(record[list] ??= new JsonArray())).Add(moved!));
+			line.Trip = toTrip;
 			return;
 		}
 
