@@ -114,8 +114,12 @@ namespace TrailApp.Services
             await _running.WaitAsync();
             try
             {
-                return await SyncService.Instance.WhilePausedAsync(() =>
-                    Task.Run(() => Backups.Restore(copy.Path, AppServices.DatabaseFile, Folder, DateTime.Now)));
+                return await SyncService.Instance.WhilePausedAsync(() => Task.Run(() =>
+                {
+                    // Pooled connections would keep the database file open while it is swapped.
+                    SqliteConnection.ClearAllPools();
+                    return Backups.Restore(copy.Path, AppServices.DatabaseFile, Folder, DateTime.Now);
+                }));
             }
             finally { _running.Release(); }
         }
