@@ -106,6 +106,7 @@ public static class DataFolder
             return false;
         }
 
+        var moved = new List<string>();
         try
         {
             // Companions go first, so the database never stands under the new name without the
@@ -113,6 +114,7 @@ public static class DataFolder
             foreach (var companion in Companions.Where(c => File.Exists(old + c)))
             {
                 File.Move(old + companion, target + companion);
+                moved.Add(companion);
             }
 
             File.Move(old, target);
@@ -120,13 +122,29 @@ public static class DataFolder
         }
         catch (System.IO.IOException)
         {
-            // A failure partway can leave some companions already moved; the old database then
+            // A failure partway puts any companions already moved back; the old database then
             // keeps its name.
+            MoveBack(old, target, moved);
             return false;
         }
         catch (UnauthorizedAccessException)
         {
+            MoveBack(old, target, moved);
             return false;
+        }
+    }
+
+    private static void MoveBack(string old, string target, List<string> moved)
+    {
+        foreach (var companion in moved)
+        {
+            try
+            {
+                File.Move(target + companion, old + companion);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+            }
         }
     }
 
