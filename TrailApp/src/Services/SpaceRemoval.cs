@@ -103,7 +103,7 @@ public static class SpaceRemoval
             // The second-resolution stamp is also what List parses back, so the format here and in
             // List must match; two removals of the same kind within one second would collide on
             // the target name.
-            var target = Path.Combine(RemovedFolder, $"{Word(kind)}-{now:yyyyMMdd-HHmmss}");
+            var target = Path.Combine(RemovedFolder, $"{Word(kind)}-{now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)}");
             Directory.Move(space.Folder, target);
             return new RemovedSpace(target, kind, now);
         });
