@@ -93,9 +93,9 @@ public partial class DeliverySheetViewModel : EditSheet
         // Orders not yet delivered, those the delivery already names and the one it is
         // recorded from — twelve at most.
         Orders.Clear();
-        // The filter runs before Take, so orders the delivery names can still be dropped once
-        // twelve others come first.
-        foreach (var o in food.Board.Orders.Where(o => namedAfter.Contains(o.Title) || o == from || !FoodOrders.IsDelivered(food.Board, o)).Take(12))
+        // Orders the delivery names and the one it is recorded from are placed first, before
+        // Take, so other orders cannot push them off the list.
+        foreach (var o in food.Board.Orders.Where(o => namedAfter.Contains(o.Title) || o == from || !FoodOrders.IsDelivered(food.Board, o)).OrderByDescending(o => namedAfter.Contains(o.Title) || o == from).Take(12))
         {
             var placed = new[] { o.CompanyTitle, o.Number is { Length: > 0 } n ? "#" + n : o.Title, o.OrderDate is { } on ? Formats.Date(on) : null }.OfType<string>();
             Orders.Add(new DeliveryOrderChoice(this, o, string.Join(" · ", placed))

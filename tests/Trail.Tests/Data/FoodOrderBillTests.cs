@@ -46,4 +46,16 @@ public sealed class FoodOrderBillTests : IDisposable
         var bill = Bills.DraftFor(purchase, []);
         Assert.Equal((15.5m, "CHF", "1001", "Kochwerk"), (bill.Amount, bill.Currency, bill.Reference, bill.CompanyTitle));
     }
+
+    /// <summary>A delivery opened again while more than twelve orders wait still lists and ticks the order it names, so saving keeps the link.</summary>
+    [Fact]
+    public void AReopenedDeliveryKeepsTheOrderItNames()
+    {
+        var named = new MealOrder { Title = "2026-11-30-0999" };
+        var delivery = new MealDelivery { Title = "2026-12-01", DeliveryDate = "2026-12-01", Path = "d.md", OrderTitles = [named.Title] };
+        var board = new FoodBoard { Orders = [.. Enumerable.Range(1, 12).Select(n => new MealOrder { Title = $"2026-12-{n:00}-1{n:000}" }), named], Deliveries = [delivery] };
+        var sheet = new TrailApp.ViewModels.DeliverySheetViewModel(() => Task.CompletedTask);
+        sheet.Open(new StoredFood(board, new Dictionary<string, Guid>()), delivery, null);
+        Assert.Contains(sheet.Orders, o => o.Order == named && o.IsChecked);
+    }
 }
