@@ -358,7 +358,7 @@ public partial class EntryEditorViewModel : EditSheet
         if (!IsTask)
         {
             if (HasCalendar && Calendar is { } chosen) return chosen.Calendar.Space;
-            if (HasPlace && _space is { } place) return place;
+            if (_space is { } place) return place;
             return AppServices.SpaceOf(Module.Plan);
         }
         return _space ?? AppServices.Private;
