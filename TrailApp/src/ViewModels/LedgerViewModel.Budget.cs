@@ -27,11 +27,14 @@ public partial class LedgerViewModel : ViewModelBase
 
         // Missing counts from both sides are added so one note covers the whole sheet.
         var missing = sheet.Assets.Missing + sheet.Liabilities.Missing;
-        // MissingNote is only set here, never cleared, so a note from an earlier fill stays when
-        // the new sheet has nothing missing.
+        // MissingNote is set here, and cleared when the new sheet has nothing missing.
         if (missing > 0)
         {
             MissingNote = Loc.T("ledger.missing", missing, _home);
+        }
+        else
+        {
+            MissingNote = "";
         }
     }
 
