@@ -366,6 +366,7 @@ public sealed partial class LinkSheetViewModel : ObservableObject
 	{
 		Entries.Clear();
 		BrowseNote = "";
+		IsListing = false;
 		if (Place is not { } place)
 			return;
 		// A place with nothing marked has nothing to list.
