@@ -1008,7 +1008,7 @@ public partial class MainViewModel : ViewModelBase, IAppTargets
             Current = Module.Trips;
             return true;
         }
-        var uid = Guid.Parse(link.Key);
+        if (!Guid.TryParse(link.Key, out var uid)) return false;
         if (link.Kind == AppLinkKind.Contact)
         {
             // A link that arrived with a sync finds what it names only after the
