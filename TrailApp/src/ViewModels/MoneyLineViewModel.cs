@@ -219,10 +219,10 @@ public partial class MoneyLineViewModel : ObservableObject
     {
         if (value)
         {
-            // Kilograms and the first basis are filled only when empty, so values set by Weigh or
-            // Measure before this flag are kept.
+            // Kilograms and the first basis of the unit's measure are filled only when empty, so
+            // values set by Weigh or Measure before this flag are kept.
             WeightUnit ??= ProductWords.Weights.First(w => w.Value == ProductUnit.Kilogram);
-            PricePer ??= ProductWords.Bases[0];
+            PricePer ??= ProductWords.Bases.First(b => Products.MeasureOf(b.Value.Unit) == Products.MeasureOf(WeightUnit!.Value));
             // The quantity resets to one so a count typed earlier does not linger hidden behind
             // the weight fields.
             QuantityText = "1";
