@@ -140,6 +140,7 @@ public partial class NoteTextViewModel : ObservableObject
         // differs from the record only in those is closed without a write.
         var draft = Draft.Replace("\r\n", "\n").TrimEnd();
         if (draft == Text) { Close(); return; }
+        var about = _about;
         try
         {
             var home = Home; if (home == null) return;
@@ -151,8 +152,12 @@ public partial class NoteTextViewModel : ObservableObject
                 new Dictionary<string, System.Text.Json.JsonElement> { ["about"] = Json(_about), ["text"] = Json(draft) });
             // The record text changes only after the write returns; a throw leaves Text untouched
             // and shows the error in Message.
-            Text = draft;
-            EditorChanged?.Invoke(null); IsEditing = false; Draft = "";
+            // Another entry loaded or a Clear while the write ran leaves the shown piece as it is.
+            if (about == _about && IsEditing)
+            {
+                Text = draft;
+                EditorChanged?.Invoke(null); IsEditing = false; Draft = "";
+            }
             Saved?.Invoke();
             AnySaved?.Invoke();
         }
