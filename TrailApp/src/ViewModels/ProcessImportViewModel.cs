@@ -189,8 +189,8 @@ public partial class ProcessImportViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            // ToDictionary throws if two book places fold to the same key.
-            var places = Places.ToDictionary(r => Key(r.Name), PlaceOf);
+            // Two book places that fold to the same key keep the last one, as the write does.
+            var places = Places.GroupBy(r => Key(r.Name)).ToDictionary(g => g.Key, g => PlaceOf(g.Last()));
             var own = PlacesViewModel.OwnFolders();
             // Only shown links to a place the book names are checked.
             var links = _book.Links
