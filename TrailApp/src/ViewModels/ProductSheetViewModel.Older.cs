@@ -499,8 +499,8 @@ public partial class ProductSheetViewModel : EditSheet
         Category = category;
         Area = area;
 
-        // Company is dereferenced without a null check, so a null company throws here.
-        if (company!.Trim().Length > 0)
+        // An offer is added only when a seller is known.
+        if (company is not null && company.Trim().Length > 0)
             Offers.Add(new OfferRowViewModel
             {
                 ShopOff = _shopOff,
