@@ -280,8 +280,9 @@ public partial class TripLineSheetViewModel(Func<Task> saved) : TravelSheet(save
     {
         // The first click turns the typed leg into segment one. LegNumber is then cleared, so the
         // number belongs to the segment and is not also kept on the leg.
-        if (Segments.Count == 0)
+        if (!HasSegments)
         {
+            Segments.Clear();
             Segments.Add(new SegmentRow
             {
                 Number = LegNumber,

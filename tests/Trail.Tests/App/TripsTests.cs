@@ -1,4 +1,6 @@
 using Trail.Engine;
+using Trail.Engine.Travel;
+using GalleryRow = TrailApp.ViewModels.GalleryRow;
 using Trail.Tests.Cli;
 using TrailApp.ViewModels;
 using Xunit;
@@ -41,6 +43,20 @@ public sealed class TripsTests
 
         // The saved place opens on its page, its picture still naming its file.
         Assert.Equal("_resources/city/dawn.png", Assert.Single(trips.Place.Gallery).Path);
+    }
+
+    [Fact]
+    public void AddingASegmentToALegSavedWithOneSegmentStartsFromTheTypedLeg()
+    {
+        // A stored leg with one segment opens as a direct leg; its typed fields become segment one.
+        var sheet = new TripLineSheetViewModel(() => Task.CompletedTask);
+        var leg = new TripLeg { Number = "CP 1", Origin = "Lisbon", Destination = "Porto", Segments = [new() { Number = "CP 1", Origin = "Lisbon", Destination = "Porto" }] };
+        sheet.Open(TravelContext.Empty, new Trip { Title = "North", Transport = [leg] }, TripList.Legs, 0);
+        sheet.Destination = "Braga";
+        sheet.AddSegmentCommand.Execute(null);
+
+        Assert.Equal(["Lisbon-Braga", "Braga-"], sheet.Segments.Select(s => s.Origin + "-" + s.Destination));
+        Assert.Equal(("CP 1", ""), (sheet.Segments[0].Number, sheet.LegNumber));
     }
 
     [Fact]
