@@ -48,7 +48,7 @@ namespace TrailApp.Views.Pages
             daysRemaining.Classes.Add("muted");
             daysRemaining.Classes.Add("small");
             daysRemaining.Bind(TextBlock.TextProperty, new Binding("DaysRemainingText"));
-            daysRemaining.Bind(Visual.IsVisibleProperty, new Binding("IsExpiring"));
+            daysRemaining.Bind(Visual.IsVisibleProperty, new Binding("!IsExpiring"));
             details.Children.Add(daysRemaining);
 
             // Both texts show the same DaysRemainingText; the opposite IsExpiring bindings keep
@@ -59,7 +59,7 @@ namespace TrailApp.Views.Pages
             if (this.FindResource("WarmBrush") is IBrush warmBrush)
                 daysRemainingWarning.Foreground = warmBrush;
             daysRemainingWarning.Bind(TextBlock.TextProperty, new Binding("DaysRemainingText"));
-            daysRemainingWarning.Bind(Visual.IsVisibleProperty, new Binding("!IsExpiring"));
+            daysRemainingWarning.Bind(Visual.IsVisibleProperty, new Binding("IsExpiring"));
             details.Children.Add(daysRemainingWarning);
 
             var renewButton = new Button { VerticalAlignment = VerticalAlignment.Center };
