@@ -53,7 +53,14 @@ public partial class LedgerPage : UserControl
         base.OnAttachedToVisualTree(e);
         var vm = ViewModel;
         if (vm is null) return;
-        await vm.LoadCommand.ExecuteAsync(null);
+        try
+        {
+            await vm.LoadCommand.ExecuteAsync(null);
+        }
+        catch (Exception ex)
+        {
+            WorkSurfaceDiagnostics.Exception(ex, "ledger.load");
+        }
     }
 
     private async void NewTransaction_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
