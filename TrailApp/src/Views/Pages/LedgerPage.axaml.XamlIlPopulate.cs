@@ -157,11 +157,16 @@ namespace TrailApp.Views.Pages {
                         {
                             Avalonia.Controls.ComboBox target = @item;
                             __context.PushParent(target);
-                            // Accounts is read through the row's data context as a
-                            // LedgerPageViewModel. When the row holds an EntryLine, this path does
-                            // not resolve on that context.
+                            // Accounts is read from the page view model, reached through the same
+                            // ancestor chain as the remove button, since the row's data context is
+                            // an EntryLine.
                             __context.ProvideTargetProperty = Avalonia.Controls.ItemsControl.ItemsSourceProperty;
                             target.Bind(Avalonia.Controls.ItemsControl.ItemsSourceProperty, new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder()
+                                .Ancestor(typeof(Avalonia.Controls.UserControl), 0)
+                                .Property(global::Avalonia.StyledElement.DataContextProperty, global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
+                                .TypeCast<global::TrailApp.ViewModels.MainViewModel>()
+                                .Property(new global::Avalonia.Data.Core.ClrPropertyInfo("CurrentPage", static (o) => ((global::TrailApp.ViewModels.MainViewModel)o).CurrentPage, null, typeof(global::Avalonia.Controls.UserControl)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                .TypeCast<global::TrailApp.ViewModels.Pages.LedgerPageViewModel>()
                                 .Property(new global::Avalonia.Data.Core.ClrPropertyInfo("Accounts", static (o) => ((global::TrailApp.ViewModels.Pages.LedgerPageViewModel)o).Accounts, null, typeof(global::System.Collections.Generic.IEnumerable<global::TrailApp.ViewModels.AccountChoice>)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                 .Build())
                                 {
@@ -224,10 +229,10 @@ namespace TrailApp.Views.Pages {
                             // Right alignment lines up the amounts across entry lines.
                             target.TextAlignment = global::Avalonia.Media.TextAlignment.Right;
                             __context.ProvideTargetProperty = Avalonia.Controls.TextBox.TextProperty;
-                            // The amount is bound as text through a getter-only accessor on
+                            // The amount is bound as text through an accessor with a setter on
                             // EntryLine.Amount.
                             target.Bind(Avalonia.Controls.TextBox.TextProperty, new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder()
-                                .Property(new global::Avalonia.Data.Core.ClrPropertyInfo("Amount", static (o) => ((global::TrailApp.ViewModels.Pages.EntryLine)o).Amount, null, typeof(global::System.String)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                                .Property(new global::Avalonia.Data.Core.ClrPropertyInfo("Amount", static (o) => ((global::TrailApp.ViewModels.Pages.EntryLine)o).Amount, (o, v) => ((global::TrailApp.ViewModels.Pages.EntryLine)o).Amount = (global::System.String)v, typeof(global::System.String)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                                 .Build())
                                 {
                                     
