@@ -483,8 +483,8 @@ public partial class NotfallPage : UserControl
                     ?? family.PrimaryGuest.TrailGroupCategory;
 
             // In this table the header is a bordered row added straight to the outer panel, not
-            // into the grid, so it sits between the notice heading and the grid only because the
-            // grid was added to the panel before it.
+            // into the grid, so it is inserted just before the grid to sit between the notice
+            // heading and the grid.
             AddHeader("Name", "Zimmer");
             foreach (var family in families)
             {
@@ -569,7 +569,7 @@ public partial class NotfallPage : UserControl
                 });
 
                 borderRow.Child = panel2;
-                panel.Children.Add(borderRow);
+                panel.Children.Insert(panel.Children.IndexOf(grid), borderRow);
             }
         }
         else
