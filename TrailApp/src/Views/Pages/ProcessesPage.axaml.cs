@@ -26,7 +26,7 @@ public partial class ProcessesPage : UserControl {
             button.Padding = new Thickness(6, 4, 6, 4);
             // The command lives on the page view model, so the binding climbs to the enclosing
             // UserControl instead of using the item's own data context.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.ProcessesViewModel.OpenFileCommand") {
+            button.Bind(Button.CommandProperty, new Binding("DataContext.OpenFileCommand") {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
             });
             // An empty binding passes the whole LinkItem as the command parameter.
@@ -51,14 +51,14 @@ public partial class ProcessesPage : UserControl {
             kindIcon.BindClass("folder", new Binding("IsUnsupported"), null);
             kindIcon.BindClass("web", new Binding("IsHyperlink"), null);
 
-            // Shares grid cell 0 with the kind icon; both follow ShowKindIcon and draw on top of
-            // each other.
+            // Shares grid cell 0 with the kind icon and is shown only when the kind icon is
+            // hidden.
             var appIcon = new PathIcon();
             grid.Children.Add(appIcon);
             appIcon.Classes.Add("app");
             appIcon.Bind(PathIcon.DataProperty, new Binding("KindGeometry"));
             appIcon.Bind(PathIcon.ForegroundProperty, new Binding("Foreground"));
-            appIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowKindIcon"));
+            appIcon.Bind(Visual.IsVisibleProperty, new Binding("!ShowKindIcon"));
 
             var textPanel = new StackPanel();
             grid.Children.Add(textPanel);
