@@ -86,9 +86,12 @@ public partial class RetirementSheets : UserControl
         name.Bind(TextBlock.TextProperty, new Binding(MortgageNameMemberName));
         grid.Children.Add(name);
 
-        grid.Children.Add(NumericBox(1, MortgageMaxPmtMemberName));
+        var maxPmt = NumericBox(1, MortgageMaxPmtMemberName);
+        maxPmt.IsReadOnly = true;
+        grid.Children.Add(maxPmt);
 
         var maxPrice = NumericBox(2, MortgageMaxPriceMemberName);
+        maxPrice.IsReadOnly = true;
         // Bound rather than set once, so the price box hides and reappears as TargetActive
         // changes; its column keeps its 90 pixels either way, so the payment box does not shift.
         maxPrice.Bind(Visual.IsVisibleProperty, new Binding(nameof(TargetActive)));
