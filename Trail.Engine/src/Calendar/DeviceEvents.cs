@@ -44,11 +44,10 @@ public static class DeviceEvents
                 // An end at or before the start still yields the start day, so a malformed all-day
                 // event shows once rather than not at all.
                 if (last < day) last = day;
-                // Only the first day is tested against the range: a multi-day event starting
-                // before the range is skipped entirely, and one starting inside it emits every day
-                // through its last, even past the end.
-                if (day < start || day > end) continue;
-                for (var d = day; d <= last; d = d.AddDays(1))
+                // Every covered day that falls within the range is emitted, whichever day the
+                // event starts on.
+                if (last < start || day > end) continue;
+                for (var d = day < start ? start : day; d <= last && d <= end; d = d.AddDays(1))
                     found.Add(new CalendarOccurrence(uid, Iso(d), "", "", title, "", true, location));
             }
             else
