@@ -280,7 +280,7 @@ public static partial class FoodViews
             per100 is not { } v || grams is not { } g ? null
                 : Math.Round(v * g / 100m, digits, MidpointRounding.AwayFromZero);
         decimal? Macro(string id) => macronutrients
-            .FirstOrDefault(n => string.Equals(n.Name, id, StringComparison.OrdinalIgnoreCase))?.Value;
+            .FirstOrDefault(n => string.Equals(NutrientId(n.Name), id, StringComparison.OrdinalIgnoreCase))?.Value;
         return grams is not { } gr ? new PortionFigures(null, null, null, null, null)
             : new PortionFigures(Scale(caloriesPer100g, 0), Scale(kjPer100g, 0),
                 Scale(Macro("protein"), 1), Scale(Macro("fat"), 1), Scale(Macro("carbs"), 1));
