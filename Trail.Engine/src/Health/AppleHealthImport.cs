@@ -82,7 +82,7 @@ public static class AppleHealth
         foreach (var g in all.Where(v => v.Kind == AppleHealthKind.Glucose))
             readings.Add(new AppleHealthReading(g.Uuid, new Reading(Guid.Empty, person, g.At,
                 null, null, null, false, false, null, null, null, null, null, null, null,
-                Math.Round(g.Value, 1),
+                GlucoseFromMgDl(g.Value),
                 Readings.GlucoseTimes.Contains(g.MealTime) ? g.MealTime : "",
                 "", "", "", "health", g.SourceName)));
 

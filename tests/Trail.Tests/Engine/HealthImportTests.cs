@@ -74,6 +74,15 @@ public class HealthImportTests
     }
 
     [Fact]
+    public void AppleHealthGlucoseIsReadInMgPerDlAndStoredInMmolPerL()
+    {
+        var reading = Assert.Single(AppleHealth.ToReadings(
+            [new AppleHealthSample("g", AppleHealthKind.Glucose, "2026-03-09T08:00:00+01:00", 100m, "meter", "meter")], Person));
+
+        Assert.Equal(5.6m, reading.Reading.Glucose);
+    }
+
+    [Fact]
     public void ReadingsFlagImplausibleAndInvertedPressureAndSplitTheDayForTheSummary()
     {
         Reading R(string at, decimal? sys, decimal? dia) => new(Guid.NewGuid(), Person, at, sys, dia);
