@@ -195,7 +195,7 @@ public static partial class Budget {
 
         // Planless income and expense rows with movement in the month.
         List<BudgetMeasureRow> balance = new();
-        foreach (Account account in accounts)
+        foreach (Account account in byNumber.Values)
         {
             if ((account.Kind == AccountKind.Income || account.Kind == AccountKind.Expense)
                 && !grouped.ContainsKey(account.Number))
