@@ -34,12 +34,14 @@ public static partial class JournalText
         // "1234.50" while the currency match still sees "CHF".
         string number = Chart.TrimJs(Grouping().Replace(Letters().Replace(trimmed, ""), ""));
         if (number == "") return null;
-        // A comma after the last dot is the decimal mark; otherwise commas only group thousands.
+        // A comma after the last dot is the decimal mark, as is the last comma of a number with no
+        // dot unless exactly three digits follow it; otherwise commas only group thousands.
         string normalized = number;
         int lastComma = normalized.LastIndexOf(',');
         // Example: "1.234,50" has its last comma after its last dot, so dots go and the comma
-        // becomes the point; "1,234.50" and "1,234" lose their commas.
-        if (lastComma >= 0 && lastComma > normalized.LastIndexOf('.'))
+        // becomes the point, as does "12,50"; "1,234.50" and "1,234" lose their commas.
+        if (lastComma >= 0 && lastComma > normalized.LastIndexOf('.')
+            && (normalized.Contains('.') || normalized.Length - lastComma != 4))
             normalized = normalized.Replace(".", "", StringComparison.Ordinal).ReplaceFirst(',', '.');
         else
             normalized = normalized.Replace(",", "", StringComparison.Ordinal);

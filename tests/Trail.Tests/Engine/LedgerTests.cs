@@ -112,6 +112,13 @@ public class LedgerTests
     }
 
     [Fact]
+    public void JournalAmountCommaGroupsThousandsBeforeThreeDigitsAndIsTheDecimalMarkOtherwise()
+    {
+        Assert.Equal((1234m, 12.50m, 1234567m), (JournalText.ParseAmount("1,234")!.Amount,
+            JournalText.ParseAmount("12,50")!.Amount, JournalText.ParseAmount("1,234,567")!.Amount));
+    }
+
+    [Fact]
     public void BudgetWorkbookRoundTripsAndTakesOnlyTheColumnsASheetCarries()
     {
         var line = new AccountBudgetLine { Account = 6100, Amount = 300m, Rhythm = BudgetRhythm.Quarterly, StartMonth = 2, Note = "Rent", Overrides = new Dictionary<int, decimal> { [8] = 50m } };
