@@ -430,12 +430,14 @@ public static partial class Statement
         if (accepted.Count == 0) return new StatementReconciliation(true, []);
 
         var breaks = new List<BalanceBreak>();
+        var missing = false;
         for (var i = 1; i < accepted.Count; i++)
         {
             var earlier = accepted[i - 1];
             var row = accepted[i];
-            // Every accepted row must carry a balance here; a null balance throws instead of being
-            // reported as a break.
+            // A pair where either row has no balance cannot be checked, so the statement does not
+            // reconcile.
+            if (earlier.Balance is null || row.Balance is null) { missing = true; continue; }
             var expected = Balances.RoundCents(earlier.Balance!.Value + row.Amount);
             // A difference of up to half a cent is tolerated, so that rounding in the bank's
             // figures does not count as a break.
@@ -444,8 +446,9 @@ public static partial class Statement
 
         // The opening balance is whatever of the oldest accepted row's balance its own amount cannot account for.
         var first = accepted[0];
+        if (first.Balance is null) return new StatementReconciliation(false, breaks);
         // Example: an oldest accepted row with balance 100.00 and amount -20.00 opens on 120.00.
-        return new StatementReconciliation(breaks.Count == 0, breaks, Balances.RoundCents(first.Balance!.Value - first.Amount));
+        return new StatementReconciliation(breaks.Count == 0 && !missing, breaks, Balances.RoundCents(first.Balance!.Value - first.Amount));
     }
 
     /// <summary>
