@@ -270,7 +270,7 @@ public static partial class Products
             // A size marked approximate is skipped, whether "ca." stands apart or is joined to the
             // word, and the search goes on to earlier words.
             if (!match.Success || words[i].Contains("ca.", StringComparison.OrdinalIgnoreCase)
-                || i > 0 && words[i - 1].Equals("ca.", StringComparison.OrdinalIgnoreCase)) continue;
+                || i > 0 && words[i - 1].EndsWith("ca.", StringComparison.OrdinalIgnoreCase)) continue;
             if (ParseUnit(match.Groups["unit"].Value) is not { } unit) continue;
             var count = match.Groups["count"].Success
                 ? int.Parse(match.Groups["count"].Value, System.Globalization.CultureInfo.InvariantCulture)
