@@ -48,7 +48,7 @@ public sealed record StatusDates(string Done, string Closed)
         }
         // Only an empty field is filled, so moving back into Done keeps a Done date that Review
         // kept.
-        if (DateFieldFor(after) is { } coming && result.Get(coming) == null)
+        if (DateFieldFor(after) is { } coming && string.IsNullOrEmpty(result.Get(coming)))
         {
             result = result.With(coming, today);
         }
