@@ -73,8 +73,8 @@ public static class BookingSheetSelection
     static bool ChoiceOpen(ITripCostLine line) => line.Variants.Count > 0 && LineVariants.Chosen(line) is null;
 
     /// <summary>
-    /// Sorts stably by tier, then by date or day number, then by departure text where both sides
-    /// have one, and otherwise keeps the input order; the index tie-break keeps equal keys as
+    /// Sorts stably by tier, then by date or day number, then by departure text, with lines that
+    /// have none after those that do, and otherwise keeps the input order; the index tie-break keeps equal keys as
     /// given.
     /// </summary>
     static List<T> ByWhen<T>(IReadOnlyList<T> items, Func<T, (BookingWhen When, string? From)> key)
@@ -97,6 +97,8 @@ public static class BookingSheetSelection
                 if (byDay != 0) return byDay;
             }
             // Undated, dayless lines skip the departure comparison and keep their input order.
+            if (tier != 2 && string.IsNullOrEmpty(a.Key.From) != string.IsNullOrEmpty(b.Key.From))
+                return string.IsNullOrEmpty(a.Key.From) ? 1 : -1;
             if (tier != 2 && !string.IsNullOrEmpty(a.Key.From) && !string.IsNullOrEmpty(b.Key.From) && a.Key.From != b.Key.From)
                 return Math.Sign(string.CompareOrdinal(a.Key.From, b.Key.From));
             return a.Index - b.Index;
