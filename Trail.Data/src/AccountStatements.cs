@@ -136,7 +136,7 @@ public static class AccountStatements
                 JsonElement root = document.RootElement;
                 // Without a string "about" there is no key to file the record under, so it is left
                 // out.
-                if (!root.TryGetProperty("about", out JsonElement about) || about.ValueKind != JsonValueKind.String)
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("about", out JsonElement about) || about.ValueKind != JsonValueKind.String)
                 {
                     continue;
                 }
@@ -197,7 +197,7 @@ public static class AccountStatements
             {
                 using JsonDocument document = JsonDocument.Parse(json);
                 JsonElement root = document.RootElement;
-                if (!root.TryGetProperty("about", out JsonElement about) || about.ValueKind != JsonValueKind.String)
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("about", out JsonElement about) || about.ValueKind != JsonValueKind.String)
                 {
                     continue;
                 }
