@@ -45,7 +45,7 @@ public static class AttachedDocuments
                 using JsonDocument document = JsonDocument.Parse(json);
                 JsonElement root = document.RootElement;
                 // The comparison is ordinal and case-sensitive.
-                if (!root.TryGetProperty("about", out JsonElement foundAbout) || foundAbout.ValueKind != JsonValueKind.String || foundAbout.GetString() != about)
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("about", out JsonElement foundAbout) || foundAbout.ValueKind != JsonValueKind.String || foundAbout.GetString() != about)
                 {
                     continue;
                 }
