@@ -72,6 +72,7 @@ public static class Postings
         var sibling = existing.Order(StringComparer.Ordinal).LastOrDefault();
         if (sibling is null) return $"Journal/{year}/{month}.md";
 
+        if (!sibling.Contains('/')) return $"{year}/{month}.md";
         var folder = sibling[..sibling.LastIndexOf('/')];                       // .../<year>
         var parent = folder.Contains('/') ? folder[..folder.LastIndexOf('/')] : folder;
         // With "Books/2023/2023-12.md" and month "2024-01", folder is "Books/2023", parent is

@@ -51,6 +51,10 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void ANewMonthBesideATopLevelJournalGoesIntoAYearFolder()
+        => Assert.Equal("2024/2024-01.md", Postings.JournalPathFor("2024-01", ["2023-12.md"]));
+
+    [Fact]
     public void ADatabaseWithMigrationsThisBuildDoesNotKnowIsRefused()
     {
         using (var db = TrailDb.Open(File)) History(db, LegacyMigrations.Baseline, "29991231000000_Later");
