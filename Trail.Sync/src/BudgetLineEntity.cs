@@ -16,7 +16,10 @@ internal sealed class BudgetLineEntity(): ISyncEntity
     /// <summary>
     /// The budget row itself, not a copy, so a write through Write changes the tracked entity.
     /// </summary>
-    private sealed record LineRef(RecordRow Budget, Guid Uid);
+    private sealed record LineRef(RecordRow Budget, Guid Uid)
+    {
+        public RecordRow Budget { get; set; } = Budget;
+    }
 
     private static async Task<List<RecordRow>> BudgetsAsync(TrailDb db, CancellationToken cancel)
     {
@@ -92,6 +95,7 @@ internal sealed class BudgetLineEntity(): ISyncEntity
                 lines.Remove(moved);
             });
             Write(target, record => (record["lines"] ??= new JsonArray()).AsArray().Add(moved));
+            line.Budget = target;
             return;
         }
         Write(line.Budget, record =>
