@@ -89,7 +89,7 @@ public static class CostSheetPdf
         {
             // A missing amount counts as an empty string, adds no width and prints as a blank
             // cell.
-            total = Math.Max(total, TextLines.Natural([new(Parts.Page(row.Amount ?? ""), Cell)]));
+            total = Math.Max(total, TextLines.Natural([new(Parts.Page(row.Amount ?? ""), Cell, Bold: true)]));
         }
 
         // The amount column is fixed to the widest of its header and every row's amount, plus one
