@@ -69,8 +69,17 @@ public sealed partial class SyncEngine
 
         // Applied here the way any device applies it, then written out, and only then saved: a
         // change that never reached the folder is not kept here either.
-        await ApplyAsync(change, cancel);
-        folder.Write(outgoing);
+        try
+        {
+            await ApplyAsync(change, cancel);
+            folder.Write(outgoing);
+        }
+        catch
+        {
+            // Fields already set and their clocks are dropped, so a later save does not keep them.
+            db.ChangeTracker.Clear();
+            throw;
+        }
         own.Seq = seq;
         await db.SaveChangesAsync(cancel);
         return outgoing;
