@@ -132,16 +132,15 @@ public static class CalendarImport
         if (!startTime.HasTime || calendarEvent.IsAllDay)
         {
             DateOnly day = startTime.Date;
-            // Only the first day is checked against the range; later days of a multi-day event are
-            // added even past `last`.
-            if (day < first || day > last) return;
 
             // The end date is exclusive: an event on the 3rd ending the 5th yields lines for the
             // 3rd and 4th only.
             DateOnly lastDay = endTime?.Date ?? day.AddDays(1);
             if (lastDay <= day) lastDay = day.AddDays(1);   // an all-day event may omit its end date
 
-            for (DateOnly counted = day; counted < lastDay; counted = counted.AddDays(1))
+            // Every covered day that falls within the range is added, whichever day the event
+            // starts on.
+            for (DateOnly counted = day < first ? first : day; counted < lastDay && counted <= last; counted = counted.AddDays(1))
                 found.Add(new CalendarOccurrence(uid, Iso(counted), "", "", title, attendance, true, place));
 
             return;
