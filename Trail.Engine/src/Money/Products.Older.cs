@@ -337,7 +337,7 @@ public static partial class Products
         for (var i = words.Count - 1; i >= 0; i--)
         {
             if (SizePattern().Match(words[i]) is { Success: true } size && !words[i].Contains("ca.", StringComparison.OrdinalIgnoreCase)
-                && (i <= 0 || !words[i - 1].Equals("ca.", StringComparison.OrdinalIgnoreCase))
+                && (i <= 0 || !words[i - 1].EndsWith("ca.", StringComparison.OrdinalIgnoreCase))
                 && ParseUnit(size.Groups["unit"].Value) is { } unit)
             {
                 // A count written into the size (6x330ml) comes from the pattern itself.
