@@ -65,7 +65,7 @@ public static class TaxYears
                 var root = doc.RootElement;
                 // The year must be plain digits: NumberStyles.None rejects signs, spaces and
                 // separators, so " 2023" or "+2023" is skipped rather than read as 2023.
-                if (!root.TryGetProperty("about", out var about) || about.ValueKind != JsonValueKind.String ||
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("about", out var about) || about.ValueKind != JsonValueKind.String ||
                     !int.TryParse(about.GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out var year))
                 {
                     // A record without a usable year is left out of the result rather than failing
