@@ -7,11 +7,7 @@ namespace Trail.Engine.Travel.Costs;
 /// The figure a line carries (<see cref="LineVariants.Figure"/>): its cost, currency and unit, the
 /// variant it came from, and whether that variant only stands in because none is chosen.
 /// </summary>
-public sealed record LineFigure(decimal? Cost, string? Currency, CostUnit CostUnit, TripVariant? Variant, bool Exact)
-{
-    /// <summary>The first variant stands in for a choice nobody made: the figure is assumed, not the line's price.</summary>
-    public bool Assumed => Exact;
-}
+public sealed record LineFigure(decimal? Cost, string? Currency, CostUnit CostUnit, TripVariant? Variant, bool Assumed);
 
 /// <summary>What a line's cost is worked out from: the rate, its unit, who it is for, and the stay it spans.</summary>
 public sealed record LineCostInput

@@ -32,7 +32,7 @@ public static class LineVariants
     /// <summary>
     /// The figure a line actually carries for display/conversion: the chosen variant's
     /// cost, else the first variant's, or the line's own <c>Cost</c> when it has no
-    /// variants. The exact flag is false for a variant-less line and for a line whose
+    /// variants. The assumed flag is false for a variant-less line and for a line whose
     /// variant was chosen; it is true only when the first variant stands in because
     /// none is chosen.
     /// </summary>
@@ -40,7 +40,7 @@ public static class LineVariants
     {
         // A line with no variants carries its own Cost, which may be null, along with its currency
         // and unit, and has no variant attached.
-        if (line.Variants.Count == 0) return new LineFigure(line.Cost, line.Currency, line.CostUnit, null, Exact: false);
+        if (line.Variants.Count == 0) return new LineFigure(line.Cost, line.Currency, line.CostUnit, null, Assumed: false);
         // If more than one variant is flagged Chosen, the earliest in list order wins, the same
         // rule Chosen() applies.
         var chosen = line.Variants.FirstOrDefault(v => v.Chosen);
@@ -49,6 +49,6 @@ public static class LineVariants
         var v0 = chosen ?? line.Variants[0];
         // A variant without its own currency inherits the line's currency. The unit always comes
         // from the variant, even when the line's Cost is used nowhere.
-        return new LineFigure(v0.Cost, v0.Currency ?? line.Currency, v0.CostUnit, v0, Exact: chosen is null);
+        return new LineFigure(v0.Cost, v0.Currency ?? line.Currency, v0.CostUnit, v0, Assumed: chosen is null);
     }
 }
