@@ -23,14 +23,14 @@ public static class Itinerary
 			.ToList();
 
 		// transport legs that have no departure row on any day are collected for the undated section
-		var anchored = new List<ItineraryLine>();
+		var undated = new List<ItineraryLine>();
 		// a leg counts as placed only by its departure row; legs with just an arrival row still go
 		// to the undated section
 		var placedLegs = flow.Days.SelectMany(d => d.Entries)
 			.Where(e => e.Kind == ItineraryEntryKind.LegDeparture)
 			.Select(e => e.Source.Index)
 			.ToHashSet();
-		anchored.AddRange(flow.Transport
+		undated.AddRange(flow.Transport
 			.Where(e => !placedLegs.Contains(e.Source.Index))
 			.Select(Line));
 
@@ -44,15 +44,15 @@ public static class Itinerary
 			var index = key is null ? -1 : days.FindIndex(d => d.key.Key == key);
 			// nights are appended after the day's own entries, so they always close the day's rows
 			if (index >= 0) days[index].lines.Add(Line(entry));
-			else anchored.Add(Line(entry));
+			else undated.Add(Line(entry));
 		}
 
 		var result = days
 			.Select(d => new ItineraryDay(d.day.Number, d.day.Date, d.day.Title, d.day.Note, d.lines))
 			.ToList();
 
-		if (anchored.Count > 0)
-			result.Add(new ItineraryDay(null, null, null, null, anchored));
+		if (undated.Count > 0)
+			result.Add(new ItineraryDay(null, null, null, null, undated));
 		return result;
 	}
 

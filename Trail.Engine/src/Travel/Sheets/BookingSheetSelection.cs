@@ -64,10 +64,10 @@ public static class BookingSheetSelection
 
     // A picked option's wording is the trip's own figure, so it wins; a car on the ferry shows
     // what it says about itself only where the trip says nothing.
-    static BookingChoice? ChoiceOf(ITripCostLine line, TravelVehicle? cabins = null)
+    static BookingChoice? ChoiceOf(ITripCostLine line, TravelVehicle? vehicle = null)
     {
         var chosen = LineVariants.Chosen(line);
-        return chosen is null ? null : new BookingChoice(chosen.Name, chosen.Description ?? Cabins.Description(cabins, chosen.Name));
+        return chosen is null ? null : new BookingChoice(chosen.Name, chosen.Description ?? Cabins.Description(vehicle, chosen.Name));
     }
 
     static bool ChoiceOpen(ITripCostLine line) => line.Variants.Count > 0 && LineVariants.Chosen(line) is null;
@@ -111,10 +111,10 @@ public static class BookingSheetSelection
 
     static string? LegSubject(TripLeg leg, string joiner)
     {
-        var floor = string.Join(' ', new[] { leg.Carrier, leg.Number }.Where(part => !string.IsNullOrEmpty(part)));
+        var service = string.Join(' ', new[] { leg.Carrier, leg.Number }.Where(part => !string.IsNullOrEmpty(part)));
         // The route comes first, then carrier and number, then the vehicle title; an empty
         // carrier-and-number string counts as missing.
-        return SheetJourneys.LegRoute(leg, joiner) ?? (floor == "" ? null : floor) ?? leg.VehicleTitle;
+        return SheetJourneys.LegRoute(leg, joiner) ?? (service == "" ? null : service) ?? leg.VehicleTitle;
     }
 
     public static BookingSheetLines Lines(TravelBoard board, Trip trip, IReadOnlyList<TravelBooking> bookings, BookingSheetOptions options)
@@ -142,15 +142,15 @@ public static class BookingSheetSelection
         foreach (var leg in trip.Transport)
         {
             var section = TravelModes.IsFlight(leg.Mode) ? BookingSection.Flight : BookingSection.Transport;
-            var dep = LegSubject(leg, options.Joiner);
+            var subject = LegSubject(leg, options.Joiner);
             var start = When(new RelativeEndpoint(leg.Day, leg.From), departure);
-            if (!activeAndDated(leg, section, dep, start)) continue;
+            if (!activeAndDated(leg, section, subject, start)) continue;
 
             var departsAt = RelativeDays.ClockTime(leg.From);
             // Only a timetabled leg without a departure time is listed as open.
-            if (departsAt is null && Timetabled(leg.Mode)) open.Add(new BookingOpenNoTime(section, dep));
+            if (departsAt is null && Timetabled(leg.Mode)) open.Add(new BookingOpenNoTime(section, subject));
             var nights = JourneyText.LegNights(LegSpan.Of(leg), departure);
-            var v = board.VehicleAt(leg.Vehicle);
+            var vehicle = board.VehicleAt(leg.Vehicle);
             legs.Add(new BookingLegLine(
                 section,
                 leg.IsInbound ? "inbound" : "outbound",
@@ -162,7 +162,7 @@ public static class BookingSheetSelection
                     segment.Carrier ?? leg.Carrier, segment.Number, segment.Origin, segment.Destination,
                     When(new RelativeEndpoint(segment.Day, segment.From), departure),
                     JourneyText.LegNights(LegSpan.Of(segment), departure), RelativeDays.ClockTime(segment.From), RelativeDays.ClockTime(segment.To)))),
-                PersonsOf(leg, trip), ChoiceOf(leg, v), ChoiceOpen(leg), PriceOf(leg, trip, options, null), leg.Optional,
+                PersonsOf(leg, trip), ChoiceOf(leg, vehicle), ChoiceOpen(leg), PriceOf(leg, trip, options, null), leg.Optional,
                 new BookingState(leg.Reference is not null, leg.Reference)));
         }
 
@@ -230,21 +230,21 @@ public static class BookingSheetSelection
             // place's name counts where that place occurs only once.
             var matching = named.Count > 0 || places.GetValueOrDefault(CaseFold.Fold(stop.PlaceTitle)) != 1
                 ? named : BookingMatch.ForPlace(bookings, stop.PlaceTitle);
-            var sheet = board.ExcursionAt(stop.Excursion);
+            var excursion = board.ExcursionAt(stop.Excursion);
             excursions.Add(new BookingExcursionLine(
                 BookingSection.Excursion, subject,
                 stop.PlaceTitle, start,
                 RelativeDays.ClockTime(stop.From), RelativeDays.ClockTime(stop.To),
                 JourneyText.StopEndsNextDay(stop.Day, stop.From, stop.To),
-                sheet?.Code, sheet?.Duration, sheet?.OperatorTitle,
+                excursion?.Code, excursion?.Duration, excursion?.OperatorTitle,
                 PersonsOf(stop, trip), ChoiceOf(stop), ChoiceOpen(stop), PriceOf(stop, trip, options, null), stop.Optional,
                 StateFrom(matching)));
         }
 
         // Flights and other transport are sorted apart, and each sort uses the departure text as
         // its tie-break.
-        var bySection = ByWhen(legs.Where(leg => leg.Section == BookingSection.Flight).ToList(), leg => (leg.Start, leg.Departs));
-        var byRoute = ByWhen(legs.Where(leg => leg.Section == BookingSection.Transport).ToList(), leg => (leg.Start, leg.Departs));
+        var sortedFlights = ByWhen(legs.Where(leg => leg.Section == BookingSection.Flight).ToList(), leg => (leg.Start, leg.Departs));
+        var sortedTransport = ByWhen(legs.Where(leg => leg.Section == BookingSection.Transport).ToList(), leg => (leg.Start, leg.Departs));
         var sortedStays = ByWhen(stays, stay => (stay.CheckIn, (string?)null));
         var sortedExcursions = ByWhen(excursions, line => (line.Start, line.From));
 
@@ -258,13 +258,13 @@ public static class BookingSheetSelection
             sums[price.Currency] = Balances.RoundCents(sums.GetValueOrDefault(price.Currency) + price.Total);
         }
 
-        foreach (var leg in bySection.Concat(byRoute)) add(leg.Price);
+        foreach (var leg in sortedFlights.Concat(sortedTransport)) add(leg.Price);
         foreach (var stay in sortedStays)
             foreach (var room in stay.Rooms) add(room.Price);
         foreach (var line in sortedExcursions) add(line.Price);
 
         return new BookingSheetLines(
-            trip.PersonTitles.ToArray(), bySection, sortedStays, byRoute, sortedExcursions,
+            trip.PersonTitles.ToArray(), sortedFlights, sortedStays, sortedTransport, sortedExcursions,
             new List<BookingTotal>(sums.Select(p => new BookingTotal(p.Key, p.Value))), open);
     }
 

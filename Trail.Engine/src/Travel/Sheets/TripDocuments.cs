@@ -144,24 +144,24 @@ public static class TripDocuments
         return ItineraryDays.Days(trip.Stops, departure, trip.Days, spans)
             .Select(group =>
             {
-                var date = new ItineraryDayId(group.Date, group.Number);
+                var day = new ItineraryDayId(group.Date, group.Number);
                 // A day group without a number gets no "day N" heading. That lets undated or
                 // unnumbered groups print without a made-up number.
-                var number = group.Number is { } n
+                var label = group.Number is { } n
                     ? words.T("tripDocument.day", ("number", n))
                     : null;
                 // A leg can show up twice: under its departure day and again under its arrival
                 // day. Flights take their own departure wording; other modes share one.
                 return new TripDocumentDay(
-                    Label: number,
-                    Arrivals: LegDays.ArrivingOn(spans, date, departure)
+                    Label: label,
+                    Arrivals: LegDays.ArrivingOn(spans, day, departure)
                         .Select(i => trip.Transport[i])
                         .Select(leg => new TripDocumentLegLine(
                             words.T("tripDocument.arrivals",
                                 ("legs", SheetJourneys.LegArrivalText(leg, words))),
                             TravelModes.Icon(leg.Mode)))
                         .ToList(),
-                    Departures: LegDays.DepartingOn(spans, date, departure)
+                    Departures: LegDays.DepartingOn(spans, day, departure)
                         .Select(i => trip.Transport[i])
                         .Select(leg => new TripDocumentLegLine(
                             words.T(TravelModes.IsFlight(leg.Mode)
@@ -455,9 +455,9 @@ public static class TripDocuments
             : new TripDocumentOptional(
                 Label: words.T("tripDocument.optionalTotal"),
                 Lines: options,
-                Ceiling: optional is { } same
+                Ceiling: optional is { } ceiling
                     ? new TripDocumentCostRow(
-                        words.T("costs.optionalAll"), words.Money(same, currency))
+                        words.T("costs.optionalAll"), words.Money(ceiling, currency))
                     : null);
 
         // When nothing is planned, no category rows and no total are returned. The optional group
