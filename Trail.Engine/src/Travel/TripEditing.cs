@@ -17,8 +17,7 @@ public static class TripEditing
     public static int StopInsertIndex(IReadOnlyList<TripStop> stops, int? day, string from, string departure)
     {
         // A stop whose day can't be read goes at the end rather than being guessed into place.
-        int? number = StopDayNumber(day, from, departure);
-        if (number is not int n)
+        if (StopDayNumber(day, from, departure) is not int n)
             return stops.Count;
         int after = -1, first = -1;
         for (int i = 0; i < stops.Count; i++)
