@@ -3,11 +3,7 @@ namespace Trail.Engine.Travel;
 /// <summary>
 /// One vehicle cabin-feature record, contributed inline by the owner from a
 /// rental website or the dealer; per-entry descriptions are owner-authored
-/// prose under the committed owner's prose carve-out. A plain
-/// name/description/image table is out of scope for this delivery; the
-/// future cars structured data is named explicitly; until that design exists, the
-/// two-place rule holds and the rental table carries only cabin features
-/// beside the URLs.
+/// prose under the committed owner's prose carve-out.
 /// </summary>
 /// <param name="Name">Display name of the cabin feature.</param>
 /// <param name="Description">Owner-authored prose (rental-site inheritance is

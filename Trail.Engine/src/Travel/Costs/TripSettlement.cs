@@ -12,8 +12,7 @@ public sealed record PersonBalance(string Person, decimal Paid, decimal Owed, de
 public sealed record Transfer(string From, string To, decimal Amount);
 
 /// <summary>
-/// The complete "who owes whom" answer (Layer 3 — the moat: ready splitwise the
-/// moment the trip is settled).
+/// The complete "who owes whom" answer.
 /// </summary>
 public sealed record TripSettlement(
     IReadOnlyList<PersonBalance> Balances,
