@@ -177,7 +177,7 @@ public static class NotfallRules
 				if (entry.Email.Trim().Length > 0) lines.Add(labels.Email + ": " + entry.Email.Trim());
 				if (entry.Location.Trim().Length > 0) lines.Add(labels.Location + ": " + entry.Location.Trim());
 				lines.AddRange(entry.DocumentPaths.Select(p => labels.Documents + ": " + Normal(p)));
-				return new NotfallSheetEntry(entry.Title, (IReadOnlyList<string>)lines);
+				return new NotfallSheetEntry(entry.Title, lines);
 			})]));
 		return new NotfallSheet(title, subtitle, [.. sections], footer);
 	}
