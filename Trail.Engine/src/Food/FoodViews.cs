@@ -352,7 +352,6 @@ public static partial class FoodViews
     /// statement used.</summary>
     public static bool IsPartOf(string name)
     {
-        var id = NutrientId(name);
-        return id is "saturatedFat" or "sugar";
+        return NutrientId(name) is "saturatedFat" or "sugar";
     }
 }

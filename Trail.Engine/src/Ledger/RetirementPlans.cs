@@ -461,8 +461,7 @@ public static class RetirementPlans
     private static RetirementInterest? Interest(RetirementPlanInfo plan, IReadOnlyList<int> years,
         IReadOnlyList<RetirementRow> rows)
     {
-        var wealth = plan.Wealth;
-        var credits = wealth.TryGetValue(RetirementWealthGroup.Credits, out var start) && start.Return != 0 ? start : null;
+        var credits = plan.Wealth.TryGetValue(RetirementWealthGroup.Credits, out var start) && start.Return != 0 ? start : null;
         var mortgages = MortgageSchedule(plan, years, rows)?
             .Where(m => m.Mortgage.Rate != 0)
             .Select(m => new RetirementInterestRow(m.Mortgage, m.Mortgage.Rate, m.Interest)).ToList();

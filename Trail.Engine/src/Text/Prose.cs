@@ -89,8 +89,7 @@ public static partial class Prose
             }
 
             // An item line ends the paragraph above it, so a list needs no blank line before it.
-            var itemLine = ListLineOf(line);
-            if (itemLine is { } item)
+            if (ListLineOf(line) is { } item)
             {
                 CloseParagraph();
                 list.Add(item);
