@@ -3,7 +3,7 @@ using Trail.Engine.Tickets;
 namespace Trail.Engine.Business;
 
 /// <summary>
-/// FR15 — the defect↔ticket join the journeys page was built for, kept pure: the ticket names a
+/// The defect↔ticket join the journeys page was built for, kept pure: the ticket names a
 /// defect by its number in a <c>defect</c> field; the defect names every ticket that touches its
 /// release in <c>origins</c> («@151,@152,@153,main_152,#Str_…» — a ticket stamp, PR number, commit
 /// or branch, any of which is the ticket by another name). No audit state — the links are
