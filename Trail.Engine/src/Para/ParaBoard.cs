@@ -26,7 +26,7 @@ public sealed record ParaBoard(
 
     /// <summary>
     /// Case-folded title index, first wins. The schema note's titles are unique under a case-insensitive
-    /// filesystem (markdown-authoring.md), so a collision is corruption and the first reading stands.
+    /// filesystem, so a collision is corruption and the first reading stands.
     /// </summary>
     private static Dictionary<string, TRecord> Index<TRecord>(IEnumerable<TRecord> records, Func<TRecord, string> titleOf)
     {

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace Trail.Engine.Seed;
 
 /// <summary>
-/// A wound seed on disk — one folder of JSON, the directory a git repository keeps
-/// (READING_AND_WRITING.md, "One folder of JSON"). <c>notes.json</c> is the note
+/// A wound seed on disk — one folder of JSON, the directory a git repository keeps.
+/// <c>notes.json</c> is the note
 /// bodies; every other file is one section under the same envelope. The read side
 /// holds none of a section's types and validates none of its contents: a section is
 /// an ordered family of records and nothing more, so how it is read belongs to the
@@ -20,7 +20,7 @@ public sealed class SeedFolder
     public const string Format = "nodatrail-seed";
     public const int SupportedVersion = 1;
 
-    /// <summary>The one source a seed always holds — the note (Seeding.md, "Notes").</summary>
+    /// <summary>The one source a seed always holds — the note.</summary>
     public const string NotesSource = "notes";
 
     public required NotesManifest Manifest { get; init; }
@@ -115,7 +115,7 @@ public sealed class SeedFolder
     };
 }
 
-/// <summary>The envelope every wound seed file carries (Seeding.md, "The shape").</summary>
+/// <summary>The envelope every wound seed file carries.</summary>
 public record SeedHeader
 {
     /// <summary>Always <c>nodatrail-seed</c>.</summary>
@@ -135,7 +135,7 @@ public record SeedHeader
 }
 
 /// <summary>One note as the wound seed read the vault — the raw material, deliberately not
-/// a node (Seeding.md, "notes.json").</summary>
+/// a node.</summary>
 public record RawNote
 {
     /// <summary>The note's vault path — the id the receiving side keeps.</summary>
@@ -152,15 +152,14 @@ public record RawNote
 }
 
 /// <summary><c>notes.json</c> — the note bodies the wound seed carries verbatim for the
-/// receiving engine to run through its own transform (Seeding.md, "notes.json").</summary>
+/// receiving engine to run through its own transform.</summary>
 public record NotesManifest : SeedHeader
 {
     public required IReadOnlyList<RawNote> Notes { get; init; }
 }
 
-/// <summary>One section record exactly as the wound seed wrote it (Seeding.md, "The
-/// record": order from the file, <c>path</c> always present, <c>record</c> carried as
-/// it arrived).</summary>
+/// <summary>One section record exactly as the wound seed wrote it: order from the file,
+/// <c>path</c> always present, <c>record</c> carried as it arrived.</summary>
 public record FamilyEntry
 {
     /// <summary>The note the record was read from.</summary>
@@ -171,8 +170,8 @@ public record FamilyEntry
     public required JsonElement Record { get; init; }
 }
 
-/// <summary>One parsed section line exactly as the wound seed wrote it (Seeding.md, "The
-/// record"): which note the parser read, which cited line of it, and the line body carried
+/// <summary>One parsed section line exactly as the wound seed wrote it: which note
+/// the parser read, which cited line of it, and the line body carried
 /// as it arrived — the receiving side's own shape validates it.</summary>
 public record LineEntry
 {
@@ -189,7 +188,7 @@ public record LineEntry
 }
 
 /// <summary>One section's file — <c>schedules.json</c>, <c>verse.json</c>,
-/// <c>overture.json</c> (Seeding.md): every record each family named, in reading order,
+/// <c>overture.json</c>: every record each family named, in reading order,
 /// and every section line in reading order, under the shared envelope.</summary>
 public record SectionFile : SeedHeader
 {
@@ -204,7 +203,7 @@ public record SectionFile : SeedHeader
     public IReadOnlyDictionary<string, IReadOnlyList<LineEntry>>? Lines { get; init; }
 }
 
-/// <summary>A family entry's <c>ref</c> reference (READING_AND_WRITING.md): where the
+/// <summary>A family entry's <c>ref</c> reference: where the
 /// note's Title token kept the full value behind a shortcode marker instead. One shape
 /// in every family — the scheme names the source and <c>id</c> names the record, so
 /// any shape resolves — and resolved before the receiving side ever sees the record:
