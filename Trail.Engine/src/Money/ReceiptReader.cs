@@ -203,7 +203,7 @@ public static partial class ReceiptReader
 
             var name = string.Join(' ', line.Where(w => w.X < nameEnd).Select(w => w.Text)).Trim();
             var cells = line.Where(w => w.X >= nameEnd)
-                .Select(w => { var c = Column(w.X); return c == "Menge" && int.TryParse(w.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? (c, (decimal?)n) : (c, Number(w.Text)); })
+                .Select(w => { var c = Column(w.X); return c == "Menge" && int.TryParse(w.Text, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? (c, n) : (c, Number(w.Text)); })
                 .Where(f => f.Item2.HasValue && f.Item1 != "#")
                 .GroupBy(f => f.Item1)
                 .ToDictionary(g => g.Key, g => g.First().Item2!.Value);

@@ -123,7 +123,7 @@ public static class EntryPublish
 
         // All-day events never carry an alert.
         return new PublishedEvent(key, Title(e), start, end, allDay, e.Place?.Title,
-            string.Join("\n", body), allDay ? (int?)null : e.Alert);
+            string.Join("\n", body), allDay ? null : e.Alert);
     }
 
     /// <summary>The entry's own words, falling back to the context it is attributed to.</summary>
