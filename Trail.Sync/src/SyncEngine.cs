@@ -365,11 +365,11 @@ public sealed partial class SyncEngine : IRecordWriter
             var stored = clockRow is null ? default(Hlc?) : Hlc.Parse(clockRow.Hlc);
             // The change was written on top of the stored clock, so it is a sequential rewrite,
             // not a concurrent one.
-            var add = value.Base == clockRow?.Hlc;
+            var sequential = value.Base == clockRow?.Hlc;
             // Last write by hlc decides the field.
             var incomingWins = stored is null || incoming > stored;
             // A concurrent rewrite was seen: remember what lost, with its HLC and author.
-            if (!add && stored is not null)
+            if (!sequential && stored is not null)
             {
                 var was = row is null ? SyncEntities.Json<string?>(null) : await entity.GetAsync(db, row, field, cancel);
                 // The loser is recorded: the stored value when the incoming change wins, otherwise
