@@ -15,7 +15,7 @@ public static class Paper
 
     /// <summary>A4 across, with smaller margins than a portrait sheet.</summary>
     public static readonly PageSetup Landscape = new(
-        Width: 297 * Mm, Height: 210 * Mm,
+        Width: PageHeight, Height: PageWidth,
         MarginX: 8 * Mm, MarginY: 9 * Mm, BodyTop: 4 * Mm);
 
     /// <summary>
