@@ -10,9 +10,6 @@ namespace Trail.Print.Sheets;
 /// </summary>
 public static class HealthReportPdf
 {
-    /// One millimetre in points.
-    private const float Mm = 72f / 25.4f;
-
     /// The vertical padding of a table row.
     private const float RowPad = 0.8f * Mm;
 

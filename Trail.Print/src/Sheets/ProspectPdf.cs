@@ -11,9 +11,6 @@ namespace Trail.Print.Sheets;
 /// </summary>
 public static class ProspectPdf
 {
-    /// <summary>One millimetre, in points.</summary>
-    private const float Mm = 72f / 25.4f;
-
     /// <summary>Gallery captions: small, in soft ink.</summary>
     private static readonly TextStyle Caption = new(8.5f, Weight.Regular, Ink: Inks.Soft);
 

@@ -14,9 +14,6 @@ namespace Trail.Print.Sheets;
 /// </remarks>
 public static class RecoveryPdf
 {
-    /// <summary>One millimetre, in points.</summary>
-    private const float Mm = 72f / 25.4f;
-
     /// <summary>The copy's name under the header.</summary>
     private static readonly TextStyle CopyLine = new(12, Weight.SemiBold);
 
