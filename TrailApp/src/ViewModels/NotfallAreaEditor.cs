@@ -15,7 +15,7 @@ namespace TrailApp.ViewModels;
 /// </summary>
 public partial class NotfallAreaEditor : EditSheet
 {
-    readonly NotfallViewModel hud;
+    readonly NotfallViewModel page;
 
     [ObservableProperty] private bool isNew;
 
@@ -27,7 +27,7 @@ public partial class NotfallAreaEditor : EditSheet
 
     public NotfallAreaEditor(NotfallViewModel page)
     {
-        hud = page;
+        this.page = page;
     }
 
     public Guid? Uid { get; private set; }
@@ -35,7 +35,7 @@ public partial class NotfallAreaEditor : EditSheet
     void Offer(Guid? self, string? after)
     {
         Choices.Clear();
-        foreach (var c in hud.AreaChoices())
+        foreach (var c in page.AreaChoices())
         {
             // The area being edited is left out of the choices, so it can never be placed after
             // itself.
@@ -76,12 +76,12 @@ public partial class NotfallAreaEditor : EditSheet
         }
         // The trimmed title is checked, and the area's own Uid is passed along with it.
         // Surrounding spaces therefore do not make a name count as different.
-        if (hud.TitleTaken(Title.Trim(), Uid))
+        if (page.TitleTaken(Title.Trim(), Uid))
         {
             Message = Loc.T("notfall.areaTaken");
             return;
         }
-        await hud.SaveAreaAsync(this);
+        await page.SaveAreaAsync(this);
         IsOpen = false;
     }
 
@@ -94,7 +94,7 @@ public partial class NotfallAreaEditor : EditSheet
         // stays open.
         if (Uid is not { } uid) return;
         // A false result shows the not-empty message and keeps the sheet open.
-        if (!await hud.DeleteAreaAsync(uid))
+        if (!await page.DeleteAreaAsync(uid))
         {
             Message = Loc.T("notfall.areaNotEmpty");
             return;

@@ -14,7 +14,7 @@ namespace TrailApp.ViewModels;
 /// </summary>
 public partial class NotfallEditor : EditSheet
 {
-    readonly NotfallViewModel hud;
+    readonly NotfallViewModel page;
 
     [ObservableProperty] private bool isNew;
 
@@ -32,7 +32,7 @@ public partial class NotfallEditor : EditSheet
 
     public NotfallEditor(NotfallViewModel page)
     {
-        hud = page;
+        this.page = page;
     }
 
     public Guid? Uid { get; private set; }
@@ -40,7 +40,7 @@ public partial class NotfallEditor : EditSheet
     void Offer(string key)
     {
         Choices.Clear();
-        foreach (var c in hud.AreaChoices()) Choices.Add(c);
+        foreach (var c in page.AreaChoices()) Choices.Add(c);
         // Falls back to the first choice when the key is not offered. Area stays null only when
         // there are no choices at all, and SaveAsync then refuses to save.
         Area = Choices.FirstOrDefault(c => c.Key == key) ?? Choices.FirstOrDefault();
@@ -64,7 +64,7 @@ public partial class NotfallEditor : EditSheet
         IsNew = false;
         // The area choice is set from the entry's current area. If that area is no longer offered,
         // the first choice is taken instead.
-        Offer(hud.AreaOf(entry).Key);
+        Offer(page.AreaOf(entry).Key);
         Title = entry.Title;
         Text = entry.Text;
         Phone = entry.Phone;
@@ -85,7 +85,7 @@ public partial class NotfallEditor : EditSheet
             Message = TrailApp.Localization.Loc.T("notfall.titleNeeded");
             return;
         }
-        await hud.SaveAsync(this);
+        await page.SaveAsync(this);
         IsOpen = false;
     }
 
@@ -97,7 +97,7 @@ public partial class NotfallEditor : EditSheet
     private async Task DeleteAsync()
     {
         // A new entry has no Uid, so deleting it only closes the sheet without calling the page.
-        if (Uid is { } uid) await hud.DeleteAsync(uid);
+        if (Uid is { } uid) await page.DeleteAsync(uid);
         IsOpen = false;
     }
 }
