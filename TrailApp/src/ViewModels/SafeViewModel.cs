@@ -33,7 +33,7 @@ public partial class SafeViewModel : ViewModelBase
     public SafeEditor Editor { get; }
 
     /// <summary>Raised after a note is saved or deleted — tells the shell to refresh the search box,
-    /// which reaches the safe from the same index (SPEC 12).</summary>
+    /// which reaches the safe from the same index.</summary>
     public event Action Changed;
 
     public SafeViewModel() { Editor = new SafeEditor(this); SafeSpace.Changed += () => Dispatcher.UIThread.Post(() => LoadAsync()); }
@@ -41,10 +41,10 @@ public partial class SafeViewModel : ViewModelBase
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsLocked))]
     private bool isUnlocked;
 
-    /// <summary>True while a note may be written HERE: the key is present AND the HH-SPEC 12.2 privilege says so.</summary>
+    /// <summary>True while a note may be written HERE: the key is present AND the privilege says so.</summary>
     [ObservableProperty] private bool canWrite;
 
-    /// <summary>Why not, when it may not: HH-SPEC 12.3 — what to do, not “forbidden”.</summary>
+    /// <summary>Why not, when it may not: what to do, not “forbidden”.</summary>
     [ObservableProperty] private string writeHint = "";
 
     public bool IsLocked => !IsUnlocked;
@@ -54,7 +54,7 @@ public partial class SafeViewModel : ViewModelBase
 
     [ObservableProperty] private string message = "";
 
-    /// <summary>Records this device could not read — honest, never merged away (HH-SPEC 12.3).</summary>
+    /// <summary>Records this device could not read — honest, never merged away.</summary>
     [ObservableProperty] private string status = "";
 
     [ObservableProperty] private bool isUnlocking;
@@ -115,7 +115,7 @@ public partial class SafeViewModel : ViewModelBase
 
     [ObservableProperty] private bool isShowingHistory;
 
-    /// <summary>The selected note’s versions, newest first — what each restores (SPEC 12.2).</summary>
+    /// <summary>The selected note’s versions, newest first — what each restores.</summary>
     public ObservableCollection<SafeVersionRow> History { get; } = [];
 
     [ObservableProperty] private bool isEmpty;
@@ -131,7 +131,7 @@ public partial class SafeViewModel : ViewModelBase
         TotpLeft = Loc.T("safe.totpLeft", code.SecondsLeft);
     }
 
-    /// <summary>The safe’s content, as rows — decrypted each time it is shown (SPEC 12.2).</summary>
+    /// <summary>The safe’s content, as rows — decrypted each time it is shown.</summary>
     public async Task LoadAsync()
     {
         IsUnlocked = SafeSpace.IsUnlocked;
@@ -163,7 +163,7 @@ public partial class SafeViewModel : ViewModelBase
             _ => space.CanEdit ? Loc.T("safe.noKey") : Loc.T("safe.readOnly"),
         };
         // Honest, not silent — but only what WE saw: a blob this build understands will decrypt
-        // just fine next time, so “the others see these” would be the dangerous lie (HH-SPEC 12.3).
+        // just fine next time, so “the others see these” would be the dangerous lie.
         Status = unreadable > 0 ? Loc.T("safe.unreadable", unreadable) : "";
 
         // Selection is kept by uid, not by reference: the reloaded notes are new objects, and a
@@ -269,7 +269,7 @@ public partial class SafeViewModel : ViewModelBase
         }
         catch (SecretRefusedException ex)
         {
-            Problems.Log(ex);   // HH-SPEC 7.1: the exact reason belongs in the log, not on the lock screen
+            Problems.Log(ex);   // the exact reason belongs in the log, not on the lock screen
             Message = ex.Shown;
         }
         catch (SpaceKeysMissingException)
@@ -287,7 +287,7 @@ public partial class SafeViewModel : ViewModelBase
     }
 
     /// <summary>Called by the host on every user activity and on every window re-activation:
-    /// SafeSpace auto-locks after idle, so the safe drops back to its lock screen (HH-SPEC 13) —
+    /// SafeSpace auto-locks after idle, so the safe drops back to its lock screen —
     /// but never with a note open, so nothing in the panel is left half-typed.</summary>
     public async Task LockIfIdleAsync()
     {

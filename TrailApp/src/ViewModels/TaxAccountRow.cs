@@ -12,7 +12,7 @@ using TrailApp.Services;
 
 namespace TrailApp.ViewModels;
 
-/// One account of the tax year (spec, "Taxes"), with the papers of its
+/// One account of the tax year, with the papers of its
 /// statement. An account that is not yet there can be marked as left
 /// out, and taken back again; the mark is saved through the statement's
 /// record.
@@ -98,7 +98,7 @@ public partial class TaxAccountRow(
     }
 }
 
-/// One of the file's own papers for the tax year (spec, "Taxes"): the
+/// One of the file's own papers for the tax year: the
 /// documents kept for it, added and removed here and saved through the
 /// year's record.
 public partial class TaxPartList : ObservableObject, IDocumentHolder

@@ -9,7 +9,7 @@ using TrailApp.Services;
 
 namespace TrailApp.ViewModels;
 
-/// The open account's tax year (spec, "Taxes"): its preparation on one
+/// The open account's tax year: its preparation on one
 /// screen, account by account. The accounts are listed as the statements
 /// are—an account is in the year when a statement saved for it has a
 /// year number. An account marked as not needed is listed apart, among
