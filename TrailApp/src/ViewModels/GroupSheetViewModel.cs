@@ -84,9 +84,9 @@ public sealed partial class GroupSheetViewModel : ObservableObject
 	/// first stepped.
 	/// </summary>
 	[RelayCommand] private void FewerInputs() => Inputs = Math.Max(1, Inputs - 1);
-	[RelayCommand] private void MoreInputs() => Inputs = Math.Min(20, Inputs + 1);
+	[RelayCommand] private void MoreInputs() => Inputs = Math.Min(ProcessRules.MaxLimit, Inputs + 1);
 	[RelayCommand] private void FewerOutputs() => Outputs = Math.Max(1, Outputs - 1);
-	[RelayCommand] private void MoreOutputs() => Outputs = Math.Min(20, Outputs + 1);
+	[RelayCommand] private void MoreOutputs() => Outputs = Math.Min(ProcessRules.MaxLimit, Outputs + 1);
 
 	private void Move(StepRow row, int by)
 	{

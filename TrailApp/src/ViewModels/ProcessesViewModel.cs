@@ -630,7 +630,7 @@ public partial class ProcessesViewModel : ViewModelBase
     partial void OnStepsSheetChanged(StepsSheetViewModel? value) => SheetChanged();
     partial void OnLinkSheetChanged(LinkSheetViewModel? value) => SheetChanged();
 
-    private static GroupTemplate Defaults => new(DefaultSteps, 6, 6);
+    private static GroupTemplate Defaults => new(DefaultSteps, ProcessRules.DefaultLimit, ProcessRules.DefaultLimit);
 
     [RelayCommand]
     private void NewGroup() => GroupSheet = new(null, Array.Empty<TemplateSource>(), Defaults);
@@ -976,7 +976,7 @@ public partial class ProcessesViewModel : ViewModelBase
     /// The form keeps the maximum between 1 and 20; at either end a press leaves it as it is.
     /// </summary>
     [RelayCommand] private void FewerQuick() => QuickMax = Math.Max(1, QuickMax - 1);
-    [RelayCommand] private void MoreQuick() => QuickMax = Math.Min(20, QuickMax + 1);
+    [RelayCommand] private void MoreQuick() => QuickMax = Math.Min(QuickLinkSettings.Most, QuickMax + 1);
 
     [RelayCommand]
     private Task SaveQuickSettingsAsync()

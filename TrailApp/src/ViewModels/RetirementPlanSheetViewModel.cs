@@ -203,8 +203,8 @@ public partial class RetirementPlanSheetViewModel : EditSheet
         // refused.
         if (!int.TryParse(FirstYearText.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var firstYear) || firstYear is < 1900 or > 2200)
         { Message = Loc.T("retirement.badYear"); return; }
-        if (!int.TryParse(YearsText.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var years) || years is < 1 or > 30)
-        { Message = Loc.T("retirement.badYears", 30); return; }
+        if (!int.TryParse(YearsText.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var years) || years is < 1 or > RetirementPlans.MostYears)
+        { Message = Loc.T("retirement.badYears", RetirementPlans.MostYears); return; }
 
         var wealth = new Dictionary<RetirementWealthGroup, RetirementWealthStart>();
         foreach (var row in Wealth)
