@@ -42,7 +42,7 @@ public sealed class ProcessEditor(Workspace space)
         await change(writer, data);
     }
 
-    private static JsonElement J<T>(T value) =>
+    private static JsonElement Json<T>(T value) =>
         JsonSerializer.SerializeToElement(value);
 
     /// <summary>A name, trimmed — or, when it is blank, refused.</summary>
@@ -79,8 +79,8 @@ public sealed class ProcessEditor(Workspace space)
             uid = await w.AddAsync("processGroup",
                     new Dictionary<string, JsonElement>
                     {
-                        ["title"] = J(Named(title)),
-                        ["order"] = J(order),
+                        ["title"] = Json(Named(title)),
+                        ["order"] = Json(order),
                     }, cancel);
             // The template fields are written as a second edit on the new record; when no template
             // is given, the group is left without one.
@@ -111,7 +111,7 @@ public sealed class ProcessEditor(Workspace space)
                     await w.EditAsync("processGroup", group,
                             new Dictionary<string, JsonElement>
                             {
-                                ["steps"] = J(Array.Empty<string>()),
+                                ["steps"] = Json(Array.Empty<string>()),
                             }, cancel);
                 return;
             }
@@ -147,9 +147,9 @@ public sealed class ProcessEditor(Workspace space)
             GroupTemplate template) =>
         new()
         {
-            ["steps"] = J(template.Steps),
-            ["maxInputs"] = J(template.MaxInputs),
-            ["maxOutputs"] = J(template.MaxOutputs),
+            ["steps"] = Json(template.Steps),
+            ["maxInputs"] = Json(template.MaxInputs),
+            ["maxOutputs"] = Json(template.MaxOutputs),
         };
 
     public Task RenameGroupAsync(Guid group, string title,
@@ -157,7 +157,7 @@ public sealed class ProcessEditor(Workspace space)
         WriteAsync((w, _) => w.EditAsync("processGroup", group,
                 new Dictionary<string, JsonElement>
                 {
-                    ["title"] = J(Named(title)),
+                    ["title"] = Json(Named(title)),
                 }, cancel), cancel);
 
     /// <summary>Moves the group one step along the row: -1 left, 1 right.</summary>
@@ -205,12 +205,12 @@ public sealed class ProcessEditor(Workspace space)
                     .Select(p => (double?)p.Order).Max(), null);
             uid = await w.AddAsync("process", new Dictionary<string, JsonElement>
             {
-                ["group"] = J(group.ToString()),
-                ["title"] = J(name),
-                ["order"] = J(order),
-                ["maxInputs"] = J(start.MaxInputs),
-                ["maxOutputs"] = J(start.MaxOutputs),
-                ["hidden"] = J(false),
+                ["group"] = Json(group.ToString()),
+                ["title"] = Json(name),
+                ["order"] = Json(order),
+                ["maxInputs"] = Json(start.MaxInputs),
+                ["maxOutputs"] = Json(start.MaxOutputs),
+                ["hidden"] = Json(false),
             }, cancel);
             // Step orders come from their position in the list, so the steps are stored in the
             // order given.
@@ -218,9 +218,9 @@ public sealed class ProcessEditor(Workspace space)
             for (int i = 0; i < steps.Count; i++)
                 await w.AddAsync("processStep", new Dictionary<string, JsonElement>
                 {
-                    ["process"] = J(uid.ToString()),
-                    ["title"] = J(steps[i].Trim()),
-                    ["order"] = J(orders[i]),
+                    ["process"] = Json(uid.ToString()),
+                    ["title"] = Json(steps[i].Trim()),
+                    ["order"] = Json(orders[i]),
                 }, cancel);
         }, cancel);
         return uid;
@@ -235,14 +235,14 @@ public sealed class ProcessEditor(Workspace space)
             var changed = new Dictionary<string, JsonElement>();
             // Named refuses a blank title before anything is compared, and the trimmed title is
             // compared, so trailing spaces alone never count as a change.
-            if (Named(title) != current.Title) changed["title"] = J(title.Trim());
-            if (hidden != current.Hidden) changed["hidden"] = J(hidden);
+            if (Named(title) != current.Title) changed["title"] = Json(title.Trim());
+            if (hidden != current.Hidden) changed["hidden"] = Json(hidden);
             // A process moved to another group goes to the end of that group's row; its old order
             // number would mean nothing among the new neighbours.
             if (group != current.Group)
             {
-                changed["group"] = J(group.ToString());
-                changed["order"] = J(ProcessRules.OrderBetween(data.Processes
+                changed["group"] = Json(group.ToString());
+                changed["order"] = Json(ProcessRules.OrderBetween(data.Processes
                         .Where(p => p.Group == group)
                         .Select(p => (double?)p.Order).Max(), null));
             }
@@ -361,23 +361,23 @@ public sealed class ProcessEditor(Workspace space)
                         && existing.TryGetValue(uid, out ProcessStep? was))
                 {
                     var changed = new Dictionary<string, JsonElement>();
-                    if (was.Title != title) changed["title"] = J(title);
-                    if (was.Order != orders[i]) changed["order"] = J(orders[i]);
+                    if (was.Title != title) changed["title"] = Json(title);
+                    if (was.Order != orders[i]) changed["order"] = Json(orders[i]);
                     if (changed.Count > 0)
                         await w.EditAsync("processStep", uid, changed, cancel);
                 }
                 else
                     await w.AddAsync("processStep", new Dictionary<string, JsonElement>
                     {
-                        ["process"] = J(process.ToString()),
-                        ["title"] = J(title),
-                        ["order"] = J(orders[i]),
+                        ["process"] = Json(process.ToString()),
+                        ["title"] = Json(title),
+                        ["order"] = Json(orders[i]),
                     }, cancel);
             }
 
             var limits = new Dictionary<string, JsonElement>();
-            if (current.MaxInputs != inputs) limits["maxInputs"] = J(inputs);
-            if (current.MaxOutputs != outputs) limits["maxOutputs"] = J(outputs);
+            if (current.MaxInputs != inputs) limits["maxInputs"] = Json(inputs);
+            if (current.MaxOutputs != outputs) limits["maxOutputs"] = Json(outputs);
             if (limits.Count > 0)
                 await w.EditAsync("process", process, limits, cancel);
         }, cancel);
@@ -409,11 +409,11 @@ public sealed class ProcessEditor(Workspace space)
                 : ProcessRules.TitleOf(url.Length > 0 ? url : path);
         return new()
         {
-            ["title"] = J(Named(title)),
-            ["place"] = J(url.Length > 0 ? null : draft.Place?.ToString()),
-            ["path"] = J(path),
-            ["url"] = J(url),
-            ["hidden"] = J(draft.Hidden),
+            ["title"] = Json(Named(title)),
+            ["place"] = Json(url.Length > 0 ? null : draft.Place?.ToString()),
+            ["path"] = Json(path),
+            ["url"] = Json(url),
+            ["hidden"] = Json(draft.Hidden),
         };
     }
 
@@ -440,9 +440,9 @@ public sealed class ProcessEditor(Workspace space)
                 throw new ProcessEditException(Loc.T("processes.link.full",
                         ProcessRules.Limit(item, side)));
             var values = LinkValues(draft);
-            values["step"] = J(step.ToString());
-            values["side"] = J(ProcessRules.Word(side));
-            values["order"] = J(ProcessRules.OrderBetween(data.Links
+            values["step"] = Json(step.ToString());
+            values["side"] = Json(ProcessRules.Word(side));
+            values["order"] = Json(ProcessRules.OrderBetween(data.Links
                     .Where(l => l.Step == step && l.Side == side)
                     .Select(l => (double?)l.Order).Max(), null));
             uid = await w.AddAsync("processLink", values, cancel);
@@ -458,11 +458,11 @@ public sealed class ProcessEditor(Workspace space)
                     ?? throw new ProcessEditException(Loc.T("processes.edit.gone"));
             var was = new Dictionary<string, JsonElement>
             {
-                ["title"] = J(current.Title),
-                ["place"] = J(current.Place?.ToString()),
-                ["path"] = J(current.Path),
-                ["url"] = J(current.Url),
-                ["hidden"] = J(current.Hidden),
+                ["title"] = Json(current.Title),
+                ["place"] = Json(current.Place?.ToString()),
+                ["path"] = Json(current.Path),
+                ["url"] = Json(current.Url),
+                ["hidden"] = Json(current.Hidden),
             };
             // Fields are compared by their JSON text, so only fields whose serialized value
             // differs are written, and an unchanged draft writes nothing.
@@ -519,7 +519,7 @@ public sealed class ProcessEditor(Workspace space)
                 throw new ProcessEditException(Loc.T("processes.quick.full",
                         data.Quick.Max));
             var values = QuickValues(draft);
-            values["order"] = J(ProcessRules.OrderBetween(data.QuickLinks
+            values["order"] = Json(ProcessRules.OrderBetween(data.QuickLinks
                     .Select(q => (double?)q.Order).Max(), null));
             uid = await w.AddAsync("quickLink", values, cancel);
         }, cancel);
@@ -534,10 +534,10 @@ public sealed class ProcessEditor(Workspace space)
                     ?? throw new ProcessEditException(Loc.T("processes.edit.gone"));
             var was = new Dictionary<string, JsonElement>
             {
-                ["title"] = J(current.Title),
-                ["place"] = J(current.Place?.ToString()),
-                ["path"] = J(current.Path),
-                ["url"] = J(current.Url),
+                ["title"] = Json(current.Title),
+                ["place"] = Json(current.Place?.ToString()),
+                ["path"] = Json(current.Path),
+                ["url"] = Json(current.Url),
             };
             var values = QuickValues(draft)
                     .Where(v => v.Value.GetRawText() != was[v.Key].GetRawText())
@@ -576,7 +576,7 @@ public sealed class ProcessEditor(Workspace space)
             await w.EditAsync("setting", Mapping.SettingUid("processes.quickLinks"),
                     new Dictionary<string, JsonElement>
                     {
-                        ["name"] = J("processes.quickLinks"),
+                        ["name"] = Json("processes.quickLinks"),
                         ["value"] = ProcessStore.QuickSettingsValue(settings),
                     }, cancel);
         }, cancel);
@@ -601,7 +601,7 @@ public sealed class ProcessEditor(Workspace space)
             await w.EditAsync("setting", Mapping.SettingUid("processes.labels"),
                     new Dictionary<string, JsonElement>
                     {
-                        ["name"] = J("processes.labels"),
+                        ["name"] = Json("processes.labels"),
                         ["value"] = ProcessStore.LabelsValue(labels),
                     }, cancel);
         }, cancel);
@@ -635,7 +635,7 @@ public sealed class ProcessEditor(Workspace space)
             // A row written in order only needs a new number for the mover.
             await w.EditAsync(entity, uid, new Dictionary<string, JsonElement>
             {
-                ["order"] = J(ProcessRules.Moved(orders, at, to)),
+                ["order"] = Json(ProcessRules.Moved(orders, at, to)),
             }, cancel);
         else
         {
@@ -654,7 +654,7 @@ public sealed class ProcessEditor(Workspace space)
                     await w.EditAsync(entity, arranged[i].uid,
                             new Dictionary<string, JsonElement>
                             {
-                                ["order"] = J(fresh[i]),
+                                ["order"] = Json(fresh[i]),
                             }, cancel);
         }
     }
