@@ -11,7 +11,7 @@ namespace TrailApp.Views.Pages;
 
 public partial class PlanPage : UserControl
 {
-    private partial class XamlClosure_21
+    private partial class WeekTemplates
     {
         public static object BuildAccentBrush(IServiceProvider provider)
         {
