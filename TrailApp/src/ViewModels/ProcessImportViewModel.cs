@@ -287,7 +287,7 @@ public partial class ProcessImportViewModel : ViewModelBase
         return notes;
     }
 
-    private static JsonElement J<T>(T value) => JsonSerializer.SerializeToElement(value);
+    private static JsonElement Json<T>(T value) => JsonSerializer.SerializeToElement(value);
 
     /// <summary>
     /// <para>Write the book's arrangement into a set's processes ledgers – the held shape taken down first, whatever its writer's making of an edit would be of it – and return what was written.</para>
@@ -325,7 +325,7 @@ public partial class ProcessImportViewModel : ViewModelBase
             if (put.Length == 0) return;
             var about = NoteText.AboutRecord(to);
             await writer.EditAsync("noteText", Mapping.NoteTextUid(about),
-                new Dictionary<string, JsonElement> { ["about"] = J(about), ["text"] = J(put) });
+                new Dictionary<string, JsonElement> { ["about"] = Json(about), ["text"] = Json(put) });
             if (said is { } replaced) await writer.DeleteAsync("noteText", Mapping.NoteTextUid(NoteText.AboutRecord(replaced)));
             carried++;
         }
@@ -349,9 +349,9 @@ public partial class ProcessImportViewModel : ViewModelBase
             if (row.Choice.Place is { } matched) { placeOf[Key(row.Name)] = matched.Uid; continue; }
             placeOf[Key(row.Name)] = await writer.AddAsync("storagePlace", new Dictionary<string, JsonElement>
             {
-                ["name"] = J(UniqueName(row.Name, held.Places)),
-                ["kind"] = J(ProcessRules.Word(KindOf(row.Place))),
-                ["folder"] = J(row.Folder),
+                ["name"] = Json(UniqueName(row.Name, held.Places)),
+                ["kind"] = Json(ProcessRules.Word(KindOf(row.Place))),
+                ["folder"] = Json(row.Folder),
             });
         }
 
@@ -360,15 +360,15 @@ public partial class ProcessImportViewModel : ViewModelBase
         {
             var groupId = await writer.AddAsync("processGroup", new Dictionary<string, JsonElement>
             {
-                ["title"] = J(group.Title),
-                ["order"] = J(++groups),
+                ["title"] = Json(group.Title),
+                ["order"] = Json(++groups),
             });
             if (group.Template is { } template)
                 await writer.EditAsync("processGroup", groupId, new Dictionary<string, JsonElement>
                 {
-                    ["steps"] = J(template.Steps),
-                    ["maxInputs"] = J(template.MaxInputs),
-                    ["maxOutputs"] = J(template.MaxOutputs),
+                    ["steps"] = Json(template.Steps),
+                    ["maxInputs"] = Json(template.MaxInputs),
+                    ["maxOutputs"] = Json(template.MaxOutputs),
                 });
             await NoteAsync(ProcessRules.NameKey(group.Title, null), groupId, group.Notes);
 
@@ -378,12 +378,12 @@ public partial class ProcessImportViewModel : ViewModelBase
                 processes++;
                 var processId = await writer.AddAsync("process", new Dictionary<string, JsonElement>
                 {
-                    ["group"] = J(groupId.ToString()),
-                    ["title"] = J(process.Title),
-                    ["order"] = J(++processOrder),
-                    ["maxInputs"] = J(process.MaxInputs),
-                    ["maxOutputs"] = J(process.MaxOutputs),
-                    ["hidden"] = J(process.Hidden),
+                    ["group"] = Json(groupId.ToString()),
+                    ["title"] = Json(process.Title),
+                    ["order"] = Json(++processOrder),
+                    ["maxInputs"] = Json(process.MaxInputs),
+                    ["maxOutputs"] = Json(process.MaxOutputs),
+                    ["hidden"] = Json(process.Hidden),
                 });
                 await NoteAsync(ProcessRules.NameKey(group.Title, process.Title), processId, process.Notes);
                 // The book says its steps in their order, which is only a step's place on its own – the ids a row keeps are made one by one.
@@ -393,9 +393,9 @@ public partial class ProcessImportViewModel : ViewModelBase
                     steps++;
                     stepIds.Add(await writer.AddAsync("processStep", new Dictionary<string, JsonElement>
                     {
-                        ["process"] = J(processId.ToString()),
-                        ["title"] = J(title),
-                        ["order"] = J(stepIds.Count + 1d),
+                        ["process"] = Json(processId.ToString()),
+                        ["title"] = Json(title),
+                        ["order"] = Json(stepIds.Count + 1d),
                     }));
                 }
 
@@ -410,14 +410,14 @@ public partial class ProcessImportViewModel : ViewModelBase
                     links++;
                     await writer.AddAsync("processLink", new Dictionary<string, JsonElement>
                     {
-                        ["step"] = J(stepIds[link.Step].ToString()),
-                        ["side"] = J(ProcessRules.Word(link.Side)),
-                        ["title"] = J(link.Title),
-                        ["place"] = J(to.Value.place?.ToString()),
-                        ["path"] = J(to.Value.path),
-                        ["url"] = J(to.Value.url),
-                        ["order"] = J(++linkOrder),
-                        ["hidden"] = J(link.Hidden),
+                        ["step"] = Json(stepIds[link.Step].ToString()),
+                        ["side"] = Json(ProcessRules.Word(link.Side)),
+                        ["title"] = Json(link.Title),
+                        ["place"] = Json(to.Value.place?.ToString()),
+                        ["path"] = Json(to.Value.path),
+                        ["url"] = Json(to.Value.url),
+                        ["order"] = Json(++linkOrder),
+                        ["hidden"] = Json(link.Hidden),
                     });
                 }
             }
@@ -430,11 +430,11 @@ public partial class ProcessImportViewModel : ViewModelBase
             if (to is null) { leftOut++; continue; }
             await writer.AddAsync("quickLink", new Dictionary<string, JsonElement>
             {
-                ["title"] = J(link.Title),
-                ["place"] = J(to.Value.place?.ToString()),
-                ["path"] = J(to.Value.path),
-                ["url"] = J(to.Value.url),
-                ["order"] = J(++quickLinks),
+                ["title"] = Json(link.Title),
+                ["place"] = Json(to.Value.place?.ToString()),
+                ["path"] = Json(to.Value.path),
+                ["url"] = Json(to.Value.url),
+                ["order"] = Json(++quickLinks),
             });
         }
 
