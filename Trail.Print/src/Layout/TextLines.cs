@@ -294,14 +294,14 @@ public sealed class TextLines
         while (start < text.Length)
         {
             // Every segment takes at least one character, even one wider than the width, so the
-            // loop always advances and ends.
-            int end = start + 1;
+            // loop always advances and ends. A surrogate pair counts as one character and is never split.
+            int end = start + (char.IsSurrogatePair(text, start) ? 2 : 1);
             while (end < text.Length
                 && Runs(
-                    text[start..(end + 1)], piece.Style)
+                    text[start..(end + (char.IsSurrogatePair(text, end) ? 2 : 1))], piece.Style)
                     .Sum(r => r.Width) <= width)
             {
-                end++;
+                end += char.IsSurrogatePair(text, end) ? 2 : 1;
             }
             List<Run> runs = Runs(text[start..end], piece.Style);
             yield return new Piece(runs, piece.Style, runs.Sum(r => r.Width),

@@ -29,4 +29,12 @@ public class NotfallSheetPdfTests
         Assert.Contains("CALL", text);
         Assert.Contains("Seite 1 von 1", text);
     }
+
+    [Fact]
+    public void ALongWordHoldingAnEmojiBreaksAcrossLinesOfANarrowBox()
+    {
+        var lines = new TextLines([new Span("Geburtstagsüberraschung🎂Planungsliste", new TextStyle())], 40f);
+
+        Assert.True(lines.LineCount > 1);
+    }
 }
