@@ -80,11 +80,11 @@ public partial class RetirementPrefillViewModel : EditSheet
             .Concat(sums.Keys.Where(k => !groups.Contains(k))))
             if (sums.TryGetValue(group, out var from))
             {
-                // An Annual line is multiplied by 12 before comparing, so an amount of 100 compares
-                // as 1,200; any other rhythm is taken as it stands.
+                // The totals are a year's, so a Monthly line is multiplied by 12 before comparing, and
+                // an amount of 100 compares as 1,200; any other rhythm is taken as it stands.
                 var now = lines.TryGetValue(group, out var line)
                     // Scaled by rhythm so the two can be set side by side.
-                    ? line.Amount * (line.Rhythm == Trail.Engine.Ledger.RetirementRhythm.Annual ? 12 : 1)
+                    ? line.Amount * (line.Rhythm == Trail.Engine.Ledger.RetirementRhythm.Monthly ? 12 : 1)
                     : 0;
                 Rows.Add(new PrefillRow(group, now, from));
             }
@@ -134,13 +134,13 @@ public partial class RetirementPrefillViewModel : EditSheet
                 }
                 else
                 {
-                    // The rhythm is set to Monthly together with the amount, so a Yearly line is
-                    // turned Monthly rather than keeping its rhythm.
+                    // The rhythm is set to Annual together with the amount, as the total is a year's,
+                    // so a Monthly line is turned Annual rather than keeping its rhythm.
                     await writer.EditAsync("retirementLine", existing.Id,
                         new Dictionary<string, JsonElement>
                         {
                             ["amount"] = Writes.Json(row.From),
-                            ["rhythm"] = Writes.Json(Trail.Engine.Ledger.RetirementRhythm.Monthly),
+                            ["rhythm"] = Writes.Json(Trail.Engine.Ledger.RetirementRhythm.Annual),
                         });
                 }
             }
